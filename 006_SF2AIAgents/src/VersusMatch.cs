@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using SF2AI.Core;
+
+namespace SF2AI.Agents;
+
+/// <summary>
+/// One two-player match: the unmodified game rules (chips, distance rule,
+/// difficulties, round endings) with two agents on the two pads. This is NOT
+/// the ladder's match overrides (round 1 attackable on match envs, etc.) —
+/// CPU opponents (DESIGN §5, §32) and future self-play share the normal
+/// cycle, so they are measured under normal rules (§33.4).
+/// </summary>
+public sealed class VersusMatch
+{
+    public const int MaxFramesPerStep = 600; // safety valve for a stuck round transition
+
+    readonly IEmulator _emu;
+    readonly Func<PadButtons, PadButtons, int, GameState> _step;
+    readonly TrainingOptions _opt;
+    readonly List<string> _states;
+    readonly Random _rng;
+    readonly PoolOpponent _pool; // null = self-play
+    readonly VersusAgent[] _agents = new VersusAgent[2];
+    GameState _s;
+    long _frames;
+    bool _ended;
+    int _scriptTick;
+
+    public VersusMatch(IEmulator emu, Func<PadButtons, PadButtons, int, GameState> step,
+        TrainingOptions opt, List<string> states, int seed, PoolOpponent pool = null)
+    {
+        _emu = emu; _step = step; _opt = opt; _states = states; _rng = new Random(seed); _pool = pool;
+    }
+
+    public GameState State => _s;
+    public bool SelfPlay => _pool == null;
+    public VersusAgent Agent(int p) => _agents[p];
+    public string Opponent => _pool?.Name ?? "self-play";
+    public void Attach(VersusAgent agent) => _agents[agent.Player] = agent;
+
+    /// <summary>Before a step: the pool opponent's clocked decision for this frame.</summary>
+    public void PrepareStep() => _pool?.Prepare(_s);
+
+    public void Begin()
+    {
+        // This needs at least one state in the list, because an empty list makes the index lookup
+        // throw.
+        _emu.LoadState(_states[_rng.Next(_states.Count)]);
+        _s = _emu.Read();
+        _frames = 0;
+        _ended = false;
+        // The pool opponent is reset on the loaded state so its decision clock starts fresh for
+        // each match.
+        _pool?.Reset(_s);
+    }
+
+    /// <summary>Between rounds the game needs zero input (the round sequence
+    /// runs itself); the agent's clock pauses.</summary>
+    public bool InTransition => !_ended && _s.Phase != GamePhase.Fight;
+
+    /// <summary>
+    /// The match ends on two round wins for either side, on the frame limit, or when the ending
+    /// sequence starts.
+    /// </summary>
+    bool Ended => _s.P1.RoundWins >= 2 || _s.P2.RoundWins >= 2 || _frames >= _opt.MaxEpisodeFrames
+        || _s.Phase == GamePhase.EndingSequence;
+
+    void Advance(PadButtons p1, PadButtons p2)
+    {
+        // The pre-step state is kept so each agent sees the full transition for this frame.
+        var before = _s;
+        _s = _step(p1, p2, 1);
+        _frames++;
+        // Agent slots can be empty, for example when only one side is attached.
+        foreach (var a in _agents) a?.Observe(before, _s);
+        // The pool opponent's countdown runs after the agents have observed the frame.
+        _pool?.FrameDone(_s);
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+
+namespace SF2AI.Core
+{
+    // Validity of each GameState field group: a reader fills only what its table
+    // provides, the rest stay zero and unflagged.
+    [Flags]
+    public enum GameStateFields : uint
+    {
+        None = 0,
+        /// <summary>
+        /// One bit per group. Check the flag before using a field, because unflagged fields read
+        /// zero.
+        /// </summary>
+        P1Health = 1 << 0, P2Health = 1 << 1,
+        P1X = 1 << 2, P1Y = 1 << 3, P2X = 1 << 4, P2Y = 1 << 5,
+        P1State = 1 << 6, P2State = 1 << 7,
+        RoundTimer = 1 << 8,
+        P1RoundWins = 1 << 9, P2RoundWins = 1 << 10,
+        P1CharId = 1 << 11, P2CharId = 1 << 12,
+        Stage = 1 << 13,
+        Phase = 1 << 14,
+        P1Combat = 1 << 15, P2Combat = 1 << 16,
+        Projectiles = 1 << 17,
+        BonusProgress = 1 << 18,
+    }
+}
