@@ -2,11 +2,6 @@ using System.Collections.Generic;
 
 namespace SF2AI.Core
 {
-    /// <summary>A node's verdict for the frame.</summary>
-    public enum BTStatus { Success, Failure, Running }
-
-    public enum BTNodeKind { Select, Sequence, Conditional, Probability, Wait, Action }
-
     /// <summary>A behavior-tree node as the visual panel shows it: its structure and what it did on its last tick.</summary>
     public class BTNodeView
     {

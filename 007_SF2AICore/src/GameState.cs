@@ -13,15 +13,6 @@ namespace SF2AI.Core
         Other,        // intro / round-start / round-end / win / dialog — neither gate matched
     }
 
-    /// <summary>One projectile slot.</summary>
-    public struct ProjectileState
-    {
-        public bool Alive;
-        public int X;
-        public int Y;
-        public int Owner;       // 0 = P1, 1 = P2
-    }
-
     /// <summary>One fighter's slice of the ROM: only fields actually present in RAM are non-zero.</summary>
     [Serializable]
     public struct PlayerState

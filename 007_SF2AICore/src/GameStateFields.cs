@@ -23,5 +23,7 @@ namespace SF2AI.Core
         P1Combat = 1 << 15, P2Combat = 1 << 16,
         Projectiles = 1 << 17,
         BonusProgress = 1 << 18,
+        /// <summary>A player's attacks on the other side: the opponent's state and combat slice.</summary>
+        P1Attacked = P2State | P2Combat, P2Attacked = P1State | P1Combat,
     }
 }

@@ -100,12 +100,12 @@ namespace SF2AI.Core
             hitTotal = dmgDealt + bonus + special;
 
             bool gotHit = fight && me0.Health > 0 && me1.Health < me0.Health;
-            if (gotHit) Add(RewardTerms.HpLoss, -DamageTaken * (me0.Health - System.Math.Max(0, me1.Health)) / maxHp);
+            if (gotHit) Add(RewardTerms.Taken, -DamageTaken * (me0.Health - System.Math.Max(0, me1.Health)) / maxHp);
 
             // The hit terms are added before the trade, so the trade only has to add the
             // difference.
-            Add(RewardTerms.DamageDealt, dmgDealt);
-            Add(RewardTerms.BigHitBonus, bonus);
+            Add(RewardTerms.Dealt, dmgDealt);
+            Add(RewardTerms.BigHit, bonus);
             Add(RewardTerms.SpecialHit, special);
 
             // With a trade window the memory replaces the hit terms by its trade result.
@@ -114,7 +114,7 @@ namespace SF2AI.Core
             {
                 // Adding the trade result minus hitTotal leaves the trade result as the net hit
                 // reward. Example: hitTotal 0.2 and trade 0 adds -0.2.
-                Add(RewardTerms.Hits, mem.Trade(hitTotal, gotHit, now, TradeFrames) - hitTotal);
+                Add(RewardTerms.TradeCancel, mem.Trade(hitTotal, gotHit, now, TradeFrames) - hitTotal);
             }
 
             if (SpecialTaken != 0f && fight && SpecialHitRule.Landed(in prev, in cur, 1 - player))
@@ -123,7 +123,7 @@ namespace SF2AI.Core
             }
             if (SpecialDodge != 0f && mem != null && fight)
             {
-                Add(RewardTerms.SpecialDodge,
+                Add(RewardTerms.Dodge,
                     SpecialDodge * mem.Dodges(in prev, in cur, player, DodgeMoveRange, DodgeProjectileRange));
             }
             // The whole whiff block, including the WhiffFrames call, runs only when at least one
@@ -139,7 +139,7 @@ namespace SF2AI.Core
                     if (wf > 0 && WhiffDist != 0f && mem.LastWhiffDistance > WhiffDistStart)
                     {
                         // Whiffing from far away costs extra per 100 px beyond WhiffDistStart.
-                        Add(RewardTerms.WhiffDistance, -WhiffDist * (mem.LastWhiffDistance - WhiffDistStart) / 100f);
+                        Add(RewardTerms.WhiffFar, -WhiffDist * (mem.LastWhiffDistance - WhiffDistStart) / 100f);
                     }
                     // With WhiffAsHit a whiff is charged like the hit it would have been: the
                     // average damage of a connecting attack, priced as a hit, plus the fixed charge.
@@ -190,7 +190,7 @@ namespace SF2AI.Core
                                 && me1.State == me0.State;           // same state in both frames
                 int deltaRaw = me1.X - me0.X;
                 if (stepping && Math.Abs(deltaRaw) <= 16)            // larger jumps are teleports, not steps
-                    Add(RewardTerms.ApproachReward, ApproachReward * deltaRaw * Math.Sign(op0.X - me0.X) / 100f);
+                    Add(RewardTerms.Approach, ApproachReward * deltaRaw * Math.Sign(op0.X - me0.X) / 100f);
             }
             // Approach tracking for MoveHit: the step toward the opponent this frame.
             if (ApproachMin > 0 && mem != null && fight)
@@ -236,7 +236,7 @@ namespace SF2AI.Core
             // Throws: the opponent enters the thrown state (landed) or we do (thrown).
             if (ThrowLanded != 0f && fight && op1.State == PlayerStates.Throw && op0.State != PlayerStates.Throw)
             {
-                Add(RewardTerms.ThrowLanded, ThrowLanded);
+                Add(RewardTerms.Throw, ThrowLanded);
             }
             if (Thrown != 0f && fight && me1.State == PlayerStates.Throw && me0.State != PlayerStates.Throw)
             {
@@ -248,16 +248,16 @@ namespace SF2AI.Core
             {
                 // Round results are not gated on the fight phase, so a round-win counter change is
                 // seen in any phase.
-                Add(RewardTerms.RoundWins, RoundWin);
+                Add(RewardTerms.Round, RoundWin);
                 evt = "round won";
                 // evt keeps the last assignment. Priority: ending, then game over, new stage,
                 // round lost, match won, round won.
                 if (me1.RoundWins >= 2)
-                { Add(RewardTerms.MatchWins, MatchWin); evt = "match won"; }
+                { Add(RewardTerms.Match, MatchWin); evt = "match won"; }
             }
             if (op1.RoundWins > op0.RoundWins)
             {
-                Add(RewardTerms.RoundWins, -RoundLoss);
+                Add(RewardTerms.Round, -RoundLoss);
                 evt = "round lost";
             }
 

@@ -61,8 +61,8 @@ namespace SF2AI.Core.Fighting
             NewGuard = false; ContactTechnique = null;
             // A fresh guard: P1 enters block stun, or takes further chip damage more than two
             // frames after the last counted guard.
-            if (cur.Has(GameStateFields.P1Combat) && cur.P1.State == MoveState.Hit && !cur.P1.HitNotBlocked
-                && (prev.P1.State != MoveState.Hit || prev.P1.HitNotBlocked
+            if (cur.Has(GameStateFields.P1Combat) && cur.P1.State == PlayerStates.Hit && !cur.P1.HitNotBlocked
+                && (prev.P1.State != PlayerStates.Hit || prev.P1.HitNotBlocked
                     || (cur.P1.Health < prev.P1.Health && cur.Frame - _guardAt > 2)))
             {
                 // An opponent projectile on screen marks the guard as special.
@@ -73,8 +73,8 @@ namespace SF2AI.Core.Fighting
                             || (prev.Projectile(i).Alive && prev.Projectile(i).Owner == 1);
                 // Chip damage, an opponent special on either frame, or an opponent projectile
                 // makes the guard special.
-                LastGuardSpecial = cur.P1.Health < prev.P1.Health || prev.P2.State == MoveState.Special
-                    || cur.P2.State == MoveState.Special || projectileGuard;
+                LastGuardSpecial = cur.P1.Health < prev.P1.Health || prev.P2.State == PlayerStates.Special
+                    || cur.P2.State == PlayerStates.Special || projectileGuard;
                 // Example: bonus 0.1, ratio 0.5, the third guard of the round (ordinal 2) and a
                 // special multiplier of 2 give 0.1 * 0.25 * 2 = 0.05. With the default ratio and
                 // multiplier every guard pays 0.1.
@@ -91,8 +91,8 @@ namespace SF2AI.Core.Fighting
             var walkingTask = task == FightTask.Forward || task == FightTask.Back;
             // A walk step must move at most 16 pixels in the held direction while P1 stays Neutral
             // on both frames.
-            if (walkingTask && heading != 0 && prev.P1.State == MoveState.Neutral
-                && cur.P1.State == MoveState.Neutral && dx * heading > 0 && Math.Abs(dx) <= 16)
+            if (walkingTask && heading != 0 && prev.P1.State == PlayerStates.Stance
+                && cur.P1.State == PlayerStates.Stance && dx * heading > 0 && Math.Abs(dx) <= 16)
             {
                 // A new origin is taken when the walk starts, turns around, or resumes after more
                 // than WindowFrames.
@@ -106,21 +106,21 @@ namespace SF2AI.Core.Fighting
                 // consumes it.
                 _hasWalk = _hasWalk || _walkPixels >= MinMovePixels;
             }
-            else if (!walkingTask || cur.P1.State != MoveState.Neutral)
+            else if (!walkingTask || cur.P1.State != PlayerStates.Stance)
                 _walking = false;
             if (_hasWalk && cur.Frame - _walkAt > WindowFrames) _hasWalk = false;
-            if (prev.P1.State == MoveState.Neutral || prev.P1.State == MoveState.LowBlock)
+            if (prev.P1.State == PlayerStates.Stance || prev.P1.State == PlayerStates.Crouch)
             {
                 // Flight needs a take-off from Neutral or LowBlock under JumpForward with Up held.
                 // Leaving Jump ends it.
-                if (cur.P1.State == MoveState.Jump && task == FightTask.JumpForward
+                if (cur.P1.State == PlayerStates.Jump && task == FightTask.JumpForward
                     && (pad & PadButtons.Up) != 0)
                     _flight = true;
             }
-            if (cur.P1.State != MoveState.Jump) _flight = false;
-            var airNormal = cur.P1.State == MoveState.Jump && cur.P1.AttackFlag;
-            var special = cur.P1.State == MoveState.Special;
-            var attacking = cur.P1.State == MoveState.Normal || airNormal || special;
+            if (cur.P1.State != PlayerStates.Jump) _flight = false;
+            var airNormal = cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag;
+            var special = cur.P1.State == PlayerStates.Special;
+            var attacking = cur.P1.State == PlayerStates.Attack || airNormal || special;
             // An attack starts when P1 begins attacking, changes state, or switches to a different
             // special.
             if (attacking && (!_attacking || _attackState != cur.P1.State
@@ -188,8 +188,8 @@ namespace SF2AI.Core.Fighting
             // Contact means P2 entering Hit, or switching between blocked and unblocked while in
             // Hit.
             if (cur.Has(GameStateFields.P2Combat)
-                && cur.P2.State == MoveState.Hit
-                && (prev.P2.State != MoveState.Hit || prev.P2.HitNotBlocked != cur.P2.HitNotBlocked)
+                && cur.P2.State == PlayerStates.Hit
+                && (prev.P2.State != PlayerStates.Hit || prev.P2.HitNotBlocked != cur.P2.HitNotBlocked)
                 && contactCredit != null)
             {
                 // Pay only what this credit has not paid yet.
@@ -269,21 +269,21 @@ namespace SF2AI.Core.Fighting
             int toward = System.Math.Sign(prev.P2.X - prev.P1.X);
             int heading = (pad & PadButtons.Right) != 0 ? 1 : (pad & PadButtons.Left) != 0 ? -1 : 0;
             // A controlled flight is a jump started from the ground with up held toward the opponent.
-            if ((prev.P1.State == MoveState.Neutral || prev.P1.State == MoveState.LowBlock))
-                if (cur.P1.State == MoveState.Jump && task == FightTask.JumpForward
+            if ((prev.P1.State == PlayerStates.Stance || prev.P1.State == PlayerStates.Crouch))
+                if (cur.P1.State == PlayerStates.Jump && task == FightTask.JumpForward
                     && heading == toward && toward != 0 && (pad & PadButtons.Up) != 0)
                 {
                     // A new flight can earn credit again even if the previous one was spent.
                     _flight = true;
                     _spentFlight = false;
                 }
-            if (cur.P1.State != MoveState.Jump) _flight = false;
+            if (cur.P1.State != PlayerStates.Jump) _flight = false;
             // A ground approach needs the Forward task with the held direction pointing at the
             // opponent.
-            var ground = task == FightTask.Forward && prev.P1.State == MoveState.Neutral
-                && cur.P1.State == MoveState.Neutral && heading == toward;
+            var ground = task == FightTask.Forward && prev.P1.State == PlayerStates.Stance
+                && cur.P1.State == PlayerStates.Stance && heading == toward;
             // Only the part of a flight before its first attack counts.
-            var air = _flight && !_spentFlight && prev.P1.State == MoveState.Jump && cur.P1.State == MoveState.Jump;
+            var air = _flight && !_spentFlight && prev.P1.State == PlayerStates.Jump && cur.P1.State == PlayerStates.Jump;
             // The gap between the fighters must shrink; moving toward where P2 was is not enough.
             var closing = System.Math.Abs(cur.P2.X - cur.P1.X) < System.Math.Abs(prev.P2.X - prev.P1.X);
             // Movement is not accumulated while an attack is active.
@@ -294,23 +294,23 @@ namespace SF2AI.Core.Fighting
                 if (!_hasMove || cur.Frame - _moveAt > WindowFrames) _pixels = 0;
                 _hasMove = true; _moveAir = air; _pixels += System.Math.Abs(dx); _moveAt = cur.Frame;
             }
-            var attacking = cur.P1.State == MoveState.Normal
-                || (cur.P1.State == MoveState.Jump && cur.P1.AttackFlag);
-            var active = attacking || cur.P1.State == MoveState.Special;
+            var attacking = cur.P1.State == PlayerStates.Attack
+                || (cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag);
+            var active = attacking || cur.P1.State == PlayerStates.Special;
             var started = active && (!_attackActive || _attackState != cur.P1.State);
             if (started)
             {
                 // Specials are never eligible. A jump attack needs its movement from the current
                 // flight, and a ground normal needs the latest movement to be on the ground.
-                _eligible = attacking && (cur.P1.State == MoveState.Jump ? _moveAir && _flight : !_moveAir)
+                _eligible = attacking && (cur.P1.State == PlayerStates.Jump ? _moveAir && _flight : !_moveAir)
                     && _hasMove && _pixels >= MinMovePixels && cur.Frame >= _moveAt
                     && cur.Frame - _moveAt <= WindowFrames;
                 // Each new attack consumes the movement and restarts the payout.
                 _hasMove = false; _pixels = 0; _paid = 0;
                 if (_flight) _spentFlight = true;
             }
-            var contact = cur.Has(GameStateFields.P2Combat) && cur.P2.State == MoveState.Hit
-                && (prev.P2.State != MoveState.Hit || prev.P2.HitNotBlocked != cur.P2.HitNotBlocked);
+            var contact = cur.Has(GameStateFields.P2Combat) && cur.P2.State == PlayerStates.Hit
+                && (prev.P2.State != PlayerStates.Hit || prev.P2.HitNotBlocked != cur.P2.HitNotBlocked);
             float credit = 0;
             // The second clause also pays a contact that shows on the first frame after the attack
             // ends.
@@ -359,8 +359,8 @@ namespace SF2AI.Core.Fighting
             IsTatsumakiDamage = IsGuardDamage = Started = false;
             // Reset also restarts UseOrdinal and CastMultiplier.
             if (prev.Phase != GamePhase.Fight) { Reset(); return; }
-            bool sourceCast = prev.P1.State == MoveState.Special && prev.P1.SpecialId == 2;
-            bool special = cur.P1.State == MoveState.Special && cur.P1.SpecialId == 2;
+            bool sourceCast = prev.P1.State == PlayerStates.Special && prev.P1.SpecialId == 2;
+            bool special = cur.P1.State == PlayerStates.Special && cur.P1.SpecialId == 2;
             if (special && !sourceCast)
             {
                 // Example: ratio 0.8 on the third cast of a round gives 0.8^2 = 0.64, kept until
@@ -370,10 +370,10 @@ namespace SF2AI.Core.Fighting
                 Started = true;
             }
             // Another special, a normal, or a freshly started air attack ends the window.
-            var otherAttack = (cur.P1.State == MoveState.Special && cur.P1.SpecialId != 2)
-                || cur.P1.State == MoveState.Normal
-                || (cur.P1.State == MoveState.Jump && cur.P1.AttackFlag
-                    && !(prev.P1.State == MoveState.Jump && prev.P1.AttackFlag));
+            var otherAttack = (cur.P1.State == PlayerStates.Special && cur.P1.SpecialId != 2)
+                || cur.P1.State == PlayerStates.Attack
+                || (cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag
+                    && !(prev.P1.State == PlayerStates.Jump && prev.P1.AttackFlag));
             // Example: special 2 ends at frame 200 with grace 10, so damage through frame 210 is
             // credited.
             if (sourceCast && !special) _tailUntil = cur.Frame + graceFrames;
@@ -381,7 +381,7 @@ namespace SF2AI.Core.Fighting
             if (otherAttack) _tailUntil = long.MinValue;
             var credited = !otherAttack && (sourceCast || special || cur.Frame <= _tailUntil);
             // Remember the opponent's hit/guard state while the window is open.
-            if (credited && cur.Has(GameStateFields.P2Combat) && cur.P2.State == MoveState.Hit)
+            if (credited && cur.Has(GameStateFields.P2Combat) && cur.P2.State == PlayerStates.Hit)
             {
                 _contactAt = cur.Frame;
                 _guardedContact = !cur.P2.HitNotBlocked;
@@ -393,9 +393,9 @@ namespace SF2AI.Core.Fighting
             {
                 IsTatsumakiDamage = true;
                 // Judge guardedness from the opponent's current, previous or remembered state.
-                if (cur.Has(GameStateFields.P2Combat) && cur.P2.State == MoveState.Hit)
+                if (cur.Has(GameStateFields.P2Combat) && cur.P2.State == PlayerStates.Hit)
                     IsGuardDamage = !cur.P2.HitNotBlocked;
-                else if (prev.Has(GameStateFields.P2Combat) && prev.P2.State == MoveState.Hit)
+                else if (prev.Has(GameStateFields.P2Combat) && prev.P2.State == PlayerStates.Hit)
                     IsGuardDamage = !prev.P2.HitNotBlocked;
                 else if (_contactAt != long.MinValue && cur.Frame >= _contactAt
                     && cur.Frame - _contactAt <= graceFrames)
@@ -426,10 +426,10 @@ namespace SF2AI.Core.Fighting
         {
             if (prev.Phase != GamePhase.Fight) { Reset(); return 0; }
             var started = cur.Phase == GamePhase.Fight
-                && cur.P1.State == MoveState.Special
-                && (prev.P1.State != MoveState.Special || prev.P1.SpecialId != cur.P1.SpecialId);
-            var attackStarted = (cur.P1.State == MoveState.Normal && prev.P1.State != MoveState.Normal)
-                || (cur.P1.State == MoveState.Jump && cur.P1.AttackFlag && !prev.P1.AttackFlag);
+                && cur.P1.State == PlayerStates.Special
+                && (prev.P1.State != PlayerStates.Special || prev.P1.SpecialId != cur.P1.SpecialId);
+            var attackStarted = (cur.P1.State == PlayerStates.Attack && prev.P1.State != PlayerStates.Attack)
+                || (cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag && !prev.P1.AttackFlag);
             // A new special, normal or air attack closes the pending usage before a new one opens.
             var close = (started || attackStarted) && _active ? Close() : 0;
             // Only specials 2 and 4 open a usage.
@@ -441,7 +441,7 @@ namespace SF2AI.Core.Fighting
                 && cur.P2.Health < prev.P2.Health)
                 _damaged = true;
             // Set once, on the first frame P1 is out of this special.
-            if (!(cur.P1.State == MoveState.Special && cur.P1.SpecialId == _special))
+            if (!(cur.P1.State == PlayerStates.Special && cur.P1.SpecialId == _special))
                 if (_endedAt < 0) _endedAt = cur.Frame;
             var roundEnded = cur.P1.RoundWins > prev.P1.RoundWins
                 || cur.P2.RoundWins > prev.P2.RoundWins;
@@ -496,12 +496,12 @@ namespace SF2AI.Core.Fighting
             // A hit reaction entered straight from a special still counts as special damage.
             var attackingDamage = prev.P1.Health >= 0 && cur.P1.Health < prev.P1.Health;
             // Not latched again if special damage was counted on the previous frame.
-            if (prev.P1.State == MoveState.Special
-                && (cur.P1.State == MoveState.Hit || cur.P1.State == MoveState.Launched)
+            if (prev.P1.State == PlayerStates.Special
+                && (cur.P1.State == PlayerStates.Hit || cur.P1.State == PlayerStates.Throw)
                 && cur.Frame - _lastSpecialDamage > 1)
                 _reactionFromSpecial = true;
             SpecialDamageTaken = attackingDamage
-                && (prev.P1.State == MoveState.Special || cur.P1.State == MoveState.Special
+                && (prev.P1.State == PlayerStates.Special || cur.P1.State == PlayerStates.Special
                     || _reactionFromSpecial);
             // Damage consumes the latch, and leaving Hit and Launched without damage also drops
             // it.
@@ -510,7 +510,7 @@ namespace SF2AI.Core.Fighting
                 if (SpecialDamageTaken) _lastSpecialDamage = cur.Frame;
                 _reactionFromSpecial = false;
             }
-            else if (cur.P1.State != MoveState.Hit && cur.P1.State != MoveState.Launched)
+            else if (cur.P1.State != PlayerStates.Hit && cur.P1.State != PlayerStates.Throw)
                 _reactionFromSpecial = false;
             // Snapshots of last frame's attack, so eligibility survives the first frame after an
             // attack ends.
@@ -520,18 +520,18 @@ namespace SF2AI.Core.Fighting
             int dx = cur.P1.X - prev.P1.X;
             int heading = (pad & PadButtons.Right) != 0 ? 1 : (pad & PadButtons.Left) != 0 ? -1 : 0;
             // Either jump task counts, with any horizontal direction held.
-            if (prev.P1.State == MoveState.Neutral || prev.P1.State == MoveState.LowBlock)
-                if (cur.P1.State == MoveState.Jump && (task == FightTask.JumpForward || task == FightTask.JumpBack)
+            if (prev.P1.State == PlayerStates.Stance || prev.P1.State == PlayerStates.Crouch)
+                if (cur.P1.State == PlayerStates.Jump && (task == FightTask.JumpForward || task == FightTask.JumpBack)
                     && (pad & PadButtons.Up) != 0 && heading != 0)
                 { _controlledFlight = true; _flightSpent = false; }
-            if (cur.P1.State != MoveState.Jump) _controlledFlight = false;
+            if (cur.P1.State != PlayerStates.Jump) _controlledFlight = false;
             var ground = (task == FightTask.Forward || task == FightTask.Back)
-                && prev.P1.State == MoveState.Neutral && cur.P1.State == MoveState.Neutral
+                && prev.P1.State == PlayerStates.Stance && cur.P1.State == PlayerStates.Stance
                 && dx * heading > 0;
             // Air travel in any horizontal direction counts while the flight is controlled and
             // unspent.
-            var air = _controlledFlight && !_flightSpent && prev.P1.State == MoveState.Jump
-                && cur.P1.State == MoveState.Jump && dx != 0;
+            var air = _controlledFlight && !_flightSpent && prev.P1.State == PlayerStates.Jump
+                && cur.P1.State == PlayerStates.Jump && dx != 0;
             if (cur.Phase == GamePhase.Fight && !_attackActive && (ground || air)
                 && Math.Abs(dx) <= 16)
             {
@@ -540,11 +540,11 @@ namespace SF2AI.Core.Fighting
                 if (!_hasMove || cur.Frame - _moveAt > WindowFrames) _movePixels = 0;
                 _movePixels += Math.Abs(dx); _moveAt = cur.Frame; _hasMove = true;
             }
-            var attacking = cur.P1.State == MoveState.Normal
-                || cur.P1.State == MoveState.Special
-                || (cur.P1.State == MoveState.Jump && cur.P1.AttackFlag);
+            var attacking = cur.P1.State == PlayerStates.Attack
+                || cur.P1.State == PlayerStates.Special
+                || (cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag);
             var started = attacking && (!_attackActive || _attackState != cur.P1.State
-                || (cur.P1.State == MoveState.Special && _attackSpecial != cur.P1.SpecialId));
+                || (cur.P1.State == PlayerStates.Special && _attackSpecial != cur.P1.SpecialId));
             if (started)
             {
                 // A new attack drops the previous attack's projectiles from eligibility.

@@ -65,7 +65,7 @@ namespace SF2AI.Core.Fighting
             if (!_rules.TryGetValue(me.CharId, out var r)) return true;
             if (r.Extra.Contains(task)) return true;
             // 공중 노멀은 허용. 공격 중의 후속 노멀은 FollowUpNormals일 때만.
-            if (task >= FightTask.NormalStandJab && task <= FightTask.NormalStandHeavyKick
+            if (task >= FightTask.Attack && task <= FightTask.BackAttack
                 && (!me.AttackFlag || r.FollowUpNormals))
                 return true;
             return false;

@@ -35,7 +35,7 @@ namespace SF2AI.Core.Fighting
         /// <summary>True when the player is airborne, rising, and the distance and
         /// height band hold — the punch→kick combo is then available.</summary>
         public static bool Ready(in PlayerState me, int previousY, int distance) =>
-            me.State == GameState.Airborne && me.Y < previousY && me.Y >= MinHeight && me.Y <= MaxHeight
+            me.State == PlayerStates.Jump && me.Y < previousY && me.Y >= MinHeight && me.Y <= MaxHeight
             && distance >= MinDistance && distance <= MaxDistance;
     }
 }

@@ -60,7 +60,7 @@ public sealed class FormalCommandCatalog
             throw new InvalidDataException("Missing formal commands: " + character);
         // Buttons before ShortKick are punches, the rest kicks. "PK" admits both.
         return !commands.TryGetValue(task, out var group)
-            || group.IndexOf(button < TaskButton.ShortKick ? 'P' : 'K') < 0;
+            || group.IndexOf(button < TaskButton.LK ? 'P' : 'K') < 0;
     }
 
     /// <summary>

@@ -16,33 +16,6 @@ public sealed class SituationRewardEntry
     public float? Param2;
 }
 
-/// <summary>
-/// How a situation's payment is split or computed. The later kinds read Param, and Direction reads
-/// Param2 as well.
-/// </summary>
-public enum SituationPay
-{
-    /// <summary>Nothing.</summary>
-    Zero,
-    /// <summary>Paid to both sides.</summary>
-    Tie,
-    /// <summary>Paid to the attacker only.</summary>
-    Attacker,
-    /// <summary>Paid to the responder only.</summary>
-    Responder,
-    /// <summary>Param = multiplier.</summary>
-    Marker,
-    /// <summary>Param/Param2 read as reward specifications.</summary>
-    Direction,
-    /// <summary>Param = reward magnitude.</summary>
-    FlipCredit,
-    /// <summary>Param = reward magnitude.</summary>
-    NoSwitchCredit,
-    /// <summary>Param = reward magnitude.</summary>
-    FlatCredit,
-    /// <summary>Param = reward magnitude.</summary>
-    UnblockedLaunch
-}
 
 /// <summary>
 /// A situation definition, as data.

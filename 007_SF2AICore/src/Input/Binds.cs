@@ -115,7 +115,7 @@ namespace SF2AI.Core.Input {
             }
             if ((o & (PadButtons.Up | PadButtons.Down)) == (PadButtons.Up | PadButtons.Down)) {
                 o &= ~(PadButtons.Up | PadButtons.Down);
-                if (mode == SocdMode.UpWins) o |= PadButtons.Up;
+                if (mode == SocdMode.NeutralUpPriority) o |= PadButtons.Up;
                 else if (mode == SocdMode.LastWins) o |= _lastV;
             }
             return o;
