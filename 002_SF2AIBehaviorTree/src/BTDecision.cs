@@ -46,7 +46,7 @@ namespace SF2AI.BehaviorTree
     /// <summary>실행 중이던 이전 액션(Previous)을 보호한 채 계속 틱하는 노드.</summary>
     public sealed class BTContinue : BTNode
     {
-        public BTContinue(string name) : base(name, BTNodeKind.LeafCondition) { }
+        public BTContinue(string name) : base(name, BTNodeKind.Condition) { }
 
         protected override BTStatus Execute(BTContext ctx)
         {
@@ -96,12 +96,12 @@ namespace SF2AI.BehaviorTree
 
         /// <summary>실행 중 태스크를 취소하는 피격 상태.</summary>
         public static bool IsInterruption(FighterCondition c) =>
-            c == FighterCondition.Attacked || c == FighterCondition.KnockedDown ||
-            c == FighterCondition.Blocking || c == FighterCondition.Thrown;
+            c == FighterCondition.HitStun || c == FighterCondition.Knockdown ||
+            c == FighterCondition.BlockStun || c == FighterCondition.Thrown;
 
         /// <summary>입력이 전혀 먹지 않는 창 — 결정 포기 사유.</summary>
         static bool NoControl(FighterCondition c) =>
-            c == FighterCondition.Cutscene || c == FighterCondition.RoundIntro || c == FighterCondition.KO;
+            c == FighterCondition.MatchEnd || c == FighterCondition.RoundTransition || c == FighterCondition.KO;
 
         /// <summary>
         /// Branch order matters: no-control wait, continue the running task, wait until actionable,
@@ -163,7 +163,7 @@ namespace SF2AI.BehaviorTree
         }
 
         /// <summary>걷기 태스크(전진·후진)인지.</summary>
-        static bool Walking(FightTask task) => task == FightTask.WalkForward || task == FightTask.WalkBack;
+        static bool Walking(FightTask task) => task == FightTask.Forward || task == FightTask.Back;
 
         /// <summary>
         /// Forward is reached when the horizontal gap is ≤ targetDistance: X 100 against 128 gives
@@ -173,8 +173,8 @@ namespace SF2AI.BehaviorTree
         public static bool WalkReached(in GameState s, int player, FightTask task, int targetDistance = 32)
         {
             var me = s.Player(player); var opp = s.Player(1 - player);
-            if (task == FightTask.WalkForward) return Math.Abs(me.X - opp.X) <= targetDistance;
-            if (task != FightTask.WalkBack) return false;
+            if (task == FightTask.Forward) return Math.Abs(me.X - opp.X) <= targetDistance;
+            if (task != FightTask.Back) return false;
             // 후진은 등 뒤 스테이지 끝에 닿을 때까지 이어간다.
             return me.FacingRight ? s.StageLeft > 0 && me.X <= s.StageLeft
                                   : s.StageRight > 0 && me.X >= s.StageRight;
@@ -186,7 +186,7 @@ namespace SF2AI.BehaviorTree
             var timing = c.Timing;
             // For non-walk tasks, or when target walking is off, only the remaining frames decide.
             if (timing == null || !timing.TargetWalking || !Walking(c.Started.Task)) return true;
-            if (c.Started.Task == FightTask.WalkBack && ((FighterBrain)c.Brain).BackWalkBlocked)
+            if (c.Started.Task == FightTask.Back && ((FighterBrain)c.Brain).BackWalkBlocked)
                 return false; // 벽에 막혀 제자리면 후진을 끝낸다
             // With WalkDecisionFrames 30 and a start at frame 100, the walk continues through
             // frame 129 unless reached earlier.
@@ -196,7 +196,7 @@ namespace SF2AI.BehaviorTree
 
         /// <summary>이 상태에서 새 결정을 요청할 수 있는지.</summary>
         public static bool CanRequestDecision(FighterCondition condition) =>
-            condition == FighterCondition.Throwing ||
+            condition == FighterCondition.Thrown ||
             (!FighterStateResolver.IsForced(condition) && !FighterStateResolver.IsCommitted(condition));
 
         static InputStep[] Steps(BTContext c)
@@ -206,11 +206,11 @@ namespace SF2AI.BehaviorTree
             if (timing.TargetWalking && Walking(c.Started.Task))
             {
                 states = new System.Collections.Generic.List<PadButtons>();
-                states.Add(c.Started.Task == FightTask.WalkBack && ((FighterBrain)c.Brain).BackWalkBlocked
+                states.Add(c.Started.Task == FightTask.Back && ((FighterBrain)c.Brain).BackWalkBlocked
                     ? PadButtons.None
                     : WalkReached(in c.State, c.Player, c.Started.Task, timing.WalkTargetDistance)
                         ? PadButtons.None // 사양: 서브태스크가 끝나면 방향을 뗀다
-                        : c.Started.Task == FightTask.WalkForward ? PadButtons.Right : PadButtons.Left);
+                        : c.Started.Task == FightTask.Forward ? PadButtons.Right : PadButtons.Left);
             }
             else states = c.Started.Task == FightTask.Idle && ShortIdle(c) > 0
                 ? new System.Collections.Generic.List<PadButtons>(new PadButtons[ShortIdle(c)])

@@ -345,7 +345,7 @@ namespace SF2AI.BehaviorTree
     {
         public readonly PadButtons Buttons;
         public readonly int Frames;
-        public InputStep(PadButtons buttons, int frames)
+        public InputStep(PadButtons buttons, int frames = 1)
         {
             Buttons = buttons;
             // Frames is at least one, so no step can be skipped and no non-empty step list adds up
@@ -357,7 +357,7 @@ namespace SF2AI.BehaviorTree
 
         /// <summary>A numpad direction (1..9) plus optional buttons.
         /// 1 2 3 = down-back, down, down-forward; 4 5 6 = back, neutral, forward.</summary>
-        public static InputStep Numpad(int n, int frames, PadButtons buttons = PadButtons.None) =>
+        public static InputStep Numpad(int n, int frames = 1, PadButtons buttons = PadButtons.None) =>
             new(PadButtonsExtensions.FromNumpad(n) | buttons, frames);
     }
 
@@ -449,53 +449,53 @@ namespace SF2AI.BehaviorTree
             ["sagat"] = new CharacterMoves
             {
                 Name = "sagat", Range = 130,
-                Projectile = () => Motion("타이거 샷", PadButtons.MediumPunch, 2, 3, 6),
-                AntiAir = () => Motion("타이거 어퍼컷", PadButtons.HeavyPunch, 6, 2, 3),
-                CloseSpecial = () => Normal("앉아 강발", 2, PadButtons.HeavyKick, 22),
+                Projectile = () => Motion("타이거 샷", PadButtons.MP, 2, 3, 6),
+                AntiAir = () => Motion("타이거 어퍼컷", PadButtons.HP, 6, 2, 3),
+                CloseSpecial = () => Normal("앉아 강발", 2, PadButtons.HK, 22),
             },
             ["dhalsim"] = new CharacterMoves
             {
                 Name = "dhalsim", Range = 160,
-                Projectile = () => Motion("요가 파이어", PadButtons.MediumPunch, 2, 3, 6),
-                AntiAir = () => Normal("앉아 강펀치", 2, PadButtons.HeavyPunch, 20),
-                CloseSpecial = () => Motion("요가 플레임", PadButtons.HeavyPunch, 6, 3, 2, 1, 4),
+                Projectile = () => Motion("요가 파이어", PadButtons.MP, 2, 3, 6),
+                AntiAir = () => Normal("앉아 강펀치", 2, PadButtons.HP, 20),
+                CloseSpecial = () => Motion("요가 플레임", PadButtons.HP, 6, 3, 2, 1, 4),
             },
-            ["guile"]   = Charger("guile", "소닉 붐", "서머솔트 킥", PadButtons.HeavyKick),
-            ["chunli"]  = Charger("chunli", "기공권", "스피닝 버드 킥", PadButtons.MediumKick),
-            ["vega"]    = Charger("vega", "롤링 크리스탈 플래시", "플라잉 바르셀로나", PadButtons.HeavyKick),
-            ["bison"]   = Charger("bison", "사이코 크러셔", "더블 니 프레스", PadButtons.HeavyKick),
+            ["guile"]   = Charger("guile", "소닉 붐", "서머솔트 킥", PadButtons.HK),
+            ["chunli"]  = Charger("chunli", "기공권", "스피닝 버드 킥", PadButtons.MK),
+            ["vega"]    = Charger("vega", "롤링 크리스탈 플래시", "플라잉 바르셀로나", PadButtons.HK),
+            ["bison"]   = Charger("bison", "사이코 크러셔", "더블 니 프레스", PadButtons.HK),
             ["balrog"] = new CharacterMoves
             {
                 Name = "balrog", Range = 100,
-                Projectile = () => ChargeMove("대시 스트레이트", 4, 6, PadButtons.HeavyPunch),
-                AntiAir = () => Normal("앉아 강펀치", 2, PadButtons.HeavyPunch, 20),
-                CloseSpecial = () => ChargeMove("대시 어퍼", 4, 6, PadButtons.HeavyKick),
+                Projectile = () => ChargeMove("대시 스트레이트", 4, 6, PadButtons.HP),
+                AntiAir = () => Normal("앉아 강펀치", 2, PadButtons.HP, 20),
+                CloseSpecial = () => ChargeMove("대시 어퍼", 4, 6, PadButtons.HK),
             },
             ["blanka"] = new CharacterMoves
             {
                 Name = "blanka", Range = 110,
-                Projectile = () => ChargeMove("롤링 어택", 4, 6, PadButtons.HeavyPunch),
-                AntiAir = () => Normal("앉아 강펀치", 2, PadButtons.HeavyPunch, 20),
-                CloseSpecial = () => Mash("일렉트릭 썬더", PadButtons.HeavyPunch),
+                Projectile = () => ChargeMove("롤링 어택", 4, 6, PadButtons.HP),
+                AntiAir = () => Normal("앉아 강펀치", 2, PadButtons.HP, 20),
+                CloseSpecial = () => Mash("일렉트릭 썬더", PadButtons.HP),
             },
             ["honda"] = new CharacterMoves
             {
                 Name = "honda", Range = 100,
-                Projectile = () => ChargeMove("스모 헤드버트", 4, 6, PadButtons.HeavyPunch),
-                AntiAir = () => Normal("앉아 강펀치", 2, PadButtons.HeavyPunch, 20),
-                CloseSpecial = () => Mash("백열 손바닥", PadButtons.MediumPunch),
+                Projectile = () => ChargeMove("스모 헤드버트", 4, 6, PadButtons.HP),
+                AntiAir = () => Normal("앉아 강펀치", 2, PadButtons.HP, 20),
+                CloseSpecial = () => Mash("백열 손바닥", PadButtons.MP),
             },
             ["zangief"] = new CharacterMoves
             {
                 Name = "zangief", Range = 70,
                 Projectile = null,
                 AntiAir = () => new BTAction("더블 래리어트",
-                    InputStep.Numpad(5, 3, PadButtons.LightPunch | PadButtons.MediumPunch | PadButtons.HeavyPunch),
+                    InputStep.Numpad(5, 3, PadButtons.LP | PadButtons.MP | PadButtons.HP),
                     InputStep.Numpad(5, 30)),
                 CloseSpecial = () => new BTAction("스크루 파일드라이버",
                     InputStep.Numpad(6, 2), InputStep.Numpad(3, 2), InputStep.Numpad(2, 2),
                     InputStep.Numpad(1, 2), InputStep.Numpad(4, 2),
-                    InputStep.Numpad(7, 2, PadButtons.HeavyPunch), InputStep.Numpad(5, 16)),
+                    InputStep.Numpad(7, 2, PadButtons.HP), InputStep.Numpad(5, 16)),
             },
         };
 
@@ -532,18 +532,18 @@ namespace SF2AI.BehaviorTree
         private static CharacterMoves Shoto(string n) => new()
         {
             Name = n, Range = 130,
-            Projectile = () => Motion("파동권", PadButtons.MediumPunch, 2, 3, 6),
-            AntiAir = () => Motion("승룡권", PadButtons.HeavyPunch, 6, 2, 3),
-            CloseSpecial = () => Motion("용권선풍각", PadButtons.MediumKick, 2, 1, 4),
+            Projectile = () => Motion("파동권", PadButtons.MP, 2, 3, 6),
+            AntiAir = () => Motion("승룡권", PadButtons.HP, 6, 2, 3),
+            CloseSpecial = () => Motion("용권선풍각", PadButtons.MK, 2, 1, 4),
         };
 
         private static CharacterMoves Charger(string n, string proj, string aa, PadButtons aaButton)
             => new()
             {
                 Name = n, Range = 130,
-                Projectile = () => ChargeMove(proj, 4, 6, PadButtons.MediumPunch),
+                Projectile = () => ChargeMove(proj, 4, 6, PadButtons.MP),
                 AntiAir = () => ChargeMove(aa, 2, 8, aaButton),
-                CloseSpecial = () => Normal("앉아 강발", 2, PadButtons.HeavyKick, 22),
+                CloseSpecial = () => Normal("앉아 강발", 2, PadButtons.HK, 22),
             };
 
         /// <summary>
@@ -574,8 +574,8 @@ namespace SF2AI.BehaviorTree
 
             root.Add(new BTSequence("잡힘 탈출").With(
                 new BTCondition("잡힘?", (s, p) => Me(s, p).State == 8),
-                new BTAction("연타", InputStep.Numpad(4, 2, PadButtons.LightPunch | PadButtons.LightKick),
-                             InputStep.Numpad(6, 2, PadButtons.MediumPunch | PadButtons.MediumKick))));
+                new BTAction("연타", InputStep.Numpad(4, 2, PadButtons.LP | PadButtons.LK),
+                             InputStep.Numpad(6, 2, PadButtons.MP | PadButtons.MK))));
 
             root.Add(new BTSequence("행동 불가").With(
                 new BTCondition("맞는 중?", (s, p) => Me(s, p).State == 14),
@@ -591,7 +591,7 @@ namespace SF2AI.BehaviorTree
                 new BTCondition("밀착 < 50", (s, p) => s.Distance < 50),
                 new BTCondition("상대 지상?", (s, p) => Op(s, p).Y <= Ground && Op(s, p).State != 14),
                 new BTCooldown("잡기 쿨다운 20f", 20,
-                    new BTAction("앞+강펀치(잡기)", InputStep.Numpad(6, 4, PadButtons.HeavyPunch), InputStep.Numpad(5, 14)))));
+                    new BTAction("앞+강펀치(잡기)", InputStep.Numpad(6, 4, PadButtons.HP), InputStep.Numpad(5, 14)))));
 
             // This must stay above the ground guard, which tests the same state without the height
             // check.
@@ -611,7 +611,7 @@ namespace SF2AI.BehaviorTree
             if (moves.CloseSpecial != null)
                 close.Add(new BTCooldown("필살 쿨다운 120f", 120, moves.CloseSpecial()));
             close.Add(new BTRepeat("앉아 중발 2회", 2,
-                new BTAction("앉아 중발", InputStep.Numpad(2, 3, PadButtons.MediumKick), InputStep.Numpad(2, 12))));
+                new BTAction("앉아 중발", InputStep.Numpad(2, 3, PadButtons.MK), InputStep.Numpad(2, 12))));
             root.Add(new BTSequence("근접 공격").With(
                 new BTCondition("거리 < 80", (s, p) => s.Distance < 80),
                 close));
@@ -640,13 +640,13 @@ namespace SF2AI.BehaviorTree
     public static class Moves
     {
         /// <summary>Hadouken skeleton, facing right: down, down-fwd, fwd + punch, fwd.</summary>
-        public static BTAction Hadouken(string name = "파동권", PadButtons punch = PadButtons.MediumPunch) => new(name,
+        public static BTAction Hadouken(string name = "파동권", PadButtons punch = PadButtons.MP) => new(name,
             InputStep.Numpad(2, 2), InputStep.Numpad(3, 2), InputStep.Numpad(6, 2, punch), InputStep.Numpad(6, 1));
 
-        public static BTAction Shoryuken(string name = "승룡권", PadButtons punch = PadButtons.HeavyPunch) => new(name,
+        public static BTAction Shoryuken(string name = "승룡권", PadButtons punch = PadButtons.HP) => new(name,
             InputStep.Numpad(6, 2), InputStep.Numpad(2, 2), InputStep.Numpad(3, 2, punch), InputStep.Numpad(5, 20));
 
-        public static BTAction Tatsumaki(string name = "용권선풍각", PadButtons kick = PadButtons.MediumKick) => new(name,
+        public static BTAction Tatsumaki(string name = "용권선풍각", PadButtons kick = PadButtons.MK) => new(name,
             InputStep.Numpad(2, 2), InputStep.Numpad(1, 2), InputStep.Numpad(4, 2, kick), InputStep.Numpad(5, 20));
 
         public static BTAction Walk(string name, int numpad, int frames) => new(name, InputStep.Numpad(numpad, frames));

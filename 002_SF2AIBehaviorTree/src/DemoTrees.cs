@@ -29,7 +29,7 @@ namespace SF2AI.BehaviorTree
                 new BTSequence("대공").With(
                     new BTCondition("상대 점프 중?", (s, p) => s.Player(1 - p).Y > 60),
                     new BTCondition("거리 < 110", (s, p) => Dist(s) < 110),
-                    Moves.Shoryuken("승룡권", PadButtons.Punch)),
+                    Moves.Shoryuken("승룡권", PadButtons.HP)),
 
                 new BTSequence("가드").With(
                     new BTCondition("상대 공격 중?", (s, p) => s.Player(1 - p).State == 10),
@@ -38,7 +38,7 @@ namespace SF2AI.BehaviorTree
 
                 new BTSequence("견제").With(
                     new BTCondition("거리 ≥ 150", (s, p) => Dist(s) >= 150),
-                    new BTCooldown("쿨다운 90f", 90, Moves.Hadouken("파동권", PadButtons.Kick))),
+                    new BTCooldown("쿨다운 90f", 90, Moves.Hadouken("파동권", PadButtons.MP))),
 
                 new BTSequence("접근").With(
                     new BTCondition("거리 > 90", (s, p) => Dist(s) > 90),
@@ -46,7 +46,7 @@ namespace SF2AI.BehaviorTree
 
                 new BTSequence("근접 공격").With(
                     new BTCondition("거리 ≤ 90", (s, p) => Dist(s) <= 90),
-                    new BTRepeat("2회 반복", 2, Moves.Press("앉아 중발", 2, PadButtons.Fierce, 3, 12))));
+                    new BTRepeat("2회 반복", 2, Moves.Press("앉아 중발", 2, PadButtons.MK, 3, 12))));
         }
     }
 }

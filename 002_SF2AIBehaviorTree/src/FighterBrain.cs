@@ -42,8 +42,8 @@ namespace SF2AI.BehaviorTree
             if (me.State == AirState) return AirTaskCatalog.Default.IsAllowed(me, task);
             // 목표 전진 걷기가 아직 도달하지 않았으면 공격 태스크를 거부한다.
             return !Timing.TargetWalking || _lastChoiceWasAirborne || !LastChoice.Valid ||
-                   LastChoice.Task != FightTask.WalkForward || FighterTree.WalkReached(in s, Player, FightTask.WalkForward, Timing.WalkTargetDistance) ||
-                   task < FightTask.AttackHigh || task > FightTask.AttackExplosion;
+                   LastChoice.Task != FightTask.Forward || FighterTree.WalkReached(in s, Player, FightTask.Forward, Timing.WalkTargetDistance) ||
+                   task < FightTask.Attack || task > FightTask.ChargeUpPunch;
         }
         // 제품 취향: 캐릭터 커맨드표에 없는 조합은 학습 모델의 제안에서 거부한다.
         public bool FormalCommandMask { get; set; }
@@ -58,7 +58,7 @@ namespace SF2AI.BehaviorTree
             // (airborne or command mask) becomes Idle. The button is kept.
             if (!IsChoiceAllowed(in s, choice.Task, choice.Button))
                 choice.Task = s.Player(Player).State != AirState && !IsTaskAllowed(in s, choice.Task)
-                    ? FightTask.WalkForward : FightTask.Idle;
+                    ? FightTask.Forward : FightTask.Idle;
             return choice;
         }
         /// <summary>
@@ -107,8 +107,8 @@ namespace SF2AI.BehaviorTree
             // Opens only when enabled, our attack connected, we are attacking or throwing, and the
             // opponent is hit or knocked down.
             CancelOpen = CancelWindow && me.AttackConnected &&
-                (me.Condition == FighterCondition.Attacking || me.Condition == FighterCondition.Throwing) &&
-                (me.OppCondition is FighterCondition.Attacked or FighterCondition.KnockedDown);
+                (me.Condition == FighterCondition.Attacking || me.Condition == FighterCondition.Thrown) &&
+                (me.OppCondition is FighterCondition.HitStun or FighterCondition.Knockdown);
         }
 
         /// <summary>결정을 기다린 프레임 수.</summary>
@@ -145,7 +145,7 @@ namespace SF2AI.BehaviorTree
             if (!_ownResolver || s.Frame == _resolverFrame) return;
             _resolver.Update(in s); _resolverFrame = s.Frame;
         }
-        public (PadButtons Buttons, string Label) Step(in GameState s, long frame, double time)
+        public (PadButtons Buttons, string Label) Step(in GameState s, long frame, double time = 0)
         {
             // 같은 프레임에 다시 불리면 같은 결과를 돌려준다.
             if (frame == _stepFrame && !_retick) return _lastResult;
@@ -154,7 +154,7 @@ namespace SF2AI.BehaviorTree
             if (_walkObservedFrame != frame)
             {
                 // 후진 중 방향을 누르는데 X가 그대로면 벽에 막힌 것으로 센다.
-                if (LastChoice.Valid && LastChoice.Task == FightTask.WalkBack && s.Player(Player).State == 0 &&
+                if (LastChoice.Valid && LastChoice.Task == FightTask.Back && s.Player(Player).State == 0 &&
                     _walkObservedFrame != long.MinValue && s.Player(Player).X == _walkX)
                 {
                     if ((_lastResult.Buttons & (PadButtons.Left | PadButtons.Right)) != 0) _backWalkStill++;
@@ -204,7 +204,7 @@ namespace SF2AI.BehaviorTree
             }
 
             // 드릴 파동을 시작하면 공중 펀치 추격을 준비한다.
-            if (ctx.StartedNow && ctx.Started.Task == FightTask.DrillHadouken)
+            if (ctx.StartedNow && ctx.Started.Task == FightTask.Qcf)
             {
                 _followArmed = true; _followSeenSpecial = false;
                 _followLeft = 0; _followAge = 0;
@@ -278,12 +278,12 @@ namespace SF2AI.BehaviorTree
             var path = new System.Collections.Generic.List<string>();
             // Follows the first child ticked on the last frame that did not fail and is not an
             // action, so the path stops above the actions.
-            for (var node = _runner.Root; node != null;)
+            for (BTNodeView node = _runner.Root; node != null;)
             {
                 path.Add(node.Name);
                 BTNodeView deeper = null;
                 foreach (var child in node.Children)
-                    if (child.LastTickFrame == _runner.LastTickFrame && child.Status != BTStatus.Failure && child.Kind != BTNodeKind.LeafAction) { deeper = child; break; }
+                    if (child.LastTickFrame == _runner.LastTickFrame && child.Status != BTStatus.Failure && child.Kind != BTNodeKind.Action) { deeper = child; break; }
                 node = deeper;
             }
             return string.Join("/", path);

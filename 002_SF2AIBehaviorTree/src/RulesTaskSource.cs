@@ -212,10 +212,10 @@ namespace SF2AI.BehaviorTree
             ctx["self_round_wins"] = me.RoundWins;
             ctx["opponent_round_wins"] = opp.RoundWins;
             // Stance counts only during a crouching attack and is 0 otherwise.
-            ctx["self_stance"] = self.Condition == FighterCondition.CrouchAttack ? self.AtkStance : 0;
-            ctx["opponent_stance"] = target.Condition == FighterCondition.CrouchAttack ? target.AtkStance : 0;
+            ctx["self_stance"] = self.Condition == FighterCondition.Attacking ? self.AtkStance : 0;
+            ctx["opponent_stance"] = target.Condition == FighterCondition.Attacking ? target.AtkStance : 0;
             ctx["opponent_wall"] = self.OppWallBehind;
-            ctx["bonus"] = s.Phase == GamePhase.BonusStage ? 1 : 0;
+            ctx["bonus"] = s.Phase == GamePhase.Bonus ? 1 : 0;
             return ctx;
         }
 

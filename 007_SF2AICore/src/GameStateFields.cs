@@ -25,5 +25,7 @@ namespace SF2AI.Core
         BonusProgress = 1 << 18,
         /// <summary>A player's attacks on the other side: the opponent's state and combat slice.</summary>
         P1Attacked = P2State | P2Combat, P2Attacked = P1State | P1Combat,
+        Position = P1X | P2X,
+        All = (1u << 19) - 1,
     }
 }

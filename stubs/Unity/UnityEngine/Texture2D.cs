@@ -13,8 +13,8 @@ namespace UnityEngine
     public class Object
     {
         public string name { get; set; }
-        public static void Destroy(Object obj) { }
-        public static void DestroyImmediate(Object obj) { }
+        public static void Destroy(Object obj) => PlayerLoop.Destroy(obj);
+        public static void DestroyImmediate(Object obj) => PlayerLoop.Destroy(obj);
         public static implicit operator bool(Object o) => o is not null;
     }
 
