@@ -182,6 +182,49 @@ namespace UnityEngine.InputSystem
 
         /// <summary>Makes sure the static keyboard exists before Keyboard.current is read.</summary>
         internal static void Touch() { }
+
+        // When standard input is a terminal, typed keys press the keyboard's keys: one key a frame,
+        // released on the next frame.
+        static readonly System.Collections.Concurrent.ConcurrentQueue<string> Typed = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        static KeyControl _typedDown;
+        static bool _reading;
+
+        /// <summary>Called by the frame loop at the start of each frame.</summary>
+        internal static void Update()
+        {
+            if (!_reading && !Console.IsInputRedirected)
+            {
+                _reading = true;
+                new System.Threading.Thread(ReadTerminal) { IsBackground = true, Name = "terminal keyboard" }.Start();
+            }
+            _typedDown?.Release();
+            _typedDown = null;
+            if (Typed.TryDequeue(out var key) && Keyboard.current[key] is KeyControl k) { k.Press(); _typedDown = k; }
+        }
+
+        static void ReadTerminal()
+        {
+            try
+            {
+                while (true)
+                {
+                    var k = Console.ReadKey(intercept: true);
+                    string name = k.Key switch
+                    {
+                        ConsoleKey.UpArrow => "upArrow", ConsoleKey.DownArrow => "downArrow",
+                        ConsoleKey.LeftArrow => "leftArrow", ConsoleKey.RightArrow => "rightArrow",
+                        ConsoleKey.Enter => "enter", ConsoleKey.Escape => "escape", ConsoleKey.Backspace => "backspace",
+                        ConsoleKey.Spacebar => "space", ConsoleKey.OemPeriod => "period", ConsoleKey.Tab => "tab",
+                        >= ConsoleKey.F1 and <= ConsoleKey.F12 => "f" + (k.Key - ConsoleKey.F1 + 1),
+                        >= ConsoleKey.A and <= ConsoleKey.Z => ((char)('a' + (k.Key - ConsoleKey.A))).ToString(),
+                        >= ConsoleKey.D0 and <= ConsoleKey.D9 => ((char)('0' + (k.Key - ConsoleKey.D0))).ToString(),
+                        _ => null,
+                    };
+                    if (name != null) Typed.Enqueue(name);
+                }
+            }
+            catch (InvalidOperationException) { }
+        }
     }
 }
 

@@ -209,6 +209,7 @@ namespace UnityEngine
         public static void RunFrame()
         {
             Time.BeginFrame();
+            InputSystem.InputSystem.Update();
             foreach (var b in Behaviours.ToList())
             {
                 if (!b.Enabled || b.Destroyed) continue;
