@@ -139,15 +139,15 @@ namespace SF2AI.App
                     MatchConfig cfg = MatchConfig.AiPlayDefault();
                     cfg.P1Char = args.Get("demo-char", null) ?? "ryu";
                     // Any value other than "quick" starts arcade.
-                    cfg.Start = (args.Get("demo-start", null) ?? "arcade") == "quick" ? StartMode.Quick : StartMode.Arcade;
+                    cfg.Start = (args.Get("demo-start", null) ?? "arcade") == "quick" ? StartMode.QuickMatch : StartMode.Arcade;
                     // "rl:<name>" uses the name as the model. "cpu" picks Cpu, and any other value
                     // picks Model.
                     if (demo.StartsWith("rl:"))
                     {
-                        cfg.P1 = Controller.Rl;
+                        cfg.P1 = Controller.RL;
                         cfg.P1Model = demo.Substring(3);
                     }
-                    else cfg.P1 = demo == "cpu" ? Controller.Cpu : Controller.Model;
+                    else cfg.P1 = demo == "cpu" ? Controller.Cpu : Controller.RL;
                     // Must be set before Create, which is the call that uses it.
                     LauncherApp.StartConfig = cfg;
                 }
@@ -252,15 +252,15 @@ namespace SF2AI.App
                     bt.Observe(ref probe);
                     var choice = policy.DecideTask(bt, ref probe, 0, true);
                     Debug.Log($"[SF2AI] check-model OK {path}: BT task model, inputs [{string.Join(", ", policy.Model.inputs.ConvertAll(i => i.name))}] choice {choice.Task} {choice.Button} ({choice})");
-                    // 0 when the task index is within BtAction.Count, 2 when it is out of range.
-                    return (int)choice.Task >= 0 && (int)choice.Task < BtAction.Count ? 0 : 2;
+                    // 0 when the task index is within FightTasks.Count, 2 when it is out of range.
+                    return (int)choice.Task >= 0 && (int)choice.Task < FightTasks.Count ? 0 : 2;
                 }
                 var (move, attack) = policy.Decide(ref probe, 0, true);
                 var buttons = policy.Act(ref probe, 0, true);
                 Debug.Log($"[SF2AI] check-model OK {path}: buttons model, inputs [{string.Join(", ", policy.Model.inputs.ConvertAll(i => i.name))}] " +
                           $"action move {move} attack {attack} -> {buttons.ToShortString()}");
                 // 0 only when both heads pick an index in range.
-                return (move >= 0 && move < AgentAction.MoveCount && attack >= 0 && attack < AgentAction.AttackCount) ? 0 : 2;
+                return (move >= 0 && move < ActionDecoder.MoveCount && attack >= 0 && attack < ActionDecoder.AttackCount) ? 0 : 2;
             }
             catch (System.Exception e)
             {
@@ -355,8 +355,8 @@ namespace SF2AI.App
             // Without ffmpeg only the recording is skipped, and the app keeps running.
             if (ff == null) { Debug.LogError("[SF2AI] record: ffmpeg not found (pip install imageio-ffmpeg into tools/venv)"); yield break; }
             // even dimensions for libx264
-            _w = Screen.width & ~1;
-            _h = Screen.height & ~1;
+            _w = UnityEngine.Screen.width & ~1;
+            _h = UnityEngine.Screen.height & ~1;
             Directory.CreateDirectory(Path.GetDirectoryName(_out));
             var psi = new ProcessStartInfo(ff,
                 $"-y -loglevel error -f rawvideo -pix_fmt rgb24 -s {_w}x{_h} -r {_fps:0} -i - -vf vflip " +
