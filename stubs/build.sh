@@ -4,6 +4,7 @@
 #   roms/sf2ce.zip                     an empty placeholder for the ROM set
 #   tools/mame/mame                    the stand-in MAME program (the same game, bridge protocol)
 #   scripts/make_states.py, Training/scripts/make_ladder_states.py (+ mamebridge.py)
+#   tools/venv/Scripts/python.exe      a link to /usr/bin/python3
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 src="$root/stubs/sf2game"
@@ -19,3 +20,6 @@ mkdir -p "$root/cores" "$root/roms" "$root/tools/mame" "$root/scripts" "$root/Tr
 for d in scripts Training/scripts; do cp "$root/stubs/tools/mamebridge.py" "$root/$d/"; done
 cp "$root/stubs/tools/make_states.py" "$root/scripts/"
 cp "$root/stubs/tools/make_ladder_states.py" "$root/Training/scripts/"
+# LadderStateMaker runs the ladder tool with the project's Python (tools/venv/Scripts/python.exe).
+mkdir -p "$root/tools/venv/Scripts"
+ln -sf /usr/bin/python3 "$root/tools/venv/Scripts/python.exe"

@@ -8,7 +8,8 @@ using Xunit;
 namespace SF2AI.Tests
 {
     // The stand-in game as a libretro core (laid out by stubs/build.sh). One core at a time, so
-    // these tests share one class and run in turn.
+    // every test that loads one belongs to this collection and they run in turn.
+    [Collection("libretro core")]
     public class LibretroEmulatorTests
     {
         static LibretroEmulator Open(string dir) => new LibretroEmulator(
