@@ -17,9 +17,9 @@ public sealed class BasicPracticeArena : ITaskSource
     private const int JumpingState = 4;
 
     private static readonly FightTask[] DrillMoves = [
-        FightTask.None, FightTask.WalkIn, FightTask.BackOff,
-        FightTask.Crouch, FightTask.Block, FightTask.CrouchBlock,
-        FightTask.Jump, FightTask.JumpForward
+        FightTask.Idle, FightTask.Forward, FightTask.Back,
+        FightTask.Crouch, FightTask.Back, FightTask.CrouchBack,
+        FightTask.JumpUp, FightTask.JumpForward
     ];
 
     private readonly MameBridgeEmulator _emu;
@@ -101,7 +101,7 @@ public sealed class BasicPracticeArena : ITaskSource
         if (_config.InfiniteVitals) _state = _emu.RestorePracticeVitals();
         // Any leftover damage, round win or non-fighting phase would skew the lesson, so
         // preparation fails loudly instead.
-        if (_state.Phase != GamePhase.Fighting || _state.P1.Health != _state.MaxHealth || _state.P2.Health != _state.MaxHealth || _state.P1.RoundWins != 0 || _state.P2.RoundWins != 0)
+        if (_state.Phase != GamePhase.Fight || _state.P1.Health != _state.MaxHealth || _state.P2.Health != _state.MaxHealth || _state.P1.RoundWins != 0 || _state.P2.RoundWins != 0)
             throw new System.InvalidOperationException("Practice preparation must end in a healthy 2P fight");
         _opponent.Reset();
         // Zeroed timers make the first Decide pick a move and attack at once.
@@ -123,7 +123,7 @@ public sealed class BasicPracticeArena : ITaskSource
         {
             // The opponent decides from the state of the previous frame, while the learner's pad
             // is held for all frames.
-            LastOpponentPad = _opponent.Step(ref _state, _state.Frame).Pad;
+            LastOpponentPad = _opponent.Step(ref _state, _state.Frame).Buttons;
             _state = _emu.Step(learner, LastOpponentPad, 1);
         }
         return _state;
@@ -162,7 +162,7 @@ public sealed class BasicPracticeArena : ITaskSource
             var task = _drillJumpMove;
             // A jump is returned once and then cleared so it is not re-issued mid-air. Other
             // airborne moves repeat.
-            if (FightTasks.IsJump(task)) _drillJumpMove = FightTask.None;
+            if (FightTasks.IsJump(task)) _drillJumpMove = FightTask.Idle;
             return task;
         }
         if (_drillMode < 2)
@@ -171,7 +171,7 @@ public sealed class BasicPracticeArena : ITaskSource
             // below 56.
             var farther = s.Distance > _drillTarget + 4;
             var closer = s.Distance < _drillTarget - 4;
-            return farther ? FightTask.WalkIn : closer ? FightTask.BackOff : FightTask.None;
+            return farther ? FightTask.Forward : closer ? FightTask.Back : FightTask.Idle;
         }
         var weights = BasicLessonActions.Default.OpponentMoves(Profile) ?? [1, 1, 1, 0, 0];
         if (frame >= _until)
@@ -179,7 +179,7 @@ public sealed class BasicPracticeArena : ITaskSource
             var x = _random.NextDouble() * weights.Sum();
             var i = 0;
             while (i < 4 && (x -= weights[i]) > 0) i++;
-            _move = new[] { FightTask.None, FightTask.WalkIn, FightTask.BackOff, FightTask.Jump, FightTask.JumpForward }[i];
+            _move = new[] { FightTask.Idle, FightTask.Forward, FightTask.Back, FightTask.JumpUp, FightTask.JumpForward }[i];
             // The move is held for MoveMin..MoveMax frames, both inclusive.
             _until = frame + _random.Next(_config.MoveMin, _config.MoveMax + 1);
         }
@@ -188,7 +188,7 @@ public sealed class BasicPracticeArena : ITaskSource
 
     public TaskChoice Decide(FighterBrain brain, in GameState s, long frame)
     {
-        var task = FightTask.None; var button = (TaskButton)_random.Next(6);
+        var task = FightTask.Idle; var button = (TaskButton)_random.Next(6);
         // True when P2.Y went below the value read on the previous call.
         var landing = _lastY2Frame >= 0 && frame > _lastY2Frame && s.P2.Y < _lastY2;
         _lastY2 = s.P2.Y; _lastY2Frame = frame;
@@ -211,14 +211,14 @@ public sealed class BasicPracticeArena : ITaskSource
                 var x = _random.NextDouble() * weights.Sum();
                 var i = 0;
                 while (i < 4 && (x -= weights[i]) > 0) i++;
-                _move = new[] { FightTask.None, FightTask.WalkIn, FightTask.BackOff, FightTask.Jump, FightTask.JumpForward }[i];
+                _move = new[] { FightTask.Idle, FightTask.Forward, FightTask.Back, FightTask.JumpUp, FightTask.JumpForward }[i];
                 _until = frame + _random.Next(_config.MoveMin, _config.MoveMax + 1);
             }
             else if (frame >= _until)
             {
                 // Only group 2 can roll 4, the jump case. Values 2 and 3 idle.
                 var r = _random.Next(_group == 2 ? 5 : 4);
-                _move = r switch { 0 => FightTask.WalkIn, 1 => FightTask.BackOff, 4 => _random.Next(2) == 0 ? FightTask.Jump : FightTask.JumpForward, _ => FightTask.None };
+                _move = r switch { 0 => FightTask.Forward, 1 => FightTask.Back, 4 => _random.Next(2) == 0 ? FightTask.JumpUp : FightTask.JumpForward, _ => FightTask.Idle };
                 _until = frame + _random.Next(_config.MoveMin, _config.MoveMax + 1);
             }
             task = _move;
@@ -231,14 +231,14 @@ public sealed class BasicPracticeArena : ITaskSource
                 for (int i = 0; i < 2; i++) active |= s.Projectile(i).Alive && s.Projectile(i).Owner == 1;
                 // A new projectile is thrown only when none of player 1's is alive, with one of
                 // the first three buttons.
-                if (!active) { task = FightTask.QcbHeavyProjectile; button = (TaskButton)_random.Next(3); }
+                if (!active) { task = FightTask.Qcf; button = (TaskButton)_random.Next(3); }
             }
             else
             {
-                if (_group == 2 && s.Distance > (Crossup ? _config.CrossupMax : _config.JumpInMax)) task = FightTask.WalkIn;
-                else if (_group == 2 && s.Distance < (Crossup ? _config.CrossupMin : _config.JumpInMin)) task = FightTask.BackOff;
-                else if (_group != 2 && s.Distance > 42) task = FightTask.WalkIn;
-                else task = _group == 0 ? FightTask.Attack : _group == 1 ? FightTask.CrouchAttack : FightTask.Jump;
+                if (_group == 2 && s.Distance > (Crossup ? _config.CrossupMax : _config.JumpInMax)) task = FightTask.Forward;
+                else if (_group == 2 && s.Distance < (Crossup ? _config.CrossupMin : _config.JumpInMin)) task = FightTask.Back;
+                else if (_group != 2 && s.Distance > 42) task = FightTask.Forward;
+                else task = _group == 0 ? FightTask.Attack : _group == 1 ? FightTask.CrouchAttack : FightTask.JumpUp;
             }
             // Only attacks and jumps reschedule the next action. Walking leaves _attackAt due, so
             // it re-decides next frame.

@@ -34,7 +34,7 @@ public static class CpuLayout
             }
         }
         catch (Exception e) { Debug.LogWarning($"[SF2AI] {OverridePath}: {e.Message}"); }
-        var plan = MachineLayout.Current(requireLogicalPairs: false);
+        var plan = MachineLayout.Current(waitForCuda: false);
         source = "machine layout" + (plan.Detected ? "" : " (fallback)");
         return plan.ThreadOrder;
     }

@@ -260,7 +260,7 @@ namespace SF2AI.Agents
             // In arcade mode, the intro counts as fighting. This lets the agent act there and
             // keeps the Start presses away from it.
             var fighting = _s.Phase == GamePhase.Fight
-                || _arcade && _s.Phase == GamePhase.Intro;
+                || _arcade && _s.Phase == GamePhase.Other;
             // During the delay in a fight, input stays None and the brain does not observe.
             if (fighting && _frames >= _delay)
             {
@@ -290,7 +290,7 @@ namespace SF2AI.Agents
             _frames++;
             Track(in s, in _s);
 
-            if (_s.Phase == GamePhase.Win || _s.Phase == GamePhase.GameOver
+            if (_s.Phase == GamePhase.Ending || _s.Phase == GamePhase.Continue
                 || _frames >= MaxFramesPerRun
                 || (!_arcade && _wins >= MatchesToEnding))
                 EndRun();
@@ -311,9 +311,9 @@ namespace SF2AI.Agents
             }
 
             // The opponent is taken at match start (no round wins yet), and only when the state
-            // carries the Days field.
+            // carries the P2CharId field.
             if (cur.Phase == GamePhase.Fight && cur.P1.RoundWins == 0 && cur.P2.RoundWins == 0
-                && cur.Has(GameStateFields.Days))
+                && cur.Has(GameStateFields.P2CharId))
                 _currentOpp = cur.P2.CharId;
 
             if (cur.P1.RoundWins > prev.P1.RoundWins)
@@ -325,9 +325,9 @@ namespace SF2AI.Agents
             if (cur.P2.RoundWins > prev.P2.RoundWins && cur.P2.RoundWins >= 2)
                 MatchResult(won: false);
 
-            // Stage is shown 1-based. The best stage is updated only when the BonusStage field is
+            // Stage is shown 1-based. The best stage is updated only when the Stage field is
             // present.
-            if (cur.Has(GameStateFields.BonusStage))
+            if (cur.Has(GameStateFields.Stage))
                 _bestStage = Math.Max(_bestStage, cur.Stage + 1);
         }
 
@@ -340,7 +340,7 @@ namespace SF2AI.Agents
             _matchesPlayed++;
             if (won) _matchesWon++;
             // 도달한 스테이지별 경기 승률
-            var st = _s.Has(GameStateFields.BonusStage) ? _s.Stage + 1 : 0;
+            var st = _s.Has(GameStateFields.Stage) ? _s.Stage + 1 : 0;
             if (st > 0)
             {
                 _stageClears.TryGetValue(st, out var sc);
@@ -350,13 +350,13 @@ namespace SF2AI.Agents
         }
 
         /// <summary>
-        /// An ending counts for a GameOver phase or, outside arcade, for 12 wins. A run stopped
+        /// An ending counts for the Ending phase or, outside arcade, for 12 wins. A run stopped
         /// only by the frame cap does not count.
         /// </summary>
         void EndRun()
         {
             _runOver = true;
-            if (_s.Phase == GamePhase.GameOver
+            if (_s.Phase == GamePhase.Ending
                 || (!_arcade && _wins >= MatchesToEnding))
                 _endings++;
             _stages.Add(_bestStage);

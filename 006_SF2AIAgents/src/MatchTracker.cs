@@ -387,10 +387,10 @@ namespace SF2AI.Agents
                 yield return "opp_projectile";
             if (me.Condition == FighterCondition.Knockdown)
                 yield return "knockdown";
-            if (me.Condition == FighterCondition.RecoverTkd
-                || me.Condition == FighterCondition.Stun)
+            if (me.Condition == FighterCondition.HitStun
+                || me.Condition == FighterCondition.BlockStun)
                 yield return "stun";
-            if (me.Condition == FighterCondition.Air)
+            if (me.Condition == FighterCondition.Airborne)
                 yield return "my_air";
             if (me.WallBehind < 60)
                 yield return "cornered";
@@ -503,7 +503,7 @@ namespace SF2AI.Agents
                     Episode = episode,
                     StartStage = startStage,
                     Stage = cur.Has(GameStateFields.Stage) ? cur.Stage + 1 : 0,
-                    Opponent = cur.Has(_player == 0 ? GameStateFields.Cpu : GameStateFields.P1)
+                    Opponent = cur.Has(_player == 0 ? GameStateFields.P2CharId : GameStateFields.P1CharId)
                         ? op.CharId
                         : -1,
                 };
@@ -531,7 +531,7 @@ namespace SF2AI.Agents
                 result = "win";
             else if (op.RoundWins >= 2 && op0.RoundWins < 2)
                 result = "loss";
-            else if (cur.Phase == GamePhase.EndingDemo)
+            else if (cur.Phase == GamePhase.Ending)
                 result = "ending";
             if (result == null)
                 return null;

@@ -458,7 +458,7 @@ public sealed class SF2Agent : Agent
                 var still = BasicLessonActions.Default.ForceTaskOf(_practiceArena.Profile);
                 // This counts grounded decisions since the lesson's force task was last chosen.
                 if (still >= 0) _groundWithoutForce = (int)sanitized.Task == still ? 0 : _groundWithoutForce + 1;
-                if (sanitized.Task == FightTask.JumpNeutral || sanitized.Task == FightTask.JumpForward ||
+                if (sanitized.Task == FightTask.JumpUp || sanitized.Task == FightTask.JumpForward ||
                     sanitized.Task == FightTask.JumpBack) { _jumpFrame = _s.Frame; _pressAirFrame = -1; }
             }
             _brain.SetChoice(sanitized);
@@ -576,7 +576,7 @@ public sealed class SF2Agent : Agent
     /// <summary>
     /// In arcade mode, bonus stages count as play.
     /// </summary>
-    bool Playable => _s.Phase == GamePhase.Playable || (_opt.Arcade && _s.Phase == GamePhase.Bonus);
+    bool Playable => _s.Phase == GamePhase.Fight || (_opt.Arcade && _s.Phase == GamePhase.Bonus);
 
     /// <summary>
     /// True between rounds or matches, while scripted input drives the game.
@@ -588,7 +588,7 @@ public sealed class SF2Agent : Agent
                                  (_brain == null || _brain.AwaitingDecision);
 
     /// <summary>True when the game, or the match in fixed, practice or ladder mode, is over.</summary>
-    bool Terminal => _s.Phase is GamePhase.GameOver or GamePhase.Ending ||
+    bool Terminal => _s.Phase is GamePhase.Continue or GamePhase.Ending ||
         ((_opt.FixedOpponents || _opt.Practice) && (_s.P1.RoundWins >= 2 || _s.P2.RoundWins >= 2)) ||
         (_opt.Ladder && _s.P2.RoundWins >= 2);
 
@@ -681,7 +681,7 @@ public sealed class SF2Agent : Agent
         LogFrame(_s, pad);
         // The snapshot is refreshed on every step taken from a playable frame into a non-bonus
         // phase. It ends up holding the first state after play stops, which PayVitals then reads.
-        if (prev.Phase == GamePhase.Playable && _s.Phase != GamePhase.Bonus)
+        if (prev.Phase == GamePhase.Fight && _s.Phase != GamePhase.Bonus)
         {
             _roundEndState = _s; _hasRoundEndState = true;
         }
@@ -718,7 +718,7 @@ public sealed class SF2Agent : Agent
             _s.Has(GameStateFields.P2CharId))
             _stats.Add(($"SF2/OpponentRoundWin/{_curriculum.Pool.OpponentName(_s.P2.CharId)}",
                 evt == "round lost" || evt == "round timed out" ? 0f : 1f));
-        if (prev.Phase == GamePhase.Playable)
+        if (prev.Phase == GamePhase.Fight)
         {
             _execution.Step(prev, _s, pad);
             // Health below zero counts as zero, so overkill adds nothing. Example: 10 → −5 counts
@@ -744,7 +744,7 @@ public sealed class SF2Agent : Agent
         var discovered = _opt.ModernRewards ? null : _curriculum.TryAddToPool(_emu, _s);
         if (discovered != null) _logs.Add($"[SF2AI] agent {Id}: new stage start saved {discovered.File}");
         if (_s.Has(GameStateFields.Stage)) _bestStage = Mathf.Max(_bestStage, _s.Stage + 1);
-        if (_opt.Arcade && !_opt.FixedOpponents && _s.Phase == GamePhase.Playable && _s.Has(GameStateFields.Stage))
+        if (_opt.Arcade && !_opt.FixedOpponents && _s.Phase == GamePhase.Fight && _s.Has(GameStateFields.Stage))
         {
             var s = _s.Stage + 1;
             if (s > _arcadeStageReached && s <= 12)
@@ -809,7 +809,7 @@ public sealed class SF2Agent : Agent
     {
         evt = null;
         // Entering play starts a clean round record.
-        if (cur.Phase == GamePhase.Playable && prev.Phase != GamePhase.Playable) _ladderRound = default;
+        if (cur.Phase == GamePhase.Fight && prev.Phase != GamePhase.Fight) _ladderRound = default;
         // LadderRound is a struct, so this ref alias is what lets the updates below land in the
         // field; a plain local would be a copy and every counter, stun flag and combo total would
         // be lost after the step.
@@ -846,9 +846,9 @@ public sealed class SF2Agent : Agent
                 _logChoiceFrame = _brain.LastChoice.Frame;
                 var choice = _brain.LastChoice;
                 // Only these three tasks are traced as commands, with special ids 0, 4 and 2.
-                var special = choice.Task == FightTask.Hadoken ? 0
-                    : choice.Task == FightTask.Shoryuken ? 4
-                    : choice.Task == FightTask.Tatsumaki ? 2 : -1;
+                var special = choice.Task == FightTask.Qcf ? 0
+                    : choice.Task == FightTask.Dp ? 4
+                    : choice.Task == FightTask.Qcb ? 2 : -1;
                 // A new decision closes any command still open as failed.
                 if (_cmdFrame >= 0)
                 {
@@ -866,12 +866,12 @@ public sealed class SF2Agent : Agent
                 TraceTechnique(cur, "command_fail", "special_" + _cmdSpecial, 0, 0, 1, 0, cur.Frame - _cmdFrame, -1, _cmdChoice, "timeout");
                 _cmdFrame = -1;
             }
-            if (cur.Has(GameStateFields.P2Active) && cur.P2.State == 14 && (prev.P2.State != 14 || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked))
+            if (cur.Has(GameStateFields.P1Attacked) && cur.P2.State == 14 && (prev.P2.State != 14 || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked))
             {
                 var source = _technique.DamageSource(cur);
                 TraceTechnique(cur, cur.P2.HitNotBlocked ? "contact_hit" : "contact_guard", source.Name, 0, 0, 1, 0, 0, source.Id);
             }
-            if (cur.Has(GameStateFields.P1Active) &&
+            if (cur.Has(GameStateFields.P2Attacked) &&
                 ((cur.P1.State == 14 && prev.P1.State != 14) || (cur.P1.State == 20 && prev.P1.State != 20)))
             {
                 var by = OpponentMove(prev, cur);
@@ -1186,24 +1186,24 @@ public sealed class SF2Agent : Agent
                 var ch = _brain?.LastChoice ?? default; _technique.Current.Task = (int)ch.Task; _technique.Current.Button = (int)ch.Button;
                 TraceTechnique(cur, "start", _technique.Current.Name, 0, 0, 1, 0, 0, -1);
             }
-            if (cur.Has(GameStateFields.P2Active) && cur.P2.State == 14 && (prev.P2.State != 14 || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked)) { var s = _technique.DamageSource(cur); TraceTechnique(cur, cur.P2.HitNotBlocked ? "contact_hit" : "contact_guard", s.Name, 0, 0, 1, 0, 0, s.Id); }
+            if (cur.Has(GameStateFields.P1Attacked) && cur.P2.State == 14 && (prev.P2.State != 14 || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked)) { var s = _technique.DamageSource(cur); TraceTechnique(cur, cur.P2.HitNotBlocked ? "contact_hit" : "contact_guard", s.Name, 0, 0, 1, 0, 0, s.Id); }
         }
         if (_sizedRewards.JumpContact > 0) { Pay(27, _sizedRewards.JumpContact); _stats.Add(("SF2/JumpContactReward", _sizedRewards.JumpContact)); TraceTechnique(cur, "jump_bonus", _sizedContact.ContactTechnique, 0, 0, 1, 0, _sizedRewards.JumpContact, _technique.FindFrame(_sizedContact.ContactStartedFrame)?.Id ?? 0); }
         if (_sizedRewards.MoveContact > 0) { Pay(28, _sizedRewards.MoveContact); _stats.Add(("SF2/MoveContactReward", _sizedRewards.MoveContact)); TraceTechnique(cur, "move_bonus", _sizedContact.ContactTechnique, 0, 0, 1, 0, _sizedRewards.MoveContact, _technique.FindFrame(_sizedContact.ContactStartedFrame)?.Id ?? 0); }
         if (_sizedRewards.OwnGuard > 0) { Pay(29, _sizedRewards.OwnGuard); _stats.Add(("SF2/OwnGuardReward", _sizedRewards.OwnGuard)); }
         if (_opt.TechniqueRewardLog && _sizedContact.NewGuard) TraceTechnique(cur, "guard", _sizedContact.LastGuardSpecial ? "opponent_special_or_chip" : "opponent_normal", 0, 0, 1, 0, _sizedRewards.OwnGuard, -1);
-        const GameStateFields timerFields = GameStateFields.P1 | GameStateFields.P2 | GameStateFields.RoundTimer;
+        const GameStateFields timerFields = GameStateFields.P1Health | GameStateFields.P2Health | GameStateFields.RoundTimer;
         // A timeout is a drop of the timer from above zero to exactly zero while play ends outside
         // a bonus stage and both health values are known.
-        var timerExpired = prev.Phase == GamePhase.Playable && cur.Phase != GamePhase.Bonus &&
+        var timerExpired = prev.Phase == GamePhase.Fight && cur.Phase != GamePhase.Bonus &&
             prev.Has(timerFields) && cur.Has(timerFields) &&
             prev.RoundTimer > 0 && cur.RoundTimer == 0 && cur.P1.Health >= 0 && cur.P2.Health >= 0;
         if (timerExpired) _roundTimedOut = true;
         // Each timer tick costs ElapsedTimerPenalty, including the last tick to zero when play
         // stops. A drop of several ticks is charged only when more than one frame passed. Example:
         // 99 to 98 costs one penalty.
-        if (_opt.ElapsedTimerPenalty > 0 && prev.Phase == GamePhase.Playable &&
-            (cur.Phase == GamePhase.Playable || (prev.RoundTimer == 1 && cur.RoundTimer == 0)) &&
+        if (_opt.ElapsedTimerPenalty > 0 && prev.Phase == GamePhase.Fight &&
+            (cur.Phase == GamePhase.Fight || (prev.RoundTimer == 1 && cur.RoundTimer == 0)) &&
             prev.Has(GameStateFields.RoundTimer) && cur.Has(GameStateFields.RoundTimer) &&
             prev.RoundTimer <= 99 && prev.RoundTimer > cur.RoundTimer && cur.RoundTimer >= 0)
         {
@@ -1235,7 +1235,7 @@ public sealed class SF2Agent : Agent
             }
         }
 
-        if (prev.Phase == GamePhase.Playable && cur.Phase != GamePhase.Bonus)
+        if (prev.Phase == GamePhase.Fight && cur.Phase != GamePhase.Bonus)
         {
             // Health rewards are normalized by the state's own capacity, 144 when it is unknown.
             var capacity = cur.MaxHealth > 0 ? cur.MaxHealth : 144f;
@@ -1312,7 +1312,7 @@ public sealed class SF2Agent : Agent
             // current state.
             if (!_opt.RoundEndVitals) {
                 if (!_opt.TimeoutNoWin || !(_matchHadTimeoutWin || roundWinRewarded)) {
-                    if (cur.Has(GameStateFields.P1) && cur.MaxHealth > 0) { float v = _opt.ArcadeWinHealthMax * Mathf.Max(0, Mathf.Min(1, (float)cur.P1.Health / cur.MaxHealth)); Pay(22, v); _stats.Add(("SF2/WinHealthReward", v)); }
+                    if (cur.Has(GameStateFields.P1Health) && cur.MaxHealth > 0) { float v = _opt.ArcadeWinHealthMax * Mathf.Max(0, Mathf.Min(1, (float)cur.P1.Health / cur.MaxHealth)); Pay(22, v); _stats.Add(("SF2/WinHealthReward", v)); }
                 }
                 if (!_opt.TimeoutNoWin || !(_matchHadTimeoutWin || roundWinRewarded)) {
                     // Time pay is scaled by the timer out of 99. Example: 33 seconds left pay a
@@ -1323,7 +1323,7 @@ public sealed class SF2Agent : Agent
             evt = roundWinRewarded ? "round timed out" : (_opt.TimeoutNoWin && _matchHadTimeoutWin) ? "round won" : "match won";
         }
         if (timerExpired) { Pay(18, -rw.TimeOver); _stats.Add(("SF2/TimeOverPenalty", rw.TimeOver)); }
-        if (cur.Phase == GamePhase.GameOver && prev.Phase != GamePhase.GameOver) { Pay(6, -rw.GameOver); evt = "game over"; }
+        if (cur.Phase == GamePhase.Continue && prev.Phase != GamePhase.Continue) { Pay(6, -rw.GameOver); evt = "game over"; }
         if (cur.Phase == GamePhase.Ending && prev.Phase != GamePhase.Ending) { Pay(5, rw.Ending); evt = "ending"; }
         if (prev.Phase == GamePhase.Bonus && cur.Phase == GamePhase.Bonus &&
             prev.Has(GameStateFields.BonusProgress) && cur.Has(GameStateFields.BonusProgress))
@@ -1355,7 +1355,7 @@ public sealed class SF2Agent : Agent
             if (!_opt.RoundEndVitals) return;
             float sign = won ? 1f : -1f;
             SF2AI.Core.PlayerState player = won ? roundEnd.P1 : roundEnd.P2;
-            GameStateFields field = won ? GameStateFields.P1 : GameStateFields.P2;
+            GameStateFields field = won ? GameStateFields.P1Health : GameStateFields.P2Health;
             if (roundEnd.Has(field) && roundEnd.MaxHealth > 0) {
                 float remain = sign * _opt.ArcadeWinHealthMax * Mathf.Max(0f, Mathf.Min(1f, (float)player.Health / roundEnd.MaxHealth));
                 Pay(won ? 22 : 25, remain); _stats.Add((won ? "SF2/WinHealthReward" : "SF2/LossHealthPenalty", remain));

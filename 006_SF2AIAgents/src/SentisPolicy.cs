@@ -106,7 +106,7 @@ namespace SF2AI.Agents
         }
 
         /// <summary>Buttons model: the decision decoded into pad buttons.</summary>
-        public PadButtons Act(in GameState s, int player, bool deterministic = true)
+        public PadButtons Act(in GameState s, int player = 0, bool deterministic = true)
         {
             var (task, button) = Decide(in s, player, deterministic);
             return Core.ActionDecoder.Decode(task, button, Core.ActionDecoder.FacingRight(in s, player));

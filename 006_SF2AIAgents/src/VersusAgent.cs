@@ -184,10 +184,14 @@ namespace SF2AI.Agents
             if (lastTrade == "round lost") _stats.Add(("SF2/VsRoundWin", 0));
 
             // The brain is not fed states from the ended phase.
-            if (_brain != null && cur.Phase != GamePhase.Ended) _brain.Observe(in cur);
+            if (_brain != null && cur.Phase != GamePhase.Continue) _brain.Observe(in cur);
             // The hold counts down only during Round frames, so transitions do not use it up.
-            if (_brain == null && cur.Phase == GamePhase.Round && _framesLeft > 0) _framesLeft--;
+            if (_brain == null && cur.Phase == GamePhase.Fight && _framesLeft > 0) _framesLeft--;
         }
+
+        /// <summary>The pad this side plays on the next frame: the brain's step in task mode (none
+        /// while it waits for a decision), otherwise the held decision.</summary>
+        public PadButtons Pad(in GameState s) => _brain != null ? _brain.Step(in s, s.Frame).Buttons : _held;
 
         public void ConsumePending() { _pending = false; _pendingChoice = false; }
         public void Finish(int winner, long frames)

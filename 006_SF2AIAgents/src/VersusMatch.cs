@@ -64,7 +64,34 @@ public sealed class VersusMatch
     /// sequence starts.
     /// </summary>
     bool Ended => _s.P1.RoundWins >= 2 || _s.P2.RoundWins >= 2 || _frames >= _opt.MaxEpisodeFrames
-        || _s.Phase == GamePhase.EndingSequence;
+        || _s.Phase == GamePhase.Ending;
+
+    /// <summary>
+    /// One coordinator tick, after PrepareStep: between rounds the game runs on its own (Start is
+    /// tapped on every fifth frame) until play resumes, for at most MaxFramesPerStep frames; in a
+    /// fight one frame is played with both sides' pads, unless a brain still waits for its decision.
+    /// A match that has ended is handed to the agents with its winner (-1 = none).
+    /// </summary>
+    public void Simulate()
+    {
+        if (_ended) return;
+        if (InTransition)
+            for (var i = 0; i < MaxFramesPerStep && InTransition && !Ended; i++)
+                Advance(_scriptTick++ % 5 == 0 ? PadButtons.Start : PadButtons.None, PadButtons.None);
+        else if (!Ended)
+        {
+            var p1 = _agents[0]?.Pad(_s) ?? PadButtons.None;
+            var p2 = _pool != null ? _pool.Pad(_s) : _agents[1]?.Pad(_s) ?? PadButtons.None;
+            // The pad of a step that asks for a decision is never played.
+            if (_agents[0]?.Brain?.AwaitingDecision != true && _agents[1]?.Brain?.AwaitingDecision != true)
+                Advance(p1, p2);
+        }
+        foreach (var a in _agents) a?.ConsumePending();
+        if (!Ended) return;
+        _ended = true;
+        var winner = _s.P1.RoundWins >= 2 && _s.P2.RoundWins < 2 ? 0 : _s.P2.RoundWins >= 2 && _s.P1.RoundWins < 2 ? 1 : -1;
+        foreach (var a in _agents) a?.Finish(winner, _frames);
+    }
 
     void Advance(PadButtons p1, PadButtons p2)
     {

@@ -31,6 +31,8 @@ namespace SF2AI.Agents.AgentBridge
         public string Token { get; private set; }
         public string LastError { get; private set; }
         public bool Connected { get; private set; }
+        /// <summary>The agent's address without the trailing slash, e.g. http://127.0.0.1:5123.</summary>
+        public string BaseUrl => $"http://127.0.0.1:{Port}";
 
         public static string PythonExe => Path.Combine(ProjectPaths.Root, "tools", "agent_venv", "Scripts", "python.exe");
         public static bool Installed => File.Exists(PythonExe);
@@ -112,8 +114,8 @@ namespace SF2AI.Agents.AgentBridge
         public Task<string> StatusAsync() => GetAsync("status");
         public Task<string> EventsAsync(int after) => GetAsync("events?after=" + after);
         public Task<string> VersionsAsync(string character, string mode) => GetAsync("versions/" + character + "/" + mode);
-        public Task<string> StartTrainingAsync(string[] characters, string mode, double hours, string startVersion,
-                                               long? maxSteps, bool keepLessons, string endAt = null)
+        public Task<string> StartTrainingAsync(string[] characters, string mode, double hours, string startVersion = null,
+                                               long? maxSteps = null, bool keepLessons = false, string endAt = null)
         {
             // The whole machine goes to the one run: every slot, and the lesson envs sized to
             // those slots.
@@ -133,6 +135,10 @@ namespace SF2AI.Agents.AgentBridge
             return PostAsync("train/start", sb.ToString());
         }
         public Task<string> StopTrainingAsync() => PostAsync("train/stop", "{}");
+        /// <summary>Cancels a queued or running request and the steps and evaluations left in it.</summary>
+        public Task<string> CancelRequestAsync(string threadId) => PostAsync("ask/cancel", "{\"thread\":" + Json(threadId) + "}");
+        /// <summary>Stops a running evaluation job or drops a queued one.</summary>
+        public Task<string> CancelEvaluationJobAsync(string jobId) => PostAsync("evaljobs/cancel", "{\"id\":" + Json(jobId) + "}");
 
         /// <summary>Ask the agent to save and shut down, then wait for that completion. Returns false
         /// when the agent is gone or unreachable: a definitive save cannot be confirmed, and the
