@@ -134,7 +134,7 @@ namespace SF2AI.UI
         public MatchConfig BuildConfig()
         {
             var cfg = MatchConfig.AiMatch(Character,
-                Selected != null ? Controller.Ai : Controller.Dummy, Selected?.Id);
+                Selected != null ? Controller.RL : Controller.BT, Selected?.Id);
             if (_versus)
                 cfg.P2Char = Character == "ken" ? "ryu" : "ken";
             return cfg;

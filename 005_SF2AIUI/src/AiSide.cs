@@ -147,7 +147,7 @@ namespace SF2AI.UI
                         return fallback;
                     }
 
-                    if (policy.Mode == ActionMode.Tactics)
+                    if (policy.Mode == ActionMode.Tasks)
                     {
                         // 전술 모델은 실행 뇌가 BT라 선호 분포와 실제 선택이 어긋난다 —
                         // BT와 똑같이 방금 고른 전술을 보여준다.
@@ -206,7 +206,7 @@ namespace SF2AI.UI
                     _nextDecision = frame + DecisionFrames;
                     // Outside a fight the held buttons are released, but the next check is still
                     // scheduled four frames later.
-                    if (s.Phase == GamePhase.Fighting)
+                    if (s.Phase == GamePhase.Fight)
                     {
                         var (mv, atk) = Policy.Decide(in s, Player, true);
                         // Facing is passed so that moves are turned into pad directions relative
@@ -243,7 +243,7 @@ namespace SF2AI.UI
             // Tactics-mode entries are left out of the list, which is sorted newest first.
             return ModelRegistry.Sort(
                 ModelRegistry.Instance.List(character).Where(e => e.RuntimeReady &&
-                    e.ActionMode != "tactics"), ModelRegistry.SortOrder.Newest).ToList();
+                    e.ActionMode != "tactics"), ModelRegistry.SortOrder.Latest).ToList();
         }
     }
 }

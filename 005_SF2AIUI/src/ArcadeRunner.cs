@@ -49,7 +49,7 @@ namespace SF2AI.UI
             RamMap map = RamMap.LoadDefault();
             _emu = new LibretroEmulator(EmulatorDriver.CorePath, EmulatorDriver.RomPath, map,
                                         Path.Combine(Application.persistentDataPath, "libretro"), autoSkipIntro: true);
-            _bt = new BTRunner(PlayerTrees.Build(character), aggression: 2, riskProfile: 0);
+            _bt = new BTRunner(PlayerTrees.Build(character));
         }
 
         public void Run(long maxFrames)
@@ -82,7 +82,7 @@ namespace SF2AI.UI
                 PadButtons pad;
                 // The tree is stepped only while fighting with P1.Y above 0. lastHit records the
                 // last frame the tree was stepped.
-                if (s.Phase == GamePhase.Fighting && s.P1.Y > 0)
+                if (s.Phase == GamePhase.Fight && s.P1.Y > 0)
                 {
                     var (p, why) = _bt.Step(in s, n, n / 60.0);
                     pad = p;
@@ -106,7 +106,7 @@ namespace SF2AI.UI
 
                 // The check also covers the frame that leaves Fighting, so the finishing hit is
                 // still counted.
-                if (s.Phase == GamePhase.Fighting || prev.Phase == GamePhase.Fighting)
+                if (s.Phase == GamePhase.Fight || prev.Phase == GamePhase.Fight)
                 {
                     // Health below 0 is clamped. If prev is 20 and the new value is -5, the loss
                     // counts as 20.
@@ -147,7 +147,7 @@ namespace SF2AI.UI
                         opponent = s.P2.CharId;
                     }
                 }
-                if (s.Phase == GamePhase.ContinueScreen)
+                if (s.Phase == GamePhase.Continue)
                 {
                     GameOver = true;
                     Event(n + 1, "continue screen = game over", s);

@@ -105,10 +105,10 @@ namespace SF2AI.UI
             var myHp = Me == 0 ? GameStateFields.P1Health : GameStateFields.P2Health;
             var theirHp = Me == 0 ? GameStateFields.P2Health : GameStateFields.P1Health;
 
-            _me.Set(s.Has(myHp) ? mine.Health : null, s.MaxHealth, who(Me == 0 ? GameStateFields.P1Char : GameStateFields.P2Char, mine.CharId));
-            _opp.Set(s.Has(theirHp) ? theirs.Health : null, s.MaxHealth, who(Me == 0 ? GameStateFields.P2Char : GameStateFields.P1Char, theirs.CharId));
+            _me.Set(s.Has(myHp) ? mine.Health : null, s.MaxHealth, who(Me == 0 ? GameStateFields.P1CharId : GameStateFields.P2CharId, mine.CharId));
+            _opp.Set(s.Has(theirHp) ? theirs.Health : null, s.MaxHealth, who(Me == 0 ? GameStateFields.P2CharId : GameStateFields.P1CharId, theirs.CharId));
 
-            _distance.text = s.Has(GameStateFields.XDistance) ? s.Distance.ToString() : "?";
+            _distance.text = s.Has(GameStateFields.Position) ? s.Distance.ToString() : "?";
             var oppState = Me == 0 ? GameStateFields.P2State : GameStateFields.P1State;
             _oppState.text = s.Has(oppState) ? StateName(theirs.State) : "?";
             // A negative timer shows "-" instead of the number.

@@ -154,8 +154,8 @@ namespace SF2AI.UI
 
         private static string SocdLabel(SocdMode s) => s switch
         {
-            SocdMode.Neutral => "좌+우 = 중립, 위+아래 = 위",
-            SocdMode.LastInput => "나중에 누른 방향 우선",
+            SocdMode.NeutralUpPriority => "좌+우 = 중립, 위+아래 = 위",
+            SocdMode.LastWins => "나중에 누른 방향 우선",
             _ => "좌+우 = 중립, 위+아래 = 중립",
         };
 

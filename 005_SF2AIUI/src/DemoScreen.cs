@@ -324,7 +324,7 @@ public sealed partial class DemoScreen : Screen {
         };
         BuildControlBar();
         ApplySides();
-        if (Config.Start == StartMode.QuickStartScript) PrepareQuickMatch(-1);
+        if (Config.Start == StartMode.QuickMatch) PrepareQuickMatch(-1);
         if (_anomalyStatus != null)
             Emulator.FrameStepped += _ => ObserveAnomaly(Emulator.State);
         // Stage starts are only collected and offered when P2 is the built-in CPU.
@@ -355,7 +355,7 @@ public sealed partial class DemoScreen : Screen {
         state.Has(GameStateFields.Basics);
 
     static bool CanWatchHealthOutsideFight(GameState state) =>
-        state.Phase == GamePhase.PostRound && state.RoundState == 0x0A &&
+        state.Phase == GamePhase.Other && state.RoundState == 0x0A &&
         state.Has(GameStateFields.Health);
 
     void ObserveAnomaly(GameState state) {
@@ -571,7 +571,7 @@ public sealed partial class DemoScreen : Screen {
 
     void CaptureStageStart() {
         var state = Emulator.State;
-        if (Config.P2 != Controller.Cpu || !state.Has(GameStateFields.RoundResult) ||
+        if (Config.P2 != Controller.Cpu || !state.Has(GameStateFields.Characters | GameStateFields.RoundWins) ||
             !Emulator.Emulator.Map.CharIds.TryGetValue(Config.P1Char, out int p1Character) ||
             state.P1.CharId != p1Character || !StageStartMaker.IsRoundStart(ref state) ||
             state.P1.RoundWins != 0 || state.P2.RoundWins != 0)
@@ -596,6 +596,21 @@ public sealed partial class DemoScreen : Screen {
             _stageStates[key] = null;
             Debug.LogWarning("스테이지 시작 지점을 저장하지 못했습니다. " + ex.Message);
         }
+    }
+
+    /// The stages of this arcade run: the ladder the game drew for it, read from the map's
+    /// opponent_order bytes (one character id per stage), and its first opponent. Without that
+    /// field, or with an id the map does not name, only the first opponent is known.
+    void SetArcadeRoute(GameState freshStart) {
+        var emu = Emulator.Emulator;
+        var names = emu.Map.CharIds.ToDictionary(c => c.Value, c => c.Key);
+        names.TryGetValue(freshStart.P2.CharId, out _firstArcadeOpponent);
+        _arcadeRoute = null;
+        if (emu.Map["opponent_order"]?.Address is not uint order) return;
+        var route = new string[12];
+        for (int stage = 0; stage < route.Length; stage++)
+            if (!names.TryGetValue(emu.Memory.Read8(order + (uint)stage), out route[stage])) return;
+        _arcadeRoute = route;
     }
 
     void OpenStageMenu() {
@@ -671,7 +686,7 @@ public sealed partial class DemoScreen : Screen {
             // coroutine yields every 24 frames so the screen keeps drawing.
             for (int cycle = 0; cycle < 180000; cycle++) {
                 GameState state = emu.Read();
-                if (state.Phase == GamePhase.Dead || state.Phase == GamePhase.Boot ||
+                if (state.Phase == GamePhase.Unknown ||
                     state.Stage + 1 > stage)
                     break;
                 if (state.Stage + 1 == stage && state.P2.CharId == opponent &&
@@ -719,7 +734,7 @@ public sealed partial class DemoScreen : Screen {
             Controller side = i == 0 ? Config.P1 : Config.P2;
             // Built-in CPU for P1 always becomes BT. For P2 it becomes RL unless the quick-start
             // script is in use.
-            if (side == Controller.Cpu && (i == 0 || Config.Start != StartMode.QuickStartScript))
+            if (side == Controller.Cpu && (i == 0 || Config.Start != StartMode.QuickMatch))
                 side = i == 0 ? Controller.BT : Controller.RL;
             _sides[i] = AiSide.Create(i, side, i == 0 ? Config.P1Char : Config.P2Char,
                 i == 0 ? Config.P1Model : Config.P2Model, i == 0 ? Config.P1TreeLabel : null);
@@ -730,7 +745,7 @@ public sealed partial class DemoScreen : Screen {
             // a human side gets nothing
             int player = i;
             Emulator.Controllers[i] = _sides[i].UsesController &&
-                (side != Controller.Cpu || Config.Start == StartMode.QuickStartScript)
+                (side != Controller.Cpu || Config.Start == StartMode.QuickMatch)
                 ? () => {
                     var s = _sides[player];
                     var state = Emulator.State;

@@ -54,7 +54,7 @@ namespace SF2AI.UI {
             // The agent shell is used only when all four conditions hold.
             // AgentClient.Instance.Start() is evaluated last, so it is called only when the other
             // three pass.
-            if (_startMode == RunMode.FightingGame && StartConfig == null && UiChoice.UseAgent && AgentClient.Instance.Start()) {
+            if (_startMode == RunMode.Launcher && StartConfig == null && UiChoice.UseAgent && AgentClient.Instance.Start()) {
                 var agent = new AgentShellScreen(Quit);
                 Router.Push(agent);
                 Router.BackFromRoot += agent.RequestQuit;
@@ -64,8 +64,8 @@ namespace SF2AI.UI {
                 // A StartConfig takes precedence over the start mode. The main menu stays beneath
                 // it, so Back returns there.
                 if (StartConfig != null) Router.Push(new DemoScreen(StartConfig, "AiPlay", null, null));
-                else if (_startMode == RunMode.QuickMatch) Router.Push(PlaceholderScreens.AiPlay());
-                else if (_startMode == RunMode.AgentSetup) { var s = new PlaySetupScreen(null); Router.Push(s); s.StartGame(); }
+                else if (_startMode == RunMode.AiPlay) Router.Push(PlaceholderScreens.AiPlay());
+                else if (_startMode == RunMode.Play) { var s = new PlaySetupScreen(null); Router.Push(s); s.StartGame(); }
                 Router.BackFromRoot += MainMenu.RequestQuit;
             }
         }

@@ -259,17 +259,17 @@ public sealed class MainMenuScreen : Screen
                     : "승리 라운드 / 전체 완료 라운드 · 클릭하면 이 상대의 평균보상 그래프";
                 cell.style.color = new Color(.6f, .6f, .65f);
                 // Zero total skips the division. It shows 0/0 with a dash instead of a rate.
-                if (win.Total == 0)
+                if (win.Rounds == 0)
                 {
                     cell.text = $"[<color=#E8E8E8>{info}</color><<color=#7FB2FF>0/0</color>>-]";
                     continue;
                 }
                 // Example: 3 wins of 5 gives 60.00%, which is green. From 30 up to below 60 is
                 // yellow, and below 30 is red.
-                var rate = win.Wins * 100.0 / win.Total;
+                var rate = win.Wins * 100.0 / win.Rounds;
                 var color = rate >= 60 ? "#73D973" : rate >= 30 ? "#F2CC4D" : "#F27366";
                 cell.text = $"[<color=#E8E8E8>{info}</color>" +
-                    $"<<color=#7FB2FF>{win.Wins}/{win.Total}</color>>" +
+                    $"<<color=#7FB2FF>{win.Wins}/{win.Rounds}</color>>" +
                     $"<color={color}>{rate:0.00}%</color>]";
             }
         }
@@ -325,7 +325,7 @@ public sealed class MainMenuScreen : Screen
             // Round totals prefer live service counts when any exist and otherwise come from the
             // snapshot. Match, score and damage figures always come from the snapshot.
             rounds = service.OpponentWins.Count > 0
-                ? service.OpponentWins.Values.Sum(r => r.Total)
+                ? service.OpponentWins.Values.Sum(r => r.Rounds)
                 : rows.Sum(r => r.Rounds);
             roundWins = service.OpponentWins.Count > 0
                 ? service.OpponentWins.Values.Sum(r => r.Wins)
@@ -346,7 +346,7 @@ public sealed class MainMenuScreen : Screen
             if (service.OpponentWins.TryGetValue(
                     _selectedOpponent, out var current))
             {
-                rounds = current.Total;
+                rounds = current.Rounds;
                 roundWins = current.Wins;
             }
             // Rounded up and floored at 0. For example, 75.2 s left becomes 76 and shows as

@@ -9,10 +9,11 @@ namespace SF2AI.UI {
         public const string SelectedClass = "selected";
 
         private readonly bool _horizontal;
+        private readonly bool _wrap;
         private readonly List<Button> _items = new List<Button>();
         private readonly List<Action> _actions = new List<Action>();
 
-        public MenuList(bool horizontal = false) { _horizontal = horizontal; }
+        public MenuList(bool horizontal = false, bool wrap = true) { _horizontal = horizontal; _wrap = wrap; }
 
         public int Index { get; private set; }
         public int Count => _items.Count;
@@ -37,8 +38,9 @@ namespace SF2AI.UI {
 
         public void Select(int i) {
             if (_items.Count == 0) return;
-            // Wraps around in both directions: with 3 items, -1 becomes 2 and 3 becomes 0.
-            i = ((i % _items.Count) + _items.Count) % _items.Count;
+            // With wrap, goes around in both directions: with 3 items, -1 becomes 2 and 3 becomes 0.
+            // Without wrap, stops at the first and last items.
+            i = _wrap ? ((i % _items.Count) + _items.Count) % _items.Count : Math.Clamp(i, 0, _items.Count - 1);
             if (Index < _items.Count) _items[Index].RemoveFromClassList(SelectedClass);
             Index = i;
             _items[i].AddToClassList(SelectedClass);

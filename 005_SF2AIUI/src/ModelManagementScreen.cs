@@ -52,8 +52,9 @@ namespace SF2AI.UI
             // just its own rows.
             if (_shown.Count == 0)
             {
-                _container.Add(new Label("등록된 버전이 없습니다. 학습이 끝나거나 중지되면 자동으로 등록됩니다.")
-                    { classList = { "hint" } });
+                var hint = new Label("등록된 버전이 없습니다. 학습이 끝나거나 중지되면 자동으로 등록됩니다.");
+                hint.AddToClassList("hint");
+                _container.Add(hint);
                 return;
             }
 
@@ -97,8 +98,7 @@ namespace SF2AI.UI
             top.Add(back);
             top.Add(Title("설정 — 모델 관리"));
             Root.Add(top);
-            Root.Add(new Label("◀ ▶ 캐릭터·정렬 변경   확인 = 버전 상세(이름·메모·삭제)   취소(Esc) = 뒤로")
-                { classList = { "hint" } });
+            Root.Add(Title("◀ ▶ 캐릭터·정렬 변경   확인 = 버전 상세(이름·메모·삭제)   취소(Esc) = 뒤로", "hint"));
             var listScroll = new ScrollView { style = { flexGrow = 1 } };
             Root.Add(listScroll);
             _list = listScroll.contentContainer;
@@ -149,7 +149,7 @@ namespace SF2AI.UI
             // The character row must stay at menu index 0 and the sort row at index 1, because
             // OnCommand maps ◀ ▶ by those indices.
             _list.Add(Row($"캐릭터: ◀ {PlaySetupScreen.CharLabel(Character)} ▶", () => CycleChar(1)));
-            _list.Add(Row(_versions.Sort == ModelRegistry.SortOrder.RecentFirst ? "정렬: 최신순" : "정렬: 엔딩 도달률순", ToggleSort));
+            _list.Add(Row(_versions.Sort == ModelRegistry.SortOrder.Latest ? "정렬: 최신순" : "정렬: 엔딩 도달률순", ToggleSort));
             _list.Add(Row("체크포인트 등록 (학습 중 저장된 지점 고르기)",
                 () => Router.Push(new CheckpointPickScreen(Character))));
             // Version buttons go into the same Menu between the checkpoint row and the back row,
@@ -188,8 +188,8 @@ namespace SF2AI.UI
 
         private void ToggleSort()
         {
-            _versions.Sort = _versions.Sort == ModelRegistry.SortOrder.RecentFirst
-                ? ModelRegistry.SortOrder.WinRate : ModelRegistry.SortOrder.RecentFirst;
+            _versions.Sort = _versions.Sort == ModelRegistry.SortOrder.Latest
+                ? ModelRegistry.SortOrder.EndingRate : ModelRegistry.SortOrder.Latest;
             Rebuild();
         }
 
@@ -343,8 +343,7 @@ namespace SF2AI.UI
 
             if (shown == 0)
             {
-                list.Add(new Label($"저장된 체크포인트가 없습니다 (Training/results/<run>/SF2/SF2-<캐릭터>-<학습종류>-<스텝>.onnx).")
-                    { classList = { "hint" } });
+                list.Add(Title($"저장된 체크포인트가 없습니다 (Training/results/<run>/SF2/SF2-<캐릭터>-<학습종류>-<스텝>.onnx).", "hint"));
             }
 
             list.Add(Menu.Add(MenuButton("◀ 뒤로", "menu-item"), () => Router.Back()));
@@ -361,8 +360,7 @@ namespace SF2AI.UI
         {
             Root.AddToClassList("page");
             Root.Add(Title("버전 풀 상대 고르기"));
-            Root.Add(new Label("확인 = 넣기/빼기. 2P 대전 환경에서 이 버전들이 P2를 맡는다 (실행 가능한 버전만).")
-                { classList = { "hint" } });
+            Root.Add(Title("확인 = 넣기/빼기. 2P 대전 환경에서 이 버전들이 P2를 맡는다 (실행 가능한 버전만).", "hint"));
 
             var list = new ScrollView { style = { flexGrow = 1 } };
             Root.Add(list);
@@ -398,7 +396,7 @@ namespace SF2AI.UI
             // found.
             if (Menu.Count == 0)
             {
-                list.Add(new Label("실행 가능한 등록 버전이 없습니다.") { classList = { "hint" } });
+                list.Add(Title("실행 가능한 등록 버전이 없습니다.", "hint"));
             }
 
             list.Add(Menu.Add(MenuButton("◀ 뒤로", "menu-item"), () => Router.Back()));
@@ -445,7 +443,7 @@ namespace SF2AI.UI
                 (cli.P2, cli.P2Model) = ParseSide(args.Get("p2", "cpu"));
                 // Any start value beginning with "arc" opens stage select; everything else,
                 // including the default "quick", starts a versus match.
-                cli.Start = args.Get("start", "quick").StartsWith("arc") ? StartMode.StageSelect : StartMode.Vs;
+                cli.Start = args.Get("start", "quick").StartsWith("arc") ? StartMode.Arcade : StartMode.QuickMatch;
                 return new DemoScreen(cli, "AiPlay", null);
             }
 

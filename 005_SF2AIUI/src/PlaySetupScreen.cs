@@ -52,8 +52,8 @@ namespace SF2AI.UI
             _p1c = Row(list, d => { Config.P1Char = CycleChar(Config.P1Char, d); });
             _p2 = Row(list, d => { CycleSide(1, d); });
             _p2c = Row(list, d => { Config.P2Char = CycleChar(Config.P2Char, d); });
-            _start = Row(list, d => { Config.Start = Config.Start == StartMode.FastBegin
-                ? StartMode.RealBegin : StartMode.FastBegin; });
+            _start = Row(list, d => { Config.Start = Config.Start == StartMode.QuickMatch
+                ? StartMode.Arcade : StartMode.QuickMatch; });
             var go = MenuButton("▶ 시작", "menu-item");
             list.Add(Menu.Add(go, StartGame));
             // Keeps _adjust aligned with the start button, which has no value to change.
@@ -147,7 +147,7 @@ namespace SF2AI.UI
             _p2c.text = Config.P2 == Controller.Cpu
                 ? "P2 캐릭터: (아케이드 순서)"
                 : "P2 캐릭터: " + CharLabel(Config.P2Char);
-            _start.text = Config.Start == StartMode.FastBegin
+            _start.text = Config.Start == StartMode.QuickMatch
                 ? "시작: 빠른 대전 (라운드 시작부터)"
                 : "시작: 처음부터 (코인 넣고 스타트)";
         }

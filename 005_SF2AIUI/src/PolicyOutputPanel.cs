@@ -52,7 +52,7 @@ namespace SF2AI.UI {
                 // In TaskSemantic mode d[0] is indexed by FightTask and d[1] is optional.
                 // Otherwise d[0] must have at most 9 entries, d[1] at most 7, and both rows must
                 // be present.
-                if (side.Policy.Mode == ActionMode.TaskSemantic) {
+                if (side.Policy.Mode == ActionMode.Tasks) {
                     // Shows the top four by probability. OrderByDescending is stable, so ties keep
                     // their index order.
                     foreach (var item in d[0].Select((v, fIdx) => (v, idx: fIdx)).OrderByDescending(t => t.v).Take(4))

@@ -70,10 +70,10 @@ namespace SF2AI.UI
             for (int frame = 0; frame < 180_000; frame++)
             {
                 GameState state = emu.Read();
-                if (state.Phase == GamePhase.Victory || state.Phase == GamePhase.GameOver) { break; }
+                if (state.Phase == GamePhase.Ending || state.Phase == GamePhase.Continue) { break; }
                 // A capture happens only at the start of a fight's first round, with P1 as this
                 // character. captured.Add keeps each stage number to one capture per run.
-                if (state.Has(GameStateFields.Header | GameStateFields.Rounds | GameStateFields.Stage) && state.P1.CharId == charId
+                if (state.Has(GameStateFields.Characters | GameStateFields.RoundWins | GameStateFields.Stage) && state.P1.CharId == charId
                     && state.P1.RoundWins == 0 && state.P2.RoundWins == 0
                     && StageStartMaker.IsRoundStart(ref state) && captured.Add(state.Stage + 1))
                 {
@@ -86,7 +86,7 @@ namespace SF2AI.UI
                     if (state.Stage + 1 >= target) { return; }
                 }
                 // The opponent's round is ended early so the run moves quickly to the next stage.
-                if (state.Phase == GamePhase.Round && state.P2.Health > 0) { emu.FinishOpponentRoundForCapture(); }
+                if (state.Phase == GamePhase.Fight && state.P2.Health > 0) { emu.FinishOpponentRoundForCapture(); }
                 PadButtons p1 = frame % 5 == 0 ? PadButtons.LP : PadButtons.None;
                 emu.SetButtons(0, p1);
                 emu.SetButtons(1, PadButtons.None);

@@ -112,11 +112,11 @@ namespace SF2AI.UI
             legend.AddToClassList("tlog-legend");
             foreach (var (lv, text) in new[]
             {
-                (TrainingLogLevel.Milestone, "주요 단계"),
-                (TrainingLogLevel.Outcome, "성과"),
-                (TrainingLogLevel.Progress, "진행"),
+                (TrainingLogLevel.Notice, "주요 단계"),
+                (TrainingLogLevel.Good, "성과"),
+                (TrainingLogLevel.Info, "진행"),
                 (TrainingLogLevel.Detail, "일반"),
-                (TrainingLogLevel.Warning, "주의"),
+                (TrainingLogLevel.Warn, "주의"),
                 (TrainingLogLevel.Error, "오류"),
             })
             {

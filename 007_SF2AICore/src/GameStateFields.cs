@@ -26,6 +26,8 @@ namespace SF2AI.Core
         /// <summary>A player's attacks on the other side: the opponent's state and combat slice.</summary>
         P1Attacked = P2State | P2Combat, P2Attacked = P1State | P1Combat,
         Position = P1X | P2X,
+        Health = P1Health | P2Health, RoundWins = P1RoundWins | P2RoundWins, Characters = P1CharId | P2CharId,
+        Basics = Health | RoundTimer,
         BattleStats = P1Health | P2Health | P1X | P1Y | P2X | P2Y | RoundTimer | P1CharId | P2CharId | Phase,
         /// <summary>Facing and attack ids live in the combat slices.</summary>
         FightGeometry = P1Combat | P2Combat, AttackIds = P1Combat | P2Combat,

@@ -954,6 +954,50 @@ namespace SF2AI.Core.Training
             });
         }
 
+        /// <summary>
+        /// Makes a comparison log of one version with the evaluator (-evaluate, one run): its
+        /// per-decision rows (the rules' choice beside the policy's) go to
+        /// Recordings/compare_logs, and a summary line to Docs/reports/&lt;character&gt;_eval_log.csv.
+        /// The character is the first part of stateName ("ryu_ladder_01"); the run is stopped after
+        /// the given minutes. Queued behind the post-run work. Null when started, else the reason.
+        /// </summary>
+        public string StartCompareLog(string checkpointPath, string modelId, int minutes, string stateName)
+        {
+            string character = stateName.Split('_')[0];
+            var v = Registry.Find(character, modelId);
+            if (v == null) return $"버전을 찾을 수 없습니다: {character}/{modelId}";
+            if (!v.RuntimeReady) return "런타임 형식으로 변환된 뒤에 비교 로그를 만들 수 있습니다";
+            if (!File.Exists(EnvExe)) return $"평가 실행 파일이 없습니다: {EnvExe}";
+            string name = $"{modelId}_{stateName}_{DateTime.Now:yyyyMMdd_HHmmss}";
+            string dir = Path.Combine(_root, "Recordings", "compare_logs");
+            string csv = Path.Combine(dir, name + ".csv"), json = Path.Combine(dir, name + ".json");
+            string summary = Path.Combine(_root, "Docs", "reports", character + "_eval_log.csv");
+            var prev = _postRun;
+            _postRun = Task.Run(() =>
+            {
+                prev?.Wait();
+                try
+                {
+                    Directory.CreateDirectory(dir);
+                    var psi = new ProcessStartInfo(EnvExe,
+                        $"-batchmode -nographics -evaluate {TrainingConfigWriter.Quote(character + "/" + modelId)} -runs 1 " +
+                        $"-expert-out {TrainingConfigWriter.Quote(csv)} -eval-out {TrainingConfigWriter.Quote(json)} -logFile {TrainingConfigWriter.Quote(Path.Combine(dir, name + ".log"))}");
+                    psi.UseShellExecute = false; psi.CreateNoWindow = true;
+                    using (var proc = Process.Start(psi))
+                        if (proc != null && !proc.WaitForExit(Math.Max(1, minutes) * 60_000)) { try { proc.Kill(); } catch (Exception) { } }
+                    var ev = File.Exists(json) ? JsonConvert.DeserializeObject<ModelEval>(File.ReadAllText(json)) : null;
+                    Directory.CreateDirectory(Path.GetDirectoryName(summary));
+                    if (!File.Exists(summary)) File.WriteAllText(summary, "time,model,checkpoint,state,ending_rate,avg_stage,avg_health,log\n");
+                    File.AppendAllText(summary, string.Join(",", DateTime.Now.ToString("s"), modelId, checkpointPath, stateName,
+                        ev?.EndingRate.ToString(CultureInfo.InvariantCulture) ?? "", ev?.AvgStage.ToString(CultureInfo.InvariantCulture) ?? "",
+                        ev?.AvgHealthLeft.ToString(CultureInfo.InvariantCulture) ?? "", csv) + "\n");
+                    Log.Add(TrainingLogLevel.Good, $"비교 로그 완료: {modelId} → {csv}");
+                }
+                catch (Exception e) { Log.Add(TrainingLogLevel.Error, $"비교 로그 실패: {modelId} — {e.Message}"); }
+            });
+            return null;
+        }
+
         static void TryDelete(string path) { try { if (File.Exists(path)) File.Delete(path); } catch (Exception) { } }
 
         // 평가 로그의 새 줄을 읽어 판이 끝날 때마다 진행 상태와 로그를 갱신한다.
