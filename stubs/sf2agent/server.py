@@ -212,7 +212,10 @@ def preset_get(agent, q, body, character, mode):
     preset, base = agent.project.preset(character, mode), agent.project.base_preset()
     items = []
     for r in agent.project.ranges():
-        cur, default = lookup(preset, r["id"]), lookup(base, r["id"])
+        default = lookup(base, r["id"])
+        default = r.get("default") if default is None else default
+        cur = lookup(preset, r["id"])
+        cur = default if cur is None else cur  # a field the preset leaves out takes the default
         items.append({"id": r["id"], "type": r.get("type"), "min": r.get("min"), "max": r.get("max"),
                       "applies": r.get("applies"), "current": cur, "default": default,
                       "is_default": cur is not None and cur == default})
@@ -288,7 +291,7 @@ def dashboard(agent, q, body):
                 "allowed_commands": [exe + " -batchmode -nographics -root <root> -train <preset> -train-char <c>"
                                      " -train-run-id <run> -train-until <time> -quit-after <s> -logFile <log>"],
                 "experiments": list(reversed(s.experiments[-50:])),
-                "feedback": [], "calls_by_layer": layers, "calls": list(reversed(s.calls[-200:]))}
+                "feedback": [], "calls_by_layer": layers, "calls": s.calls[-40:]}
 
 
 def trace_rows(agent):
