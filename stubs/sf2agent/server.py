@@ -131,6 +131,14 @@ def ask_resume(agent, q, body):
     raise Refused(409, "이 요청에는 승인할 항목이 없습니다")
 
 
+@route("POST", "ask/cancel")
+def ask_cancel(agent, q, body):
+    row = find_ask(agent, body.get("thread"))
+    if row is None:
+        raise Refused(404, "요청을 찾을 수 없습니다: %s" % body.get("thread"))
+    raise Refused(409, "이미 끝난 요청입니다(%s)" % row["state"])
+
+
 @route("POST", "approve")
 def approve(agent, q, body):
     if "thread" in body:
@@ -186,6 +194,11 @@ def compare(agent, q, body, character, mode, run):
 @route("GET", "evaljobs")
 def evaljobs(agent, q, body):
     return {"running": 0, "waiting": 0, "slots": 1, "live": []}
+
+
+@route("POST", "evaljobs/cancel")
+def evaljobs_cancel(agent, q, body):
+    raise Refused(404, "평가 작업을 찾을 수 없습니다: %s" % body.get("id"))
 
 
 # ---- presets ----

@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using SF2AI.Agents.AgentBridge;
+using SF2AI.Core;
+using Xunit;
+
+namespace SF2AI.Tests
+{
+    // ProjectPaths.Root is process-wide: this collection runs alone.
+    [CollectionDefinition("project root", DisableParallelization = true)]
+    public class ProjectRootCollection { }
+
+    // The agent server stand-in (stubs/sf2agent, laid out by stubs/layout_agent.sh) through AgentClient.
+    [Collection("project root")]
+    public class AgentServerTests
+    {
+        [Fact]
+        public async Task ClientStartsTheServerAsksAndStopsIt()
+        {
+            string repo = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "stubs", "layout_agent.sh"))) repo = Path.GetDirectoryName(repo);
+            string root = Directory.CreateTempSubdirectory("sf2agent_").FullName;
+            Process.Start("sh", new[] { Path.Combine(repo, "stubs", "layout_agent.sh"), root }).WaitForExit();
+            string before = ProjectPaths.Root;
+            ProjectPaths.OverrideRoot(root);
+            var agent = new AgentClient();
+            try
+            {
+                Assert.True(await agent.EnsureAsync(), agent.LastError);
+                var thread = (string)JObject.Parse(await agent.PostAsync("ask",
+                    new JObject { ["request"] = "류 학습 시작해 줘", ["brain"] = null }.ToString()))["thread"];
+                var ask = JArray.Parse(await agent.GetAsync("asks")).Single(a => (string)a["thread"] == thread);
+                Assert.Equal("할 수 없음", (string)ask["state"]);
+                Assert.False(string.IsNullOrEmpty((string)ask["cannot"]));
+                Assert.Null(JObject.Parse(await agent.StatusAsync())["loop"]);
+                var refused = await Assert.ThrowsAsync<HttpRequestException>(() => agent.StopTrainingAsync());
+                Assert.Contains("(409)", refused.Message);
+                Assert.True(agent.ShutdownAndWait(30), agent.LastError);
+                for (int i = 0; i < 50 && agent.Alive; i++) Thread.Sleep(100);
+                Assert.False(agent.Alive);
+            }
+            finally
+            {
+                agent.Dispose();
+                ProjectPaths.OverrideRoot(before);
+                Directory.Delete(root, true);
+            }
+        }
+    }
+}
