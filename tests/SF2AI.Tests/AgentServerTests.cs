@@ -41,6 +41,9 @@ namespace SF2AI.Tests
                 Assert.Null(JObject.Parse(await agent.StatusAsync())["loop"]);
                 var refused = await Assert.ThrowsAsync<HttpRequestException>(() => agent.StopTrainingAsync());
                 Assert.Contains("(409)", refused.Message);
+                // The hand-built start body passes the server's checks; only the missing SF2AI stops it.
+                var noExe = await Assert.ThrowsAsync<HttpRequestException>(() => agent.StartTrainingAsync(new[] { "ryu" }, "ladder", 0.5));
+                Assert.Contains("(503)", noExe.Message);
                 Assert.True(agent.ShutdownAndWait(30), agent.LastError);
                 for (int i = 0; i < 50 && agent.Alive; i++) Thread.Sleep(100);
                 Assert.False(agent.Alive);
