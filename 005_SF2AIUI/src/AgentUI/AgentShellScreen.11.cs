@@ -10,7 +10,6 @@ using SF2AI.Agents.AgentBridge;
 using SF2AI.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
-using static SF2AI.UI.AgentUI.AgentUIParts;
 
 namespace SF2AI.UI.AgentUI
 {
@@ -151,12 +150,12 @@ namespace SF2AI.UI.AgentUI
             if (_logScroll == null) return;
             float position = _logScroll.scrollOffset.y;
             _logScroll.Clear();
-            List<JObject> shown = _logRows.Where(r => (_logLevel == "전체" || (string)r["level"] == _logLevel) &&
-                (_logCat == "전체" || (string)r["category"] == _logCat)).ToList();
+            AiWorkViewState view = new AiWorkViewState { _source = this };
+            List<JObject> shown = _logRows.Where(view.Matches).ToList();
             IEnumerable<JObject> recent = shown.Skip(Math.Max(0, shown.Count - 400));
             IEnumerable<JObject> ordered = _logSort != null
-                ? (_logSortDescending ? recent.OrderByDescending(LogSort, StringComparer.Ordinal)
-                    : recent.OrderBy(LogSort, StringComparer.Ordinal))
+                ? (_logSortDescending ? recent.OrderByDescending(view.SortKey, StringComparer.Ordinal)
+                    : recent.OrderBy(view.SortKey, StringComparer.Ordinal))
                 : recent;
             foreach (KeyValuePair<string, Button> sort in _logSortButtons)
             {
@@ -181,13 +180,14 @@ namespace SF2AI.UI.AgentUI
                 if (level == "오류") row.AddToClassList("ag-bad");
                 else if (level == "경고") row.AddToClassList("ag-warn");
                 string tr = (string)r["trace"];
+                AiWorkViewState1 rowView = new AiWorkViewState1 { r = r, _source = view };
                 if (tr != null)
                 {
                     message.AddToClassList("ag-click-row");
-                    message.RegisterCallback<ClickEvent>(_ => OpenTrace(tr));
+                    message.RegisterCallback<ClickEvent>(new AiWorkViewState2 { tr = tr, _source = rowView }.OnTraceClick);
                 }
                 bool expanded = ReferenceEquals(_expandedLogRow, r);
-                Button detail = new Button(() => ToggleLogDetail(r)) { text = expanded ? "▴" : "▾",
+                Button detail = new Button(rowView.ToggleDetail) { text = expanded ? "▴" : "▾",
                     tooltip = expanded ? "로그 상세 접기" : "로그 상세 펼치기" };
                 detail.AddToClassList("ag-logcol-details");
                 row.Add(detail);
@@ -195,10 +195,10 @@ namespace SF2AI.UI.AgentUI
                 if (expanded) _logScroll.Add(BuildLogDetail(r));
             }
             if (!shown.Any()) _logScroll.Add(L("조건에 맞는 로그가 없습니다.", "ag-muted"));
-            float offset = keepPosition || _expandedLogRow != null
+            view.offset = keepPosition || _expandedLogRow != null
                 ? position
                 : _logSort != null && (_logSort != "time" || _logSortDescending) ? 0f : float.MaxValue;
-            _logScroll.schedule.Execute(() => _logScroll.scrollOffset = new Vector2(0, offset)).StartingIn(30);
+            _logScroll.schedule.Execute(view.RestoreScroll).StartingIn(30);
         }
         void ToggleLogDetail(JObject row)
         {

@@ -11,6 +11,10 @@ namespace SF2AI.UI.AgentUI
     {
         private sealed partial class TraceViewState
         {
+            public Label report;
+            /// <summary>Each metric as "이름 값" (the names MetricKor knows in Korean).</summary>
+            static string FormatMetrics(JToken m) => m is JObject o
+                ? string.Join(" · ", o.Properties().Select(p => MetricKor(p.Name) + " " + Fmt(p.Value))) : "-";
             internal void ShowReport(string data)
             {
                 var r = SafeParse(data);
@@ -38,7 +42,7 @@ namespace SF2AI.UI.AgentUI
                 // A missing "unpriced" array counts as zero. Any unpriced entry marks the cost
                 // card as a warning.
                 var unpriced = ((JArray)m["unpriced"])?.Count ?? 0;
-                var series = (m["by_hour"] as JArray ?? new JArray()).Select(h => F(h["runs"])).ToList();
+                var series = (m["by_hour"] as JArray ?? new JArray()).Select(h => F(h["runs"]) ?? 0f).ToList();
                 kpi.Add(Stat("실행 수", $"{m["runs"]}", null, "요청 건수 · 선 = 시간별", null, null, null, series));
                 kpi.Add(Stat("작업 성공률", Pct(m["task_success"]), null, $"확인 대기 {m["pending"]} · 실패 {m["failed"]}",
                             F(m["task_success"]), Kit.Good));
@@ -385,10 +389,10 @@ namespace SF2AI.UI.AgentUI
                         // turns a second, so pausing timeScale doesn't stop it. Each side is
                         // offset by a quarter turn.
                         float a = Time.unscaledTime * 7f;
-                        chip.style.borderTopColor = PanArc(0f, a);
-                        chip.style.borderRightColor = PanArc(Mathf.PI / 2, a);
-                        chip.style.borderBottomColor = PanArc(Mathf.PI, a);
-                        chip.style.borderLeftColor = PanArc(3 * Mathf.PI / 2, a);
+                        chip.style.borderTopColor = GlowColor(0f, a);
+                        chip.style.borderRightColor = GlowColor(Mathf.PI / 2, a);
+                        chip.style.borderBottomColor = GlowColor(Mathf.PI, a);
+                        chip.style.borderLeftColor = GlowColor(3 * Mathf.PI / 2, a);
                     }).Every(40);
                 }
                 if (open != null) row.Add(Btn("열기 →", "ag-btn--link", open));

@@ -131,6 +131,7 @@ namespace SF2AI.UI.AgentUI
             if (thread != null && _submittedSourceChoices.Contains(thread)) return;
             string continuation = (string)request["source_request"] ?? (string)request["request"];
             var group = Div("ag-col");
+            var panel = new ChatPanelViewState { thread = thread, _source = this, group = group, continuation = continuation };
             foreach (JToken entry in choices)
             {
                 string version = (string)entry["version"];
@@ -152,7 +153,7 @@ namespace SF2AI.UI.AgentUI
                     RenderChat();
                     Show(0);
                     continuation += "\n이 응답은 내가 선택한 모델입니다: " + version;
-                    SendRequest(continuation, true, thread);
+                    SendRequest(continuation, true, panel._callback ??= panel.OnSent);
                 });
                 button.style.whiteSpace = WhiteSpace.Normal;
                 group.Add(button);
@@ -239,6 +240,7 @@ namespace SF2AI.UI.AgentUI
                     LogLocal("오류", "통신", "에이전트 서버 연결 끊김 — 다시 띄우는 중");
                 }
                 _statusText.text = "연결 끊김 — 다시 띄우는 중";
+                _line4.text = "연결 끊김";
                 _statusDot.style.backgroundColor = new Color(1f, 0.56f, 0.56f);
                 _agent.EnsureAsync();
                 return;

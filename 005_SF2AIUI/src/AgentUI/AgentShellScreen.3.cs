@@ -89,7 +89,7 @@ namespace SF2AI.UI.AgentUI
             if (_notices.Count > 50) _notices.RemoveAt(_notices.Count - 1);
         }
 
-        void MarkNew(int tab, bool on)
+        void MarkNew(int tab, bool on = true)
         {
             if (tab is 2 or 3 or 4) tab = 0;
             if (!_tabButtons.ContainsKey(tab)) return;
@@ -226,8 +226,8 @@ namespace SF2AI.UI.AgentUI
                         string source = (string)sv;
                         Button createTree = null;
                         createTree = Btn("트리 생성", "ag-btn--primary", () => Run(
-                            Http.AsyncPostJsonWithAuth(_agent.BaseUrl + "/tree/export",
-                                new JObject { ["version"] = source, ["name"] = source + "_custom", ["passed"] = false }.ToString(), _agent.Token),
+                            _agent.PostAsync("tree/export",
+                                new JObject { ["version"] = source, ["name"] = source + "_custom", ["passed"] = false }.ToString()),
                             r =>
                             {
                                 var rr = SafeParse(r);
@@ -246,16 +246,10 @@ namespace SF2AI.UI.AgentUI
                     bool hasTrainStart = pending.Any(p => (string)p["kind"] == "train_start");
                     if (hasTrainStart) card.Add(L("", null));
                     var approve = Btn("선택 승인", "ag-btn--primary", () =>
-                        { string ch = (string)a["character"];
-                          string selected = string.Join(",", picks.Select((x, i) => x.value ? (string)pending[i]["kind"] : null).Where(x => x != null));
-                          if (hasTrainStart && selected == "train_start") LadderPanel.SaveTrainingChoice(_agent.Cfg, ch, false);
-                          SubmitApproval(tid,"approve", new JObject { ["thread"] = tid, ["response"] = selected }, r => LadderPanel.Notice((bool?)SafeParse(r)["ok"] == true ? "승인했습니다." : (string)SafeParse(r)["error"])); });
+                        { string selected = string.Join(",", picks.Select((x, i) => x.value ? (string)pending[i]["kind"] : null).Where(x => x != null));
+                          SubmitApproval(tid,"approve", new JObject { ["thread"] = tid, ["response"] = selected }, r => Notice((bool?)SafeParse(r)["ok"] == true ? "승인했습니다." : (string)SafeParse(r)["error"])); });
                     var startNow = Btn("이대로 시작", "ag-btn--primary", () =>
-                        {
-                            var ch = (string)a["character"];
-                            if (hasTrainStart) LadderPanel.SaveTrainingChoice(_agent.Cfg, ch, true);
-                            else SubmitApproval(tid, "approve", new JObject { ["thread"] = tid, ["response"] = "train_start" });
-                        });
+                            SubmitApproval(tid, "approve", new JObject { ["thread"] = tid, ["response"] = "train_start", ["start_now"] = hasTrainStart }));
                     var edit = Btn("학습 탭에서 수정", null, () => FillStart((JObject)_status?["loop"]));
                     void SyncPicks()
                     {

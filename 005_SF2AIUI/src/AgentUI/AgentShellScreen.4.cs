@@ -22,19 +22,19 @@ namespace SF2AI.UI.AgentUI
             // The list is cleared on every call but only rebuilt on the work tab.
             if (_tab != 0) return;
             RenderApprovals();
-            int n = 0;
+            var work = new TaskCenterViewState { _source = this };
             // Without status or a loop object the training row is skipped.
             var loop = _status?["loop"] as JObject;
             // 학습도 평가처럼 '요청한 일 하나'로 묶는다. 현재 구간·체크포인트는 근거로
             // 보여 주지만, 한 가지 일을 여러 줄로 나눠 보이게 하지 않는다.
             if (_states.Contains("진행 중") && (_kind == "전체" || _kind == "학습") &&
                 loop != null && (string)loop["state"] != "끝남")
-                AddLiveWork("학습", "ag-chip--run",
+                work.AddTask("학습", "ag-chip--run",
                     LadderPanel.Kor((string)loop["character"]) + " " + ((string)loop["mode"] == "ladder" ? "단계별 대전" : "기본기 학습"),
                     string.Format("진행 중 · {0} · 스텝 {1}", loop["state"],
                         loop["step"]?.Type == JTokenType.Null ? "첫 기록 전" : loop["step"]),
                     ConfirmStop, () => Notice("내부 학습 상세 로그는 열람할 수 없습니다."),
-                    TrainingProgress(loop), helpText: "체크포인트를 저장하고 학습을 중지합니다.");
+                    TrainingProgress(loop), cancelTooltip: "체크포인트를 저장하고 학습을 중지합니다.");
             // A missing live list becomes empty so the evaluation loop does nothing.
             var evlEntries = _evalJobs?["live"] as JArray ?? new JArray();
             // 대화는 대시보드의 작업이 아니므로 '작업 중'에서는 뺀다.
@@ -50,11 +50,11 @@ namespace SF2AI.UI.AgentUI
                 {
                     // External requests get no cancel action; queued versus running picks both the
                     // chip style and the state filter used above.
-                    AddLiveWork(queued ? "대기 중" : "진행 중", queued ? "ag-chip--wait" : "ag-chip--run",
+                    work.AddTask(queued ? "대기 중" : "진행 중", queued ? "ag-chip--wait" : "ag-chip--run",
                         hasEvaluation ? "수집·평가 결과 대기" : (string)a["step"] ?? "요청 처리 준비",
                         r, ((bool?)a["external"]).GetValueOrDefault() ? null : (Action)(() => ConfirmCancel(r, () => _agent.CancelRequestAsync(tid))),
                         () => OpenWork(tid),
-                        helpText: "요청을 취소하고 남은 단계와 평가를 중지합니다.");
+                        cancelTooltip: "요청을 취소하고 남은 단계와 평가를 중지합니다.");
                 }
             }
             foreach (var e in evlEntries)
@@ -77,15 +77,15 @@ namespace SF2AI.UI.AgentUI
                 // A fraction that has reached 1 means the expected play time has passed, so the
                 // row reads as saving the record rather than still playing.
                 string role = !running ? "대기 중" : frac == null ? "대전 준비 중" : frac >= 1f ? "기록 저장 중" : "진행 중 · " + label;
-                AddLiveWork(label, running ? "ag-chip--run" : null, ver, role,
+                work.AddTask(label, running ? "ag-chip--run" : null, ver, role,
                     () => ConfirmCancel(label + " " + ver, () => _agent.CancelEvaluationJobAsync(id)),
                     null, frac,
                     running ? label + " 대전을 중지합니다." : "대기 중인 " + label + " 작업을 취소합니다.", action);
             }
             // The message has no cancel or open action because it does not yet exist on the server
             // as a request.
-            if (_sending != null) AddLiveWork("보내는 중", "ag-chip--run", _sending, "서버가 받으면 요청으로 바뀝니다", null, null, helpText: "요청을 취소하고 남은 단계와 평가를 중지합니다.");
-            if (n == 0 && _approvals.childCount == 0 && _states.Contains("진행 중"))
+            if (_sending != null) work.AddTask("보내는 중", "ag-chip--run", _sending, "서버가 받으면 요청으로 바뀝니다", null, null, cancelTooltip: "요청을 취소하고 남은 단계와 평가를 중지합니다.");
+            if (work.n == 0 && _approvals.childCount == 0 && _states.Contains("진행 중"))
                 _tasks.Add(L("진행 중인 작업이 없습니다.", "ag-muted"));
         }
 
@@ -152,8 +152,8 @@ namespace SF2AI.UI.AgentUI
             return r;
         }
 
-        private static VisualElement Stat(string label, string value, string cls = null, string sub = null,
-            float? hp = null, Color? hpColor = null, float? hpPrev = null, IList<float> spark = null)
+        private static VisualElement Stat(string label, string value, string cls = null, string waiting = null,
+            float? progress = null, Color? bar = null, float? hpPrev = null, IList<float> spark = null)
         {
             var s = Card("ag-stat" + (cls != null ? " " + cls : ""));
             s.Add(L(label, "ag-muted"));
@@ -161,8 +161,8 @@ namespace SF2AI.UI.AgentUI
             // A sparkline needs at least two points to draw a line.
             if (spark != null && spark.Count > 1) head.Add(new Spark(spark, Kit.Blue, 108f, 36f));
             s.Add(head);
-            if (hp.HasValue) s.Add(new HealthBar(hp.Value, hpColor ?? Kit.Warn, false, 18f, 10, hpPrev));
-            if (sub != null) s.Add(L(sub, "ag-stat-sub"));
+            if (progress.HasValue) s.Add(new HealthBar(progress.Value, bar ?? Kit.Warn, false, 18f, 10, hpPrev));
+            if (waiting != null) s.Add(L(waiting, "ag-stat-sub"));
             return s;
         }
 

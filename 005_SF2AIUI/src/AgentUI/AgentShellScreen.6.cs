@@ -148,6 +148,8 @@ namespace SF2AI.UI.AgentUI
                     nm.Add(L((string)r["source"], "ag-muted"));
                     tr.Add(Cell(nm, ColSkillName));
                     Dictionary<string, Action<JToken>> setters = new();
+                    // 이 줄의 칸마다 values의 같은 이름 값을 채운다(없는 칸은 비움·끔)
+                    Action Fill(JObject values) => () => { foreach (var kv in setters) kv.Value(values?[kv.Key]); };
                     foreach (JProperty f in fields.Properties())
                     {
                         JToken v = r["values"]?[f.Name];
@@ -329,6 +331,13 @@ namespace SF2AI.UI.AgentUI
             hours.style.flexGrow = 1;
             hours.style.marginBottom = 0;
             hours.RegisterValueChangedCallback(e => _hoursIdx = hours.index);
+            // 30분 단위로 한 칸씩 옮긴다(위 콜백이 _hoursIdx를 맞춘다)
+            Button TimeBtn(int step, float width, string label)
+            {
+                Button b = Btn(label, null, () => hours.index = Math.Clamp(hours.index + step, 0, HourChoices.Length - 1));
+                b.style.width = width;
+                return b;
+            }
             VisualElement bump = Row(hours, TimeBtn(1, width: -90f, label: "30분 늘리기"),
                 TimeBtn(-1, width: 90f, label: "30분 줄이기"));
             bump.style.flexWrap = Wrap.NoWrap;

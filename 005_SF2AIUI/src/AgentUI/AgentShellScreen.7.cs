@@ -175,6 +175,8 @@ namespace SF2AI.UI.AgentUI
 
         void OpenTreeLibrary() => Show(8);
 
+        void Schedule(long delayMs, Action action) => Root.schedule.Execute(action).StartingIn(delayMs);
+
         void OpenRequestedPlay(JArray requests)
         {
             // This acts only while this screen is on top and a request started here is still
@@ -389,7 +391,7 @@ namespace SF2AI.UI.AgentUI
                             // This marks the "trees" thread as started here, so OpenRequestedPlay
                             // can open the play screen when it finishes.
                             _localRequests.Add("trees");
-                            Router.Push(new DemoScreen(null, "BtPlay", null, relaysHumanControl: true));
+                            Router.Push(new DemoScreen(null, "BtPlay", null));
                             LogLocal("정보", "에이전트", displays.Length + "개를 우승 저장본과 대전하는 승급전을 요청했습니다.");
                         }), ("취소", () => Router.Back())));
                     });
@@ -486,7 +488,7 @@ namespace SF2AI.UI.AgentUI
             });
         }
 
-        void SubmitApproval(string key, string path, JObject body, Action<string> success)
+        void SubmitApproval(string key, string path, JObject body, Action<string> success = null)
         {
             // A second submit with the same key is ignored while the first is still in flight.
             if (!_submitting.Add(key)) return;
@@ -499,7 +501,7 @@ namespace SF2AI.UI.AgentUI
                 _submitting.Remove(key);
                 _nextPoll = 0;   // 결과가 화면에 전달되면 곧바로 다시 읽습니다.
                 if (task.IsFaulted) Notice("승인 처리 실패: " + task.Exception?.GetBaseException().Message);
-                else success(task.Result);
+                else success?.Invoke(task.Result);
             }));
         }
     }

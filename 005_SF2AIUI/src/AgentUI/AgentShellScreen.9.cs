@@ -1,7 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using SF2AI.Agents.AgentBridge;
-using SF2AI.BehaviorTree.Settings;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -9,6 +8,9 @@ namespace SF2AI.UI.AgentUI
 {
     public sealed partial class AgentShellScreen : Screen
     {
+        /// <summary>Show(int)가 여는 탭 번호.</summary>
+        private static class Page { public const int Settings = 6; }
+
         private void RecordsMisc()
         {
             var stats = Div("ag-cards");

@@ -7,8 +7,33 @@ namespace SF2AI.UI.AgentUI
     using UnityEngine;
     using UnityEngine.UIElements;
 
-    public sealed partial class AgentShellScreen : Screen
+    public sealed partial class AgentShellScreen : SF2AI.UI.Screen
     {
+        /// <summary>마지막으로 받은 run 요약(summary)과 등록 버전 목록.</summary>
+        private JObject _sm;
+        private JArray _verView;
+
+        /// <summary>
+        /// The run to show: the picked one while it still exists, else the newest run with an
+        /// hourly evaluation, else the newest run; null when the character has none.
+        /// </summary>
+        string RunWithEvals(string character)
+        {
+            var runs = Runs(character);
+            if (_run != null && runs.Contains(_run)) return _run;
+            var withEval = RunsWithHourlyEval();
+            return runs.FirstOrDefault(withEval.Contains) ?? runs.FirstOrDefault();
+        }
+
+        void Rebuild() => Show(_tab);
+
+        /// <summary>다시 그린 뒤에도 보던 자리를 지킨다.</summary>
+        void Scroll()
+        {
+            float y = _pageScroll.scrollOffset.y;
+            _pageScroll.schedule.Execute(() => _pageScroll.scrollOffset = new Vector2(0, y));
+        }
+
         void TrainingStatus()
         {
             NowTraining();
@@ -64,6 +89,57 @@ namespace SF2AI.UI.AgentUI
             vers.Add(L("등록 버전 (이어가기는 평가 기록이 있는 버전만)", "ag-h3"));
             // 버전 탭을 볼 때만 가져온다.
             if (_statusSub == 4) Run(_agent.VersionsAsync(_char, _mode), json => { _verView = JArray.Parse(json); BuildVersions(vers); });
+
+            // 요약 탭의 숫자 카드와 기술·히트맵 탭의 기술 비율(기본기 학습은 과제 진행)
+            void BuildStats(VisualElement into)
+            {
+                if (_mode == "basic") { RenderBasicStatus(_sm, into, trend, tech, heat); return; }
+                into.Clear();
+                var evals = _sm["evals"] as JArray ?? new JArray();
+                var last = evals.LastOrDefault() ?? new JObject();
+                var prev = evals.Count > 1 ? evals[evals.Count - 2] : null;
+                into.Add(Stat(MetricKor("win_rate"), Pct(last["win_rate"]), null, $"매시 평가 {evals.Count}회",
+                    F(last["win_rate"]), Kit.Good, F(prev?["win_rate"])));
+                into.Add(Stat(MetricKor("best_stage"), Fmt(_sm["best_stage"]), null, $"판 수 {_sm["matches"] ?? "-"} · 승 {_sm["wins"] ?? "-"}"));
+                into.Add(Stat("스텝", Fmt(_sm["step"]), null, "평균 보상 " + Fmt(_sm["mean_reward"])));
+                foreach (var key in new[] { "dealt", "taken" }) into.Add(Stat(MetricKor(key), Fmt(last[key])));
+                tech.Add(L("기술 비율 (마지막 매시 평가)", "ag-h3"));
+                var shares = (last["techniques"] as JObject ?? new JObject()).Properties().ToList();
+                if (shares.Count == 0) tech.Add(L("기록 없음", "ag-muted"));
+                foreach (var t in shares)
+                    tech.Add(Bar(TechniqueLabel(_char, t.Name), (float)(double)t.Value["share"], $"{(double)t.Value["share"]:P0}", (double)t.Value["share"] > 0.5));
+            }
+
+            void BuildHeatmap(VisualElement into)
+            {
+                // 마지막 줄은 "불러오는 중…"이다.
+                into.RemoveAt(into.childCount - 1);
+                DrawHeatmap(_sm["heatmap"] as JObject ?? new JObject(), into);
+            }
+
+            // 매시 평가마다 한 줄: 승률·평균 단계·엔딩, 준·받은 데미지
+            void BuildFights(VisualElement into)
+            {
+                var card = Card(); into.Add(card);
+                card.Add(L("매시 평가별 싸움 내용", "ag-h3"));
+                var evals = _sm["evals"] as JArray ?? new JArray();
+                if (evals.Count == 0) card.Add(L("평가 기록 없음", "ag-muted"));
+                foreach (var e in evals)
+                    card.Add(KV($"{e["at"] ?? e["version"]}", GameSummary(e) + $" · 준 데미지 {Fmt(e["dealt"])} · 받은 데미지 {Fmt(e["taken"])}"));
+            }
+
+            void BuildCompare(VisualElement into, JObject c)
+            {
+                if (c["prev"] == null || c["prev"].Type == JTokenType.Null) into.Add(L((string)c["note"] ?? "비교할 앞 run이 없습니다", "ag-muted"));
+                else VsCompare(into, c, run);
+            }
+
+            void BuildVersions(VisualElement into)
+            {
+                var listed = _verView.Where(v => v["version"] != null && v["version"].Type != JTokenType.Null).ToList();
+                if (listed.Count == 0) into.Add(L("등록 버전 없음", "ag-muted"));
+                foreach (var v in listed) into.Add(KV((string)v["version"], $"보상 {Fmt(v["reward"])}"));
+            }
         }
 
         void NowTraining()
@@ -74,7 +150,7 @@ namespace SF2AI.UI.AgentUI
             // The card appears if the loop is in any state other than finished, or if the local
             // service is busy. Otherwise nothing is added, and _tlog stays null from the line
             // above.
-            if (!handOver && _svc.State == TrainingService.S.Idle) return;
+            if (!handOver && _svc.State == TrainingState.Idle) return;
             var card = Card("ag-card--active");
             _page.Add(card);
             var head = Row(L("지금 학습", "ag-h3"), Grow());
@@ -109,7 +185,7 @@ namespace SF2AI.UI.AgentUI
                 card.Add(Row(Btn("학습 중지 (확인창)", "ag-btn--danger", ConfirmStop)));
             }
             // This can run without handOver, so the card may show only the launcher log.
-            if (_svc.State != TrainingService.S.Idle) { card.Add(L("런처 학습 기록", "ag-h3")); card.Add(_tlog = new TrainingLogPanel(_svc)); }
+            if (_svc.State != TrainingState.Idle) { card.Add(L("런처 학습 기록", "ag-h3")); card.Add(_tlog = new TrainingLogPanel(_svc)); }
         }
 
         void TrendCard(VisualElement trend, JObject m, JArray evals)

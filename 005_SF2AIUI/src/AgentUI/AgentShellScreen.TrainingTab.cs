@@ -371,6 +371,31 @@ namespace SF2AI.UI.AgentUI
         }
 
         /// <summary>
+        /// Selects the newest trace whose field matches filter ("key=value") and opens records
+        /// sub-tab tab; the title says what was drilled into.
+        /// </summary>
+        void TraceDrill(string title, string filter, int tab)
+        {
+            int eq = filter.IndexOf('=');
+            string key = filter.Substring(0, eq), value = filter.Substring(eq + 1);
+            Run(_agent.GetAsync("traces?limit=50"), s =>
+            {
+                var hit = (SafeParse(s)["traces"] as JArray ?? new JArray()).FirstOrDefault(t => (string)t[key] == value);
+                if (hit != null) _traceSel = (string)hit["trace_id"];
+                Notice(title + (hit != null ? " · " + _traceSel : " · 맞는 기록 없음"));
+                _recSub = tab;
+                Show(5);
+            });
+        }
+
+        /// <summary>One row of the stoppage table (종류 · 무엇 · 건수); a missing cause adds nothing.</summary>
+        void AddCauseCard(VisualElement parent, JObject cause)
+        {
+            if (cause == null) return;
+            parent.Add(Tr(false, ((string)cause["kind"], ColName * 0.26f), ((string)cause["what"], 0), ($"{cause["count"]}", ColName * 0.14f)));
+        }
+
+        /// <summary>
         /// Span kinds not listed here fall back to the last colour.
         /// </summary>
         static UnityEngine.Color SpanColor(string kind)

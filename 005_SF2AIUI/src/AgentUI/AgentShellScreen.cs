@@ -56,10 +56,6 @@ namespace SF2AI.UI.AgentUI
         private const float ColCur = 170f, ColNew = 190f, ColReset = 140f;
         private const float ColSkillName = 200f, ColSkill = 150f;
 
-        private static readonly string[] Tabs = new[]
-        { "시작", "학습", "승급 리포트", "학습참고표", "지식", "대결", "배틀 제어판 시도", "백테스트", "조종", "자유대결", "이상 검출", "테스트 기록" };
-        private static readonly string[] TabIcons = new[]
-        { "home","brain","code","quests","keyboard","battle","trophy","history","list","compare","keyboard","crosshair" };
         private string _selectedTree;
         private int _recSub;
         private string _traceSel;
@@ -234,6 +230,57 @@ namespace SF2AI.UI.AgentUI
             _statusPill.RegisterCallback<ClickEvent>(_ => OpenActive());
             head.Add(_statusPill);
             return head;
+        }
+
+        /// <summary>왼쪽 대화 칸: 말풍선 목록, 입력칸(Enter 보내기 · Shift+Enter 줄바꿈), 보내기 버튼.</summary>
+        private VisualElement BuildChat()
+        {
+            var col = Div("ag-chat");
+            if (!AgentClient.Installed)
+            {
+                // 에이전트 venv가 없으면 요청을 받을 서버가 없다 — 설치와 설정·로그 탭으로 가는 길
+                var setup = Card("ag-card--warn");
+                setup.Add(L("에이전트 venv가 없습니다. 설치해야 요청을 보낼 수 있습니다.", "ag-warn"));
+                var install = new ChatSetupViewState1
+                {
+                    py = System.IO.Path.Combine(ProjectPaths.Root, "tools", "venv", "Scripts", "python.exe"),
+                    script = System.IO.Path.Combine(ProjectPaths.Root, "Agent", "setup_agent_venv.py"), _source = this
+                };
+                var row = Row(Btn("에이전트 venv 설치", "ag-btn--primary", () =>
+                {
+                    Notice("에이전트 venv 설치 시작");
+                    System.Threading.Tasks.Task.Run(install.RunInstall).ContinueWith(install.OnInstallFinished);
+                }));
+                foreach (int k in new[] { 6, 7 }) row.Add(Btn(Tabs[k], null, new ChatSetupViewState { k = k, _source = this }.ShowTab));
+                setup.Add(row);
+                col.Add(setup);
+            }
+            var chat = new ChatViewState { sc = _chatScroll, _source = this };
+            _chatScroll.mode = ScrollViewMode.Vertical;
+            _chatScroll.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
+            _chatScroll.style.flexGrow = 1f;
+            _chatScroll.Add(_chat);
+            _chat.RegisterCallback<GeometryChangedEvent>(chat.OnGeometryChanged);
+            col.Add(_chatScroll);
+            chat.inRow = Div("ag-chat-input");
+            _chatInput.multiline = true;
+            _chatInput.style.flexGrow = 1f;
+            chat.hint = L("에이전트에게 할 일을 적으세요 · Enter 보내기 · Shift+Enter 줄바꿈", "ag-faint");
+            chat.hint.pickingMode = PickingMode.Ignore;
+            chat.hint.style.position = Position.Absolute;
+            _chatInput.Add(chat.hint);
+            _chatInput.RegisterCallback<FocusInEvent>(chat.OnFocusIn);
+            _chatInput.RegisterCallback<FocusOutEvent>(chat.OnFocusOut);
+            _chatInput.RegisterValueChangedCallback(chat.OnValueChanged);
+            // 글자칸이 Enter를 줄바꿈으로 먹기 전에 받는다
+            _chatInput.RegisterCallback<KeyDownEvent>(chat.OnKeyDown, TrickleDown.TrickleDown);
+            chat.inRow.RegisterCallback<FocusInEvent>(chat.OnRowFocusIn);
+            chat.inRow.RegisterCallback<FocusOutEvent>(chat.OnRowFocusOut);
+            chat.inRow.Add(_chatInput);
+            chat.inRow.Add(Btn("보내기", "ag-btn--primary", chat.Send));
+            col.Add(chat.inRow);
+            chat.UpdateHint();
+            return col;
         }
     }
 }
