@@ -17,8 +17,11 @@ namespace SF2AI.Tests
     [Collection("project root")]
     public class AgentShellTests
     {
-        /// <summary>Pushes a shell on a router under root and ticks it until until holds (or 30 s pass).</summary>
-        static AgentShellScreen RunShell(string root, Func<AgentShellScreen, bool> until)
+        /// <summary>
+        /// Pushes a shell on a router with the project root at root, hands it to use with a pump that
+        /// ticks it until a condition holds (or 30 s pass), then stops the agent server and restores the root.
+        /// </summary>
+        static void WithShell(string root, Action<AgentShellScreen, Action<Func<bool>>> use)
         {
             string before = ProjectPaths.Root;
             ProjectPaths.OverrideRoot(root);
@@ -26,9 +29,11 @@ namespace SF2AI.Tests
             {
                 var shell = new AgentShellScreen(() => { });
                 new ScreenRouter(new VisualElement()).Push(shell);
-                var clock = Stopwatch.StartNew();
-                while (!until(shell) && clock.Elapsed < TimeSpan.FromSeconds(30)) { shell.Tick(); Thread.Sleep(20); }
-                return shell;
+                use(shell, until =>
+                {
+                    var clock = Stopwatch.StartNew();
+                    while (!until() && clock.Elapsed < TimeSpan.FromSeconds(30)) { shell.Tick(); Thread.Sleep(20); }
+                });
             }
             finally
             {
@@ -40,8 +45,17 @@ namespace SF2AI.Tests
             }
         }
 
-        static string[] Texts(VisualElement e, string className = null) =>
-            e.Query<Label>(className: className).ToList().Select(l => l.text).ToArray();
+        /// <summary>A new project root with the agent server stand-in laid out (stubs/layout_agent.sh).</summary>
+        static string AgentRoot()
+        {
+            string repo = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "stubs", "layout_agent.sh"))) repo = Path.GetDirectoryName(repo);
+            string root = Directory.CreateTempSubdirectory("sf2shell_").FullName;
+            Process.Start("sh", new[] { Path.Combine(repo, "stubs", "layout_agent.sh"), root }).WaitForExit();
+            return root;
+        }
+
+        static string[] Texts(VisualElement e) => e.Query<Label>().ToList().Select(l => l.text).ToArray();
 
         static string[] TextsUnder(VisualElement e, string className) =>
             e.Query<VisualElement>(className: className).ToList().SelectMany(x => Texts(x)).ToArray();
@@ -52,11 +66,14 @@ namespace SF2AI.Tests
             string root = Directory.CreateTempSubdirectory("sf2shell_").FullName;
             try
             {
-                var shell = RunShell(root, s => Texts(s.Root).Contains("연결 끊김"));
-                Assert.Contains("연결 끊김", Texts(shell.Root));
-                Assert.Contains("연결 끊김 — 다시 띄우는 중", Texts(shell.Root));
-                Assert.DoesNotContain("에이전트 연결됨", Texts(shell.Root));
-                Assert.False(AgentClient.Instance.Alive);
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("연결 끊김"));
+                    Assert.Contains("연결 끊김", Texts(shell.Root));
+                    Assert.Contains("연결 끊김 — 다시 띄우는 중", Texts(shell.Root));
+                    Assert.DoesNotContain("에이전트 연결됨", Texts(shell.Root));
+                    Assert.False(AgentClient.Instance.Alive);
+                });
             }
             finally { Directory.Delete(root, true); }
         }
@@ -64,12 +81,9 @@ namespace SF2AI.Tests
         [Fact]
         public void PolledStatusAndAsksBecomeTaskRowsAndChatBubbles()
         {
-            string repo = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(repo, "stubs", "layout_agent.sh"))) repo = Path.GetDirectoryName(repo);
-            string root = Directory.CreateTempSubdirectory("sf2shell_").FullName;
+            string root = AgentRoot();
             try
             {
-                Process.Start("sh", new[] { Path.Combine(repo, "stubs", "layout_agent.sh"), root }).WaitForExit();
                 // The server resumes the requests it had in progress from its checkpoint.
                 var asks = new JArray(
                     new JObject { ["thread"] = "t1", ["request"] = "류 저장본 찾아 줘", ["state"] = "진행 중", ["step"] = "도구 · 저장본 목록", ["steps"] = 2, ["step_at"] = "12:00:01" },
@@ -78,17 +92,45 @@ namespace SF2AI.Tests
                 Directory.CreateDirectory(checkpoints);
                 File.WriteAllText(Path.Combine(checkpoints, "asks.json"), asks.ToString());
 
-                var shell = RunShell(root, s => TextsUnder(s.Root, "ag-task").Length > 0 && Texts(s.Root).Contains("에이전트 연결됨"));
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => TextsUnder(shell.Root, "ag-task").Length > 0 && Texts(shell.Root).Contains("에이전트 연결됨"));
+                    var tasks = TextsUnder(shell.Root, "ag-task");
+                    Assert.Contains("도구 · 저장본 목록", tasks);      // running: its step, then the request
+                    Assert.Contains("류 저장본 찾아 줘", tasks);
+                    Assert.Contains("진행 중", tasks);
+                    Assert.Contains("대기 중", tasks);                 // waiting for a step: queued
+                    Assert.Contains("켄 이상 검사", tasks);
+                    Assert.Contains("류 저장본 찾아 줘", TextsUnder(shell.Root, "ag-bubble--me"));
+                    Assert.Contains("에이전트 연결됨", Texts(shell.Root));
+                    Assert.Contains("작업 1개", Texts(shell.Root));   // the status pill counts the running request only
+                });
+            }
+            finally { Directory.Delete(root, true); }
+        }
 
-                var tasks = TextsUnder(shell.Root, "ag-task");
-                Assert.Contains("도구 · 저장본 목록", tasks);      // running: its step, then the request
-                Assert.Contains("류 저장본 찾아 줘", tasks);
-                Assert.Contains("진행 중", tasks);
-                Assert.Contains("대기 중", tasks);                 // waiting for a step: queued
-                Assert.Contains("켄 이상 검사", tasks);
-                Assert.Contains("류 저장본 찾아 줘", TextsUnder(shell.Root, "ag-bubble--me"));
-                Assert.Contains("에이전트 연결됨", Texts(shell.Root));
-                Assert.Contains("작업 1개", Texts(shell.Root));   // the status pill counts the running request only
+        [Fact]
+        public void EnterInTheChatInputSendsTheRequestAndShiftEnterDoesNot()
+        {
+            string root = AgentRoot();
+            try
+            {
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    var input = shell.Root.Q<VisualElement>(className: "ag-chat-input").Q<TextField>();
+                    input.value = "류 학습 시작해 줘";
+                    input.SendEvent(KeyDownEvent.GetPooled('\n', UnityEngine.KeyCode.Return, UnityEngine.EventModifiers.Shift));
+                    Assert.Equal("류 학습 시작해 줘", input.value);
+                    Assert.DoesNotContain("류 학습 시작해 줘", TextsUnder(shell.Root, "ag-bubble--me"));
+
+                    input.SendEvent(KeyDownEvent.GetPooled('\n', UnityEngine.KeyCode.Return, UnityEngine.EventModifiers.None));
+                    Assert.Equal("", input.value);
+                    // The stand-in server has no language model, so the request comes back as one it cannot do.
+                    pump(() => TextsUnder(shell.Root, "ag-bubble--cannot").Contains("할 수 없는 일"));
+                    Assert.Contains("류 학습 시작해 줘", TextsUnder(shell.Root, "ag-bubble--me"));
+                    Assert.Contains("할 수 없는 일", TextsUnder(shell.Root, "ag-bubble--cannot"));
+                });
             }
             finally { Directory.Delete(root, true); }
         }

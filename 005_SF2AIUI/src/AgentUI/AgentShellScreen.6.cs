@@ -338,7 +338,7 @@ namespace SF2AI.UI.AgentUI
                 b.style.width = width;
                 return b;
             }
-            VisualElement bump = Row(hours, TimeBtn(1, width: -90f, label: "30분 늘리기"),
+            VisualElement bump = Row(hours, TimeBtn(1, width: 90f, label: "30분 늘리기"),
                 TimeBtn(-1, width: 90f, label: "30분 줄이기"));
             bump.style.flexWrap = Wrap.NoWrap;
             bump.style.marginBottom = 6;
