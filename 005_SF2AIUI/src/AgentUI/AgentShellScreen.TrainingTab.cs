@@ -371,8 +371,8 @@ namespace SF2AI.UI.AgentUI
         }
 
         /// <summary>
-        /// Selects the newest trace whose field matches filter ("key=value") and opens records
-        /// sub-tab tab; the title says what was drilled into.
+        /// Selects the first trace at or after filter ("key=value", e.g. started=<a run or an hour
+        /// point>) and opens records sub-tab tab; the title says what was drilled into.
         /// </summary>
         void TraceDrill(string title, string filter, int tab)
         {
@@ -380,7 +380,9 @@ namespace SF2AI.UI.AgentUI
             string key = filter.Substring(0, eq), value = filter.Substring(eq + 1);
             Run(_agent.GetAsync("traces?limit=50"), s =>
             {
-                var hit = (SafeParse(s)["traces"] as JArray ?? new JArray()).FirstOrDefault(t => (string)t[key] == value);
+                var hit = (SafeParse(s)["traces"] as JArray ?? new JArray())
+                    .Where(t => string.CompareOrdinal((string)t[key], value) >= 0)
+                    .OrderBy(t => (string)t[key], StringComparer.Ordinal).FirstOrDefault();
                 if (hit != null) _traceSel = (string)hit["trace_id"];
                 Notice(title + (hit != null ? " · " + _traceSel : " · 맞는 기록 없음"));
                 _recSub = tab;
