@@ -107,4 +107,39 @@ namespace SF2AI.Tests
             }
         }
     }
+
+    /// <summary>AI play on the stand-in libretro core (stubs/build.sh).</summary>
+    [Collection("libretro core")]
+    public class UiPlayTests
+    {
+        [Fact]
+        public void AiPlayStageMenuListsTheArcadeRouteOfTheFreshStart()
+        {
+            var doc = new GameObject("UiPlayTests").AddComponent<UIDocument>();
+            doc.panelSettings = Resources.Load<PanelSettings>("SF2AI/PanelSettings");
+            var router = new ScreenRouter(doc.rootVisualElement);
+            var cfg = MatchConfig.AiPlayDefault();
+            cfg.P1 = Controller.BT;
+            cfg.Start = StartMode.QuickMatch;
+            var demo = new DemoScreen(cfg, "AiPlay");
+            router.Push(demo);
+            try
+            {
+                var emu = demo.Emulator.Emulator;
+                string first = StateTool.CharacterName(emu.Map, emu.Read().P2.CharId);
+                UIToolkitLoop.Click(demo.Root.Q<Button>("StageSelector"));
+                var menu = doc.rootVisualElement.panel.visualTree.Q(className: GenericDropdownMenu.ussClassName);
+                var items = menu.Query<Label>().Select(l => l.text).ToList();
+                Assert.Equal(12, items.Count);
+                Assert.Equal("1단계 · " + PlaySetupScreen.CharLabel(first), items[0]);
+                Assert.Equal("12단계", items[11].Split(' ')[0]);
+                Assert.Equal(12, items.Select(t => t.Split(" · ")[1]).Distinct().Count());
+            }
+            finally
+            {
+                demo.OnExit();
+                Object.Destroy(doc.gameObject);
+            }
+        }
+    }
 }

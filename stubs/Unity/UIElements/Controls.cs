@@ -304,8 +304,10 @@ namespace UnityEngine.UIElements
 
         protected BaseBoolField(string label) : base(label, null)
         {
-            this.AddManipulator(new Clickable(() => { if (enabledInHierarchy) value = !value; }));
+            this.AddManipulator(new Clickable(() => { if (enabledInHierarchy) ToggleValue(); }));
         }
+
+        protected virtual void ToggleValue() => value = !value;
 
         public string text
         {
@@ -385,6 +387,7 @@ namespace UnityEngine.UIElements
         public new static readonly string ussClassName = "unity-radio-button";
         public RadioButton() : this(null) { }
         public RadioButton(string label) : base(label) { AddToClassList(ussClassName); }
+        protected override void ToggleValue() { if (!value) value = true; }
     }
 
     public class RadioButtonGroup : BaseField<int>

@@ -3,7 +3,7 @@
 // scheduler and generateVisualContent with a Painter2D that draws nothing. There is no layout
 // engine: an element's rect comes from its inline left/top/width/height (pixels, or percent of
 // the parent's), zero when unset. UIToolkitLoop is the stand-in's feed: the frame loop calls
-// RunScheduled each frame; Click sends a pointer click to an element.
+// Update each frame (scheduled items, repaints); Click sends a pointer click to an element.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -348,8 +348,12 @@ namespace UnityEngine.UIElements
             set => _generateVisualContent = value;
         }
 
-        /// <summary>Runs generateVisualContent (with a painter that draws nothing), as a repaint would.</summary>
-        public void MarkDirtyRepaint() => _generateVisualContent?.Invoke(new MeshGenerationContext(this));
+        internal static readonly HashSet<VisualElement> Dirty = new HashSet<VisualElement>();
+
+        /// <summary>The next panel update runs generateVisualContent (with a painter that draws nothing).</summary>
+        public void MarkDirtyRepaint() => Dirty.Add(this);
+
+        internal void Repaint() => _generateVisualContent?.Invoke(new MeshGenerationContext(this));
 
         // ---- scheduling ----
         sealed class Scheduler : IVisualElementScheduler
@@ -444,12 +448,20 @@ namespace UnityEngine.UIElements
     /// <summary>The stand-in's feed for UI Toolkit: what the panel's update and the pointer would do.</summary>
     public static class UIToolkitLoop
     {
-        /// <summary>Runs every scheduled item that is due now. The frame loop calls this once per frame.</summary>
-        public static void RunScheduled()
+        /// <summary>
+        /// The panels' update, called by the frame loop once per frame: runs every scheduled item
+        /// that is due, then repaints the elements on a panel marked dirty.
+        /// </summary>
+        public static void Update()
         {
             long now = ScheduledItem.Now;
             foreach (var item in ScheduledItem.Active.ToList())
                 if (item.isActive) item.RunIfDue(now);
+            foreach (var e in VisualElement.Dirty.Where(e => e.panel != null).ToList())
+            {
+                VisualElement.Dirty.Remove(e);
+                e.Repaint();
+            }
         }
 
         /// <summary>A left click on the element: pointer down, pointer up and click, as the panel sends them.</summary>

@@ -26,9 +26,15 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public T AddComponent<T>() where T : Component, new()
+        public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
+
+        /// <summary>Components named by [RequireComponent] are added first when missing, as Unity does.</summary>
+        public Component AddComponent(Type componentType)
         {
-            var c = new T { Owner = this };
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                if (!Components.Any(x => r.m_Type0.IsInstanceOfType(x))) AddComponent(r.m_Type0);
+            var c = (Component)Activator.CreateInstance(componentType);
+            c.Owner = this;
             c.name = name;
             Components.Add(c);
             if (c is MonoBehaviour mb) PlayerLoop.Register(mb);
