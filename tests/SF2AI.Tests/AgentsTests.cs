@@ -68,8 +68,21 @@ namespace SF2AI.Tests
                 Assert.InRange((int)choice.Button, 0, 5);
                 Assert.True(brain.IsTaskAllowed(in s, choice.Task));
             }
+
+            // One joint head of task × 6 buttons: the formal command mask decides what may be chosen.
+            var joint = MakePolicy(102, new[] { 120 });
+            using (var policy = new SentisPolicy(joint, character: "ryu"))
+            {
+                Assert.True(policy.JointTaskActions);
+                var brain = new FighterBrain(0, InputTiming.LoadDefault());
+                brain.Observe(in s);
+                var choice = policy.DecideTask(brain, in s, s.Frame);
+                Assert.True(brain.FormalCommandMask);
+                Assert.True(brain.IsChoiceAllowed(in s, choice.Task, choice.Button));
+            }
             File.Delete(buttons);
             File.Delete(tasks);
+            File.Delete(joint);
         }
 
         [Fact]
