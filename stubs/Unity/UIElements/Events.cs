@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine.UIElements events (UI Toolkit can't be had here): the event classes the
 // UI registers for, callback registration on CallbackEventHandler, and dispatch through the element
 // tree as UI Toolkit does it (trickle-down from the root, the target, bubble-up), with
-// StopPropagation, pointer capture and KeyCode. Events are sent with SendEvent; they reach elements
-// whether or not a panel holds them.
+// StopPropagation, pointer capture and KeyCode. Events are sent with SendEvent and, as in Unity,
+// reach only elements on a panel.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -245,9 +245,13 @@ namespace UnityEngine.UIElements
         public bool HasTrickleDownHandlers() => _callbacks.Any(c => c.phase == TrickleDown.TrickleDown);
         public bool HasBubbleUpHandlers() => _callbacks.Any(c => c.phase == TrickleDown.NoTrickleDown);
 
-        /// <summary>Dispatches at once: trickle-down from the root, the target, then bubble-up.</summary>
+        /// <summary>
+        /// Dispatches at once: trickle-down from the root, the target, then bubble-up. As in Unity,
+        /// an element that is on no panel gets no events.
+        /// </summary>
         public void SendEvent(EventBase e)
         {
+            if (this is VisualElement ve && ve.panel == null) return;
             e.target ??= this;
             var target = PointerCapture.Redirect(e, this);
             var path = new List<CallbackEventHandler>();

@@ -266,10 +266,9 @@ namespace UnityEngine.UIElements
             public void Remove(VisualElement child)
             {
                 if (child == null || child._parent != _owner) throw new ArgumentException("This VisualElement is not my child");
-                var was = child.panel;
+                child.PanelChanged(child.panel, null);
                 _owner._children.Remove(child);
                 child._parent = null;
-                child.PanelChanged(was, null);
             }
             public void RemoveAt(int index) => Remove(_owner._children[index]);
             public void Clear() { foreach (var c in _owner._children.ToList()) Remove(c); }
