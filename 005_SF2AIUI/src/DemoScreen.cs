@@ -681,7 +681,7 @@ public sealed partial class DemoScreen : Screen {
             emu.Core.VideoFrame = null;
             emu.Core.AudioBatch = null;
             LoadMatchState(_matchState);
-            // The search stops after 180000 frames, on a dead or boot phase, or once the stage
+            // The search stops after 180000 frames, on an unknown phase, or once the stage
             // passes the target. Start is pressed every 5th frame to get through menus. The
             // coroutine yields every 24 frames so the screen keeps drawing.
             for (int cycle = 0; cycle < 180000; cycle++) {
