@@ -233,6 +233,7 @@ namespace UnityEngine
                 }
                 Resume(b, endOfFrame: false);
             }
+            UIElements.UIToolkitLoop.Update();
             EachFrame?.Invoke();
             foreach (var b in Behaviours.ToList()) Resume(b, endOfFrame: true);
         }
