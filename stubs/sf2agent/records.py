@@ -142,6 +142,7 @@ class Project:
         ev = entry.get("Eval") or {}
         played = ev.get("MatchesPlayed") or 0
         return {"version": entry.get("Id"), "step": entry.get("Step"), "at": ev.get("EvaluatedAt"),
+                "matches": played, "wins": ev.get("MatchesWon") or 0,
                 "win_rate": (ev.get("MatchesWon") or 0) / played if played else None,
                 "best_stage": None, "avg_stage": ev.get("AvgStage"), "dealt": ev.get("DamageDealtPerMin"),
                 "taken": ev.get("DamageTakenPerMin"), "ending_rate": ev.get("EndingRate"),
@@ -282,7 +283,12 @@ class Project:
         step, reward, _ = self.learn_log(run)
         matches = read_csv(os.path.join(self.results_dir, run, "matches.csv"))
         heat = self.heatmap(run)
+        # Basic practice: the lessons the environment marks passed in the run's progress file.
+        lessons = (read_json(os.path.join(self.run_dir(run), "basic_progress.json"), {}) or {}).get("Lessons") or []
+        lessons = [l for l in lessons if isinstance(l, dict) and not l.get("Skipped")]
         return {"character": character, "mode": mode, "run": run, "start": preset.get("InitModel") or "처음부터",
+                "passed": sum(bool(l.get("Passed")) for l in lessons), "total": len(lessons), "hours": len(evals),
+                "not_passed": [l.get("Profile") for l in lessons if not l.get("Passed")],
                 "step": step, "mean_reward": reward,
                 "matches": len(matches), "wins": sum(r.get("result") == "win" for r in matches),
                 "best_stage": max((int(k) for k in heat["reach"]), default=None),
