@@ -8,6 +8,7 @@ using SF2AI.Agents.AgentBridge;
 using SF2AI.Core;
 using SF2AI.UI;
 using SF2AI.UI.AgentUI;
+using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 
@@ -25,10 +26,12 @@ namespace SF2AI.Tests
         {
             string before = ProjectPaths.Root;
             ProjectPaths.OverrideRoot(root);
+            var doc = new GameObject("AgentShellTests").AddComponent<UIDocument>();
+            doc.panelSettings = Resources.Load<PanelSettings>("SF2AI/PanelSettings");
             try
             {
                 var shell = new AgentShellScreen(() => { });
-                new ScreenRouter(new VisualElement()).Push(shell);
+                new ScreenRouter(doc.rootVisualElement).Push(shell);
                 use(shell, until =>
                 {
                     var clock = Stopwatch.StartNew();
@@ -41,6 +44,7 @@ namespace SF2AI.Tests
                 if (agent.Alive) agent.ShutdownAndWait(30);
                 for (int i = 0; i < 50 && agent.Alive; i++) Thread.Sleep(100);
                 agent.Dispose();
+                UnityEngine.Object.Destroy(doc.gameObject);
                 ProjectPaths.OverrideRoot(before);
             }
         }
@@ -120,11 +124,11 @@ namespace SF2AI.Tests
                     pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
                     var input = shell.Root.Q<VisualElement>(className: "ag-chat-input").Q<TextField>();
                     input.value = "류 학습 시작해 줘";
-                    input.SendEvent(KeyDownEvent.GetPooled('\n', UnityEngine.KeyCode.Return, UnityEngine.EventModifiers.Shift));
+                    input.SendEvent(KeyDownEvent.GetPooled('\n', KeyCode.Return, EventModifiers.Shift));
                     Assert.Equal("류 학습 시작해 줘", input.value);
                     Assert.DoesNotContain("류 학습 시작해 줘", TextsUnder(shell.Root, "ag-bubble--me"));
 
-                    input.SendEvent(KeyDownEvent.GetPooled('\n', UnityEngine.KeyCode.Return, UnityEngine.EventModifiers.None));
+                    input.SendEvent(KeyDownEvent.GetPooled('\n', KeyCode.Return, EventModifiers.None));
                     Assert.Equal("", input.value);
                     // The stand-in server has no language model, so the request comes back as one it cannot do.
                     pump(() => TextsUnder(shell.Root, "ag-bubble--cannot").Contains("할 수 없는 일"));
