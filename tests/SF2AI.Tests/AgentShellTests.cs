@@ -6,6 +6,7 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using SF2AI.Agents.AgentBridge;
 using SF2AI.Core;
+using SF2AI.Core.Training;
 using SF2AI.UI;
 using SF2AI.UI.AgentUI;
 using UnityEngine;
@@ -108,6 +109,41 @@ namespace SF2AI.Tests
                     Assert.Contains("류 저장본 찾아 줘", TextsUnder(shell.Root, "ag-bubble--me"));
                     Assert.Contains("에이전트 연결됨", Texts(shell.Root));
                     Assert.Contains("작업 1개", Texts(shell.Root));   // the status pill counts the running request only
+                });
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void TrainingStatusShowsTheRunSummaryAndItsHeatmap()
+        {
+            string root = AgentRoot();
+            try
+            {
+                // A run with one evaluated checkpoint in the registry and three recorded matches.
+                const string run = "ryu_20261214_01";
+                Directory.CreateDirectory(Path.Combine(root, "Training", "runs", run));
+                string results = Path.Combine(root, "Training", "results", run);
+                Directory.CreateDirectory(results);
+                File.WriteAllText(Path.Combine(results, "matches.csv"), "stage,opponent,result\n1,ken,win\n1,ken,lose\n2,chunli,win\n");
+                File.WriteAllBytes(Path.Combine(results, "SF2-20000.onnx"), new byte[16]);
+                var registry = new ModelRegistry(root);
+                var entry = registry.Register(run, "ryu", Path.Combine(results, "SF2-20000.onnx"), convert: false);
+                registry.SetEval(entry, new ModelEval { MatchesPlayed = 4, MatchesWon = 3, AvgStage = 2f, EvaluatedAt = "2026-12-14 01:00" });
+
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("학습")));
+                    pump(() => Texts(shell.Root).Contains("매시 평가 1회"));
+                    Assert.Contains($"{0.75:P0}", Texts(shell.Root));    // the last evaluation's win rate
+                    Assert.Contains("매시 평가 1회", Texts(shell.Root));
+
+                    UIToolkitLoop.Click(shell.Root.Query<Button>().ToList().First(b => b.text == "기술 · 히트맵"));
+                    pump(() => !Texts(shell.Root).Contains("불러오는 중…"));
+                    Assert.Contains("켄", Texts(shell.Root));            // a row per opponent: the matches were read
+                    Assert.DoesNotContain("데이터 없음", Texts(shell.Root));
+                    Assert.DoesNotContain("불러오는 중…", Texts(shell.Root));
                 });
             }
             finally { Directory.Delete(root, true); }
