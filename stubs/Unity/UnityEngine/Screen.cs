@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Screen (the Unity engine can't be had here; there is no window): the
+// Stand-in for UnityEngine.Screen, QualitySettings and ScreenCapture (the Unity engine can't be had here; there is no window): the
 // window size and mode the player would have, starting from Unity's "-screen-width" and
 // "-screen-height" options (1920x1080 without them) and changed by SetResolution and fullScreenMode.
 namespace UnityEngine
@@ -35,6 +35,27 @@ namespace UnityEngine
             Screen.width = width;
             Screen.height = height;
             fullScreenMode = fullscreenMode;
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+    }
+
+    /// <summary>Nothing is drawn, so a screenshot is a blank PNG of the screen's size.</summary>
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename)
+        {
+            var tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+            tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
+            var dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filename));
+            System.IO.Directory.CreateDirectory(dir);
+            System.IO.File.WriteAllBytes(filename, tex.EncodeToPNG());
         }
     }
 }
