@@ -13,7 +13,7 @@ import threading
 import time
 from datetime import datetime, timedelta
 
-from .records import CHARACTERS, write_json
+from .records import CHARACTERS, read_json
 from .store import iso_local
 
 ENDED = "끝남"
@@ -229,10 +229,22 @@ class Trainer:
             self.store.log("정보", "학습", "학습 끝: %s (%s)" % (loop["run"], reason))
         self._save()
 
+    def _after_end(self):
+        """The launcher started for an ended run stays while it registers and evaluates the run's
+        result (Training/runs/postrun.json names the run); then it is ended."""
+        ended = parse_local(self.loop.get("ended_at"))
+        post = read_json(os.path.join(self.project.runs_dir, "postrun.json"))
+        if (ended and (datetime.now() - ended).total_seconds() >= 30 and self._launcher_alive()
+                and not (isinstance(post, dict) and post.get("RunId") == self.loop["run"])):
+            self._end_launcher()
+
     def tick(self):
         self.beat = time.time()
         with self.lock:
+            if self.loop is None:
+                return
             if not self.running():
+                self._after_end()
                 return
             loop = self.loop
             tpid = self._trainer_pid()
