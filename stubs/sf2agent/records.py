@@ -256,9 +256,11 @@ class Project:
         return [{"id": k, "from": a.get(k), "to": b.get(k)} for k in sorted(b)
                 if k.split(".")[0] not in self.IDENTITY and a.get(k) != b.get(k)]
 
-    def previous(self, character, mode, run):
+    def previous(self, character, mode, run=None):
+        """The run before this one (or the latest run) that the program actually started."""
         runs = self.runs(character, mode)
-        return runs[runs.index(run) - 1] if run in runs and runs.index(run) > 0 else None
+        before = runs[:runs.index(run)] if run in runs else [] if run else runs
+        return next((r for r in reversed(before) if self.run_preset(r)), None)
 
     def heatmap(self, run):
         cells, reach = {}, {}

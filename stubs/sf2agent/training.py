@@ -119,11 +119,9 @@ class Trainer:
                 preset["Envs"] = body["slots"]
             if mode == "ladder" and isinstance(body.get("lesson_envs"), int):
                 preset["LadderLessonEnvs"] = body["lesson_envs"]
-            if isinstance(body.get("max_steps"), int):
-                preset["MaxSteps"] = body["max_steps"]
             preset.update(Characters=[character], RunId="", Resume=False, TrainHours=0)
             name = self.project.save_preset(character, mode, preset)
-            prev = (self.project.runs(character, mode) or [None])[-1]
+            prev = self.project.previous(character, mode)
             run = self.project.next_run_id(character, mode)
             run_dir = self.project.run_dir(run)
             os.makedirs(run_dir, exist_ok=True)
@@ -183,6 +181,7 @@ class Trainer:
 
     def _write_stop(self, why):
         path = os.path.join(self.project.run_dir(self.loop["run"]), "stop")
+        self.loop.setdefault("stop_why", why)
         if not os.path.exists(path):
             with open(path, "w", encoding="utf-8") as f:
                 f.write(datetime.now().isoformat())
@@ -221,9 +220,8 @@ class Trainer:
             self.store.event("train_failed", character=loop["character"], run=loop["run"], error=error)
             self.store.log("오류", "학습", "학습 실패: %s: %s" % (loop["run"], error))
         else:
-            reason = ("중지 요청" if loop.get("stop_requested")
-                      else "학습 시간 종료" if datetime.now() >= parse_local(loop["end_at"]) - timedelta(minutes=1)
-                      else "학습 끝")
+            reason = loop.get("stop_why") or (
+                "학습 시간 종료" if datetime.now() >= parse_local(loop["end_at"]) - timedelta(minutes=1) else "학습 끝")
             loop["end_reason"] = reason
             self.store.event("train_finished", character=loop["character"], run=loop["run"], reason=reason)
             self.store.log("정보", "학습", "학습 끝: %s (%s)" % (loop["run"], reason))
