@@ -43,5 +43,20 @@ namespace SF2AI.Tests
             Assert.Contains("[SF2AI] mode=launcher", log);
             Assert.Contains("[SF2AI] screen: MainMenu", log);
         }
+
+        [Fact]
+        public void RecordAndScreenshotWriteTheirFiles()
+        {
+            var dir = Directory.CreateTempSubdirectory("sf2ai-capture").FullName;
+            var mp4 = Path.Combine(dir, "out.mp4");
+            var (code, log) = SF2AIProgram.Run(90, "-batchmode", "-record", mp4, "-record-seconds", "1", "-record-fps", "10",
+                "-screenshot", Path.Combine(dir, "shot.png"), "-screenshot-at", "1", "-quit-after", "3");
+            Assert.Equal(0, code);
+            Assert.Contains("record done", log);
+            Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Path.Combine(dir, "shot.png"))[..4]);
+            var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -count_frames -select_streams v:0 -show_entries stream=nb_read_frames -of csv=p=0 {mp4}") { RedirectStandardOutput = true });
+            probe.WaitForExit();
+            Assert.True(int.Parse(probe.StandardOutput.ReadToEnd().Trim()) >= 5);
+        }
     }
 }
