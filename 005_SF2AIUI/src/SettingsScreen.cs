@@ -58,7 +58,7 @@ namespace SF2AI.UI
             var tabs = new VisualElement();
             tabs.AddToClassList("tab-row");
             Root.Add(tabs);
-            Menu = new MenuList(wrap: true);
+            Menu = new MenuList(horizontal: true, wrap: true);
             for (int i = 0; i < Tabs.Length; i++)
             {
                 // The switch picks each action while the menu is built, so no closure captures i;

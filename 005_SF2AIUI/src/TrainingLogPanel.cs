@@ -373,7 +373,7 @@ namespace SF2AI.UI
                 int completedCount = 0;
                 System.DateTime firstMatchTime = System.DateTime.MinValue, lastOverviewSample = System.DateTime.MinValue;
                 // Columns used: 0 time, 2 total frames, 7 opponent, 8 result, 9/10 own/enemy
-                // rounds, 12/13 dealt/taken, 30 score, and 37 timeout rounds if present. The split
+                // rounds, 12/13 dealt/taken, 30 score, and 46 timeout rounds if present. The split
                 // ignores quoting, so a comma inside a field shifts every later column.
                 foreach (var raw in ReadShared(System.IO.Path.Combine(SF2AI.Core.ProjectPaths.Training, "results", runId, "matches.csv")))
                 {
@@ -391,9 +391,9 @@ namespace SF2AI.UI
                     // Rounds are added for every parsed row, including results that are not
                     // counted as matches below.
                     r.Rounds += own + enemy;
-                    var timeoutRounds = f.Length > 37
-                        && int.TryParse(f[37], out var tr) ? tr : 0;
-                    // Example: own 2 with 1 timeout round adds 1 win. A row without column 37
+                    var timeoutRounds = f.Length > 46
+                        && int.TryParse(f[46], out var tr) ? tr : 0;
+                    // Example: own 2 with 1 timeout round adds 1 win. A row without column 46
                     // counts 0 timeout rounds.
                     r.RoundWins += System.Math.Max(0, own - timeoutRounds);
                     // Only these three results count as matches. timeout_win adds to Matches but

@@ -1238,9 +1238,9 @@ namespace SF2AI.Core.Training
                     {
                         _oppRoundsFromMatches.TryGetValue(f[7], out var old);
                         // Rounds are own plus opponent rounds. Wins subtract the padded count from
-                        // field 37, floored at 0. For example, a 2:1 score with 1 padded adds 3
+                        // field 46 (timeout_wins), floored at 0. For example, a 2:1 score with 1 padded adds 3
                         // rounds and 1 win.
-                        int padded = f.Length > 37 && int.TryParse(f[37], out int pad) ? pad : 0;
+                        int padded = f.Length > 46 && int.TryParse(f[46], out int pad) ? pad : 0;
                         _oppRoundsFromMatches[f[7]] = (old.Rounds + own + opp2, old.Wins + Math.Max(0, own - padded));
                     }
                     // A stage counts as cleared only in continuous arcade mode, on a win, for

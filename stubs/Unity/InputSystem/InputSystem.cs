@@ -184,8 +184,10 @@ namespace UnityEngine.InputSystem
         internal static void Touch() { }
 
         // When standard input is a terminal, typed keys press the keyboard's keys: one key a frame,
-        // released on the next frame.
-        static readonly System.Collections.Concurrent.ConcurrentQueue<string> Typed = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        // released on the next frame, and the next key pressed in the frame after that (so a key
+        // typed twice is seen as two presses). As in the player, a typed character also goes into
+        // the text field that has the focus (Backspace takes the last one off).
+        static readonly System.Collections.Concurrent.ConcurrentQueue<(string key, char ch)> Typed = new System.Collections.Concurrent.ConcurrentQueue<(string, char)>();
         static KeyControl _typedDown;
         static bool _reading;
 
@@ -197,9 +199,14 @@ namespace UnityEngine.InputSystem
                 _reading = true;
                 new System.Threading.Thread(ReadTerminal) { IsBackground = true, Name = "terminal keyboard" }.Start();
             }
-            _typedDown?.Release();
-            _typedDown = null;
-            if (Typed.TryDequeue(out var key) && Keyboard.current[key] is KeyControl k) { k.Press(); _typedDown = k; }
+            if (_typedDown != null) { _typedDown.Release(); _typedDown = null; return; }
+            if (!Typed.TryDequeue(out var typed)) return;
+            if (UIElements.Panel.All.Select(p => p.focusController.focusedElement).OfType<UIElements.TextField>().FirstOrDefault() is UIElements.TextField field)
+            {
+                if (typed.key == "backspace") { if (field.value.Length > 0) field.value = field.value.Substring(0, field.value.Length - 1); }
+                else if (!char.IsControl(typed.ch)) field.value += typed.ch;
+            }
+            if (typed.key != null && Keyboard.current[typed.key] is KeyControl k) { k.Press(); _typedDown = k; }
         }
 
         static void ReadTerminal()
@@ -220,7 +227,7 @@ namespace UnityEngine.InputSystem
                         >= ConsoleKey.D0 and <= ConsoleKey.D9 => ((char)('0' + (k.Key - ConsoleKey.D0))).ToString(),
                         _ => null,
                     };
-                    if (name != null) Typed.Enqueue(name);
+                    if (name != null || !char.IsControl(k.KeyChar)) Typed.Enqueue((name, k.KeyChar));
                 }
             }
             catch (InvalidOperationException) { }

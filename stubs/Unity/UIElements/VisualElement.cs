@@ -29,7 +29,9 @@ namespace UnityEngine.UIElements
             visualTree = new VisualElement { name = "PanelRoot" };
             visualTree.OwnPanel = this;
             focusController = new FocusController(this);
+            All.Add(this);
         }
+        internal static readonly List<Panel> All = new List<Panel>();
         public VisualElement visualTree { get; }
         public FocusController focusController { get; }
         public ContextType contextType => ContextType.Player;
@@ -461,6 +463,33 @@ namespace UnityEngine.UIElements
                 VisualElement.Dirty.Remove(e);
                 e.Repaint();
             }
+            if (TextViewFile != null && ++_textViewFrames % 15 == 0) WriteTextView();
+        }
+
+        // Nothing is drawn; in place of the picture, with UNITY_PANEL_TEXT=<file> the shown texts of
+        // every panel (elements not display:none, one line each, indented by depth, with their
+        // classes) are written to that file whenever they change.
+        static readonly string TextViewFile = Environment.GetEnvironmentVariable("UNITY_PANEL_TEXT");
+        static int _textViewFrames;
+        static string _textView;
+
+        static void WriteTextView()
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (var p in Panel.All) TextView(p.visualTree, 0, sb);
+            string text = sb.ToString();
+            if (text == _textView) return;
+            _textView = text;
+            System.IO.File.WriteAllText(TextViewFile, text);
+        }
+
+        static void TextView(VisualElement e, int depth, System.Text.StringBuilder sb)
+        {
+            if (e.resolvedStyle.display == DisplayStyle.None) return;
+            string text = e is TextElement t ? t.text : null;
+            if (!string.IsNullOrEmpty(text))
+                sb.Append(' ', depth).Append(text.Replace("\n", " / ")).Append("  [").Append(string.Join(" ", e.GetClasses())).Append("]\n");
+            foreach (var c in e.hierarchy.Children()) TextView(c, depth + 1, sb);
         }
 
         /// <summary>A left click on the element: pointer down, pointer up and click, as the panel sends them.</summary>

@@ -249,7 +249,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Runs frames until Application.Quit, paced by Application.targetFrameRate (60 when unset,
-        /// unpaced in batch mode), then sends OnApplicationQuit and destroys every object.
+        /// unpaced in batch mode), then sends OnApplicationQuit, writes PlayerPrefs and destroys every object.
         /// Returns the exit code given to Quit.
         /// </summary>
         public static int Run()
@@ -266,6 +266,7 @@ namespace UnityEngine
                 }
             }
             foreach (var b in Behaviours.ToList()) b.Send("OnApplicationQuit");
+            PlayerPrefs.SaveIfUsed();
             foreach (var b in Behaviours.ToList()) Destroy(b.gameObject);
             return Application.QuitCode.Value;
         }
