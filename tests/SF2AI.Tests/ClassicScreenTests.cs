@@ -173,6 +173,32 @@ namespace SF2AI.Tests
         }
 
         [Fact]
+        public void TheStageMenuJumpsToALaterStageAndKeepsItsStart()
+        {
+            WithRouter(router =>
+            {
+                var cfg = MatchConfig.AiPlayDefault();
+                cfg.P1 = Controller.BT;
+                cfg.Start = StartMode.QuickMatch;
+                var demo = new DemoScreen(cfg, "AiPlay");
+                router.Push(demo);
+                var selector = demo.Root.Q<Button>("StageSelector");
+                UIToolkitLoop.Click(selector);
+                var items = demo.Root.panel.visualTree.Query<VisualElement>(className: GenericDropdownMenu.itemUssClassName).ToList();
+                string text = items[2].Q<Label>().text;
+                UIToolkitLoop.Click(items[2]);
+                demo.Tick();                            // the jump starts: the selector waits
+                for (int i = 0; i < 20000 && !selector.enabledSelf; i++) demo.Tick();
+
+                Assert.Equal(text + " ▼", selector.text);
+                var state = demo.Emulator.Emulator.Read();
+                Assert.Equal(3, state.Stage + 1);
+                string saved = Directory.GetFiles(Path.Combine(ProjectPaths.States, "ryu", "demo"), "03_*").Single();
+                File.Delete(saved);
+            });
+        }
+
+        [Fact]
         public void TheTestSignalIsReportedToTheAnomalyLog()
         {
             WithRouter(router =>
