@@ -96,6 +96,10 @@ namespace SF2AI.Tests
         }
     }
 
+    // The core and the keyboard are one per process: tests on them run alone.
+    [CollectionDefinition("libretro core", DisableParallelization = true)]
+    public class LibretroCoreCollection { }
+
     /// <summary>Matches on the stand-in libretro core (stubs/build.sh).</summary>
     [Collection("libretro core")]
     public class ClassicMatchTests
