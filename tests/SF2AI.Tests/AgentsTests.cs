@@ -18,13 +18,14 @@ namespace SF2AI.Tests
     public class AgentsTests
     {
         /// <summary>A small ONNX policy with the exported model's inputs and outputs, made by make_policy_onnx.py.</summary>
-        static string MakePolicy(int observations, int[] branches, [CallerFilePath] string here = null)
+        internal static string MakePolicy(int observations, int[] branches, int seed = 7, [CallerFilePath] string here = null)
         {
             var path = Path.Combine(Path.GetTempPath(), $"sf2ai_policy_{observations}_{Guid.NewGuid():N}.sentis");
             var psi = new ProcessStartInfo("/usr/bin/python3")
             {
                 RedirectStandardError = true,
                 ArgumentList = { Path.Combine(Path.GetDirectoryName(here), "make_policy_onnx.py"), path, observations.ToString() },
+                Environment = { ["POLICY_SEED"] = seed.ToString() },
             };
             foreach (var b in branches) psi.ArgumentList.Add(b.ToString());
             using var p = Process.Start(psi);

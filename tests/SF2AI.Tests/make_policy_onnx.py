@@ -3,7 +3,8 @@ obs_0 [batch, N] and action_masks [batch, sum of branches] in; deterministic_dis
 arg-max of each branch) and discrete_actions (one draw from each branch) out, as int64 [batch, branches].
 Masked actions (mask 0) get a logit of -1e9. The weights are fixed random numbers.
 
-usage: make_policy_onnx.py OUT.onnx N BRANCH [BRANCH ...]"""
+usage: [POLICY_SEED=7] make_policy_onnx.py OUT.onnx N BRANCH [BRANCH ...] (the seed of the weights)"""
+import os
 import sys
 
 import numpy as np
@@ -12,7 +13,7 @@ from onnx import TensorProto, helper, numpy_helper
 
 out, n, branches = sys.argv[1], int(sys.argv[2]), [int(b) for b in sys.argv[3:]]
 m = sum(branches)
-w = np.random.default_rng(7).normal(size=(n, m)).astype(np.float32)
+w = np.random.default_rng(int(os.environ.get("POLICY_SEED", "7"))).normal(size=(n, m)).astype(np.float32)
 
 nodes = [
     helper.make_node("MatMul", ["obs_0", "w"], ["raw"]),
