@@ -25,6 +25,7 @@ import signal
 import subprocess
 import sys
 import time
+import traceback
 
 import onnx
 from onnx import TensorProto, helper
@@ -282,6 +283,15 @@ def end_environment(proc, log):
 def main(argv):
     opts, env_args = parse_args(argv)
     log = Log(opts["log-file"])
+    try:
+        return train(opts, env_args, log)
+    except Exception:
+        for line in traceback.format_exc().splitlines():
+            log(line, "ERROR")
+        return 1
+
+
+def train(opts, env_args, log):
     behavior, cfg = read_config(opts["config"])
     run_dir = os.path.join(opts["results-dir"], opts["run-id"])
     model_dir = os.path.join(run_dir, behavior)
@@ -370,44 +380,45 @@ def main(argv):
             log("Copied %s to %s." % (onnx_path, final_path))
 
     end_reason = None
-    while True:
-        if not connected and os.path.exists(stats_file) and (not stats_existed or os.path.getsize(stats_file) > stats_size):
-            connected = True
-            log("Connected new brain: %s?team=0" % behavior)
-        for row in matches.rows():
-            rewards.append(float(row["reward"]))
-            step = max(step, base_step + int(row["env_decisions"]))
-        for row in tasks.rows():
-            step = max(step, base_step + int(row["env_decisions"]))
-        if step // cfg["summary_freq"] > summary_mark:
-            summary_mark = step // cfg["summary_freq"]
-            elapsed = time.time() - started
-            if rewards:
-                mean = sum(rewards) / len(rewards)
-                std = math.sqrt(sum((r - mean) ** 2 for r in rewards) / len(rewards))
-                log("%s. Step: %d. Time Elapsed: %.3f s. Mean Reward: %.3f. Std of Reward: %.3f. Training."
-                    % (behavior, step, elapsed, mean, std))
-            else:
-                log("%s. Step: %d. Time Elapsed: %.3f s. No episode was completed since last summary. Training."
-                    % (behavior, step, elapsed))
-            rewards = []
-        if step >= cfg["max_steps"]:
-            end_reason = "max_steps"
-            break
-        if step // cfg["checkpoint_interval"] > checkpoint_mark:
-            checkpoint_mark = step // cfg["checkpoint_interval"]
-            export(step, False)
-        if stop["why"] or (opts["stop-file"] and os.path.exists(opts["stop-file"])):
-            end_reason = "stop"
-            break
-        if env.poll() is not None:
-            end_reason = "env"
-            break
-        time.sleep(0.5)
-
-    if end_reason == "stop":
-        log("Learning was interrupted. Please wait while the graph is generated.")
-    end_environment(env, log)
+    try:
+        while True:
+            if not connected and os.path.exists(stats_file) and (not stats_existed or os.path.getsize(stats_file) > stats_size):
+                connected = True
+                log("Connected new brain: %s?team=0" % behavior)
+            for row in matches.rows():
+                rewards.append(float(row["reward"]))
+                step = max(step, base_step + int(row["env_decisions"]))
+            for row in tasks.rows():
+                step = max(step, base_step + int(row["env_decisions"]))
+            if step // cfg["summary_freq"] > summary_mark:
+                summary_mark = step // cfg["summary_freq"]
+                elapsed = time.time() - started
+                if rewards:
+                    mean = sum(rewards) / len(rewards)
+                    std = math.sqrt(sum((r - mean) ** 2 for r in rewards) / len(rewards))
+                    log("%s. Step: %d. Time Elapsed: %.3f s. Mean Reward: %.3f. Std of Reward: %.3f. Training."
+                        % (behavior, step, elapsed, mean, std))
+                else:
+                    log("%s. Step: %d. Time Elapsed: %.3f s. No episode was completed since last summary. Training."
+                        % (behavior, step, elapsed))
+                rewards = []
+            if step >= cfg["max_steps"]:
+                end_reason = "max_steps"
+                break
+            if step // cfg["checkpoint_interval"] > checkpoint_mark:
+                checkpoint_mark = step // cfg["checkpoint_interval"]
+                export(step, False)
+            if stop["why"] or (opts["stop-file"] and os.path.exists(opts["stop-file"])):
+                end_reason = "stop"
+                break
+            if env.poll() is not None:
+                end_reason = "env"
+                break
+            time.sleep(0.5)
+    finally:
+        if end_reason == "stop":
+            log("Learning was interrupted. Please wait while the graph is generated.")
+        end_environment(env, log)
     if end_reason == "env" and env.returncode != 0:
         log("UnityEnvironmentException: Environment shut down with return code %d." % env.returncode, "ERROR")
     if step > base_step or (end_reason != "env" or env.returncode == 0):
