@@ -250,7 +250,8 @@ namespace UnityEngine
         /// <summary>
         /// Runs frames until Application.Quit, paced by Application.targetFrameRate (60 when unset,
         /// unpaced in batch mode), then sends OnApplicationQuit and destroys every object.
-        /// Returns the exit code given to Quit.
+        /// Returns the exit code given to Quit and clears it, so that a process hosting the engine
+        /// (a test) can run it again.
         /// </summary>
         public static int Run()
         {
@@ -267,7 +268,9 @@ namespace UnityEngine
             }
             foreach (var b in Behaviours.ToList()) b.Send("OnApplicationQuit");
             foreach (var b in Behaviours.ToList()) Destroy(b.gameObject);
-            return Application.QuitCode.Value;
+            int code = Application.QuitCode.Value;
+            Application.QuitCode = null;
+            return code;
         }
     }
 }
