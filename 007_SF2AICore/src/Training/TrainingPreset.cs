@@ -119,7 +119,7 @@ namespace SF2AI.Core.Training
         // 50캐릭터 도달 보조과제: 같은 학습 실행에 합류하는 등거리 접근 과제의 멀티태스킹 활성화
         // (OFF면 기존 학습 정준 경로 —thinker 할당 고리 포함— 코드를 통과하지 않는다)
         public bool ExtendedTasks = false;
-        public int AirDecisionFrames = 8;          // 건량정찰 L3-A: 건량이 점령한 공중에서만 결정 주기
+        public int AirDecisionFrames = 0;          // 건량정찰 L3-A: 건량이 점령한 공중에서만 결정 주기
         public RewardConfig Rewards = new RewardConfig();
         /// <summary>
         /// On load, a saved ArcadeRewards object replaces this instance, so any field missing from
