@@ -14,9 +14,7 @@ using Xunit;
 
 namespace SF2AI.Tests
 {
-    // The agents share the one ML-Agents academy, so these tests run one after another (one class),
-    // and not beside the training environment's run on the frame loop, which steps the academy too.
-    [Collection("frame loop")]
+    // The agents share the one ML-Agents academy, so these tests run one after another (one class).
     public class AgentsTests
     {
         /// <summary>A small ONNX policy with the exported model's inputs and outputs, made by make_policy_onnx.py.</summary>

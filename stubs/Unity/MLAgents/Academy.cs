@@ -17,7 +17,7 @@ namespace Unity.MLAgents
 
     public class Academy
     {
-        static Lazy<Academy> Lazy = new Lazy<Academy>(() => new Academy());
+        static readonly Lazy<Academy> Lazy = new Lazy<Academy>(() => new Academy());
         public static Academy Instance => Lazy.Value;
 
         readonly List<Agent> _agents = new List<Agent>();
@@ -31,9 +31,6 @@ namespace Unity.MLAgents
         public StatsRecorder StatsRecorder { get; } = new StatsRecorder();
         /// <summary>Steps since the academy was first reset.</summary>
         internal int TotalStepCount { get; private set; }
-
-        /// <summary>Shuts the academy down; the next use of Instance makes a new one.</summary>
-        public void Dispose() => Lazy = new Lazy<Academy>(() => new Academy());
 
         internal void Register(Agent agent) { if (!_agents.Contains(agent)) _agents.Add(agent); }
         internal void Unregister(Agent agent) => _agents.Remove(agent);

@@ -250,8 +250,7 @@ namespace UnityEngine
         /// <summary>
         /// Runs frames until Application.Quit, paced by Application.targetFrameRate (60 when unset,
         /// unpaced in batch mode), then sends OnApplicationQuit and destroys every object.
-        /// Returns the exit code given to Quit and clears it, so that a process hosting the engine
-        /// (a test) can run it again.
+        /// Returns the exit code given to Quit.
         /// </summary>
         public static int Run()
         {
@@ -268,9 +267,7 @@ namespace UnityEngine
             }
             foreach (var b in Behaviours.ToList()) b.Send("OnApplicationQuit");
             foreach (var b in Behaviours.ToList()) Destroy(b.gameObject);
-            int code = Application.QuitCode.Value;
-            Application.QuitCode = null;
-            return code;
+            return Application.QuitCode.Value;
         }
     }
 }
