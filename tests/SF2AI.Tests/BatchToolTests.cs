@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using SF2AI.Core.Training;
 using Xunit;
 
 namespace SF2AI.Tests
@@ -129,6 +130,54 @@ namespace SF2AI.Tests
             {
                 foreach (var f in new[] { buttons, tasks102, tasks104, outOfRange, notAModel }) File.Delete(f);
             }
+        }
+
+        [Fact]
+        public void EvaluatePlaysTheRunsOfARegisteredVersionAndStoresItsEval()
+        {
+            using var root = new TempRoot();
+            root.MakeMameStage01("ryu");
+            // an exported policy of a training run, registered and converted by the editor stand-in
+            var exported = root["Training/results/evalrun/SF2/SF2-5000.onnx"];
+            Directory.CreateDirectory(Path.GetDirectoryName(exported));
+            File.Move(AgentsTests.MakePolicy(102, new[] { 20, 6 }), exported);
+            Environment.SetEnvironmentVariable("SF2AI_UNITY_EDITOR", Path.Combine(SF2AIProgram.Repo, "tools", "unity", "Unity"));
+            var registry = new ModelRegistry(root.Dir);
+            var entry = registry.Register("evalrun", "ryu", exported, convert: false);
+            Assert.True(registry.Convert(entry), entry.ConvertError);
+
+            var evalOut = root["eval_out.json"];
+            var expertOut = root["expert.csv"];
+            var (code, log) = root.Run("-evaluate", "ryu/" + entry.Id, "-runs", "1", "-eval-out", evalOut, "-expert-out", expertOut);
+            Assert.Equal(0, code);
+            Assert.Contains("[SF2AI] eval start 1/1: stage01.state", log);
+            Assert.Matches($@"\[SF2AI\] eval ryu/{entry.Id} run 1/1: matches won \d+, stage \d+, frames \d+", log);
+            Assert.Contains($"[SF2AI] evaluate ryu/{entry.Id}: runs 1, ending ", log);
+            var stored = JObject.Parse(File.ReadAllText(Path.Combine(root["Models/ryu"], entry.Id, "eval.json")));
+            Assert.Equal(1, (int)stored["Runs"]);
+            Assert.Equal(stored.ToString(), JObject.Parse(File.ReadAllText(evalOut)).ToString());
+            var index = JArray.Parse(File.ReadAllText(root["Models/ryu/models.json"]));
+            Assert.Equal((int)stored["MatchesPlayed"], (int)index.Single()["Eval"]["MatchesPlayed"]);
+            Assert.StartsWith("distance,", File.ReadLines(expertOut).First());
+            Assert.True(File.ReadLines(expertOut).Count() > 1);
+
+            // the rules brain plays; the policy's choices go to the DAgger log, and the registry keeps its eval
+            var rules = root["rules.json"];
+            File.WriteAllText(rules, """{"character":"ryu","tree":{"f":"distance","op":"le","t":120,"le":{"task":12,"button":2},"gt":{"task":1,"button":0}}}""");
+            var dagger = root["dagger.csv"];
+            (code, log) = root.Run("-evaluate", "ryu/" + entry.Id, "-runs", "2", "-rules", rules, "-dagger-out", dagger);
+            Assert.Equal(0, code);
+            Assert.Contains($"[SF2AI] eval ryu/{entry.Id} run 2/2: matches won ", log);
+            Assert.EndsWith(",task,button,tree_task,tree_button,observation,allowed,policy_index", File.ReadLines(dagger).First());
+            Assert.True(File.ReadLines(dagger).Count() > 1);
+            Assert.Equal(1, (int)JObject.Parse(File.ReadAllText(Path.Combine(root["Models/ryu"], entry.Id, "eval.json")))["Runs"]);
+
+            (code, log) = root.Run("-evaluate", "ryu/nothing");
+            Assert.Equal(1, code);
+            Assert.Contains("[SF2AI] evaluate failed: System.ArgumentException: unknown version ryu/nothing", log);
+            (code, log) = root.Run("-evaluate", "ryu");
+            Assert.Equal(1, code);
+            Assert.Contains("[SF2AI] evaluate failed: ", log);
         }
 
         [Fact]
