@@ -30,3 +30,5 @@ mkdir -p "$ff"
 if command -v ffmpeg >/dev/null; then ln -sf "$(command -v ffmpeg)" "$ff/ffmpeg-linux64.exe"; else rm -f "$ff/ffmpeg-linux64.exe"; fi
 # The agent server stand-in (Agent/sf2agent, the agent venv).
 sh "$root/stubs/layout_agent.sh" "$root"
+# The trainer-side stand-ins (ML-Agents trainer, Unity editor, taskkill).
+bash "$root/stubs/layout_trainer.sh"
