@@ -92,25 +92,31 @@ def ask(agent, q, body):
     text = body.get("request")
     if not isinstance(text, str) or not text.strip():
         raise Refused(400, "요청 내용이 비어 있습니다")
+    thread = "%d%03d" % (time.time(), len(agent.store.asks) % 1000)
+    return cannot_do(agent, thread, text, body.get("brain"), NO_LLM, "언어 모델이 없어 처리하지 못함", "언어 모델 연결")
+
+
+def cannot_do(agent, thread, text, brain, why, step, check):
+    """Records the request as one this agent cannot do (a finished thread with its reason and trace)."""
     started = time.time()
-    thread = "%d%03d" % (started, len(agent.store.asks) % 1000)
-    row = {"thread": thread, "request": text, "brain": body.get("brain"), "state": "할 수 없음", "cannot": NO_LLM,
+    row = {"thread": thread, "request": text, "brain": brain, "state": "할 수 없음", "cannot": why,
            "external": False, "started": int(started), "features": [], "steps": 1, "step": None,
            "timeline": [{"at": now_text()[11:], "message": "요청 받음"},
-                        {"at": now_text()[11:], "message": "언어 모델이 없어 처리하지 못함"}],
+                        {"at": now_text()[11:], "message": step}],
            "trace": {"trace_id": "trace_" + thread, "started": now_text(), "agent": "sf2agent",
                      "execution_status": "끝", "task_outcome": "할 수 없음", "request": text,
-                     "failure_cause": "언어 모델 없음", "error": NO_LLM, "duration_ms": 0, "step_count": 1,
+                     "failure_cause": step, "error": why, "duration_ms": 0, "step_count": 1,
                      "retry_count": 0, "usage": {"input_tokens": 0, "output_tokens": 0, "total_cost_usd": 0},
                      "spans": [{"span_id": "s1", "kind": "계획·LLM", "name": "요청 읽기", "start_ms": 0, "ms": 0,
-                                "error": NO_LLM, "input": text, "output": "",
-                                "checks": [{"name": "언어 모델 연결", "status": "실패", "detail": NO_LLM}]}]}}
+                                "error": why, "input": text, "output": "",
+                                "checks": [{"name": check, "status": "실패", "detail": why}]}]}}
     with agent.store.lock:
+        agent.store.asks[:] = [a for a in agent.store.asks if a["thread"] != thread]
         agent.store.asks.append(row)
         agent.store.save_asks()
-    agent.store.log("경고", "계획", "요청을 처리할 수 없음: " + text, trace="trace_" + thread, detail=NO_LLM, span="s1")
-    agent.store.call("ask", started, error=NO_LLM, trace="trace_" + thread)
-    return {"thread": thread, "state": "할 수 없음", "cannot": NO_LLM}
+    agent.store.log("경고", "계획", "요청을 처리할 수 없음: " + text, trace="trace_" + thread, detail=why, span="s1")
+    agent.store.call("ask", started, error=why, trace="trace_" + thread)
+    return {"thread": thread, "state": "할 수 없음", "cannot": why}
 
 
 @route("GET", "asks")
@@ -399,7 +405,13 @@ def tree_campaign(agent, q, body):
 
 @route("POST", "tree-test/start")
 def tree_test(agent, q, body):
-    raise Refused(503, "트리 승급전은 대전 화면에 경기를 넘겨 주는 에이전트 쪽 연결이 필요해 여기서는 할 수 없습니다")
+    paths = body.get("tree_paths")
+    if not isinstance(paths, list) or not paths:
+        raise Refused(400, "tree_paths가 필요합니다")
+    # The shell follows this request as the thread "trees" (it opens the play screen when it ends).
+    return cannot_do(agent, "trees", "트리 테스트: " + ", ".join(map(str, paths)), None,
+                     "트리 승급전은 대전 화면에 경기를 넘겨 주는 에이전트 쪽 연결이 필요해 여기서는 할 수 없습니다",
+                     "대전 화면에 경기를 넘기지 못함", "대전 화면 연결")
 
 
 @route("POST", "tree/export")

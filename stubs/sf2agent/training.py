@@ -102,6 +102,7 @@ class Trainer:
         with self.lock:
             if self.running():
                 raise Refused(409, "이미 학습이 돌고 있습니다: %s" % self.loop["run"])
+            self._end_launcher()  # the ended run's launcher, if it still waits out its grace (_after_end)
             exe = self.exe()
             if exe is None:
                 raise Refused(503, "SF2AI 실행 파일이 없습니다: %s" % os.path.join(self.project.root, "Builds", "SF2AI"))
@@ -272,6 +273,9 @@ class Trainer:
                 if not self.project.has_onnx(loop["run"]):
                     error = self.project.learn_log(loop["run"])[2] or "학습이 결과 없이 끝났습니다"
                 self._end(error)
+                return
+            elif loop.get("stop_requested"):
+                self._end()  # stopped before the trainer started: ended by the stop, not failed
                 return
             else:
                 self._end(self._launcher_line("-train failed: ") or "SF2AI가 학습을 시작하지 못하고 끝났습니다")

@@ -23,7 +23,7 @@ namespace SF2AI.Tests
         /// Pushes a shell on a router with the project root at root, hands it to use with a pump that
         /// ticks it until a condition holds (or 30 s pass), then stops the agent server and restores the root.
         /// </summary>
-        static void WithShell(string root, Action<AgentShellScreen, Action<Func<bool>>> use)
+        internal static void WithShell(string root, Action<AgentShellScreen, Action<Func<bool>>> use)
         {
             string before = ProjectPaths.Root;
             ProjectPaths.OverrideRoot(root);
@@ -51,7 +51,7 @@ namespace SF2AI.Tests
         }
 
         /// <summary>A new project root with the agent server stand-in laid out (stubs/layout_agent.sh).</summary>
-        static string AgentRoot()
+        internal static string AgentRoot()
         {
             string repo = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "stubs", "layout_agent.sh"))) repo = Path.GetDirectoryName(repo);
@@ -60,9 +60,9 @@ namespace SF2AI.Tests
             return root;
         }
 
-        static string[] Texts(VisualElement e) => e.Query<Label>().ToList().Select(l => l.text).ToArray();
+        internal static string[] Texts(VisualElement e) => e.Query<Label>().ToList().Select(l => l.text).ToArray();
 
-        static string[] TextsUnder(VisualElement e, string className) =>
+        internal static string[] TextsUnder(VisualElement e, string className) =>
             e.Query<VisualElement>(className: className).ToList().SelectMany(x => Texts(x)).ToArray();
 
         [Fact]

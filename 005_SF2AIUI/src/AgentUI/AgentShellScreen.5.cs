@@ -78,7 +78,8 @@ namespace SF2AI.UI.AgentUI
         {
             var loop = _status?["loop"] as JObject;
             var asking = _asks.Count(IsRunningRequestRow);
-            int running = asking + ((int?)_evalJobs?["running"] ?? 0) + (loop != null ? 1 : 0);
+            bool training = loop != null && (string)loop["state"] != "끝남";
+            int running = asking + ((int?)_evalJobs?["running"] ?? 0) + (training ? 1 : 0);
             var waiting = _asks.Count(a => (string)a["state"] == "확인 대기")
                 + ((_status?["preset_approvals"] as JObject)?.Count ?? 0)
                 + _manualRewards.Count;
@@ -207,7 +208,7 @@ namespace SF2AI.UI.AgentUI
             _page.Add(two);
             var pipeline = Card();
             pipeline.Add(L("순환: 관찰 → 평가 → 진단 → 개선 → 실험 → 배포" +
-                (loop != null ? " (지금: 관찰 · 학습 중)" : waiting > 0 ? " (지금: 배포 확인)" : "")));
+                (training ? " (지금: 관찰 · 학습 중)" : waiting > 0 ? " (지금: 배포 확인)" : "")));
             _page.Add(pipeline);
         }
         VisualElement RoleCard(string name, int count, string link, Action go)
