@@ -377,7 +377,7 @@ namespace SF2AI.UI.AgentUI
                             return;
                         }
                         var displays = indices.Select(index => valid[index].Label).ToArray();
-                        var message = $"{string.Join(", ", displays.Take(2))} 외 {displays.Length - 2}개 트리로 "
+                        var message = $"{string.Join(", ", displays.Take(2))}{(displays.Length > 2 ? $" 외 {displays.Length - 2}개" : "")} 트리로 "
                             + $"{Mathf.Max(1, campaign.index)}스테이지 대전을 시작할까요?";
                         Router.Push(new ConfirmDialog(message, ("시작", () =>
                         {
