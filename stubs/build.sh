@@ -4,7 +4,6 @@
 #   roms/sf2ce.zip                     an empty placeholder for the ROM set
 #   tools/mame/mame                    the stand-in MAME program (the same game, bridge protocol)
 #   scripts/make_states.py, Training/scripts/make_ladder_states.py (+ mamebridge.py)
-#   tools/venv/Scripts/python.exe      a link to /usr/bin/python3
 #   tools/venv/Lib/site-packages/imageio_ffmpeg/binaries/ffmpeg-linux64.exe   a link to ffmpeg, when installed
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
@@ -21,14 +20,12 @@ mkdir -p "$root/cores" "$root/roms" "$root/tools/mame" "$root/scripts" "$root/Tr
 for d in scripts Training/scripts; do cp "$root/stubs/tools/mamebridge.py" "$root/$d/"; done
 cp "$root/stubs/tools/make_states.py" "$root/scripts/"
 cp "$root/stubs/tools/make_ladder_states.py" "$root/Training/scripts/"
-# LadderStateMaker runs the ladder tool with the project's Python (tools/venv/Scripts/python.exe).
-mkdir -p "$root/tools/venv/Scripts"
-ln -sf /usr/bin/python3 "$root/tools/venv/Scripts/python.exe"
 # ScreenRecorder looks for the ffmpeg that imageio-ffmpeg ships; Debian's ffmpeg stands in for it.
 ff="$root/tools/venv/Lib/site-packages/imageio_ffmpeg/binaries"
 mkdir -p "$ff"
 if command -v ffmpeg >/dev/null; then ln -sf "$(command -v ffmpeg)" "$ff/ffmpeg-linux64.exe"; else rm -f "$ff/ffmpeg-linux64.exe"; fi
 # The agent server stand-in (Agent/sf2agent, the agent venv).
 sh "$root/stubs/layout_agent.sh" "$root"
-# The trainer-side stand-ins (ML-Agents trainer, Unity editor, taskkill).
+# The trainer-side stand-ins (ML-Agents trainer, Unity editor, taskkill) and tools/venv/Scripts/python.exe,
+# the project's Python that TrainingService and LadderStateMaker run.
 bash "$root/stubs/layout_trainer.sh"

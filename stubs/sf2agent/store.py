@@ -9,6 +9,8 @@ import threading
 import time
 from datetime import datetime
 
+from .records import write_json
+
 
 def now_text():
     return datetime.now().strftime("%Y-%m-%d %H:%M:%S")
@@ -62,12 +64,7 @@ class Store:
             f.write(json.dumps(row, ensure_ascii=False) + "\n")
 
     def save(self, rel, value):
-        path = os.path.join(self.log_dir, rel)
-        os.makedirs(os.path.dirname(path), exist_ok=True)
-        tmp = path + ".tmp"
-        with open(tmp, "w", encoding="utf-8") as f:
-            json.dump(value, f, ensure_ascii=False, indent=1)
-        os.replace(tmp, path)
+        write_json(os.path.join(self.log_dir, rel), value)
 
     # ---- records ----
     def next_seq(self):

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -23,10 +22,7 @@ namespace SF2AI.Tests
         [Fact]
         public async Task ClientStartsTheServerAsksAndStopsIt()
         {
-            string repo = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(repo, "stubs", "layout_agent.sh"))) repo = Path.GetDirectoryName(repo);
-            string root = Directory.CreateTempSubdirectory("sf2agent_").FullName;
-            Process.Start("sh", new[] { Path.Combine(repo, "stubs", "layout_agent.sh"), root }).WaitForExit();
+            string root = AgentShellTests.AgentRoot();
             string before = ProjectPaths.Root;
             ProjectPaths.OverrideRoot(root);
             var agent = new AgentClient();

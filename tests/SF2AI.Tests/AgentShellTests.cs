@@ -53,10 +53,8 @@ namespace SF2AI.Tests
         /// <summary>A new project root with the agent server stand-in laid out (stubs/layout_agent.sh).</summary>
         internal static string AgentRoot()
         {
-            string repo = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(repo, "stubs", "layout_agent.sh"))) repo = Path.GetDirectoryName(repo);
             string root = Directory.CreateTempSubdirectory("sf2shell_").FullName;
-            Process.Start("sh", new[] { Path.Combine(repo, "stubs", "layout_agent.sh"), root }).WaitForExit();
+            Process.Start("sh", new[] { Path.Combine(SF2AIProgram.Repo, "stubs", "layout_agent.sh"), root }).WaitForExit();
             return root;
         }
 

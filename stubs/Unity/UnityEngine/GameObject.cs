@@ -10,6 +10,14 @@ using System.Reflection;
 
 namespace UnityEngine
 {
+    public class Object
+    {
+        public string name { get; set; }
+        public static void Destroy(Object obj) => PlayerLoop.Destroy(obj);
+        public static void DestroyImmediate(Object obj) => PlayerLoop.Destroy(obj);
+        public static implicit operator bool(Object o) => o is not null;
+    }
+
     public class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();

@@ -10,14 +10,6 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
 
-    public class Object
-    {
-        public string name { get; set; }
-        public static void Destroy(Object obj) => PlayerLoop.Destroy(obj);
-        public static void DestroyImmediate(Object obj) => PlayerLoop.Destroy(obj);
-        public static implicit operator bool(Object o) => o is not null;
-    }
-
     public abstract class Texture : Object
     {
         public int width { get; protected set; }
