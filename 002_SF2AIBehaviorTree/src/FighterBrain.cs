@@ -145,6 +145,9 @@ namespace SF2AI.BehaviorTree
             if (!_ownResolver || s.Frame == _resolverFrame) return;
             _resolver.Update(in s); _resolverFrame = s.Frame;
         }
+        /// <summary>The pad a player plays on the next frame: its brain's step in task mode (none while
+        /// the brain waits for a decision), otherwise its held decision.</summary>
+        public static PadButtons Pad(FighterBrain brain, in GameState s, PadButtons held) => brain != null ? brain.Step(in s, s.Frame).Buttons : held;
         public (PadButtons Buttons, string Label) Step(in GameState s, long frame, double time = 0)
         {
             // 같은 프레임에 다시 불리면 같은 결과를 돌려준다.

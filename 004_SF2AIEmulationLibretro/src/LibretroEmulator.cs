@@ -129,7 +129,7 @@ namespace SF2AI.Emulation.Libretro
         void Write(RamField f, int value)
         {
             if (f == null || !f.IsKnown) return;
-            int raw = f.Bcd ? (value / 10 << 4) | (value % 10) : value;
+            int raw = RamMap.Encode(f, value);
             uint a = f.Address.Value;
             if (f.Size == 2) { _ram.Write8(a, (byte)(raw >> 8)); _ram.Write8(a + 1, (byte)raw); }
             else _ram.Write8(a, (byte)raw);

@@ -64,8 +64,7 @@ public sealed class PoolOpponent : IDisposable
         }
     }
 
-    /// <summary>The pad for the next frame: the brain's step in task mode, otherwise the held decision.</summary>
-    public PadButtons Pad(in GameState s) => _brain != null ? _brain.Step(in s, s.Frame).Buttons : _held;
+    public PadButtons Pad(in GameState s) => FighterBrain.Pad(_brain, in s, _held);
 
     /// <summary>After each frame: observe outside the fight and count down the held decision.</summary>
     public void FrameDone(in GameState s)

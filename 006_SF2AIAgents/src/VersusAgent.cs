@@ -189,9 +189,7 @@ namespace SF2AI.Agents
             if (_brain == null && cur.Phase == GamePhase.Fight && _framesLeft > 0) _framesLeft--;
         }
 
-        /// <summary>The pad this side plays on the next frame: the brain's step in task mode (none
-        /// while it waits for a decision), otherwise the held decision.</summary>
-        public PadButtons Pad(in GameState s) => _brain != null ? _brain.Step(in s, s.Frame).Buttons : _held;
+        public PadButtons Pad(in GameState s) => FighterBrain.Pad(_brain, in s, _held);
 
         public void ConsumePending() { _pending = false; _pendingChoice = false; }
         public void Finish(int winner, long frames)

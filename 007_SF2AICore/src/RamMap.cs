@@ -274,5 +274,8 @@ namespace SF2AI.Core
             if (f.Signed) { if (f.Size == 2) return (short)(ushort)raw; else return (sbyte)(byte)raw; }
             return raw;
         }
+
+        /// <summary>The raw value that writes value to f: BCD fields take 10 as 0x10.</summary>
+        public static int Encode(RamField f, int value) => f.Bcd ? (value / 10 << 4) | (value % 10) : value;
     }
 }

@@ -130,8 +130,7 @@ namespace SF2AI.Emulation.MameBridge
         {
             var f = _map[name];
             if (f == null || !f.IsKnown) return;
-            int raw = f.Bcd ? (value / 10 << 4) | (value % 10) : value;
-            Command($"write {f.Address.Value:x} {f.Size} {raw}");
+            Command($"write {f.Address.Value:x} {f.Size} {RamMap.Encode(f, value)}");
             _stale = true;
         }
 

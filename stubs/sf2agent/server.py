@@ -145,22 +145,23 @@ def ask_cancel(agent, q, body):
     raise Refused(409, "이미 끝난 요청입니다(%s)" % row["state"])
 
 
-@route("POST", "approve")
-def approve(agent, q, body):
+def decide(agent, body, verb):
+    """approve and reject (verb 승인 or 거절): nothing here waits for either, so each is refused with its reason."""
     if "thread" in body:
         if find_ask(agent, body.get("thread")) is None:
             raise Refused(404, "요청을 찾을 수 없습니다: %s" % body.get("thread"))
-        raise Refused(409, "이 요청에는 승인할 항목이 없습니다")
-    raise Refused(404, "승인할 추천 제안이 없습니다: %s" % body.get("proposal_id"))
+        raise Refused(409, "이 요청에는 %s할 항목이 없습니다" % verb)
+    raise Refused(404, "%s할 추천 제안이 없습니다: %s" % (verb, body.get("proposal_id")))
+
+
+@route("POST", "approve")
+def approve(agent, q, body):
+    decide(agent, body, "승인")
 
 
 @route("POST", "reject")
 def reject(agent, q, body):
-    if "thread" in body:
-        if find_ask(agent, body.get("thread")) is None:
-            raise Refused(404, "요청을 찾을 수 없습니다: %s" % body.get("thread"))
-        raise Refused(409, "이 요청에는 거절할 항목이 없습니다")
-    raise Refused(404, "거절할 추천 제안이 없습니다: %s" % body.get("proposal_id"))
+    decide(agent, body, "거절")
 
 
 @route("POST", "recommend")

@@ -8,7 +8,6 @@ Usage: python make_ladder_states.py all|<stage> <char> ..."""
 import os
 import sys
 import tempfile
-from concurrent.futures import ThreadPoolExecutor
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import mamebridge  # noqa: E402
@@ -51,12 +50,7 @@ def main(args):
         print(__doc__)
         return 2
     stages = range(1, 9) if args[0] == "all" else [int(args[0])]
-    chars = args[1:]
-    with ThreadPoolExecutor(max_workers=min(len(chars), os.cpu_count() or 1)) as ex:
-        results = list(ex.map(lambda c: make(c, stages), chars))
-    for msg, _ in results:
-        print(msg, flush=True)
-    return sum(1 for _, ok in results if not ok)
+    return mamebridge.make_all(lambda c: make(c, stages), args[1:])
 
 
 if __name__ == "__main__":

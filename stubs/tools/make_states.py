@@ -5,7 +5,6 @@ States/<char>/stage01.state (a MAME-bridge state), then reloads it to check it.
 Usage: python make_states.py [char ...]"""
 import os
 import sys
-from concurrent.futures import ThreadPoolExecutor
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import mamebridge  # noqa: E402
@@ -30,12 +29,7 @@ def make(char):
 
 
 def main(args):
-    chars = args or list(mamebridge.ram_map()[1])
-    with ThreadPoolExecutor(max_workers=min(len(chars), os.cpu_count() or 1)) as ex:
-        results = list(ex.map(make, chars))
-    for msg, _ in results:
-        print(msg, flush=True)
-    return sum(1 for _, ok in results if not ok)
+    return mamebridge.make_all(make, args or list(mamebridge.ram_map()[1]))
 
 
 if __name__ == "__main__":

@@ -7,6 +7,7 @@ import json
 import os
 import subprocess
 import sys
+from concurrent.futures import ThreadPoolExecutor
 
 UP, DOWN, LEFT, RIGHT, LP, MP, HP, LK, MK, HK, COIN, START = (1 << i for i in range(12))
 BOTTOM_ROW = {4, 5, 6, 7, 8, 9}
@@ -135,6 +136,16 @@ class Mame:
                 return
             was = now
         raise RuntimeError("round never started")
+
+
+def make_all(make, chars):
+    """make(char) -> (message, ok) for each character, one MAME each in parallel; prints the messages and
+    returns how many failed."""
+    with ThreadPoolExecutor(max_workers=min(len(chars), os.cpu_count() or 1)) as ex:
+        results = list(ex.map(make, chars))
+    for msg, _ in results:
+        print(msg, flush=True)
+    return sum(1 for _, ok in results if not ok)
 
 
 def main_guard(fn):

@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using SF2AI.Core;
 using SF2AI.Core.Training;
+using SF2AI.Emulation.MameBridge;
 using Xunit;
 
 namespace SF2AI.Tests
@@ -63,7 +65,10 @@ namespace SF2AI.Tests
             Assert.Contains("[SF2AI] make-vs OK versus 0 vs 4 saved", log);
             Assert.Contains("[SF2AI] make-vs: bad pair 'ryu:nobody'", log);
             Assert.Contains("[SF2AI] make-vs done: 1/2 ok", log);
-            Assert.True(File.Exists(root["States/vs/ryu_vs_ken.state"]));
+            // the state loads in a new MAME and the fight goes on from it
+            using var emu = new MameBridgeEmulator(RamMap.LoadDefault());
+            emu.LoadState(root["States/vs/ryu_vs_ken.state"]);
+            Assert.Equal(GamePhase.Fight, emu.Step(PadButtons.None, PadButtons.None, 200).Phase);
         }
 
         [Fact]
