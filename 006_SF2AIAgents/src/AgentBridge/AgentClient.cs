@@ -31,8 +31,6 @@ namespace SF2AI.Agents.AgentBridge
         public string Token { get; private set; }
         public string LastError { get; private set; }
         public bool Connected { get; private set; }
-        /// <summary>The agent's address without the trailing slash, e.g. http://127.0.0.1:5123.</summary>
-        public string BaseUrl => $"http://127.0.0.1:{Port}";
 
         public static string PythonExe => Path.Combine(ProjectPaths.Root, "tools", "agent_venv", "Scripts", "python.exe");
         public static bool Installed => File.Exists(PythonExe);
