@@ -20,9 +20,9 @@ namespace SF2AI.UI {
         public event Action BackFromRoot;
 
         public void Push(Screen s) {
-            // A modal screen leaves the screen below it visible, but OnCovered still fires on that
-            // screen.
-            if (Top != null && !s.IsModal) Top.Root.style.display = DisplayStyle.None;
+            // A modal screen leaves the screen below it visible but disabled, out of reach of clicks
+            // and of the keyboard focus; OnCovered still fires on that screen.
+            if (Top != null) { if (s.IsModal) Top.Root.SetEnabled(false); else Top.Root.style.display = DisplayStyle.None; }
             Top?.OnCovered();
             s.Router = this;
             _stack.Add(s);
@@ -47,6 +47,7 @@ namespace SF2AI.UI {
             old.OnExit();
             old.Root.RemoveFromHierarchy();
             Top.Root.style.display = DisplayStyle.Flex;
+            Top.Root.SetEnabled(true);
             Top.OnUncovered();
             _changedFrame = Time.frameCount;
             Debug.Log($"[SF2AI] screen: {Top.Name}");

@@ -10,6 +10,7 @@ using SF2AI.Core.Training;
 using SF2AI.UI;
 using SF2AI.UI.AgentUI;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
 
@@ -20,23 +21,39 @@ namespace SF2AI.Tests
     public class AgentShellTests
     {
         /// <summary>
-        /// Pushes a shell on a router with the project root at root, hands it to use with a pump that
-        /// ticks it until a condition holds (or 30 s pass), then stops the agent server and restores the root.
+        /// Pushes a shell on a router with the project root at root (or, with launcher, starts LauncherApp
+        /// as ./sf2ai does and takes its shell), hands it to use with a pump that ticks it (runs frames)
+        /// until a condition holds (or 30 s pass), then stops the agent server and restores the root.
         /// </summary>
-        internal static void WithShell(string root, Action<AgentShellScreen, Action<Func<bool>>> use)
+        internal static void WithShell(string root, Action<AgentShellScreen, Action<Func<bool>>> use, bool launcher = false)
         {
             string before = ProjectPaths.Root;
             ProjectPaths.OverrideRoot(root);
-            var doc = new GameObject("AgentShellTests").AddComponent<UIDocument>();
-            doc.panelSettings = Resources.Load<PanelSettings>("SF2AI/PanelSettings");
+            GameObject go = null;
             try
             {
-                var shell = new AgentShellScreen(() => { });
-                new ScreenRouter(doc.rootVisualElement).Push(shell);
+                AgentShellScreen shell;
+                if (launcher)
+                {
+                    var app = LauncherApp.Create(RunMode.Launcher);
+                    go = app.gameObject;
+                    shell = Assert.IsType<AgentShellScreen>(app.Router.Top);
+                }
+                else
+                {
+                    var doc = (go = new GameObject("AgentShellTests")).AddComponent<UIDocument>();
+                    doc.panelSettings = Resources.Load<PanelSettings>("SF2AI/PanelSettings");
+                    shell = new AgentShellScreen(() => { });
+                    new ScreenRouter(doc.rootVisualElement).Push(shell);
+                }
                 use(shell, until =>
                 {
                     var clock = Stopwatch.StartNew();
-                    while (!until() && clock.Elapsed < TimeSpan.FromSeconds(30)) { shell.Tick(); Thread.Sleep(20); }
+                    while (!until() && clock.Elapsed < TimeSpan.FromSeconds(30))
+                    {
+                        if (launcher) PlayerLoop.RunFrame(); else shell.Tick();
+                        Thread.Sleep(20);
+                    }
                 });
             }
             finally
@@ -45,7 +62,7 @@ namespace SF2AI.Tests
                 if (agent.Alive) agent.ShutdownAndWait(30);
                 for (int i = 0; i < 50 && agent.Alive; i++) Thread.Sleep(100);
                 agent.Dispose();
-                UnityEngine.Object.Destroy(doc.gameObject);
+                if (go != null) UnityEngine.Object.Destroy(go);
                 ProjectPaths.OverrideRoot(before);
             }
         }
@@ -169,6 +186,47 @@ namespace SF2AI.Tests
                     Assert.Contains("류 학습 시작해 줘", TextsUnder(shell.Root, "ag-bubble--me"));
                     Assert.Contains("할 수 없는 일", TextsUnder(shell.Root, "ag-bubble--cannot"));
                 });
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void TypedKeysTabToATabButtonAndTheChatEnterOpensThePageAndSends()
+        {
+            string root = AgentRoot();
+            try
+            {
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    var focus = shell.Root.panel.focusController;
+                    void Type(ConsoleKey key, char ch, bool shift = false)
+                    {
+                        InputSystem.Type(new ConsoleKeyInfo(ch, key, shift, false, false));
+                        PlayerLoop.RunFrame();      // the key goes in
+                        PlayerLoop.RunFrame();      // and is let go
+                    }
+                    void TabTo(VisualElement e)
+                    {
+                        for (int i = 0; i < 300 && focus.focusedElement != e; i++) Type(ConsoleKey.Tab, '\t');
+                        Assert.Same(e, focus.focusedElement);
+                    }
+
+                    TabTo(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("학습")));
+                    Type(ConsoleKey.Enter, '\r');
+                    Assert.Contains("학습 방식", Texts(shell.Root));         // the training page is open
+
+                    var input = shell.Root.Q<VisualElement>(className: "ag-chat-input").Q<TextField>();
+                    TabTo(input);
+                    foreach (char c in "류 학습") Type(c == ' ' ? ConsoleKey.Spacebar : default, c);
+                    Type(ConsoleKey.Enter, '\r', shift: true);           // Shift+Enter breaks the line
+                    foreach (char c in "시작") Type(default, c);
+                    Assert.Equal("류 학습\n시작", input.value);
+                    Type(ConsoleKey.Enter, '\r');
+                    Assert.Equal("", input.value);
+                    pump(() => TextsUnder(shell.Root, "ag-bubble--cannot").Contains("할 수 없는 일"));
+                    Assert.Contains("류 학습\n시작", TextsUnder(shell.Root, "ag-bubble--me"));
+                }, launcher: true);
             }
             finally { Directory.Delete(root, true); }
         }

@@ -185,11 +185,15 @@ namespace UnityEngine.InputSystem
 
         // When standard input is a terminal, typed keys press the keyboard's keys: one key a frame,
         // released on the next frame, and the next key pressed in the frame after that (so a key
-        // typed twice is seen as two presses). As in the player, a typed character also goes into
-        // the text field that has the focus (Backspace takes the last one off).
-        static readonly System.Collections.Concurrent.ConcurrentQueue<(string key, char ch)> Typed = new System.Collections.Concurrent.ConcurrentQueue<(string, char)>();
+        // typed twice is seen as two presses). As in the player, each typed key goes first to the UI
+        // (UIToolkitLoop.KeyDown: the focused element, Tab, text fields); an Enter that went to the
+        // focused element presses no key.
+        static readonly System.Collections.Concurrent.ConcurrentQueue<ConsoleKeyInfo> Typed = new System.Collections.Concurrent.ConcurrentQueue<ConsoleKeyInfo>();
         static KeyControl _typedDown;
         static bool _reading;
+
+        /// <summary>The stand-in's feed: a key typed at the terminal (the terminal reader hands on each one).</summary>
+        public static void Type(ConsoleKeyInfo key) => Typed.Enqueue(key);
 
         /// <summary>Called by the frame loop at the start of each frame.</summary>
         internal static void Update()
@@ -201,34 +205,29 @@ namespace UnityEngine.InputSystem
             }
             if (_typedDown != null) { _typedDown.Release(); _typedDown = null; return; }
             if (!Typed.TryDequeue(out var typed)) return;
-            if (UIElements.Panel.All.Select(p => p.focusController.focusedElement).OfType<UIElements.TextField>().FirstOrDefault() is UIElements.TextField field)
+            string name = typed.Key switch
             {
-                if (typed.key == "backspace") { if (field.value.Length > 0) field.value = field.value.Substring(0, field.value.Length - 1); }
-                else if (!char.IsControl(typed.ch)) field.value += typed.ch;
-            }
-            if (typed.key != null && Keyboard.current[typed.key] is KeyControl k) { k.Press(); _typedDown = k; }
+                ConsoleKey.UpArrow => "upArrow", ConsoleKey.DownArrow => "downArrow",
+                ConsoleKey.LeftArrow => "leftArrow", ConsoleKey.RightArrow => "rightArrow",
+                ConsoleKey.Enter => "enter", ConsoleKey.Escape => "escape", ConsoleKey.Backspace => "backspace",
+                ConsoleKey.Spacebar => "space", ConsoleKey.OemPeriod => "period", ConsoleKey.Tab => "tab",
+                >= ConsoleKey.F1 and <= ConsoleKey.F12 => "f" + (typed.Key - ConsoleKey.F1 + 1),
+                >= ConsoleKey.A and <= ConsoleKey.Z => ((char)('a' + (typed.Key - ConsoleKey.A))).ToString(),
+                >= ConsoleKey.D0 and <= ConsoleKey.D9 => ((char)('0' + (typed.Key - ConsoleKey.D0))).ToString(),
+                _ => null,
+            };
+            if (name == null && char.IsControl(typed.KeyChar)) return;
+            // KeyCode: a letter's or digit's is its character's code
+            var code = name == "enter" ? KeyCode.Return : name?.Length == 1 ? (KeyCode)name[0] : Enum.TryParse(name, true, out KeyCode c) ? c : KeyCode.None;
+            if (UIElements.UIToolkitLoop.KeyDown(code, typed.KeyChar, (typed.Modifiers & ConsoleModifiers.Shift) != 0)) return;
+            if (name != null && Keyboard.current[name] is KeyControl k) { k.Press(); _typedDown = k; }
         }
 
         static void ReadTerminal()
         {
             try
             {
-                while (true)
-                {
-                    var k = Console.ReadKey(intercept: true);
-                    string name = k.Key switch
-                    {
-                        ConsoleKey.UpArrow => "upArrow", ConsoleKey.DownArrow => "downArrow",
-                        ConsoleKey.LeftArrow => "leftArrow", ConsoleKey.RightArrow => "rightArrow",
-                        ConsoleKey.Enter => "enter", ConsoleKey.Escape => "escape", ConsoleKey.Backspace => "backspace",
-                        ConsoleKey.Spacebar => "space", ConsoleKey.OemPeriod => "period", ConsoleKey.Tab => "tab",
-                        >= ConsoleKey.F1 and <= ConsoleKey.F12 => "f" + (k.Key - ConsoleKey.F1 + 1),
-                        >= ConsoleKey.A and <= ConsoleKey.Z => ((char)('a' + (k.Key - ConsoleKey.A))).ToString(),
-                        >= ConsoleKey.D0 and <= ConsoleKey.D9 => ((char)('0' + (k.Key - ConsoleKey.D0))).ToString(),
-                        _ => null,
-                    };
-                    if (name != null || !char.IsControl(k.KeyChar)) Typed.Enqueue((name, k.KeyChar));
-                }
+                while (true) Type(Console.ReadKey(intercept: true));
             }
             catch (InvalidOperationException) { }
         }

@@ -206,7 +206,7 @@ namespace UnityEngine.UIElements
         {
             AddToClassList(ussClassName);
             focusable = true;
-            labelElement = new Label { focusable = true };
+            labelElement = new Label { focusable = true, tabIndex = -1 };
             labelElement.AddToClassList(labelUssClassName);
             this.label = label;
             this.visualInput = visualInput ?? new VisualElement();

@@ -245,6 +245,10 @@ namespace UnityEngine.UIElements
         public bool HasTrickleDownHandlers() => _callbacks.Any(c => c.phase == TrickleDown.TrickleDown);
         public bool HasBubbleUpHandlers() => _callbacks.Any(c => c.phase == TrickleDown.NoTrickleDown);
 
+        /// <summary>Whether a click acts on the handler: it has a click, pointer down or pointer up callback.</summary>
+        internal bool HasClickCallbacks => _callbacks.Any(c =>
+            c.type == ClickEvent.TypeId() || c.type == PointerDownEvent.TypeId() || c.type == PointerUpEvent.TypeId());
+
         /// <summary>
         /// Dispatches at once: trickle-down from the root, the target, then bubble-up. As in Unity,
         /// an element that is on no panel gets no events.

@@ -3,7 +3,8 @@
 // scheduler and generateVisualContent with a Painter2D that draws nothing. There is no layout
 // engine: an element's rect comes from its inline left/top/width/height (pixels, or percent of
 // the parent's), zero when unset. UIToolkitLoop is the stand-in's feed: the frame loop calls
-// Update each frame (scheduled items, repaints); Click sends a pointer click to an element.
+// Update each frame (scheduled items, repaints); Click sends a pointer click to an element; the
+// keyboard hands it each typed key (KeyDown: Tab moves the focus, Enter clicks the focused element).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -450,11 +451,13 @@ namespace UnityEngine.UIElements
     public static class UIToolkitLoop
     {
         /// <summary>
-        /// The panels' update, called by the frame loop once per frame: runs every scheduled item
-        /// that is due, then repaints the elements on a panel marked dirty.
+        /// The panels' update, called by the frame loop once per frame: takes the focus from an element
+        /// no longer shown, runs every scheduled item that is due, then repaints the elements on a panel marked dirty.
         /// </summary>
         public static void Update()
         {
+            foreach (var p in Panel.All)
+                if (p.focusController.focusedElement is VisualElement f && !Shown(f)) p.focusController.SwitchFocus(null);
             long now = ScheduledItem.Now;
             foreach (var item in ScheduledItem.Active.ToList())
                 if (item.isActive) item.RunIfDue(now);
@@ -468,7 +471,8 @@ namespace UnityEngine.UIElements
 
         // Nothing is drawn; in place of the picture, with UNITY_PANEL_TEXT=<file> the shown texts of
         // every panel (elements not display:none, one line each, indented by depth, with their
-        // classes) are written to that file whenever they change.
+        // classes; the focused element marked "» ", by its classes alone when it has no text) are
+        // written to that file whenever they change.
         static readonly string TextViewFile = Environment.GetEnvironmentVariable("UNITY_PANEL_TEXT");
         static int _textViewFrames;
         static string _textView;
@@ -486,9 +490,10 @@ namespace UnityEngine.UIElements
         static void TextView(VisualElement e, int depth, System.Text.StringBuilder sb)
         {
             if (e.resolvedStyle.display == DisplayStyle.None) return;
-            string text = e is TextElement t ? t.text : null;
-            if (!string.IsNullOrEmpty(text))
-                sb.Append(' ', depth).Append(text.Replace("\n", " / ")).Append("  [").Append(string.Join(" ", e.GetClasses())).Append("]\n");
+            string text = e is TextElement t ? t.text : e is TextField f ? f.text : e is DropdownField d ? d.text : null;
+            bool focused = e.focusController.focusedElement == e;
+            if (!string.IsNullOrEmpty(text) || focused)
+                sb.Append(' ', depth).Append(focused ? "» " : "").Append(text?.Replace("\n", " / ")).Append("  [").Append(string.Join(" ", e.GetClasses())).Append("]\n");
             foreach (var c in e.hierarchy.Children()) TextView(c, depth + 1, sb);
         }
 
@@ -502,6 +507,53 @@ namespace UnityEngine.UIElements
                 e.Set(0, 0, pos, clickCount);
                 element.SendEvent((EventBase)e);
             }
+        }
+
+        /// <summary>
+        /// A typed key, as the panel takes it from the keyboard: a KeyDownEvent to the focused element;
+        /// then, unless a handler stopped it, Tab and Shift+Tab move the focus, the focused text field
+        /// takes the character (Backspace takes the last one off, Enter breaks a multiline field's line)
+        /// and Enter clicks the focused element (a DropdownField takes its next choice, wrapping, as
+        /// picking it from its menu would). True when Enter went to an element, so it is no key press.
+        /// </summary>
+        internal static bool KeyDown(KeyCode key, char ch, bool shift)
+        {
+            var focus = Panel.All.Select(p => p.focusController.focusedElement).OfType<VisualElement>().FirstOrDefault();
+            bool enter = key == KeyCode.Return;
+            if (focus != null)
+            {
+                using var e = KeyDownEvent.GetPooled(ch, key, shift ? EventModifiers.Shift : EventModifiers.None);
+                focus.SendEvent(e);
+                if (e.isPropagationStopped) return enter;
+            }
+            if (key == KeyCode.Tab)
+            {
+                var panel = focus?.panel ?? Panel.All.LastOrDefault(p => Ring(p).Any());
+                var ring = panel == null ? new List<VisualElement>() : Ring(panel).ToList();
+                int i = ring.IndexOf(focus), n = ring.Count;
+                if (n > 0) panel.focusController.SwitchFocus(ring[i < 0 ? (shift ? n - 1 : 0) : (i + (shift ? n - 1 : 1)) % n]);
+            }
+            else if (focus is TextField field)
+            {
+                if (key == KeyCode.Backspace) { if (field.value.Length > 0) field.value = field.value.Substring(0, field.value.Length - 1); }
+                else if (enter ? field.multiline : !char.IsControl(ch)) field.value += enter ? '\n' : ch;
+            }
+            else if (enter && focus is DropdownField d) { if (d.choices.Count > 0) d.index = (d.index + 1) % d.choices.Count; }
+            else if (enter && focus != null) Click(focus);
+            return enter && focus != null;
+        }
+
+        /// <summary>What Tab goes through, in tree order: shown elements that are focusable controls or that a click acts on.</summary>
+        static IEnumerable<VisualElement> Ring(IPanel panel) =>
+            panel.visualTree.SelfAndDescendants().Where(e => (e.focusable && e.tabIndex >= 0 || e.HasClickCallbacks) && Shown(e));
+
+        /// <summary>On a panel, enabled in hierarchy, and neither it nor an ancestor display: none.</summary>
+        static bool Shown(VisualElement e)
+        {
+            if (e.panel == null || !e.enabledInHierarchy) return false;
+            for (var p = e; p != null; p = p.hierarchy.parent)
+                if (p.resolvedStyle.display == DisplayStyle.None) return false;
+            return true;
         }
     }
 
