@@ -21,13 +21,13 @@ namespace SF2AI.UI
             Root.Add(hint);
             _list = new VisualElement();
             Root.Add(_list);
-            // Removed again in OnExit so a closed screen stops rebuilding on service changes.
-            _svc.Changed += Rebuild;
         }
 
         public override void OnEnter()
         {
-            // Rebuilt on entry to pick up changes made on DeviceMappingScreen.
+            // Rebuilt on entry to pick up changes made on DeviceMappingScreen. Subscribed on each
+            // entry and removed in OnExit (also when covered), so only the shown screen rebuilds.
+            _svc.Changed += Rebuild;
             Rebuild();
             base.OnEnter();
         }

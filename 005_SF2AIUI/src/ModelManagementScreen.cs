@@ -295,6 +295,14 @@ namespace SF2AI.UI
         }
 
         protected override void OnCancel() => Back();
+
+        public override void OnCommand(MenuCommand cmd)
+        {
+            // 이름·메모 칸에 포커스가 있으면 키는 그 칸으로: Backspace는 글자 지우기, WASD·Space는 글자.
+            VisualElement focused = Root.panel?.focusController?.focusedElement as VisualElement;
+            if (focused is TextField || focused?.GetFirstAncestorOfType<TextField>() != null) return;
+            base.OnCommand(cmd);
+        }
     }
 
     /// <summary>

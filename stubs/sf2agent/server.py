@@ -100,7 +100,7 @@ def cannot_do(agent, thread, text, brain, why, step, check):
     """Records the request as one this agent cannot do (a finished thread with its reason and trace)."""
     started = time.time()
     row = {"thread": thread, "request": text, "brain": brain, "state": "할 수 없음", "cannot": why,
-           "external": False, "started": int(started), "features": [], "steps": 1, "step": None,
+           "external": False, "started": now_text(), "features": [], "steps": 1, "step": None,
            "timeline": [{"at": now_text()[11:], "message": "요청 받음"},
                         {"at": now_text()[11:], "message": step}],
            "trace": {"trace_id": "trace_" + thread, "started": now_text(), "agent": "sf2agent",
@@ -199,7 +199,7 @@ def compare(agent, q, body, character, mode, run):
 
 @route("GET", "evaljobs")
 def evaljobs(agent, q, body):
-    return {"running": 0, "waiting": 0, "slots": 1, "live": []}
+    return {"running": 0, "waiting": 0, "live": []}
 
 
 @route("POST", "evaljobs/cancel")
@@ -306,7 +306,9 @@ def dashboard(agent, q, body):
         exe = agent.trainer.exe() or os.path.join("Builds", "SF2AI", "SF2AI")
         return {"safety": {"waiting_direction": [], "waiting_approval": [], "approvals": len(approvals),
                            "rejections": len(s.approvals) - len(approvals), "blocked_values": 0},
-                "registered": [],
+                "registered": [{"approved_at": a["time"], "kind": a["kind"], "name": a["preset"],
+                                "path": os.path.relpath(agent.project.preset_path(a["preset"]), agent.root)}
+                               for a in approvals],
                 "allowed_commands": [exe + " -batchmode -nographics -root <root> -train <preset> -train-char <c>"
                                      " -train-run-id <run> -train-until <time> -quit-after <s> -logFile <log>"],
                 "experiments": list(reversed(s.experiments[-50:])),

@@ -132,12 +132,10 @@ namespace SF2AI.Tests
             }
         }
 
-        [Fact]
-        public void EvaluatePlaysTheRunsOfARegisteredVersionAndStoresItsEval()
+        /// <summary>ryu's stage01 start and an exported policy of the run "evalrun", registered and converted by the editor stand-in.</summary>
+        static ModelEntry ConvertedVersion(TempRoot root)
         {
-            using var root = new TempRoot();
             root.MakeMameStage01("ryu");
-            // an exported policy of a training run, registered and converted by the editor stand-in
             var exported = root["Training/results/evalrun/SF2/SF2-5000.onnx"];
             Directory.CreateDirectory(Path.GetDirectoryName(exported));
             File.Move(AgentsTests.MakePolicy(102, new[] { 20, 6 }), exported);
@@ -145,6 +143,14 @@ namespace SF2AI.Tests
             var registry = new ModelRegistry(root.Dir);
             var entry = registry.Register("evalrun", "ryu", exported, convert: false);
             Assert.True(registry.Convert(entry), entry.ConvertError);
+            return entry;
+        }
+
+        [Fact]
+        public void EvaluatePlaysTheRunsOfARegisteredVersionAndStoresItsEval()
+        {
+            using var root = new TempRoot();
+            var entry = ConvertedVersion(root);
 
             var evalOut = root["eval_out.json"];
             var expertOut = root["expert.csv"];
@@ -178,6 +184,20 @@ namespace SF2AI.Tests
             (code, log) = root.Run("-evaluate", "ryu");
             Assert.Equal(1, code);
             Assert.Contains("[SF2AI] evaluate failed: ", log);
+        }
+
+        [Fact]
+        public void ALauncherGivenARootEvaluatesItsPendingPostRunThere()
+        {
+            using var root = new TempRoot();
+            var entry = ConvertedVersion(root);
+            // a post-run that a closed launcher left; this one starts in the repository, so only -root names the test's root
+            Directory.CreateDirectory(root["Training/runs"]);
+            File.WriteAllText(root["Training/runs/postrun.json"], """{"RunId":"evalrun","Character":"ryu","EvalRuns":1}""");
+            using var p = Process.Start(new ProcessStartInfo(SF2AIProgram.Exe) { RedirectStandardInput = true, WorkingDirectory = SF2AIProgram.Repo, ArgumentList = { "-batchmode", "-root", root.Dir } });
+            try { for (int i = 0; i < 240 && File.Exists(root["Training/runs/postrun.json"]); i++) System.Threading.Thread.Sleep(500); }
+            finally { p.Kill(true); p.WaitForExit(); }
+            Assert.Equal(1, new ModelRegistry(root.Dir).Find("ryu", entry.Id).Eval?.Runs);
         }
 
         [Fact]

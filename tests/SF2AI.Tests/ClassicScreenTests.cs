@@ -55,7 +55,7 @@ namespace SF2AI.Tests
         }
 
         [Fact]
-        public void LoadingAPresetKeepsTheQueueAndStartsANewRun()
+        public void PresetsLoadKeepingTheQueueAndSaveItOnce()
         {
             string file = Path.Combine(ProjectPaths.Training, "presets", "agent_classic_test.json");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -75,6 +75,11 @@ namespace SF2AI.Tests
                 Assert.Equal(new[] { "guile" }, preset.Characters);
                 Assert.False(preset.Resume);
                 Assert.Equal("", preset.RunId);
+
+                // Saved over the chosen file, the queue goes in once, as -train reads it back.
+                screen.Menu.Select(screen.Menu.Items.ToList().FindIndex(b => b.text.StartsWith("프리셋으로 저장")));
+                router.Dispatch(MenuCommand.Submit);
+                Assert.Equal(new[] { "guile" }, TrainingPreset.Load("agent_classic_test").Characters);
             }
             finally { File.Delete(file); }
         }

@@ -106,6 +106,30 @@ namespace SF2AI.Tests
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void ModelDetailLeavesTheMenuKeysToAFocusedField()
+        {
+            var doc = new GameObject("ModelDetail").AddComponent<UIDocument>();
+            doc.panelSettings = Resources.Load<PanelSettings>("SF2AI/PanelSettings");
+            try
+            {
+                var router = new ScreenRouter(doc.rootVisualElement);
+                router.Push(new PlaceholderScreen("Models", "모델 관리", ""));
+                var detail = new ModelDetailScreen(new ModelEntry { Id = "ui_test", Character = "ryu", Name = "류 1차" });
+                router.Push(detail);
+                router.Dispatch(MenuCommand.Submit);    // 이름 편집: the name field takes the focus
+                // Backspace (Cancel), S (Down) and Space (Submit) are typing while the field has the focus.
+                foreach (var cmd in new[] { MenuCommand.Cancel, MenuCommand.Down, MenuCommand.Submit }) router.Dispatch(cmd);
+                Assert.Same(detail, router.Top);
+                Assert.Equal(0, detail.Menu.Index);
+
+                detail.Root.Q<TextField>().Blur();
+                router.Dispatch(MenuCommand.Cancel);
+                Assert.Equal("Models", router.Top.Name);
+            }
+            finally { Object.Destroy(doc.gameObject); }
+        }
     }
 
     /// <summary>AI play on the stand-in libretro core (stubs/build.sh).</summary>

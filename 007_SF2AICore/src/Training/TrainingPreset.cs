@@ -172,8 +172,7 @@ namespace SF2AI.Core.Training
 
         public static string PresetDir => Path.Combine(ProjectPaths.Training, "presets");
 
-        public TrainingPreset Clone() =>
-            JsonConvert.DeserializeObject<TrainingPreset>(JsonConvert.SerializeObject(this))!;
+        public TrainingPreset Clone() => FromJson(ToJson());
 
         public string ToJson() => JsonConvert.SerializeObject(this, Formatting.Indented);
 

@@ -909,7 +909,7 @@ namespace SF2AI.Core.Training
                                 // this evaluation's lines.
                                 TryDelete(log);
                                 var psi = new ProcessStartInfo(EnvExe,
-                                    $"-batchmode -nographics -evaluate {TrainingConfigWriter.Quote(character + "/" + v.Id)} -runs {evalRuns} -logFile {TrainingConfigWriter.Quote(log)}");
+                                    $"-batchmode -nographics -evaluate {TrainingConfigWriter.Quote(character + "/" + v.Id)} -runs {evalRuns} -logFile {TrainingConfigWriter.Quote(log)} -root {TrainingConfigWriter.Quote(_root)}");
                                 psi.UseShellExecute = false; psi.CreateNoWindow = true;
                                 using (var proc = Process.Start(psi))
                                 {
@@ -970,7 +970,7 @@ namespace SF2AI.Core.Training
             if (!File.Exists(EnvExe)) return $"평가 실행 파일이 없습니다: {EnvExe}";
             string name = $"{modelId}_{stateName}_{DateTime.Now:yyyyMMdd_HHmmss}";
             string dir = Path.Combine(_root, "Recordings", "compare_logs");
-            string csv = Path.Combine(dir, name + ".csv"), json = Path.Combine(dir, name + ".json");
+            string csv = Path.Combine(dir, name + ".csv"), json = Path.Combine(dir, name + ".json"), log = Path.Combine(dir, name + ".log");
             string summary = Path.Combine(_root, "Docs", "reports", character + "_eval_log.csv");
             var prev = _postRun;
             _postRun = Task.Run(() =>
@@ -981,10 +981,13 @@ namespace SF2AI.Core.Training
                     Directory.CreateDirectory(dir);
                     var psi = new ProcessStartInfo(EnvExe,
                         $"-batchmode -nographics -evaluate {TrainingConfigWriter.Quote(character + "/" + modelId)} -runs 1 " +
-                        $"-expert-out {TrainingConfigWriter.Quote(csv)} -eval-out {TrainingConfigWriter.Quote(json)} -logFile {TrainingConfigWriter.Quote(Path.Combine(dir, name + ".log"))}");
+                        $"-expert-out {TrainingConfigWriter.Quote(csv)} -eval-out {TrainingConfigWriter.Quote(json)} -logFile {TrainingConfigWriter.Quote(log)} -root {TrainingConfigWriter.Quote(_root)}");
                     psi.UseShellExecute = false; psi.CreateNoWindow = true;
                     using (var proc = Process.Start(psi))
                         if (proc != null && !proc.WaitForExit(Math.Max(1, minutes) * 60_000)) { try { proc.Kill(); } catch (Exception) { } }
+                        else if (proc != null && proc.ExitCode != 0) throw new Exception($"exit {proc.ExitCode}, 로그 {log}");
+                    // Stopped at the time limit is the usual end; a child that wrote no rows failed.
+                    if (!File.Exists(csv) || new FileInfo(csv).Length == 0) throw new Exception("비교 행이 없습니다, 로그 " + log);
                     var ev = File.Exists(json) ? JsonConvert.DeserializeObject<ModelEval>(File.ReadAllText(json)) : null;
                     Directory.CreateDirectory(Path.GetDirectoryName(summary));
                     if (!File.Exists(summary)) File.WriteAllText(summary, "time,model,checkpoint,state,ending_rate,avg_stage,avg_health,log\n");
