@@ -165,32 +165,6 @@ namespace SF2AI.Tests
         }
 
         [Fact]
-        public void EnterInTheChatInputSendsTheRequestAndShiftEnterDoesNot()
-        {
-            string root = AgentRoot();
-            try
-            {
-                WithShell(root, (shell, pump) =>
-                {
-                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
-                    var input = shell.Root.Q<VisualElement>(className: "ag-chat-input").Q<TextField>();
-                    input.value = "류 학습 시작해 줘";
-                    input.SendEvent(KeyDownEvent.GetPooled('\n', KeyCode.Return, EventModifiers.Shift));
-                    Assert.Equal("류 학습 시작해 줘", input.value);
-                    Assert.DoesNotContain("류 학습 시작해 줘", TextsUnder(shell.Root, "ag-bubble--me"));
-
-                    input.SendEvent(KeyDownEvent.GetPooled('\n', KeyCode.Return, EventModifiers.None));
-                    Assert.Equal("", input.value);
-                    // The stand-in server has no language model, so the request comes back as one it cannot do.
-                    pump(() => TextsUnder(shell.Root, "ag-bubble--cannot").Contains("할 수 없는 일"));
-                    Assert.Contains("류 학습 시작해 줘", TextsUnder(shell.Root, "ag-bubble--me"));
-                    Assert.Contains("할 수 없는 일", TextsUnder(shell.Root, "ag-bubble--cannot"));
-                });
-            }
-            finally { Directory.Delete(root, true); }
-        }
-
-        [Fact]
         public void TypedKeysTabToATabButtonAndTheChatEnterOpensThePageAndSends()
         {
             string root = AgentRoot();

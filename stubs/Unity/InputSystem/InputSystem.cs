@@ -171,13 +171,6 @@ namespace UnityEngine.InputSystem
             return device;
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            device.added = false;
-            All.Remove(device);
-            onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
-        }
-
         public static void DisableDevice(InputDevice device) => device.enabled = false;
 
         /// <summary>Makes sure the static keyboard exists before Keyboard.current is read.</summary>
@@ -244,14 +237,13 @@ namespace UnityEngine.InputSystem.Controls
 
     public class ButtonControl : AxisControl
     {
-        int _pressFrame = -1, _releaseFrame = -1;
+        int _pressFrame = -1;
         public bool isPressed => Value > 0.5f;
         public bool wasPressedThisFrame => isPressed && _pressFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => !isPressed && _releaseFrame == Time.frameCount;
 
         /// <summary>The stand-in's feed: presses or releases the control in this frame.</summary>
         public void Press() { if (!isPressed) _pressFrame = Time.frameCount; Value = 1f; }
-        public void Release() { if (isPressed) _releaseFrame = Time.frameCount; Value = 0f; }
+        public void Release() => Value = 0f;
     }
 
     public class KeyControl : ButtonControl { }

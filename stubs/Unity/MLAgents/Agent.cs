@@ -17,16 +17,14 @@ namespace Unity.MLAgents
         public int MaxStep;
 
         bool _initialized, _requestDecision, _requestAction, _decisionPending, _done;
-        float _reward, _cumulativeReward;
+        float _reward;
         int _stepCount, _completedEpisodes;
         VectorSensor _sensor;
         DiscreteActionMask _mask;
         int[] _discrete;
         ActionBuffers _actions;
 
-        public int StepCount => _stepCount;
         public int CompletedEpisodes => _completedEpisodes;
-        public float GetCumulativeReward() => _cumulativeReward;
 
         protected virtual void OnEnable() => LazyInitialize();
 
@@ -60,7 +58,7 @@ namespace Unity.MLAgents
             UnityEngine.Debug.LogWarning("Heuristic method called but not implemented. Returning placeholder actions.");
         }
 
-        public void AddReward(float increment) { _reward += increment; _cumulativeReward += increment; }
+        public void AddReward(float increment) { _reward += increment; }
 
         /// <summary>Asks for observations and a new action at the next Academy step.</summary>
         public void RequestDecision() { _requestDecision = true; _requestAction = true; }
@@ -84,7 +82,6 @@ namespace Unity.MLAgents
             Recorder?.Write(observations, null, _discrete, _reward, true, interrupted);
             _completedEpisodes++;
             _reward = 0f;
-            _cumulativeReward = 0f;
             _requestAction = _requestDecision = _decisionPending = false;
         }
 

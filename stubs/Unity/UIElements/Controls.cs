@@ -111,12 +111,6 @@ namespace UnityEngine.UIElements
             return true;
         }
 
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is not CallbackEventHandler h) return false;
-            h.UnregisterCallback(callback);
-            return true;
-        }
 
         /// <summary>Sets the value and sends a ChangeEvent when it differs, as the controls' value setters do.</summary>
         internal static void SetAndNotify<T>(this INotifyValueChanged<T> control, T previous, T next)
@@ -145,7 +139,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
 
         string INotifyValueChanged<string>.value
         {
@@ -243,10 +236,8 @@ namespace UnityEngine.UIElements
     {
         protected TextInputBaseField(string label, int maxLength) : base(label, null) { this.maxLength = maxLength; }
         public int maxLength { get; set; }
-        public bool isReadOnly { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
-        public bool isDelayed { get; set; }
         public abstract string text { get; }
     }
 
@@ -278,7 +269,6 @@ namespace UnityEngine.UIElements
     public abstract class TextValueField<TValueType> : TextInputBaseField<TValueType>
     {
         protected TextValueField(string label, int maxLength) : base(label, maxLength) { }
-        public string formatString { get; set; }
         public override string text => Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
@@ -499,31 +489,17 @@ namespace UnityEngine.UIElements
 
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
     public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
-    public enum SliderDirection { Horizontal, Vertical }
 
     /// <summary>A scrollbar; its value stays within lowValue..highValue.</summary>
     public class Scroller : VisualElement
     {
         float _value;
-        public Scroller() { }
-        public Scroller(float lowValue, float highValue, Action<float> valueChanged, SliderDirection direction = SliderDirection.Vertical)
-        {
-            this.lowValue = lowValue; this.highValue = highValue; this.valueChanged = valueChanged; this.direction = direction;
-        }
-        public event Action<float> valueChanged;
-        public SliderDirection direction { get; set; }
         public float lowValue { get; set; }
         public float highValue { get; set; }
         public float value
         {
             get => _value;
-            set
-            {
-                var v = Mathf.Clamp(value, Math.Min(lowValue, highValue), Math.Max(lowValue, highValue));
-                if (v == _value) return;
-                _value = v;
-                valueChanged?.Invoke(v);
-            }
+            set => _value = Mathf.Clamp(value, Math.Min(lowValue, highValue), Math.Max(lowValue, highValue));
         }
     }
 
@@ -545,8 +521,8 @@ namespace UnityEngine.UIElements
             _content.ContentOwner = this;
             contentViewport.hierarchy.Add(_content);
             hierarchy.Add(contentViewport);
-            horizontalScroller = new Scroller(0, 0, null, SliderDirection.Horizontal);
-            verticalScroller = new Scroller(0, 0, null, SliderDirection.Vertical);
+            horizontalScroller = new Scroller();
+            verticalScroller = new Scroller();
             hierarchy.Add(horizontalScroller);
             hierarchy.Add(verticalScroller);
             mode = scrollViewMode;
@@ -558,8 +534,6 @@ namespace UnityEngine.UIElements
         public Scroller horizontalScroller { get; }
         public Scroller verticalScroller { get; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public float mouseWheelScrollSize { get; set; } = 18f;
 
         /// <summary>Kept within the scrollers' ranges (content size less viewport size; zero without layout).</summary>
         public Vector2 scrollOffset
@@ -608,7 +582,6 @@ namespace UnityEngine.UIElements
         public void AddItem(string itemName, bool isChecked, Action action) => Item(itemName, isChecked, true, action);
         public void AddItem(string itemName, bool isChecked, Action<object> action, object data) => Item(itemName, isChecked, true, () => action?.Invoke(data));
         public void AddDisabledItem(string itemName, bool isChecked) => Item(itemName, isChecked, false, null);
-        public void AddSeparator(string path) { var s = new VisualElement(); s.AddToClassList(ussClassName + "__separator"); _content.Add(s); }
 
         void Item(string itemName, bool isChecked, bool enabled, Action action)
         {

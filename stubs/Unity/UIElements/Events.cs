@@ -34,8 +34,6 @@ namespace UnityEngine.UIElements
     public interface IEventHandler
     {
         void SendEvent(EventBase e);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
     }
 
     public abstract class EventBase : IDisposable
@@ -47,13 +45,9 @@ namespace UnityEngine.UIElements
         public bool bubbles { get; protected set; }
         public bool tricklesDown { get; protected set; }
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         public abstract long eventTypeId { get; }
 
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public virtual void Dispose() { }
 
         static long _nextTypeId;
@@ -82,21 +76,15 @@ namespace UnityEngine.UIElements
         protected PointerEventBase() { bubbles = tricklesDown = true; }
         void IPointerEventFeed.Set(int id, int b, Vector3 pos, int clicks) { pointerId = id; button = b; position = pos; clickCount = clicks; }
         public int pointerId { get; internal set; }
-        public string pointerType { get; internal set; } = "mouse";
-        public bool isPrimary { get; internal set; } = true;
         public int button { get; internal set; } = -1;
-        public int pressedButtons { get; internal set; }
         public Vector3 position { get; internal set; }
         public Vector3 localPosition
         {
             get { var o = currentTarget is VisualElement ve ? ve.worldBound.Position() : Vector2.zero; return new Vector3(position.x - o.x, position.y - o.y, position.z); }
         }
-        public Vector3 deltaPosition { get; internal set; }
         public int clickCount { get; internal set; }
         public EventModifiers modifiers { get; internal set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
 
         public static T GetPooled(IPointerEvent triggerEvent)
         {
@@ -144,10 +132,6 @@ namespace UnityEngine.UIElements
         public KeyCode keyCode { get; private set; }
         public EventModifiers modifiers { get; private set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => ctrlKey || commandKey;
 
         public static T GetPooled(char c, KeyCode keyCode, EventModifiers modifiers)
         {
@@ -174,26 +158,11 @@ namespace UnityEngine.UIElements
 
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
-        public Rect oldRect { get; private set; }
         public Rect newRect { get; private set; }
-        public static GeometryChangedEvent GetPooled(Rect oldRect, Rect newRect)
-        {
-            var e = GetPooled();
-            e.oldRect = oldRect; e.newRect = newRect;
-            return e;
-        }
     }
 
     public abstract class PanelChangedEventBase<T> : EventBase<T> where T : PanelChangedEventBase<T>, new()
     {
-        public IPanel originPanel { get; private set; }
-        public IPanel destinationPanel { get; private set; }
-        public static T GetPooled(IPanel originPanel, IPanel destinationPanel)
-        {
-            var e = GetPooled();
-            e.originPanel = originPanel; e.destinationPanel = destinationPanel;
-            return e;
-        }
     }
 
     public sealed class AttachToPanelEvent : PanelChangedEventBase<AttachToPanelEvent> { }
@@ -242,8 +211,6 @@ namespace UnityEngine.UIElements
             _callbacks.RemoveAll(c => c.type == type && c.key == (Delegate)callback && c.phase == useTrickleDown);
         }
 
-        public bool HasTrickleDownHandlers() => _callbacks.Any(c => c.phase == TrickleDown.TrickleDown);
-        public bool HasBubbleUpHandlers() => _callbacks.Any(c => c.phase == TrickleDown.NoTrickleDown);
 
         /// <summary>Whether a click acts on the handler: it has a click, pointer down or pointer up callback.</summary>
         internal bool HasClickCallbacks => _callbacks.Any(c =>
@@ -272,7 +239,7 @@ namespace UnityEngine.UIElements
                 }
             e.currentTarget = target;
             e.propagationPhase = PropagationPhase.DefaultAction;
-            if (!e.isDefaultPrevented) target.ExecuteDefaultAction(e);
+            target.ExecuteDefaultAction(e);
         }
 
         void Invoke(EventBase e, PropagationPhase phase)
@@ -285,7 +252,6 @@ namespace UnityEngine.UIElements
                 if (phase == PropagationPhase.TrickleDown && c.phase != TrickleDown.TrickleDown) continue;
                 if (phase == PropagationPhase.BubbleUp && c.phase != TrickleDown.NoTrickleDown) continue;
                 c.call(e);
-                if (e.isImmediatePropagationStopped) break;
             }
         }
 

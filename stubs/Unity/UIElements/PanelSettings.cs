@@ -7,7 +7,6 @@ namespace UnityEngine.UIElements
     {
         Panel _panel;
         internal Panel Panel => _panel ??= new Panel();
-        public float sortingOrder { get; set; }
     }
 
     public class StyleSheet : ScriptableObject

@@ -56,15 +56,6 @@ namespace UnityEngine.UIElements
         public Angle(float value) : this(value, AngleUnit.Degree) { }
         public Angle(float value, AngleUnit unit) { this.value = value; this.unit = unit; }
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
-        public float ToDegrees() => unit switch
-        {
-            AngleUnit.Gradian => value * 360f / 400f,
-            AngleUnit.Radian => value * Mathf.Rad2Deg,
-            AngleUnit.Turn => value * 360f,
-            _ => value,
-        };
-        public float ToRadians() => ToDegrees() * Mathf.Deg2Rad;
         public static implicit operator Angle(float value) => new Angle(value);
         public bool Equals(Angle o) => value == o.value && unit == o.unit;
         public override bool Equals(object o) => o is Angle a && Equals(a);
@@ -278,9 +269,7 @@ namespace UnityEngine.UIElements
 
     public interface IStyle
     {
-        StyleEnum<Align> alignContent { get; set; }
         StyleEnum<Align> alignItems { get; set; }
-        StyleEnum<Align> alignSelf { get; set; }
         StyleColor backgroundColor { get; set; }
         StyleBackground backgroundImage { get; set; }
         StyleBackgroundSize backgroundSize { get; set; }
@@ -308,12 +297,10 @@ namespace UnityEngine.UIElements
         StyleLength height { get; set; }
         StyleEnum<Justify> justifyContent { get; set; }
         StyleLength left { get; set; }
-        StyleLength letterSpacing { get; set; }
         StyleLength marginBottom { get; set; }
         StyleLength marginLeft { get; set; }
         StyleLength marginRight { get; set; }
         StyleLength marginTop { get; set; }
-        StyleLength maxHeight { get; set; }
         StyleLength maxWidth { get; set; }
         StyleLength minHeight { get; set; }
         StyleLength minWidth { get; set; }
@@ -343,9 +330,7 @@ namespace UnityEngine.UIElements
     /// <summary>An element's inline style; a property not set reads StyleKeyword.Null, as in Unity.</summary>
     sealed class InlineStyle : IStyle
     {
-        public StyleEnum<Align> alignContent { get; set; } = StyleKeyword.Null;
         public StyleEnum<Align> alignItems { get; set; } = StyleKeyword.Null;
-        public StyleEnum<Align> alignSelf { get; set; } = StyleKeyword.Null;
         public StyleColor backgroundColor { get; set; } = StyleKeyword.Null;
         public StyleBackground backgroundImage { get; set; } = StyleKeyword.Null;
         public StyleBackgroundSize backgroundSize { get; set; } = StyleKeyword.Null;
@@ -373,12 +358,10 @@ namespace UnityEngine.UIElements
         public StyleLength height { get; set; } = StyleKeyword.Null;
         public StyleEnum<Justify> justifyContent { get; set; } = StyleKeyword.Null;
         public StyleLength left { get; set; } = StyleKeyword.Null;
-        public StyleLength letterSpacing { get; set; } = StyleKeyword.Null;
         public StyleLength marginBottom { get; set; } = StyleKeyword.Null;
         public StyleLength marginLeft { get; set; } = StyleKeyword.Null;
         public StyleLength marginRight { get; set; } = StyleKeyword.Null;
         public StyleLength marginTop { get; set; } = StyleKeyword.Null;
-        public StyleLength maxHeight { get; set; } = StyleKeyword.Null;
         public StyleLength maxWidth { get; set; } = StyleKeyword.Null;
         public StyleLength minHeight { get; set; } = StyleKeyword.Null;
         public StyleLength minWidth { get; set; } = StyleKeyword.Null;
@@ -407,17 +390,11 @@ namespace UnityEngine.UIElements
 
     public interface IResolvedStyle
     {
-        Color backgroundColor { get; }
-        float bottom { get; }
         Color color { get; }
         DisplayStyle display { get; }
-        float flexGrow { get; }
-        float flexShrink { get; }
         float fontSize { get; }
         float height { get; }
         float left { get; }
-        float opacity { get; }
-        float right { get; }
         float top { get; }
         float width { get; }
     }
@@ -429,21 +406,13 @@ namespace UnityEngine.UIElements
         public ResolvedStyle(VisualElement e) { _e = e; }
         IStyle S => _e.style;
 
-        static float Px(StyleLength l, float otherwise) => l.keyword == StyleKeyword.Undefined && l.value.unit == LengthUnit.Pixel ? l.value.value : otherwise;
-
-        public Color backgroundColor => S.backgroundColor.keyword == StyleKeyword.Undefined ? S.backgroundColor.value : Color.clear;
-        public float bottom => Px(S.bottom, float.NaN);
         public Color color => S.color.keyword == StyleKeyword.Undefined ? S.color.value
             : _e.hierarchy.parent?.resolvedStyle.color ?? Color.black;
         public DisplayStyle display => S.display.keyword == StyleKeyword.Undefined ? S.display.value : DisplayStyle.Flex;
-        public float flexGrow => S.flexGrow.keyword == StyleKeyword.Undefined ? S.flexGrow.value : 0f;
-        public float flexShrink => S.flexShrink.keyword == StyleKeyword.Undefined ? S.flexShrink.value : 1f;
         public float fontSize => S.fontSize.keyword == StyleKeyword.Undefined ? S.fontSize.value.value
             : _e.hierarchy.parent?.resolvedStyle.fontSize ?? 12f;
         public float height => _e.layout.height;
         public float left => _e.layout.x;
-        public float opacity => S.opacity.keyword == StyleKeyword.Undefined ? S.opacity.value : 1f;
-        public float right => Px(S.right, float.NaN);
         public float top => _e.layout.y;
         public float width => _e.layout.width;
     }

@@ -19,7 +19,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public float sortingOrder { get; set; }
 
         /// <summary>The document's root, made on first use and put on the panel settings' panel.</summary>
         public VisualElement rootVisualElement

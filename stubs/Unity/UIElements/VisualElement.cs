@@ -17,10 +17,8 @@ namespace UnityEngine.UIElements
     {
         VisualElement visualTree { get; }
         FocusController focusController { get; }
-        ContextType contextType { get; }
     }
 
-    public enum ContextType { Player, Editor }
 
     /// <summary>A panel: one root (visualTree) and its focus.</summary>
     sealed class Panel : IPanel
@@ -35,7 +33,6 @@ namespace UnityEngine.UIElements
         internal static readonly List<Panel> All = new List<Panel>();
         public VisualElement visualTree { get; }
         public FocusController focusController { get; }
-        public ContextType contextType => ContextType.Player;
     }
 
     public class FocusController
@@ -60,7 +57,6 @@ namespace UnityEngine.UIElements
     {
         public virtual bool focusable { get; set; }
         public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public abstract FocusController focusController { get; }
         public virtual bool canGrabFocus => focusable;
 
@@ -95,7 +91,6 @@ namespace UnityEngine.UIElements
         public Color fillColor { get; set; } = Color.black;
         public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
-        public float miterLimit { get; set; } = 10f;
         public void BeginPath() { }
         public void ClosePath() { }
         public void MoveTo(Vector2 pos) { }
@@ -103,7 +98,6 @@ namespace UnityEngine.UIElements
         public void ArcTo(Vector2 p1, Vector2 p2, float radius) { }
         public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) { }
         public void BezierCurveTo(Vector2 p1, Vector2 p2, Vector2 p3) { }
-        public void QuadraticCurveTo(Vector2 p1, Vector2 p2) { }
         public void Stroke() { }
         public void Fill(FillRule fillRule = FillRule.NonZero) { }
     }
@@ -138,8 +132,6 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public string tooltip { get; set; }
-        public object userData { get; set; }
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public IStyle style => _style;
         public IResolvedStyle resolvedStyle { get; }
@@ -173,13 +165,11 @@ namespace UnityEngine.UIElements
         {
             if (className != null && _classes.Remove(className)) _classOrder.Remove(className);
         }
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public void EnableInClassList(string className, bool enable)
         {
             if (enable) AddToClassList(className); else RemoveFromClassList(className);
         }
         public bool ClassListContains(string cls) => cls != null && _classes.Contains(cls);
-        public void ClearClassList() { _classes.Clear(); _classOrder.Clear(); }
         public IEnumerable<string> GetClasses() => _classOrder.ToList();
 
         // ---- children (through contentContainer, as in Unity) ----
@@ -191,7 +181,6 @@ namespace UnityEngine.UIElements
         public VisualElement this[int key] => contentContainer == this ? _children[key] : contentContainer[key];
         public IEnumerable<VisualElement> Children() => contentContainer == this ? _children.ToList() : contentContainer.Children();
         public int IndexOf(VisualElement element) => contentContainer == this ? _children.IndexOf(element) : contentContainer.IndexOf(element);
-        public VisualElement ElementAt(int index) => this[index];
 
         public void Add(VisualElement child)
         {
@@ -224,12 +213,6 @@ namespace UnityEngine.UIElements
             if (_parent == null) return;
             _parent._children.Remove(this);
             _parent._children.Add(this);
-        }
-        public void SendToBack()
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(0, this);
         }
 
         public T GetFirstAncestorOfType<T>() where T : class
@@ -289,10 +272,10 @@ namespace UnityEngine.UIElements
             if (from != null)
             {
                 if (from.focusController.focusedElement is VisualElement f && Contains(f)) from.focusController.SwitchFocus(null);
-                foreach (var e in SelfAndDescendants()) e.SendEvent(DetachFromPanelEvent.GetPooled(from, to));
+                foreach (var e in SelfAndDescendants()) e.SendEvent(DetachFromPanelEvent.GetPooled());
             }
             if (to != null)
-                foreach (var e in SelfAndDescendants()) e.SendEvent(AttachToPanelEvent.GetPooled(from, to));
+                foreach (var e in SelfAndDescendants()) e.SendEvent(AttachToPanelEvent.GetPooled());
         }
 
         internal IEnumerable<VisualElement> SelfAndDescendants()
@@ -337,10 +320,8 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public Rect localBound => layout;
 
         public Vector2 WorldToLocal(Vector2 p) { var w = worldBound; return new Vector2(p.x - w.x, p.y - w.y); }
-        public Vector2 LocalToWorld(Vector2 p) { var w = worldBound; return new Vector2(p.x + w.x, p.y + w.y); }
         public bool ContainsPoint(Vector2 localPoint) => localPoint.x >= 0 && localPoint.y >= 0 && localPoint.x < layout.width && localPoint.y < layout.height;
 
         // ---- drawing (nothing is drawn) ----
@@ -371,7 +352,6 @@ namespace UnityEngine.UIElements
     {
         public long start { get; set; }
         public long now { get; set; }
-        public long deltaTime => now - start;
     }
 
     public interface IVisualElementScheduler
@@ -386,11 +366,9 @@ namespace UnityEngine.UIElements
         bool isActive { get; }
         void Resume();
         void Pause();
-        void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
         IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     /// <summary>
@@ -401,7 +379,7 @@ namespace UnityEngine.UIElements
     {
         internal static readonly List<ScheduledItem> Active = new List<ScheduledItem>();
         readonly Action<TimerState> _action;
-        long _startMs, _delayMs, _intervalMs, _lastMs, _endMs = -1;
+        long _startMs, _delayMs, _intervalMs, _lastMs;
         Func<bool> _until;
         bool _ranOnce;
 
@@ -426,17 +404,14 @@ namespace UnityEngine.UIElements
         }
 
         public void Pause() => Active.Remove(this);
-        public void ExecuteLater(long delayMs) { Pause(); _delayMs = delayMs; Resume(); }
         public IVisualElementScheduledItem StartingIn(long delayMs) { _delayMs = delayMs; return this; }
         public IVisualElementScheduledItem Every(long intervalMs) { _intervalMs = intervalMs; return this; }
         public IVisualElementScheduledItem Until(Func<bool> stopCondition) { _until = stopCondition; return this; }
-        public IVisualElementScheduledItem ForDuration(long durationMs) { _endMs = durationMs; return this; }
 
         internal void RunIfDue(long now)
         {
             if (element.panel == null) return;
             if (_until != null && _until()) { Pause(); return; }
-            if (_endMs >= 0 && now - _startMs > _delayMs + _endMs) { Pause(); return; }
             long due = _ranOnce ? _lastMs + _intervalMs : _startMs + _delayMs;
             if (now < due) return;
             var state = new TimerState { start = _lastMs, now = now };

@@ -25,7 +25,6 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public bool loop { get; set; }
         public float spatialBlend { get; set; }
-        public float volume { get; set; } = 1f;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;

@@ -31,7 +31,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
@@ -106,7 +105,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => Enabled;
 
         internal override void Activate()
         {
@@ -196,7 +194,6 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
 
         /// <summary>Runs once per frame after the Update messages (UI scheduling, input feeds).</summary>
-        public static event Action EachFrame;
 
         internal static void Register(MonoBehaviour mb) => Behaviours.Add(mb);
 
@@ -242,7 +239,6 @@ namespace UnityEngine
                 Resume(b, endOfFrame: false);
             }
             UIElements.UIToolkitLoop.Update();
-            EachFrame?.Invoke();
             foreach (var b in Behaviours.ToList()) Resume(b, endOfFrame: true);
         }
 

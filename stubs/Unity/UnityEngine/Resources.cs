@@ -8,20 +8,16 @@ using UnityEngine.UIElements;
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public class Font : Object
     {
         public Font() { }
         public Font(string name) { this.name = name; }
-        public string[] fontNames { get; set; }
 
         /// <summary>Unity hands back a font object whichever of the names the OS has; so does this.</summary>
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
-            new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "") { fontNames = fontnames };
+            new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "");
 
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => CreateDynamicFontFromOSFont(new[] { fontname }, size);
     }
