@@ -232,13 +232,18 @@ namespace UnityEngine.UIElements
         public virtual void SetValueWithoutNotify(TValueType newValue) => _value = newValue;
     }
 
-    public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>
+    /// <summary>A field the keyboard types into: its shown text, and what typing leaves there.</summary>
+    internal interface ITextInput { string text { get; } void Type(string text); }
+
+    public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextInput
     {
         protected TextInputBaseField(string label, int maxLength) : base(label, null) { this.maxLength = maxLength; }
         public int maxLength { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
         public abstract string text { get; }
+        void ITextInput.Type(string text) => Type(text);
+        internal abstract void Type(string text);
     }
 
     public class TextField : TextInputBaseField<string>
@@ -258,6 +263,7 @@ namespace UnityEngine.UIElements
 
         public bool multiline { get; set; }
         public override string text => value;
+        internal override void Type(string text) => value = text;
 
         public override string value
         {
@@ -268,8 +274,18 @@ namespace UnityEngine.UIElements
 
     public abstract class TextValueField<TValueType> : TextInputBaseField<TValueType>
     {
+        string _typed;
         protected TextValueField(string label, int maxLength) : base(label, maxLength) { }
-        public override string text => Convert.ToString(value, CultureInfo.InvariantCulture);
+        public override string text => _typed ?? Convert.ToString(value, CultureInfo.InvariantCulture);
+        public override void SetValueWithoutNotify(TValueType newValue) { _typed = null; base.SetValueWithoutNotify(newValue); }
+
+        /// <summary>Typed text stays as typed; the value follows it whenever it parses (invariant culture).</summary>
+        internal override void Type(string text)
+        {
+            try { value = (TValueType)Convert.ChangeType(text, typeof(TValueType), CultureInfo.InvariantCulture); }
+            catch (Exception e) when (e is FormatException || e is OverflowException) { }
+            _typed = text;
+        }
     }
 
     public class IntegerField : TextValueField<int>

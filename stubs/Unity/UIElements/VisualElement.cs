@@ -465,7 +465,7 @@ namespace UnityEngine.UIElements
         static void TextView(VisualElement e, int depth, System.Text.StringBuilder sb)
         {
             if (e.resolvedStyle.display == DisplayStyle.None) return;
-            string text = e is TextElement t ? t.text : e is TextField f ? f.text : e is DropdownField d ? d.text : null;
+            string text = e is TextElement t ? t.text : e is ITextInput f ? f.text : e is DropdownField d ? d.text : null;
             bool focused = e.focusController.focusedElement == e;
             if (!string.IsNullOrEmpty(text) || focused)
                 sb.Append(' ', depth).Append(focused ? "» " : "").Append(text?.Replace("\n", " / ")).Append("  [").Append(string.Join(" ", e.GetClasses())).Append("]\n");
@@ -486,7 +486,7 @@ namespace UnityEngine.UIElements
 
         /// <summary>
         /// A typed key, as the panel takes it from the keyboard: a KeyDownEvent to the focused element;
-        /// then, unless a handler stopped it, Tab and Shift+Tab move the focus, the focused text field
+        /// then, unless a handler stopped it, Tab and Shift+Tab move the focus, the focused text or number field
         /// takes the character (Backspace takes the last one off, Enter breaks a multiline field's line)
         /// and Enter clicks the focused element (a DropdownField takes its next choice, wrapping, as
         /// picking it from its menu would). True when Enter went to an element, so it is no key press.
@@ -508,10 +508,11 @@ namespace UnityEngine.UIElements
                 int i = ring.IndexOf(focus), n = ring.Count;
                 if (n > 0) panel.focusController.SwitchFocus(ring[i < 0 ? (shift ? n - 1 : 0) : (i + (shift ? n - 1 : 1)) % n]);
             }
-            else if (focus is TextField field)
+            else if (focus is ITextInput field)
             {
-                if (key == KeyCode.Backspace) { if (field.value.Length > 0) field.value = field.value.Substring(0, field.value.Length - 1); }
-                else if (enter ? field.multiline : !char.IsControl(ch)) field.value += enter ? '\n' : ch;
+                string text = field.text;
+                if (key == KeyCode.Backspace) { if (text.Length > 0) field.Type(text.Substring(0, text.Length - 1)); }
+                else if (enter ? focus is TextField { multiline: true } : !char.IsControl(ch)) field.Type(text + (enter ? '\n' : ch));
             }
             else if (enter && focus is DropdownField d) { if (d.choices.Count > 0) d.index = (d.index + 1) % d.choices.Count; }
             else if (enter && focus != null) Click(focus);
