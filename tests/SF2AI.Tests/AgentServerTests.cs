@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -50,6 +51,35 @@ namespace SF2AI.Tests
                 ProjectPaths.OverrideRoot(before);
                 Directory.Delete(root, true);
             }
+        }
+
+        [Fact]
+        public void TheShellStartsTheAgentChildAgainAfterItDiesAndSaysSo()
+        {
+            string root = AgentShellTests.AgentRoot();
+            try
+            {
+                AgentShellTests.WithShell(root, (shell, pump) =>
+                {
+                    var texts = () => AgentShellTests.Texts(shell.Root);
+                    pump(() => texts().Contains("에이전트 연결됨"));
+                    int port = AgentClient.Instance.Port;
+                    var child = Process.GetProcesses().Single(p =>
+                    {
+                        try { return File.ReadAllText($"/proc/{p.Id}/cmdline").EndsWith($"sf2agent.server\0--port\0{port}\0"); }
+                        catch (Exception) { return false; }
+                    });
+                    child.Kill();                                 // the agent child dies
+                    pump(() => texts().Contains("연결 끊김"));
+                    Assert.Contains("연결 끊김 — 다시 띄우는 중", texts());
+                    pump(() => texts().Any(t => t.EndsWith("연결이 끊겼다가 다시 연결됨")));
+                    Assert.Contains(texts(), t => t.EndsWith("[통신] [런처] 연결이 끊겼다가 다시 연결됨"));   // the log dock's row
+                    Assert.Contains("에이전트 연결됨", texts());
+                    Assert.True(child.HasExited);
+                    Assert.True(AgentClient.Instance.Alive);              // a new child
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace SF2AI.Tests
@@ -22,10 +24,14 @@ namespace SF2AI.Tests
             new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "SF2AI");
 
         /// <summary>Runs the program to its end; returns the exit code and what it logged.</summary>
-        public static (int Code, string Log) Run(int timeoutSeconds, params string[] args)
+        public static (int Code, string Log) Run(int timeoutSeconds, params string[] args) => Run(timeoutSeconds, null, args);
+
+        /// <summary>The same with these environment variables set for the program.</summary>
+        public static (int Code, string Log) Run(int timeoutSeconds, IDictionary<string, string> env, params string[] args)
         {
             var psi = new ProcessStartInfo(Exe) { RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Repo };
             foreach (var a in args) psi.ArgumentList.Add(a);
+            foreach (var e in env ?? new Dictionary<string, string>()) psi.Environment[e.Key] = e.Value;
             using var p = Process.Start(psi);
             var log = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(timeoutSeconds * 1000)) { p.Kill(true); throw new TimeoutException(string.Join(" ", args)); }
@@ -57,6 +63,53 @@ namespace SF2AI.Tests
             var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -count_frames -select_streams v:0 -show_entries stream=nb_read_frames -of csv=p=0 {mp4}") { RedirectStandardOutput = true });
             probe.WaitForExit();
             Assert.True(int.Parse(probe.StandardOutput.ReadToEnd().Trim()) >= 5);
+        }
+
+        [Fact]
+        public void DemoP1CpuQuickStartOpensTheMatchFromTheStageStartWithTheBuiltInCpuOnP2()
+        {
+            var (code, log) = SF2AIProgram.Run(60, "-batchmode", "-demo-p1", "cpu", "-demo-start", "quick", "-quit-after", "1");
+            Assert.Equal(0, code);
+            Assert.Contains("[SF2AI] screen: AiPlay", log);
+            // A built-in CPU asked for on P1 is played by the BT; in a quick match P2 is the game's CPU.
+            Assert.Contains("[SF2AI] controllers P1 BT (태스크 무작위: 학습 모델 없음) | P2 내장 CPU", log);
+            Assert.Contains("[SF2AI] quick match from " + Path.Combine(SF2AIProgram.Repo, "States", "ryu", "stage01.libretro.state"), log);
+        }
+
+        [Fact]
+        public void TheFrontEndIsTheAgentShellUnlessClassicIsAskedForOrSavedAndUiAgentOverridesTheSavedChoice()
+        {
+            string root = AgentShellTests.AgentRoot();      // the agent (its stand-in) is installed there
+            var env = new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = root };
+            string Log(params string[] ui) => SF2AIProgram.Run(60, env, new[] { "-root", root, "-quit-after", "1" }.Concat(ui).ToArray()).Log;
+            try
+            {
+                Assert.Contains("[SF2AI] screen: AgentShell", Log());
+                Assert.Contains("[SF2AI] screen: MainMenu", Log("-ui", "classic"));
+                File.WriteAllText(Path.Combine(root, "unity3d", "SF2AI", "SF2AI", "launcher_ui.txt"), "classic\n");
+                Assert.Contains("[SF2AI] screen: MainMenu", Log());
+                Assert.Contains("[SF2AI] screen: AgentShell", Log("-ui", "agent"));
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void AgentTestHooksShowTheTestDialogueAHeldRequestAndTheChosenTab()
+        {
+            string root = AgentShellTests.AgentRoot(), panel = Path.Combine(root, "panel.txt");
+            try
+            {
+                var (code, _) = SF2AIProgram.Run(60, new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = root, ["UNITY_PANEL_TEXT"] = panel },
+                    "-root", root, "-agent-test-dialogue", "-agent-test-working", "-agent-tab", "1", "-quit-after", "3");
+                Assert.Equal(0, code);
+                string shown = File.ReadAllText(panel);
+                Assert.Contains("에이전트 연결됨", shown);
+                Assert.Contains("춘리 학습을 준비하겠습니다. 기본기 학습과 단계별 대전 중 어느 방식으로 할까요?", shown);
+                Assert.Contains("화면 확인: 처리 중 표시", shown);
+                Assert.Contains("보내는 중", shown);
+                Assert.Contains("학습 방식", shown);        // the 학습 tab's page
+            }
+            finally { Directory.Delete(root, true); }
         }
     }
 }

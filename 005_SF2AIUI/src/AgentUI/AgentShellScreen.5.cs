@@ -288,7 +288,7 @@ namespace SF2AI.UI.AgentUI
             return dirs.Count > 0 ? Path.GetFileName(dirs.Last()) : null;
         }
         /// <summary>Runs of the character in the current mode, newest first (evals excluded).</summary>
-        List<string> Runs(string ch) => Directory
+        List<string> Runs(string ch) => !Directory.Exists(Path.Combine(ProjectPaths.Root, "Training", "runs")) ? new List<string>() : Directory
             .GetDirectories(Path.Combine(ProjectPaths.Root, "Training", "runs"), ch + "_*")
             .Where(d => !d.Contains("_eval_")
                 && (_mode == "ladder" ? !d.Contains("basic") : d.Contains("basic")))
