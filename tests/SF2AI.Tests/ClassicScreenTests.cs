@@ -1,6 +1,10 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SF2AI.Agents;
 using SF2AI.Core;
 using SF2AI.Core.Training;
@@ -98,6 +102,51 @@ namespace SF2AI.Tests
             for (int i = 0; i < 20 && !menu.Menu.Items[0].text.Contains("켄"); i++) router.Dispatch(MenuCommand.Right);
             var cfg = menu.BuildConfig();
             Assert.Equal(("ken", "ryu", Controller.Cpu), (cfg.P1Char, cfg.P2Char, cfg.P2));
+        }
+
+        [Fact]
+        public void AiPlayEvaluationRefusesTheBtAndStoresTheEvalOfARegisteredVersion()
+        {
+            // A converted ryu version in the registry the menu lists (an exported policy of the run "classic_eval"), and ryu's stage-1 start.
+            string results = Path.Combine(ProjectPaths.Training, "results", "classic_eval");
+            string onnx = Path.Combine(results, "SF2", "SF2-5000.onnx");
+            Directory.CreateDirectory(Path.GetDirectoryName(onnx));
+            File.Move(AgentsTests.MakePolicy(102, new[] { 20, 6 }), onnx, true);
+            System.Environment.SetEnvironmentVariable("SF2AI_UNITY_EDITOR", Path.Combine(SF2AIProgram.Repo, "tools", "unity", "Unity"));
+            var registry = ModelRegistry.Instance;
+            var entry = registry.Register("classic_eval", "ryu", onnx, convert: false);
+            try
+            {
+                Assert.True(registry.Convert(entry), entry.ConvertError);
+                if (!File.Exists(Path.Combine(ProjectPaths.States, "ryu", "stage01.state")))
+                    Process.Start("/usr/bin/python3", Path.Combine(ProjectPaths.Root, "scripts", "make_states.py") + " ryu").WaitForExit();
+
+                var router = new ScreenRouter(new VisualElement());
+                var menu = new AiPlayMenuScreen();
+                router.Push(menu);
+                var status = menu.Root.Q<Label>(className: "hint");
+                menu.Menu.Select(0);
+                for (int i = 0; i < 20 && !menu.Menu.Items[0].text.Contains("◀ 류 ▶"); i++) router.Dispatch(MenuCommand.Right);
+                menu.Menu.Select(5);                    // 평가 모드 실행 with the BT
+                router.Dispatch(MenuCommand.Submit);
+                Assert.Equal("평가는 등록된 학습 버전만 할 수 있습니다.", status.text);
+
+                menu.Menu.Select(1);
+                for (int i = 0; i < 20 && !menu.Menu.Items[1].text.Contains(entry.Name); i++) router.Dispatch(MenuCommand.Right);
+                menu.Menu.Select(4);                    // 평가 횟수 10 → 5 → 3
+                router.Dispatch(MenuCommand.Left); router.Dispatch(MenuCommand.Left);
+                menu.Menu.Select(5);
+                router.Dispatch(MenuCommand.Submit);
+                for (int i = 0; i < 500 && !status.text.StartsWith("평가 완료"); i++) menu.Tick();
+                Assert.StartsWith("평가 완료: 엔딩 도달률 ", status.text);
+                Assert.EndsWith("(3회)", status.text);
+                Assert.Equal(3, (int)JObject.Parse(File.ReadAllText(Path.Combine(registry.Dir(entry), "eval.json")))["Runs"]);
+            }
+            finally
+            {
+                registry.Delete(entry);
+                Directory.Delete(results, true);
+            }
         }
     }
 
@@ -225,6 +274,36 @@ namespace SF2AI.Tests
                 Assert.Single(logged);
             });
         }
+
+        [Fact]
+        public void F6SavesTheQuickStateF7LoadsItAndF5GoesBackToTheStageStart()
+        {
+            WithRouter(router =>
+            {
+                File.Delete(StateTool.QuickStatePath);
+                // A person against the CPU starts from ryu's stage-1 start (made when missing).
+                var demo = new DemoScreen(new MatchConfig { P1 = Controller.Human, P2 = Controller.Cpu, Start = StartMode.QuickMatch }, "Play");
+                router.Push(demo);
+                demo.Paused = true;
+                string Shown() => (demo.Emulator.Emulator.Read() with { Frame = 0 }).ToString();
+                void Play() { for (int i = 0; i < 300; i++) demo.StepOneFrame(); }
+                string start = Shown();
+                Play();
+                string saved = Shown();
+                Key(router, Keyboard.current.f7Key);    // nothing saved yet: the match stays as it is
+                Assert.Equal(saved, Shown());
+
+                Key(router, Keyboard.current.f6Key);
+                Assert.True(File.Exists(StateTool.QuickStatePath));
+                Play();
+                Assert.NotEqual(saved, Shown());
+                Key(router, Keyboard.current.f7Key);
+                Assert.Equal(saved, Shown());
+                Key(router, Keyboard.current.f5Key);
+                Assert.Equal(start, Shown());
+                File.Delete(StateTool.QuickStatePath);
+            });
+        }
     }
 
     [Collection("project root")]
@@ -270,6 +349,137 @@ namespace SF2AI.Tests
                 if (doc != null) Object.Destroy(doc.gameObject);
                 if (Directory.Exists(root)) Directory.Delete(root, true);
             }
+        }
+
+        [Fact]
+        public void EmulatorSettingsMakeTheLadderStatesAndRefuseASecondStartMeanwhile()
+        {
+            using var root = new TempRoot();
+            Directory.CreateDirectory(root["Training"]);
+            Directory.CreateSymbolicLink(root["Training/scripts"], Path.Combine(SF2AIProgram.Repo, "Training", "scripts"));
+            string before = ProjectPaths.Root;
+            ProjectPaths.OverrideRoot(root.Dir);
+            try
+            {
+                var router = new ScreenRouter(new VisualElement());
+                var settings = new SettingsScreen();
+                router.Push(settings);
+                var body = settings.Root.Q<Label>(className: "page-body");
+                settings.Menu.Select(2);                // 에뮬레이터
+                router.Dispatch(MenuCommand.Submit);
+                Assert.EndsWith("\n\n만드는 중: " + string.Join(", ", LadderStateMaker.Characters) + " (코어 하나에 캐릭터 하나, 캐릭터당 약 12분)", body.text);
+                router.Dispatch(MenuCommand.Submit);    // while make_ladder_states.py runs
+                Assert.EndsWith("\n\n이미 만드는 중: " + string.Join(", ", LadderStateMaker.Characters), body.text);
+
+                for (int i = 0; i < 600 && LadderStateMaker.Running; i++) Thread.Sleep(100);
+                router.Dispatch(MenuCommand.Submit);
+                Assert.StartsWith("단계별 대전 시작 스테이트 (상대 8명 × 1~8스테이지)\n" + string.Join("  ", LadderStateMaker.Characters.Select(c => c + " 64/64")), body.text);
+                Assert.EndsWith("\n\n모든 캐릭터의 단계별 대전 스테이트가 있습니다", body.text);
+                Assert.Equal(64, Directory.GetFiles(root["States/ken/ladder"], "stage0?_*.state").Length);
+            }
+            finally { ProjectPaths.OverrideRoot(before); }
+        }
+    }
+
+    /// <summary>
+    /// The launcher as a person runs it at a terminal, on a root of its own: script(1) gives it one, so the
+    /// stand-in keyboard reads the keys typed there; what it shows is read back from UNITY_PANEL_TEXT.
+    /// </summary>
+    sealed class TerminalLauncher : System.IDisposable
+    {
+        readonly Process _script;
+        readonly string _panel;
+        readonly System.Text.StringBuilder _log = new System.Text.StringBuilder();
+
+        public TerminalLauncher(string root)
+        {
+            _panel = Path.Combine(root, "panel.txt");
+            var psi = new ProcessStartInfo("script", $"-qfec \"{SF2AIProgram.Exe} -batchmode -root {root}\" /dev/null") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            psi.Environment["UNITY_PANEL_TEXT"] = _panel;
+            psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(root, "config");
+            psi.Environment["TERM"] = "xterm";
+            _script = Process.Start(psi);
+            _script.OutputDataReceived += (_, e) => { lock (_log) _log.AppendLine(e.Data); };
+            _script.BeginOutputReadLine();
+            Assert.True(Until(() => Panel.Contains("일반 플레이")));
+        }
+
+        public string Panel { get { try { return File.ReadAllText(_panel); } catch (IOException) { return ""; } } }
+        public string Log { get { lock (_log) return _log.ToString(); } }
+        /// <summary>The selected item of the top screen.</summary>
+        string Selected => Panel.Split('\n').LastOrDefault(l => l.EndsWith(" selected]")) ?? "";
+
+        public void Type(string keys) { _script.StandardInput.Write(keys); _script.StandardInput.Flush(); }
+
+        /// <summary>↓ until the selected item reads text, then Enter.</summary>
+        public void Choose(string text)
+        {
+            for (int i = 0; i < 100 && !Selected.Contains(text); i++)
+            {
+                string was = Selected;
+                Type("\x1b[B");
+                Until(() => Selected != was, 5);
+            }
+            Assert.Contains(text, Selected);
+            Type("\r");
+        }
+
+        public bool Until(System.Func<bool> done, int seconds = 30)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done()) { if (clock.Elapsed.TotalSeconds > seconds) return false; Thread.Sleep(20); }
+            return true;
+        }
+
+        /// <summary>The launcher's exit code (script -e passes it on).</summary>
+        public int? Exit(int seconds) => _script.WaitForExit(seconds * 1000) ? _script.ExitCode : null;
+
+        public void Dispose()
+        {
+            try { _script.Kill(true); } catch (System.InvalidOperationException) { }
+            _script.WaitForExit();
+        }
+    }
+
+    /// <summary>The launcher's jobs that reach past the process: quitting it, and the children it starts.</summary>
+    public class ClassicLauncherTests
+    {
+        [Fact]
+        public void EscWithATrainingRunningStopsItAndQuitsWhenAskedTo()
+        {
+            using var root = new TempRoot();
+            using var trainer = Process.Start("sleep", "120");   // the run's trainer, live
+            try
+            {
+                Directory.CreateDirectory(root["Training/runs/ryu_01"]);
+                File.WriteAllText(root["Training/runs/active.json"],
+                    JsonConvert.SerializeObject(new TrainingService.ActiveRun { RunId = "ryu_01", Character = "ryu", Pid = trainer.Id, MaxSteps = 100_000 }));
+                using var launcher = new TerminalLauncher(root.Dir);
+                launcher.Type("\x1b");
+                Assert.True(launcher.Until(() => launcher.Panel.Contains("학습이 진행 중입니다. 앱을 닫을 때 학습을 어떻게 할까요?")));
+                launcher.Choose("학습 중지 후 종료");
+                Assert.Equal(0, launcher.Exit(30));
+                Assert.True(File.Exists(root["Training/runs/ryu_01/stop"]));
+                Assert.False(trainer.HasExited);        // told to stop, not killed
+            }
+            finally { trainer.Kill(); }
+        }
+
+        [Fact]
+        public void TrainingScreenCollectsStageStatesWithTheBtForTheQueuedCharacter()
+        {
+            using var root = new TempRoot();
+            root.MakeMameStage01("ryu");
+            using var launcher = new TerminalLauncher(root.Dir);
+            launcher.Choose("학습");
+            launcher.Choose("▶ 다음");                  // ryu is queued (the default preset)
+            launcher.Choose("BT로 스테이지 스테이트 미리 수집");
+            Assert.True(launcher.Until(() => launcher.Panel.Contains("BT 스테이지 스테이트 수집 시작 (류)")));
+            // The program started again with -collect-stages ryu on this root logs its summary and writes the pool.
+            Assert.True(launcher.Until(() => launcher.Log.Contains("[SF2AI] collect-stages ryu: +"), 60), launcher.Log);
+            var pool = JArray.Parse(File.ReadAllText(root["States/ryu/pool.json"]));
+            Assert.Contains(pool, e => (int)e["Stage"] > 1);
+            Assert.All(pool, e => Assert.True(File.Exists(root[Path.Combine("States/ryu", (string)e["File"])])));
         }
     }
 }
