@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
+using SF2AI.Core;
 using SF2AI.Core.Input;
 using SF2AI.Core.Training;
 using SF2AI.UI;
@@ -129,6 +132,129 @@ namespace SF2AI.Tests
                 Assert.Equal("Models", router.Top.Name);
             }
             finally { Object.Destroy(doc.gameObject); }
+        }
+
+        /// <summary>A policy the run exported at step 5000, in the results the launcher reads; the editor stand-in converts.</summary>
+        static string ExportedCheckpoint(string run)
+        {
+            var onnx = Path.Combine(TrainingService.Instance.ResultsDir, run, "SF2", "SF2-5000.onnx");
+            Directory.CreateDirectory(Path.GetDirectoryName(onnx));
+            File.Move(AgentsTests.MakePolicy(102, new[] { 20, 6 }), onnx, true);
+            System.Environment.SetEnvironmentVariable("SF2AI_UNITY_EDITOR", Path.Combine(SF2AIProgram.Repo, "tools", "unity", "Unity"));
+            return onnx;
+        }
+
+        [Fact]
+        public void CheckpointRegistrationAddsThePickedCheckpointToModelsJsonAndConvertsIt()
+        {
+            ExportedCheckpoint("ryu_uipick");
+            var registry = ModelRegistry.Instance;
+            try
+            {
+                var router = new ScreenRouter(new VisualElement());
+                AppSettings.Current.LastModelCharacter = "ryu";
+                var models = new ModelManagementScreen();
+                router.Push(models);
+                models.Menu.Select(2);                  // 체크포인트 등록
+                router.Dispatch(MenuCommand.Submit);
+                var pick = Assert.IsType<CheckpointPickScreen>(router.Top);
+                pick.Menu.Select(pick.Menu.Items.ToList().FindIndex(b => b.text.StartsWith("ryu_uipick ")));
+                router.Dispatch(MenuCommand.Submit);
+
+                Assert.Same(models, router.Top);
+                var added = JArray.Parse(File.ReadAllText(Path.Combine(registry.CharDir("ryu"), "models.json"))).Single(e => (string)e["Id"] == "ryu_uipick_5000");
+                Assert.True(File.Exists(Path.Combine(registry.CharDir("ryu"), "ryu_uipick_5000", (string)added["Onnx"])));
+                for (int i = 0; i < 240 && registry.Find("ryu", "ryu_uipick_5000").Sentis == null; i++) Thread.Sleep(250);
+                models.Tick();                          // the list follows the registry
+                var row = models.Menu.Items.Single(b => b.text.StartsWith((string)added["Name"]));
+                Assert.DoesNotContain("변환", row.text);
+            }
+            finally
+            {
+                var e = registry.Find("ryu", "ryu_uipick_5000");
+                if (e != null) registry.Delete(e);
+                Directory.Delete(Path.Combine(TrainingService.Instance.ResultsDir, "ryu_uipick"), true);
+            }
+        }
+
+        [Fact]
+        public void ModelDetailReconvertsStartsACompareLogAndDeletesOnlyWhenConfirmed()
+        {
+            var registry = ModelRegistry.Instance;
+            var entry = registry.Register("ryu_uidetail", "ryu", ExportedCheckpoint("ryu_uidetail"), convert: false);
+            string index = Path.Combine(registry.CharDir("ryu"), "models.json");
+            try
+            {
+                var router = new ScreenRouter(new VisualElement());
+                AppSettings.Current.LastModelCharacter = "ryu";
+                var models = new ModelManagementScreen();
+                router.Push(models);
+                models.Menu.Select(models.Menu.Items.ToList().FindIndex(b => b.text.StartsWith(entry.Name)));
+                router.Dispatch(MenuCommand.Submit);
+                var detail = Assert.IsType<ModelDetailScreen>(router.Top);
+                var info = detail.Root.Q<Label>(className: "page-body");
+                Assert.Contains("런타임 형식 변환 중", info.text);
+
+                detail.Menu.Select(2);                  // 런타임 형식으로 다시 변환
+                router.Dispatch(MenuCommand.Submit);
+                for (int i = 0; i < 240 && !registry.Find("ryu", entry.Id).RuntimeReady; i++) Thread.Sleep(250);
+                detail.Menu.Select(3);                  // 비교 로그 만들기: it needs the converted version
+                router.Dispatch(MenuCommand.Submit);
+                Assert.Contains("런타임 형식 준비됨 (.sentis)", info.text);
+                Assert.Contains("비교 로그를 만드는 중입니다", info.text);
+
+                detail.Menu.Select(4);                  // 삭제, then 취소: kept
+                router.Dispatch(MenuCommand.Submit);
+                Assert.IsType<ConfirmDialog>(router.Top);
+                router.Dispatch(MenuCommand.Down);
+                router.Dispatch(MenuCommand.Submit);
+                Assert.Same(detail, router.Top);
+                Assert.Contains(entry.Id, File.ReadAllText(index));
+
+                router.Dispatch(MenuCommand.Submit);    // 삭제, then 삭제: gone, back on the list
+                router.Dispatch(MenuCommand.Submit);
+                Assert.Same(models, router.Top);
+                Assert.DoesNotContain(entry.Id, File.ReadAllText(index));
+                Assert.False(Directory.Exists(registry.Dir(entry)));
+                models.Tick();
+                Assert.DoesNotContain(models.Menu.Items, b => b.text.StartsWith(entry.Name));
+            }
+            finally
+            {
+                if (registry.Find("ryu", entry.Id) != null) registry.Delete(entry);
+                Directory.Delete(Path.Combine(TrainingService.Instance.ResultsDir, "ryu_uidetail"), true);
+            }
+        }
+
+        [Fact]
+        public void VersionPoolPickAddsTheChosenVersionToThePresetsPool()
+        {
+            var registry = ModelRegistry.Instance;
+            var entry = registry.Register("ryu_uipool", "ryu", ExportedCheckpoint("ryu_uipool"), convert: false);
+            try
+            {
+                Assert.True(registry.Convert(entry), entry.ConvertError);   // only runtime-ready versions are offered
+                var preset = new TrainingPreset { Characters = new List<string> { "ryu" } };
+                var router = new ScreenRouter(new VisualElement());
+                var screen = new TrainingScreen(TrainingService.Instance, preset);
+                router.Push(screen);
+                screen.Menu.Select(screen.Menu.Items.ToList().FindIndex(b => b.text.StartsWith("버전 풀 상대")));
+                router.Dispatch(MenuCommand.Submit);
+                var pick = Assert.IsType<PoolPickScreen>(router.Top);
+                var row = pick.Menu.Items.Single(b => b.text.Contains(entry.Name));
+                pick.Menu.Select(pick.Menu.Items.ToList().IndexOf(row));
+                router.Dispatch(MenuCommand.Submit);
+
+                Assert.StartsWith("[v]", row.text);
+                Assert.Equal(new[] { "ryu/" + entry.Id }, preset.VersionPoolModels);
+                router.Dispatch(MenuCommand.Cancel);
+                Assert.Same(screen, router.Top);
+            }
+            finally
+            {
+                registry.Delete(entry);
+                Directory.Delete(Path.Combine(TrainingService.Instance.ResultsDir, "ryu_uipool"), true);
+            }
         }
     }
 
