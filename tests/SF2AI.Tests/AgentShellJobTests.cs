@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SF2AI.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
 using static SF2AI.Tests.AgentShellTests;
@@ -26,6 +29,23 @@ namespace SF2AI.Tests
             File.WriteAllText(Path.Combine(log, "checkpoints", "asks.json"), asks.ToString());
             if (loop != null) File.WriteAllText(Path.Combine(log, "loop.json"), loop.ToString());
         }
+
+        /// <summary>A key typed at the terminal, through the frame loop of the launcher's shell: in, then let go.</summary>
+        static void Type(ConsoleKey key, char ch = '\0')
+        {
+            InputSystem.Type(new ConsoleKeyInfo(ch, key, false, false, false));
+            PlayerLoop.RunFrame();
+            PlayerLoop.RunFrame();
+        }
+
+        static void TabTo(VisualElement e)
+        {
+            for (int i = 0; i < 300 && e.panel.focusController.focusedElement != e; i++) Type(ConsoleKey.Tab, '\t');
+            Assert.Same(e, e.panel.focusController.focusedElement);
+        }
+
+        static Button TabButton(VisualElement root, string name) =>
+            root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains(name));
 
         static readonly JObject EndedLoop = new JObject
         {
@@ -167,6 +187,189 @@ namespace SF2AI.Tests
                     Assert.Empty(Levels());
                     Assert.Contains("조건에 맞는 로그가 없습니다.", Texts(shell.Root));
                 });
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void RequestDetailAndResultsShowTheServersRecords()
+        {
+            string root = AgentRoot();
+            try
+            {
+                Seed(root, new JArray(new JObject
+                {
+                    ["thread"] = "t1", ["request"] = "류 저장본 찾기", ["state"] = "끝", ["answer"] = "류 저장본 1개를 찾았습니다",
+                    ["started"] = "2026-12-14 01:00:00",
+                    ["timeline"] = new JArray(new JObject { ["at"] = "01:00:01", ["message"] = "도구 · 저장본 목록" }),
+                    ["catalog_results"] = new JArray(new JObject { ["rows"] = new JArray(new JObject { ["version"] = "ryu_v3", ["best_stage"] = "5", ["win_rate"] = 0.5 }) }),
+                }), null);
+                File.WriteAllText(Path.Combine(root, "Training", "runs", "agent_log", "approvals.jsonl"),
+                    new JObject { ["kind"] = "preset", ["preset"] = "agent_ryu_ladder", ["time"] = "2026-12-14 02:00:00" }.ToString(Formatting.None) + "\n");
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => TextsUnder(shell.Root, "ag-click-row").Contains("류 저장본 찾기"));
+                    UIToolkitLoop.Click(shell.Root.Query<VisualElement>(className: "ag-click-row").ToList().First(r => Texts(r).Contains("류 저장본 찾기")));
+                    Assert.Contains("01:00:01 · 도구 · 저장본 목록", Texts(shell.Root));    // the detail: its timeline
+                    Assert.Contains("검색 결과 1건", Texts(shell.Root));                    // and its catalog table
+                    Assert.Contains("ryu_v3", Texts(shell.Root));
+                    Assert.Contains($"{0.5:P1}", Texts(shell.Root));
+                    Assert.Contains("트리 생성", shell.Root.Query<Button>().ToList().Select(b => b.text));
+                    Assert.Contains("상세 기록 보기 →", shell.Root.Query<Button>().ToList().Select(b => b.text));
+
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "← 작업 진행"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "결과 · 등록본"));
+                    pump(() => Texts(shell.Root).Any(t => t.Contains("agent_ryu_ladder")));
+                    Assert.Contains("류 저장본 1개를 찾았습니다", Texts(shell.Root));       // the finished request's answer
+                    Assert.Contains("2026-12-14 02:00:00 · preset · agent_ryu_ladder · Training/presets/agent_ryu_ladder.json", Texts(shell.Root));
+                });
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void HumanStartMakesTheServerStartTheRunAndTheConfirmedStopStopsItWithItsStopFile()
+        {
+            string root = AgentRoot();
+            try
+            {
+                // The server starts runs with the build folder's SF2AI: here the program itself.
+                Directory.CreateDirectory(Path.Combine(root, "Builds", "SF2AI"));
+                File.CreateSymbolicLink(Path.Combine(root, "Builds", "SF2AI", "SF2AI"), SF2AIProgram.Exe);
+                string loopFile = Path.Combine(root, "Training", "runs", "agent_log", "loop.json");
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(TabButton(shell.Root, "학습"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "실행 제어"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "학습 시작 (사람만)"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Router.Top.Root, "시작"));
+                    pump(() => File.Exists(loopFile));
+                    var loop = JObject.Parse(File.ReadAllText(loopFile));
+                    Assert.Equal("ryu_ladder_01", (string)loop["run"]);
+                    Assert.Equal(1.0, (double)loop["hours"]);
+
+                    // Stopped at once: this bare root has no ladder states, so the run would fail at the server's next look (every 2 s).
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "학습 중지 (확인창)"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Router.Top.Root, "중지"));
+                    pump(() => Texts(shell.Root).Any(t => t.StartsWith("학습: 류 · 끝남")));    // the server's loop, as the footer shows it
+                    Assert.True(File.Exists(Path.Combine(root, "Training", "runs", "ryu_ladder_01", "stop")));
+                    Assert.Equal("사람 요청", (string)JObject.Parse(File.ReadAllText(loopFile))["end_reason"]);
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void RecommendationWantsADirectionThenShowsTheServersAnswer()
+        {
+            string root = AgentRoot();
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(root, "Training", "runs", "ryu_ladder_01"));
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "학습 방향 추천"));
+                    pump(() => Texts(shell.Root).Contains("비교할 앞 run이 없습니다"));   // the run's cards are in
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "추천 받기"));
+                    Assert.Contains("방향을 먼저 적으세요", Notices(shell.Root));
+
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "편향 줄이기"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "추천 받기"));
+                    pump(() => Notices(shell.Root).Contains("언어 모델"));
+                    Assert.Contains("학습 방향 추천은 언어 모델이 필요합니다", Notices(shell.Root));
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void ASentRequestAppearsUnderRecordsTraceWithItsFailureReason()
+        {
+            string root = AgentRoot();
+            try
+            {
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    TabTo(shell.Root.Q<VisualElement>(className: "ag-chat-input").Q<TextField>());
+                    foreach (char c in "켄 기록 정리") Type(default, c);
+                    Type(ConsoleKey.Enter, '\r');
+                    pump(() => TextsUnder(shell.Root, "ag-bubble--cannot").Contains("할 수 없는 일"));
+
+                    UIToolkitLoop.Click(TabButton(shell.Root, "기록"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "Trace"));
+                    pump(() => Texts(shell.Root).Any(t => t.StartsWith("실패 원인: ")));
+                    Assert.Contains(Texts(shell.Root), t => t.EndsWith(" · 할 수 없음 · 켄 기록 정리"));
+                    Assert.Contains("요청: 켄 기록 정리", Texts(shell.Root));
+                    Assert.Contains(Texts(shell.Root), t => t.StartsWith("실패 원인: 언어 모델이 없어 처리하지 못함 · 이 에이전트에는 언어 모델이"));
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void LlmSettingsSaveTheKeyToTheEnvFileAndTheTypedRetriesAndCostCap()
+        {
+            string root = AgentRoot();
+            try
+            {
+                string settingsFile = Path.Combine(root, "Training", "runs", "agent_log", "settings.json");
+                Directory.CreateDirectory(Path.GetDirectoryName(settingsFile));
+                File.WriteAllText(settingsFile, "{\"retries\": 2, \"cost_cap_usd\": 10.0}");
+                WithShell(root, (shell, pump) =>
+                {
+                    UIToolkitLoop.Click(TabButton(shell.Root, "설정"));
+                    pump(() => shell.Root.Q<IntegerField>().value == 2);       // the page as drawn with the server's settings
+                    TabTo(shell.Root.Query<TextField>().ToList().First(f => f.label == "키"));
+                    foreach (char c in "sk-test") Type(default, c);
+                    TabTo(ButtonNamed(shell.Root, "저장 (.env, 없으면 만듦)"));
+                    Type(ConsoleKey.Enter, '\r');
+                    pump(() => Notices(shell.Root).Contains("키 저장(.env): openai"));
+                    Assert.Contains("OPENAI_API_KEY=sk-test", File.ReadAllLines(Path.Combine(root, "tools", "agent_venv", ".env")));
+
+                    TabTo(shell.Root.Q<IntegerField>());                       // 자동 재시도 (회): 2 → 5
+                    Type(ConsoleKey.Backspace, '\b');
+                    Type(ConsoleKey.D5, '5');
+                    TabTo(shell.Root.Query<FloatField>().ToList().First(f => f.label.StartsWith("비용 상한")));   // 10 → 7
+                    Type(ConsoleKey.Backspace, '\b');
+                    Type(ConsoleKey.Backspace, '\b');
+                    Type(ConsoleKey.D7, '7');
+                    TabTo(shell.Root.Query<Button>().ToList().First(b => b.text == "저장"));
+                    Type(ConsoleKey.Enter, '\r');
+                    pump(() => Texts(shell.Root).Contains("저장됨: 재시도 5회 · 상한 $7"));
+                    var settings = JObject.Parse(File.ReadAllText(settingsFile));
+                    Assert.Equal(5, (int)settings["retries"]);
+                    Assert.Equal(7.0, (double)settings["cost_cap_usd"]);
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void SettingsEnvironmentShowsTheSlotPlanFromTheMachineLayoutFile()
+        {
+            string root = AgentRoot();
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(root, "Config", "training"));
+                File.WriteAllText(Path.Combine(root, "Config", "training", "machine_layout.json"),
+                    "{\"ReserveThreads\": 0, \"PerEnvMemoryMB\": 4096, \"ReserveMemoryMB\": 0, \"CpuTrainerMemoryMB\": 0}");
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(TabButton(shell.Root, "설정"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "게임 연결"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "컨트롤러 · 에뮬레이터 · 환경 · 화면 (기존 설정) →"));
+                    var settings = Assert.IsType<SettingsScreen>(shell.Router.Top);
+                    for (int i = 0; i < SettingsScreen.Tabs.Length && settings.TabIndex != 3; i++) Type(ConsoleKey.RightArrow);
+                    Assert.Equal("환경", SettingsScreen.Tabs[settings.TabIndex]);
+                    // Threads as this machine has them, memory as the stand-in host reports it (8 GB): 8192 / 4096 = 2.
+                    int threads = Math.Min(64, Environment.ProcessorCount);
+                    Assert.Contains($"학습 슬롯 {Math.Min(threads, 2)}개 = 스레드 기준 {threads}(스레드 0개 남김), 메모리 기준 2(환경당 4096MB, 0MB 남김) 중 작은 쪽",
+                        settings.Root.Q<Label>(className: "page-body").text);
+                }, launcher: true);
             }
             finally { Directory.Delete(root, true); }
         }
