@@ -80,6 +80,23 @@ namespace SF2AI.Tests
         internal static string[] TextsUnder(VisualElement e, string className) =>
             e.Query<VisualElement>(className: className).ToList().SelectMany(x => Texts(x)).ToArray();
 
+        static Button ButtonNamed(VisualElement root, string text) =>
+            root.Query<Button>().ToList().First(b => b.text == text || Texts(b).Contains(text));
+
+        /// <summary>A key typed at the keyboard, through the frames of the launcher's loop.</summary>
+        static void Type(ConsoleKey key, char ch, bool shift = false)
+        {
+            InputSystem.Type(new ConsoleKeyInfo(ch, key, shift, false, false));
+            PlayerLoop.RunFrame();      // the key goes in
+            PlayerLoop.RunFrame();      // and is let go
+        }
+
+        static void TabTo(VisualElement e)
+        {
+            for (int i = 0; i < 300 && e.panel.focusController.focusedElement != e; i++) Type(ConsoleKey.Tab, '\t');
+            Assert.Same(e, e.panel.focusController.focusedElement);
+        }
+
         [Fact]
         public void WithoutAgentServerTheFooterSaysDisconnected()
         {
@@ -173,19 +190,6 @@ namespace SF2AI.Tests
                 WithShell(root, (shell, pump) =>
                 {
                     pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
-                    var focus = shell.Root.panel.focusController;
-                    void Type(ConsoleKey key, char ch, bool shift = false)
-                    {
-                        InputSystem.Type(new ConsoleKeyInfo(ch, key, shift, false, false));
-                        PlayerLoop.RunFrame();      // the key goes in
-                        PlayerLoop.RunFrame();      // and is let go
-                    }
-                    void TabTo(VisualElement e)
-                    {
-                        for (int i = 0; i < 300 && focus.focusedElement != e; i++) Type(ConsoleKey.Tab, '\t');
-                        Assert.Same(e, focus.focusedElement);
-                    }
-
                     TabTo(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("학습")));
                     Type(ConsoleKey.Enter, '\r');
                     Assert.Contains("학습 방식", Texts(shell.Root));         // the training page is open
@@ -203,6 +207,225 @@ namespace SF2AI.Tests
                 }, launcher: true);
             }
             finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void GameConnectionInstallsTheAgentVenvAndSavesTheClassicChoice()
+        {
+            string root = AgentRoot();
+            Directory.CreateDirectory(Path.Combine(root, "tools", "venv", "Scripts"));
+            File.CreateSymbolicLink(Path.Combine(root, "tools", "venv", "Scripts", "python.exe"), "/usr/bin/python3");
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));   // the user's own choice stays as it is
+            string choice = Path.Combine(Application.persistentDataPath, "launcher_ui.txt");
+            try
+            {
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("설정")));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "게임 연결"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "에이전트 venv 설치"));
+                    pump(() => shell.Router.Top is ConfirmDialog);
+                    var done = Assert.IsType<ConfirmDialog>(shell.Router.Top);
+                    Assert.Contains("에이전트 venv 설치를 마쳤습니다.\n이제 에이전트 학습과 자동대전을 실행할 수 있습니다.", Texts(done.Root));
+                    Assert.Contains("import sf2agent.server from Agent/: ok", File.ReadAllText(Path.Combine(root, "LauncherLog", "last_create_agent_venv.txt")));
+                    UIToolkitLoop.Click(ButtonNamed(done.Root, "확인"));
+
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "기존 화면으로 다시 시작"));
+                    Assert.Equal("classic", File.ReadAllText(choice));
+                    Assert.False(UiChoice.UseAgent);                         // the next start is the classic menu
+                    Assert.Contains(Texts(shell.Root), t => t.EndsWith("다음 실행부터 기존 화면으로 시작합니다"));
+                });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void TypedSearchShowsTheScoredParagraphsOfTheDocs()
+        {
+            string root = AgentRoot();
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(root, "Docs"));
+                File.WriteAllText(Path.Combine(root, "Docs", "design.md"),
+                    "# 승급전\n\n트리는 맨 아래 스테이지에서 승급합니다. 승급 기준은 승률입니다.\n\n보상 조절은 학습 탭에서 합니다.\n");
+                WithShell(root, (shell, pump) =>
+                {
+                    // On the settings tab before the first poll: its first LLM list rebuilds the page.
+                    UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("설정")));
+                    var first = ButtonNamed(shell.Root, "자료실 (RAG)");
+                    pump(() => first.panel == null && Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "자료실 (RAG)"));
+
+                    TabTo(shell.Root.Query<TextField>().ToList().First(f => f.label == "찾을 말"));
+                    foreach (char c in "승급") Type(default, c);
+                    TabTo(ButtonNamed(shell.Root, "찾기"));
+                    Type(ConsoleKey.Enter, '\r');
+                    pump(() => Texts(shell.Root).Contains("조각 3개에서 찾음"));
+                    Assert.Equal(new[] { "Docs/design.md · 점수 2", "Docs/design.md · 점수 1" },
+                        Texts(shell.Root).Where(t => t.StartsWith("Docs/")));
+                    Assert.Contains("트리는 맨 아래 스테이지에서 승급합니다. 승급 기준은 승률입니다.", Texts(shell.Root));
+                    Assert.DoesNotContain("보상 조절은 학습 탭에서 합니다.", Texts(shell.Root));
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void RetentionDropdownShowsTheServersWeeksAndSavesThePickedOnes()
+        {
+            string root = AgentRoot();
+            try
+            {
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("설정")));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "승인 · 기록"));
+                    // Taken afresh: the page is rebuilt when the first LLM list comes in.
+                    DropdownField Weeks() => shell.Root.Query<DropdownField>().ToList().First(d => d.label == "보관");
+                    pump(() => Weeks().value == "4주");                        // the server's retention so far
+                    Weeks().value = "2주";
+                    pump(() => Texts(shell.Root).Any(t => t.EndsWith("로그 보관 2주로 저장")));
+                    Assert.Contains(Texts(shell.Root), t => t.EndsWith("로그 보관 2주로 저장"));
+                    var settings = JObject.Parse(File.ReadAllText(Path.Combine(root, "Training", "runs", "agent_log", "settings.json")));
+                    Assert.Equal(2, (int)settings["retention_weeks"]);
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void TreeTestNeedsAChoiceThenConfirmsOpensBtPlayAndSendsBothTrees()
+        {
+            string root = AgentRoot();
+            try
+            {
+                foreach (string name in new[] { "공격", "수비" })
+                {
+                    Directory.CreateDirectory(Path.Combine(root, "Models", "ryu", name));
+                    File.WriteAllText(Path.Combine(root, "Models", "ryu", name, "tree.json"),
+                        new JObject { ["character"] = "ryu", ["selection"] = name, ["tree"] = new JObject() }.ToString());
+                }
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "트리 테스트"));
+                    pump(() => shell.Root.Query<Toggle>().ToList().Any(t => t.label == "류 · 수비 · 승률 기록 없음"));
+                    var start = ButtonNamed(shell.Root, "선택한 트리 테스트");
+                    UIToolkitLoop.Click(start);                               // none chosen: nothing starts
+                    Assert.Same(shell, shell.Router.Top);
+                    Assert.Contains("0개 선택됨", Texts(shell.Root));
+
+                    foreach (var tree in shell.Root.Query<Toggle>().ToList().Where(t => t.label.StartsWith("류 · "))) UIToolkitLoop.Click(tree);
+                    Assert.Contains("2개 선택됨", Texts(shell.Root));
+                    UIToolkitLoop.Click(start);
+                    var confirm = Assert.IsType<ConfirmDialog>(shell.Router.Top);
+                    Assert.Contains(Texts(confirm.Root), t => t.StartsWith("류 · 공격 · 승률 기록 없음, 류 · 수비 · 승률 기록 없음 트리로 "));
+                    UIToolkitLoop.Click(ButtonNamed(confirm.Root, "시작"));
+                    Assert.Equal("BtPlay", Assert.IsType<DemoScreen>(shell.Router.Top).Name);
+
+                    JToken Sent() => JArray.Parse(AgentClient.Instance.GetAsync("asks").Result).FirstOrDefault(a => (string)a["thread"] == "trees");
+                    pump(() => Sent() != null);
+                    Assert.Equal("트리 테스트: Models/ryu/공격/tree.json, Models/ryu/수비/tree.json", (string)Sent()["request"]);
+                    shell.Router.Back();
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void AnomalyPlayWithATreeOpensTheAnomalyMatchOfThatTree()
+        {
+            string root = AgentRoot();
+            try
+            {
+                string tree = Path.Combine(root, "Models", "ryu", "공격", "tree.json");
+                Directory.CreateDirectory(Path.GetDirectoryName(tree));
+                File.WriteAllText(tree, new JObject { ["character"] = "ryu", ["selection"] = "공격", ["tree"] = new JObject() }.ToString());
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "이상 검출 플레이"));
+                    var picker = shell.Root.Query<DropdownField>().ToList().First(d => d.label == "류 AI");
+                    pump(() => picker.choices.Contains("행동 트리 · 공격"));
+                    picker.value = "행동 트리 · 공격";
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "대전 시작"));
+
+                    var demo = Assert.IsType<DemoScreen>(shell.Router.Top);
+                    Assert.Equal("AnomalyPlay", demo.Name);
+                    Assert.Equal((MatchMode.Anomaly, Controller.BT, tree), (demo.Config.Mode, demo.Config.P1, demo.Config.P1Model));
+                    Assert.Contains(MatchConfig.ModeName(MatchMode.Anomaly) + " · 행동 트리 · 공격", Texts(demo.Root));
+                    shell.Router.Back();
+                });
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void StopAllWorkWithNothingRunningShowsTheServersAnswer()
+        {
+            string root = AgentRoot();
+            try
+            {
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "모든 작업 중지"));
+                    var confirm = Assert.IsType<ConfirmDialog>(shell.Router.Top);
+                    Assert.Contains("돌고 있는 에이전트 학습을 중지할까요? 체크포인트를 저장하고 끝냅니다.", Texts(confirm.Root));
+                    UIToolkitLoop.Click(ButtonNamed(confirm.Root, "중지"));
+                    Assert.Same(shell, shell.Router.Top);
+                    pump(() => Texts(shell.Root).Any(t => t.Contains("돌고 있는 학습이 없습니다")));
+                    Assert.Contains(Texts(shell.Root), t => t.EndsWith("에이전트 오류: 에이전트 요청 실패 (409): 돌고 있는 학습이 없습니다"));
+                }, launcher: true);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void EscWhileTheAgentTrainsAsksToStopWithASaveThenQuits()
+        {
+            string root = AgentRoot();
+            const string run = "ryu_ladder_01";
+            Directory.CreateDirectory(Path.Combine(root, "Training", "runs", run));
+            // Stands in for the run's SF2AI launcher: the agent knows it by its id and the run on its command line.
+            var launcher = Process.Start("python3", new[] { "-c", "import time; time.sleep(60)", run });
+            try
+            {
+                string loop = Path.Combine(root, "Training", "runs", "agent_log", "loop.json");
+                Directory.CreateDirectory(Path.GetDirectoryName(loop));
+                File.WriteAllText(loop, new JObject
+                {
+                    ["character"] = "ryu", ["characters"] = new JArray("ryu"), ["mode"] = "ladder", ["run"] = run, ["state"] = "시작 중",
+                    ["started"] = DateTime.Now.ToString("s"), ["end_at"] = DateTime.Now.AddHours(1).ToString("s"),
+                    ["launcher_pid"] = launcher.Id, ["seen_trainer"] = false, ["stop_requested"] = false, ["queue"] = new JArray(),
+                }.ToString());
+                WithShell(root, (shell, pump) =>
+                {
+                    pump(() => Texts(shell.Root).Any(t => t.StartsWith("학습: 류 · 시작 중")));
+                    Type(ConsoleKey.Escape, '\u001b');
+                    var confirm = Assert.IsType<ConfirmDialog>(shell.Router.Top);
+                    Assert.Contains("에이전트 학습이 돌고 있습니다. 앱을 닫으면 학습을 중지합니다(체크포인트 저장 후 종료).", Texts(confirm.Root));
+                    UIToolkitLoop.Click(ButtonNamed(confirm.Root, "학습 중지(저장 후 종료)"));
+                    Assert.Contains("체크포인트 저장을 기다리는 중…", Texts(shell.Root));
+                    pump(() => Application.QuitCode != null);
+                    Assert.Equal(0, Application.QuitCode);                   // the launcher quits once the agent has saved
+                    Assert.True(launcher.HasExited);
+                    var ended = JObject.Parse(File.ReadAllText(loop));
+                    Assert.Equal(("끝남", "에이전트 종료"), ((string)ended["state"], (string)ended["end_reason"]));
+                }, launcher: true);
+            }
+            finally
+            {
+                if (!launcher.HasExited) launcher.Kill();
+                Directory.Delete(root, true);
+            }
         }
     }
 }
