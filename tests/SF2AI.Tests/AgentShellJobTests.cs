@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SF2AI.UI;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
 using static SF2AI.Tests.AgentShellTests;
@@ -16,9 +15,6 @@ namespace SF2AI.Tests
     [Collection("project root")]
     public class AgentShellJobTests
     {
-        static Button ButtonNamed(VisualElement root, string text) =>
-            root.Query<Button>().ToList().First(b => b.text == text || Texts(b).Contains(text));
-
         static string Notices(VisualElement root) => Texts(root).FirstOrDefault(t => t.StartsWith("알림 ")) ?? "";
 
         /// <summary>Writes the agent server's records for a new root: its requests and its last training loop.</summary>
@@ -29,23 +25,6 @@ namespace SF2AI.Tests
             File.WriteAllText(Path.Combine(log, "checkpoints", "asks.json"), asks.ToString());
             if (loop != null) File.WriteAllText(Path.Combine(log, "loop.json"), loop.ToString());
         }
-
-        /// <summary>A key typed at the terminal, through the frame loop of the launcher's shell: in, then let go.</summary>
-        static void Type(ConsoleKey key, char ch = '\0')
-        {
-            InputSystem.Type(new ConsoleKeyInfo(ch, key, false, false, false));
-            PlayerLoop.RunFrame();
-            PlayerLoop.RunFrame();
-        }
-
-        static void TabTo(VisualElement e)
-        {
-            for (int i = 0; i < 300 && e.panel.focusController.focusedElement != e; i++) Type(ConsoleKey.Tab, '\t');
-            Assert.Same(e, e.panel.focusController.focusedElement);
-        }
-
-        static Button TabButton(VisualElement root, string name) =>
-            root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains(name));
 
         static readonly JObject EndedLoop = new JObject
         {
@@ -233,9 +212,10 @@ namespace SF2AI.Tests
             string root = AgentRoot();
             try
             {
-                // The server starts runs with the build folder's SF2AI: here the program itself.
-                Directory.CreateDirectory(Path.Combine(root, "Builds", "SF2AI"));
-                File.CreateSymbolicLink(Path.Combine(root, "Builds", "SF2AI", "SF2AI"), SF2AIProgram.Exe);
+                // The server starts runs with the build folder's SF2AI: here one that waits, so the run stays live until stopped.
+                string exe = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "Builds", "SF2AI")).FullName, "SF2AI");
+                File.WriteAllText(exe, "#!/bin/sh\nexec sleep 60\n");
+                File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 string loopFile = Path.Combine(root, "Training", "runs", "agent_log", "loop.json");
                 WithShell(root, (shell, pump) =>
                 {
@@ -249,7 +229,6 @@ namespace SF2AI.Tests
                     Assert.Equal("ryu_ladder_01", (string)loop["run"]);
                     Assert.Equal(1.0, (double)loop["hours"]);
 
-                    // Stopped at once: this bare root has no ladder states, so the run would fail at the server's next look (every 2 s).
                     UIToolkitLoop.Click(ButtonNamed(shell.Root, "학습 중지 (확인창)"));
                     UIToolkitLoop.Click(ButtonNamed(shell.Router.Top.Root, "중지"));
                     pump(() => Texts(shell.Root).Any(t => t.StartsWith("학습: 류 · 끝남")));    // the server's loop, as the footer shows it

@@ -80,18 +80,21 @@ namespace SF2AI.Tests
         internal static string[] TextsUnder(VisualElement e, string className) =>
             e.Query<VisualElement>(className: className).ToList().SelectMany(x => Texts(x)).ToArray();
 
-        static Button ButtonNamed(VisualElement root, string text) =>
+        internal static Button TabButton(VisualElement root, string name) =>
+            root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains(name));
+
+        internal static Button ButtonNamed(VisualElement root, string text) =>
             root.Query<Button>().ToList().First(b => b.text == text || Texts(b).Contains(text));
 
         /// <summary>A key typed at the keyboard, through the frames of the launcher's loop.</summary>
-        static void Type(ConsoleKey key, char ch, bool shift = false)
+        internal static void Type(ConsoleKey key, char ch = '\0', bool shift = false)
         {
             InputSystem.Type(new ConsoleKeyInfo(ch, key, shift, false, false));
             PlayerLoop.RunFrame();      // the key goes in
             PlayerLoop.RunFrame();      // and is let go
         }
 
-        static void TabTo(VisualElement e)
+        internal static void TabTo(VisualElement e)
         {
             for (int i = 0; i < 300 && e.panel.focusController.focusedElement != e; i++) Type(ConsoleKey.Tab, '\t');
             Assert.Same(e, e.panel.focusController.focusedElement);
@@ -166,7 +169,7 @@ namespace SF2AI.Tests
                 WithShell(root, (shell, pump) =>
                 {
                     pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
-                    UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("학습")));
+                    UIToolkitLoop.Click(TabButton(shell.Root, "학습"));
                     pump(() => Texts(shell.Root).Contains("매시 평가 1회"));
                     Assert.Contains($"{0.75:P0}", Texts(shell.Root));    // the last evaluation's win rate
                     Assert.Contains("매시 평가 1회", Texts(shell.Root));
@@ -190,7 +193,7 @@ namespace SF2AI.Tests
                 WithShell(root, (shell, pump) =>
                 {
                     pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
-                    TabTo(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("학습")));
+                    TabTo(TabButton(shell.Root, "학습"));
                     Type(ConsoleKey.Enter, '\r');
                     Assert.Contains("학습 방식", Texts(shell.Root));         // the training page is open
 
@@ -223,7 +226,7 @@ namespace SF2AI.Tests
                 WithShell(root, (shell, pump) =>
                 {
                     pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
-                    UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("설정")));
+                    UIToolkitLoop.Click(TabButton(shell.Root, "설정"));
                     UIToolkitLoop.Click(ButtonNamed(shell.Root, "게임 연결"));
                     UIToolkitLoop.Click(ButtonNamed(shell.Root, "에이전트 venv 설치"));
                     pump(() => shell.Router.Top is ConfirmDialog);
@@ -257,7 +260,7 @@ namespace SF2AI.Tests
                 WithShell(root, (shell, pump) =>
                 {
                     // On the settings tab before the first poll: its first LLM list rebuilds the page.
-                    UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("설정")));
+                    UIToolkitLoop.Click(TabButton(shell.Root, "설정"));
                     var first = ButtonNamed(shell.Root, "자료실 (RAG)");
                     pump(() => first.panel == null && Texts(shell.Root).Contains("에이전트 연결됨"));
                     UIToolkitLoop.Click(ButtonNamed(shell.Root, "자료실 (RAG)"));
@@ -285,7 +288,7 @@ namespace SF2AI.Tests
                 WithShell(root, (shell, pump) =>
                 {
                     pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
-                    UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("설정")));
+                    UIToolkitLoop.Click(TabButton(shell.Root, "설정"));
                     UIToolkitLoop.Click(ButtonNamed(shell.Root, "승인 · 기록"));
                     // Taken afresh: the page is rebuilt when the first LLM list comes in.
                     DropdownField Weeks() => shell.Root.Query<DropdownField>().ToList().First(d => d.label == "보관");
