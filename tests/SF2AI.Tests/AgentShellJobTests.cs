@@ -215,7 +215,7 @@ namespace SF2AI.Tests
                 // The server starts runs with the build folder's SF2AI: here one that waits, so the run stays live until stopped.
                 string exe = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "Builds", "SF2AI")).FullName, "SF2AI");
                 File.WriteAllText(exe, "#!/bin/sh\nexec sleep 60\n");
-                File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                System.Diagnostics.Process.Start("chmod", new[] { "+x", exe }).WaitForExit();
                 string loopFile = Path.Combine(root, "Training", "runs", "agent_log", "loop.json");
                 WithShell(root, (shell, pump) =>
                 {
