@@ -43,6 +43,16 @@ namespace SF2AI.Tests
             return s;
         }
 
+        /// <summary>A policy the run exported at step 5000, in the results folder the launcher reads; the editor stand-in converts it.</summary>
+        internal static string ExportedCheckpoint(string results, string run)
+        {
+            var onnx = Path.Combine(results, run, "SF2", "SF2-5000.onnx");
+            Directory.CreateDirectory(Path.GetDirectoryName(onnx));
+            File.Move(MakePolicy(102, new[] { 20, 6 }), onnx, true);
+            Environment.SetEnvironmentVariable("SF2AI_UNITY_EDITOR", Path.Combine(SF2AIProgram.Repo, "tools", "unity", "Unity"));
+            return onnx;
+        }
+
         [Fact]
         public void SentisPolicyRunsButtonAndTaskModels()
         {

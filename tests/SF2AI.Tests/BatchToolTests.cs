@@ -141,10 +141,7 @@ namespace SF2AI.Tests
         static ModelEntry ConvertedVersion(TempRoot root)
         {
             root.MakeMameStage01("ryu");
-            var exported = root["Training/results/evalrun/SF2/SF2-5000.onnx"];
-            Directory.CreateDirectory(Path.GetDirectoryName(exported));
-            File.Move(AgentsTests.MakePolicy(102, new[] { 20, 6 }), exported);
-            Environment.SetEnvironmentVariable("SF2AI_UNITY_EDITOR", Path.Combine(SF2AIProgram.Repo, "tools", "unity", "Unity"));
+            var exported = AgentsTests.ExportedCheckpoint(root["Training/results"], "evalrun");
             var registry = new ModelRegistry(root.Dir);
             var entry = registry.Register("evalrun", "ryu", exported, convert: false);
             Assert.True(registry.Convert(entry), entry.ConvertError);

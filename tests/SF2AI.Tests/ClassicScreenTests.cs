@@ -108,11 +108,8 @@ namespace SF2AI.Tests
         public void AiPlayEvaluationRefusesTheBtAndStoresTheEvalOfARegisteredVersion()
         {
             // A converted ryu version in the registry the menu lists (an exported policy of the run "classic_eval"), and ryu's stage-1 start.
-            string results = Path.Combine(ProjectPaths.Training, "results", "classic_eval");
-            string onnx = Path.Combine(results, "SF2", "SF2-5000.onnx");
-            Directory.CreateDirectory(Path.GetDirectoryName(onnx));
-            File.Move(AgentsTests.MakePolicy(102, new[] { 20, 6 }), onnx, true);
-            System.Environment.SetEnvironmentVariable("SF2AI_UNITY_EDITOR", Path.Combine(SF2AIProgram.Repo, "tools", "unity", "Unity"));
+            string results = Path.Combine(ProjectPaths.Training, "results");
+            string onnx = AgentsTests.ExportedCheckpoint(results, "classic_eval");
             var registry = ModelRegistry.Instance;
             var entry = registry.Register("classic_eval", "ryu", onnx, convert: false);
             try
@@ -145,7 +142,7 @@ namespace SF2AI.Tests
             finally
             {
                 registry.Delete(entry);
-                Directory.Delete(results, true);
+                Directory.Delete(Path.Combine(results, "classic_eval"), true);
             }
         }
     }

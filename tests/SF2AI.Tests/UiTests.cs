@@ -134,20 +134,10 @@ namespace SF2AI.Tests
             finally { Object.Destroy(doc.gameObject); }
         }
 
-        /// <summary>A policy the run exported at step 5000, in the results the launcher reads; the editor stand-in converts.</summary>
-        static string ExportedCheckpoint(string run)
-        {
-            var onnx = Path.Combine(TrainingService.Instance.ResultsDir, run, "SF2", "SF2-5000.onnx");
-            Directory.CreateDirectory(Path.GetDirectoryName(onnx));
-            File.Move(AgentsTests.MakePolicy(102, new[] { 20, 6 }), onnx, true);
-            System.Environment.SetEnvironmentVariable("SF2AI_UNITY_EDITOR", Path.Combine(SF2AIProgram.Repo, "tools", "unity", "Unity"));
-            return onnx;
-        }
-
         [Fact]
         public void CheckpointRegistrationAddsThePickedCheckpointToModelsJsonAndConvertsIt()
         {
-            ExportedCheckpoint("ryu_uipick");
+            AgentsTests.ExportedCheckpoint(TrainingService.Instance.ResultsDir, "ryu_uipick");
             var registry = ModelRegistry.Instance;
             try
             {
@@ -181,7 +171,7 @@ namespace SF2AI.Tests
         public void ModelDetailReconvertsStartsACompareLogAndDeletesOnlyWhenConfirmed()
         {
             var registry = ModelRegistry.Instance;
-            var entry = registry.Register("ryu_uidetail", "ryu", ExportedCheckpoint("ryu_uidetail"), convert: false);
+            var entry = registry.Register("ryu_uidetail", "ryu", AgentsTests.ExportedCheckpoint(TrainingService.Instance.ResultsDir, "ryu_uidetail"), convert: false);
             string index = Path.Combine(registry.CharDir("ryu"), "models.json");
             try
             {
@@ -230,7 +220,7 @@ namespace SF2AI.Tests
         public void VersionPoolPickAddsTheChosenVersionToThePresetsPool()
         {
             var registry = ModelRegistry.Instance;
-            var entry = registry.Register("ryu_uipool", "ryu", ExportedCheckpoint("ryu_uipool"), convert: false);
+            var entry = registry.Register("ryu_uipool", "ryu", AgentsTests.ExportedCheckpoint(TrainingService.Instance.ResultsDir, "ryu_uipool"), convert: false);
             try
             {
                 Assert.True(registry.Convert(entry), entry.ConvertError);   // only runtime-ready versions are offered

@@ -235,18 +235,16 @@ namespace UnityEngine.UIElements
     /// <summary>A field the keyboard types into: its shown text, and what typing leaves there.</summary>
     internal interface ITextInput { string text { get; } void Type(string text); }
 
-    public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextInput
+    public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>
     {
         protected TextInputBaseField(string label, int maxLength) : base(label, null) { this.maxLength = maxLength; }
         public int maxLength { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
         public abstract string text { get; }
-        void ITextInput.Type(string text) => Type(text);
-        internal abstract void Type(string text);
     }
 
-    public class TextField : TextInputBaseField<string>
+    public class TextField : TextInputBaseField<string>, ITextInput
     {
         public new static readonly string ussClassName = "unity-text-field";
         public TextField() : this(null) { }
@@ -263,7 +261,7 @@ namespace UnityEngine.UIElements
 
         public bool multiline { get; set; }
         public override string text => value;
-        internal override void Type(string text) => value = text;
+        void ITextInput.Type(string text) => value = text;
 
         public override string value
         {
@@ -272,7 +270,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public abstract class TextValueField<TValueType> : TextInputBaseField<TValueType>
+    public abstract class TextValueField<TValueType> : TextInputBaseField<TValueType>, ITextInput
     {
         string _typed;
         protected TextValueField(string label, int maxLength) : base(label, maxLength) { }
@@ -280,7 +278,7 @@ namespace UnityEngine.UIElements
         public override void SetValueWithoutNotify(TValueType newValue) { _typed = null; base.SetValueWithoutNotify(newValue); }
 
         /// <summary>Typed text stays as typed; the value follows it whenever it parses (invariant culture).</summary>
-        internal override void Type(string text)
+        void ITextInput.Type(string text)
         {
             try { value = (TValueType)Convert.ChangeType(text, typeof(TValueType), CultureInfo.InvariantCulture); }
             catch (Exception e) when (e is FormatException || e is OverflowException) { }
