@@ -189,7 +189,8 @@ namespace SF2AI.BehaviorTree
             var child = Child(0);
             // A child that is already running bypasses the gate, so it keeps being ticked even if
             // the cooldown runs out mid-move.
-            if (child.Status != BTStatus.Running && ctx.Frame < _readyAt)
+            bool running = child is BTAction a ? a.Active : child.Status == BTStatus.Running;
+            if (!running && ctx.Frame < _readyAt)
                 return BTStatus.Failure;
 
             var s = child.Tick(ctx);
