@@ -54,6 +54,7 @@ namespace SF2AI.Emulation.Libretro
 
         IntPtr _systemDir, _saveDir, _logStruct;
         IntPtr _gamePath;
+        IntPtr _gameData;
         bool _gameLoaded;
 
         readonly HashSet<uint> _unhandled = new HashSet<uint>();
@@ -172,10 +173,18 @@ namespace SF2AI.Emulation.Libretro
 
         public void LoadGame(string romPath)
         {
-            // Only the path is passed; data, size and meta stay zero, so the core must read the
-            // ROM from disk itself.
+            // The path is always passed. When the core does not need the full path, the ROM
+            // bytes are also passed in data and size; meta stays zero.
             _gamePath = Marshal.StringToHGlobalAnsi(Path.GetFullPath(romPath));
             var game = new LibretroApi.GameInfo { path = _gamePath };
+            if (!NeedFullPath)
+            {
+                var bytes = File.ReadAllBytes(romPath);
+                _gameData = Marshal.AllocHGlobal(bytes.Length);
+                Marshal.Copy(bytes, 0, _gameData, bytes.Length);
+                game.data = _gameData;
+                game.size = (UIntPtr)(ulong)bytes.Length;
+            }
             if (!_loadGame(ref game)) throw new Exception("retro_load_game failed: " + romPath);
             // Set only after a successful load, so Dispose never calls retro_unload_game for a
             // failed load.
@@ -242,11 +251,11 @@ namespace SF2AI.Emulation.Libretro
                 // Cleared so callbacks arriving after disposal find no instance and return early.
                 if (ReferenceEquals(_active, this)) _active = null;
                 // free the caller-allocated surfaces the environment callback handed out
-                foreach (var p in new[] { _systemDir, _saveDir, _logStruct, _gamePath })
+                foreach (var p in new[] { _systemDir, _saveDir, _logStruct, _gamePath, _gameData })
                     if (p != IntPtr.Zero) Marshal.FreeHGlobal(p);
                 foreach (var p in _optionPtrs.Values) Marshal.FreeHGlobal(p);
                 _optionPtrs.Clear();
-                _systemDir = _saveDir = _logStruct = _gamePath = IntPtr.Zero;
+                _systemDir = _saveDir = _logStruct = _gamePath = _gameData = IntPtr.Zero;
             }
         }
 
