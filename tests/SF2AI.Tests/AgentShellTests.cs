@@ -213,6 +213,23 @@ namespace SF2AI.Tests
         }
 
         [Fact]
+        public void ChatVenvInstallWithoutAnInterpreterSaysItFailed()
+        {
+            string root = Directory.CreateTempSubdirectory("sf2shell_").FullName;   // no venv, no installer interpreter
+            try
+            {
+                WithShell(root, (shell, pump) =>
+                {
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "운영 현황"));     // its page shows the latest notice
+                    UIToolkitLoop.Click(ButtonNamed(shell.Root, "에이전트 venv 설치"));
+                    pump(() => Texts(shell.Root).Any(t => t.EndsWith("에이전트 venv 설치 실패")));
+                    Assert.Contains(Texts(shell.Root), t => t.StartsWith("최근 알림: ") && t.EndsWith("에이전트 venv 설치 실패"));
+                });
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
         public void GameConnectionInstallsTheAgentVenvAndSavesTheClassicChoice()
         {
             string root = AgentRoot();

@@ -197,7 +197,7 @@ namespace SF2AI.UI.AgentUI
             internal void OnInstallFinished(System.Threading.Tasks.Task<int> t)
             {
                 _source._main.Enqueue(() => { // 화면 구성을 바꾸는 일은 주 루프로
-                    _source.Notice(t.Result == 0 ? "에이전트 venv 설치 완료" : "에이전트 venv 설치 실패");
+                    _source.Notice(t.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && t.Result == 0 ? "에이전트 venv 설치 완료" : "에이전트 venv 설치 실패");
                     // Rebuilds the current tab so it reflects the new install state.
                     _source.Show(_source._tab);
                 });
