@@ -291,6 +291,7 @@ namespace SF2AI.UI.AgentUI
                     // skill id. Once any field of a skill differs from its original text, every
                     // field of that skill is sent, unchanged ones included.
                     string val = f.Value.Get();
+                    if (string.IsNullOrWhiteSpace(val)) continue;
                     string bad = ranges.Check(f.Key, val);
                     if (bad != null) { Notice("저장 막힘: " + f.Key + " " + bad); UpdateFrame(); return; }
                     // "true"/"false" become JSON booleans and everything else is parsed as an
