@@ -302,7 +302,7 @@ namespace SF2AI.UI.AgentUI
                     .Select(tree => (Path: (string)tree["path"],
                         Label: ((string)tree["character"] == "ryu" ? "류" : "켄") + " · " +
                         ((string)tree["selection"] ?? (string)tree["name"]) + " · 승률 " +
-                        (tree["fitness"] == null ? "기록 없음" : ((double)tree["fitness"]).ToString("P1"))))
+                        (((double?)tree["fitness"])?.ToString("P1") ?? "기록 없음")))
                     .ToList();
                 var selected = new List<string>();
                 if (valid.Count == 0) panel.Add(L("테스트할 트리가 없습니다. 저장본에 트리를 생성하거나 행동 트리 만들기를 실행하세요.", "ag-muted"));
