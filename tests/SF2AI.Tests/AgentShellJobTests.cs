@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SF2AI.UI;
@@ -278,6 +279,8 @@ namespace SF2AI.Tests
                     pump(() => TextsUnder(shell.Root, "ag-bubble--cannot").Contains("할 수 없는 일"));
 
                     UIToolkitLoop.Click(TabButton(shell.Root, "기록"));
+                    pump(() => Texts(shell.Root).Contains("최근 run"));     // 운영: the recent run's row shows its start
+                    Assert.Contains(Texts(shell.Root), t => Regex.IsMatch(t, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$"));
                     UIToolkitLoop.Click(ButtonNamed(shell.Root, "Trace"));
                     pump(() => Texts(shell.Root).Any(t => t.StartsWith("실패 원인: ")));
                     Assert.Contains(Texts(shell.Root), t => t.EndsWith(" · 할 수 없음 · 켄 기록 정리"));

@@ -358,7 +358,7 @@ namespace SF2AI.UI.AgentUI
                         ("이상", ColName * 0.11f), ("wall_time", ColName * 0.13f)));
                     foreach (var r in rr)
                     {
-                        var row = Tr(false, ("시작", ColName * 0.30f), ("성공률", ColName * 0.16f), ("호출", ColName * 0.12f), ("이상", ColName * 0.11f), ("wall_time", ColName * 0.13f));
+                        var row = Tr(false, ((string)r["started"], ColName * 0.30f), (Pct(r["success_rate"]), ColName * 0.16f), ($"{r["calls"]}", ColName * 0.12f), (Pct(r["anomaly_rate"]), ColName * 0.11f), ($"{r["wall_time"]}", ColName * 0.13f));
                         var run = (string)r["started"];
                         row.RegisterCallback<UnityEngine.UIElements.ClickEvent>(_ =>
                             TraceDrill("요청 " + run, $"started={run}", run == (string)m["latest_anomaly"]?["started"] ? 1 : 5),
