@@ -27,6 +27,7 @@ namespace SF2AI.UI
         readonly FighterBrain[] _brains = new FighterBrain[2];
         readonly string[] _names = new string[2];
         readonly string[] _lastPath = new string[2];
+        readonly System.Action[] _unsubscribe = new System.Action[2];
         /// <summary>
         /// Starts at -1 so that even a bus total of zero differs and the first Refresh draws the
         /// timeline.
@@ -98,6 +99,8 @@ namespace SF2AI.UI
         /// </summary>
         public void SetFighter(int player, FighterBrain brain, string controllerName)
         {
+            _unsubscribe[player]?.Invoke();
+            _unsubscribe[player] = null;
             _brains[player] = brain;
             _names[player] = controllerName;
             if (brain != null)
@@ -105,7 +108,9 @@ namespace SF2AI.UI
                 _viewers[player].SetTree(brain.Root);
                 _viewers[player].Note = "Fighter " + BTTraceBus.FighterName(player) + " · " + controllerName;
                 _viewers[player].style.display = DisplayStyle.Flex;
-                brain.Traced += t => OnDecision(player, t);
+                void Handler(BTDecisionTrace t) => OnDecision(player, t);
+                brain.Traced += Handler;
+                _unsubscribe[player] = () => brain.Traced -= Handler;
             }
             else
             {
