@@ -511,8 +511,16 @@ namespace SF2AI.UI
             // The character queue is saved before the copy because JsonCopy replaces the list with
             // the preset's own one.
             var chars = _p.Characters.ToList();   // 캐릭터는 캐릭터 선택에서
+            var rewards = _p.Rewards;
             JsonCopy(loaded, _p);
             _p.Characters = chars;
+            // The reward rows hold the original RewardConfig, so the loaded values are copied into it.
+            if (_p.Rewards != null && !ReferenceEquals(_p.Rewards, rewards) && rewards != null)
+            {
+                JsonConvert.PopulateObject(JsonConvert.SerializeObject(_p.Rewards), rewards,
+                    new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+                _p.Rewards = rewards;
+            }
             // A loaded preset never resumes an old run. Run choice and the resume flag both go
             // back to "new".
             _p.RunId = "";

@@ -63,7 +63,7 @@ namespace SF2AI.Tests
         {
             string file = Path.Combine(ProjectPaths.Training, "presets", "agent_classic_test.json");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "{ \"Characters\": [\"ken\"], \"MaxSteps\": 30000, \"AirDecisionFrames\": 0 }");
+            File.WriteAllText(file, "{ \"Characters\": [\"ken\"], \"MaxSteps\": 30000, \"AirDecisionFrames\": 0, \"Rewards\": { \"DamageDealt\": 1.5 } }");
             try
             {
                 var preset = new TrainingPreset { Characters = new List<string> { "guile" }, RunId = "guile_01", Resume = true };
@@ -79,6 +79,11 @@ namespace SF2AI.Tests
                 Assert.Equal(new[] { "guile" }, preset.Characters);
                 Assert.False(preset.Resume);
                 Assert.Equal("", preset.RunId);
+                // The reward rows show the loaded values and adjust the live preset.
+                screen.Menu.Select(screen.Menu.Items.ToList().FindIndex(b => b.text.StartsWith("보상: 준 데미지 계수")));
+                Assert.Equal("보상: 준 데미지 계수 1.5", screen.Menu.Items[screen.Menu.Index].text);
+                router.Dispatch(MenuCommand.Right);
+                Assert.Equal(1.75f, preset.Rewards.DamageDealt);
 
                 // Saved over the chosen file, the queue goes in once, as -train reads it back.
                 screen.Menu.Select(screen.Menu.Items.ToList().FindIndex(b => b.text.StartsWith("프리셋으로 저장")));
