@@ -570,7 +570,7 @@ namespace SF2AI.Agents
             _r.Result = result;
             _r.MyRounds = my;
             _r.OppRounds = opp;
-            _r.MyHealth = result == "win" ? health : 0;
+            _r.MyHealth = result == "win" || result == "timeout" ? health : 0;
             _r.Frames = episodeFrames - _startFrames;
             _r.AgentDecisions = decisions;
             return _r;

@@ -152,6 +152,19 @@ namespace SF2AI.Tests
         }
 
         [Fact]
+        public void AMatchClosedBeforeItsResultKeepsTheHealthLeft()
+        {
+            var tracker = new MatchTracker(0);
+            var s = new GameState { Phase = GamePhase.Fight, MaxHealth = 144 };
+            s.P1.Health = 144; s.P2.Health = 144;
+            Assert.Null(tracker.Step(s, s, 0, 1, 1, "ladder", 0));
+            s.P1.Health = 100;
+            var record = tracker.Abort(s, 600, 10);
+            Assert.Equal("timeout", record?.Result);
+            Assert.Equal(100, record?.MyHealth);
+        }
+
+        [Fact]
         public void VersusMatchSimulatesARoundToItsEnd()
         {
             var map = RamMap.LoadDefault();
