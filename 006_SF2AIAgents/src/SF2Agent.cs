@@ -1485,7 +1485,9 @@ public sealed class SF2Agent : Agent
             {
                 var valid = new List<int>();
                 for (var i = 0; i < TaskCount * 6; i++) if (_brain.IsChoiceAllowed(ref _s, _actions.Task(i / 6), (SF2AI.Core.Fighting.TaskButton)(i % 6))) valid.Add(i);
-                // Random play picks only choices the brain allows.
+                // Random play picks only choices the brain allows; with none allowed it falls back
+                // to the six buttons of the first task, as the action mask does.
+                if (valid.Count == 0) for (var b = 0; b < 6; b++) valid.Add(b);
                 da[0] = valid[UnityEngine.Random.Range(0, valid.Count)];
                 return;
             }
