@@ -305,6 +305,10 @@ namespace SF2AI.Core
             _armedAt = NoArm;
             _taskStart = long.MinValue;
             _currentIsMove = false;
+            _approach.Clear();
+            _approachSum = 0;
+            _whiffActive = false;
+            _lastGuardKey = -1;
         }
 
         /// <summary>The state's frame, or a local counter when it carries none.</summary>
