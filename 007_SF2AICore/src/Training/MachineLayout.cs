@@ -27,6 +27,7 @@ namespace SF2AI.Core.Training
         /// yet in this process.
         /// </summary>
         static readonly object CudaLock = new object();
+        static readonly object CudaRunLock = new object();
         static Task _cudaTask;
         static bool? _cuda;
 
@@ -185,11 +186,14 @@ namespace SF2AI.Core.Training
 
         public static bool CudaAvailable()
         {
-            lock (CudaLock)
+            lock (CudaRunLock)
             {
-                // The lock is held for the whole check, so concurrent calls wait for one result
+                // The run lock is held for the whole check, so concurrent calls wait for one result
                 // instead of starting a second Python process.
-                if (_cuda != null) return _cuda.Value;
+                lock (CudaLock)
+                {
+                    if (_cuda != null) return _cuda.Value;
+                }
                 bool val = false;
                 try
                 {
@@ -203,11 +207,13 @@ namespace SF2AI.Core.Training
                         };
                         using (var p = Process.Start(psi))
                         {
-                            // Output is read to the end before waiting, so a full stdout pipe
-                            // cannot stall the child.
-                            string o = p.StandardOutput.ReadToEnd();
+                            // Both pipes are drained while waiting, so a full pipe cannot stall
+                            // the child.
+                            var outTask = p.StandardOutput.ReadToEndAsync();
+                            p.StandardError.ReadToEndAsync();
                             if (p.WaitForExit(120000))
                             {
+                                string o = outTask.Result;
                                 // Only the exact printed text "CUDA True" counts. A missing
                                 // interpreter, a timeout, a failed import or an exception all give
                                 // false.
@@ -223,7 +229,7 @@ namespace SF2AI.Core.Training
                 catch (Exception) { val = false; }
                 // A false result from a failure is cached too and is not retried while the process
                 // lives.
-                _cuda = val;   // 캐시 (프로세스 수명 동안 유효)
+                lock (CudaLock) { _cuda = val; }   // 캐시 (프로세스 수명 동안 유효)
                 return val;
             }
         }
