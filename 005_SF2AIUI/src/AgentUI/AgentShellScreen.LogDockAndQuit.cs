@@ -150,7 +150,7 @@ namespace SF2AI.UI.AgentUI
             if (_logScroll == null) return;
             float position = _logScroll.scrollOffset.y;
             _logScroll.Clear();
-            AiWorkViewState view = new AiWorkViewState { _source = this };
+            LogListViewState view = new LogListViewState { _source = this };
             List<JObject> shown = _logRows.Where(view.Matches).ToList();
             IEnumerable<JObject> recent = shown.Skip(Math.Max(0, shown.Count - 400));
             IEnumerable<JObject> ordered = _logSort != null
@@ -180,11 +180,11 @@ namespace SF2AI.UI.AgentUI
                 if (level == "오류") row.AddToClassList("ag-bad");
                 else if (level == "경고") row.AddToClassList("ag-warn");
                 string tr = (string)r["trace"];
-                AiWorkViewState1 rowView = new AiWorkViewState1 { r = r, _source = view };
+                LogRowViewState rowView = new LogRowViewState { row = r, _source = view };
                 if (tr != null)
                 {
                     message.AddToClassList("ag-click-row");
-                    message.RegisterCallback<ClickEvent>(new AiWorkViewState2 { tr = tr, _source = rowView }.OnTraceClick);
+                    message.RegisterCallback<ClickEvent>(new LogTraceLinkViewState { trace = tr, _source = rowView }.OnTraceClick);
                 }
                 bool expanded = ReferenceEquals(_expandedLogRow, r);
                 Button detail = new Button(rowView.ToggleDetail) { text = expanded ? "▴" : "▾",

@@ -85,7 +85,7 @@ namespace SF2AI.UI.AgentUI
             // The message has no cancel or open action because it does not yet exist on the server
             // as a request.
             if (_sending != null) work.AddTask("보내는 중", "ag-chip--run", _sending, "서버가 받으면 요청으로 바뀝니다", null, null, cancelTooltip: "요청을 취소하고 남은 단계와 평가를 중지합니다.");
-            if (work.n == 0 && _approvals.childCount == 0 && _states.Contains("진행 중"))
+            if (work.taskCount == 0 && _approvals.childCount == 0 && _states.Contains("진행 중"))
                 _tasks.Add(L("진행 중인 작업이 없습니다.", "ag-muted"));
         }
 

@@ -125,7 +125,7 @@ namespace SF2AI.UI.AgentUI
                 }
             }
         }
-        private sealed class AiWorkViewState
+        private sealed class LogListViewState
         {
             public float offset;
             public AgentShellScreen _source;
@@ -146,45 +146,45 @@ namespace SF2AI.UI.AgentUI
                                                : (string)row[_source._logSort] ?? "";
             internal void RestoreScroll() => _source._logScroll.scrollOffset = new Vector2(0, offset);
         }
-        private sealed class AiWorkViewState1
+        private sealed class LogRowViewState
         {
-            public JObject r;
-            public AiWorkViewState _source;
-            internal void ToggleDetail() => _source._source.ToggleLogDetail(r);
+            public JObject row;
+            public LogListViewState _source;
+            internal void ToggleDetail() => _source._source.ToggleLogDetail(row);
         }
-        private sealed class AiWorkViewState2
+        private sealed class LogTraceLinkViewState
         {
-            public string tr;
-            public AiWorkViewState1 _source;
+            public string trace;
+            public LogRowViewState _source;
             public Func<JToken, bool> _predicate;
             internal void OnTraceClick(ClickEvent e)
             {
                 // A trace id matches an ask whose thread, prefixed with "trace_", equals it. When
                 // a pending ask matches, its work view opens instead of the trace.
                 var ask = _predicate ??= a =>
-                    ("trace_" + (string)a["thread"]) == tr;
+                    ("trace_" + (string)a["thread"]) == trace;
                 var q = _source._source._source._asks.FirstOrDefault(ask);
                 if (q != null) _source._source._source.OpenWork((string)q["thread"]);
-                else _source._source._source.OpenTrace(tr);
+                else _source._source._source.OpenTrace(trace);
             }
         }
         private sealed class ChatSetupViewState
         {
-            public int k;
+            public int tab;
             public AgentShellScreen _source;
             internal void ShowTab()
             {
-                _source.Show(k);
+                _source.Show(tab);
             }
         }
-        private sealed class ChatSetupViewState1
+        private sealed class VenvInstallViewState
         {
-            public string py, script;
+            public string python, script;
             public AgentShellScreen _source;
             internal int RunInstall()
             {
                 // Quoting the script path keeps a path with spaces as one argument.
-                var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(py,
+                var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(python,
                         "\"" + script + "\"")
                     { UseShellExecute = false, CreateNoWindow = true });
                 // This blocks the calling thread until the installer exits. OnInstallFinished then
@@ -205,8 +205,8 @@ namespace SF2AI.UI.AgentUI
         }
         private sealed class ChatViewState
         {
-            public ScrollView sc; public AgentShellScreen _source; public Label hint; public VisualElement inRow; public Action _action;
-            internal void OnGeometryChanged(GeometryChangedEvent e) => sc.schedule.Execute(_source.ScrollChatToLatest); // 레이아웃 뒤에 맨 아래로
+            public ScrollView scroll; public AgentShellScreen _source; public Label hint; public VisualElement inRow; public Action _action;
+            internal void OnGeometryChanged(GeometryChangedEvent e) => scroll.schedule.Execute(_source.ScrollChatToLatest); // 레이아웃 뒤에 맨 아래로
             /// <summary>
             /// The hint is hidden while there is text or while the input has focus.
             /// </summary>
@@ -251,7 +251,7 @@ namespace SF2AI.UI.AgentUI
                 if (_source._tab == 2) _source.Show(2);
             }
         }
-        private sealed class ChatPanelViewState1
+        private sealed class VersionChoiceViewState
         {
             public string version;
             public ChatPanelViewState _source;
@@ -362,14 +362,14 @@ namespace SF2AI.UI.AgentUI
         }
         private sealed class TaskCenterViewState
         {
-            public int n;
+            public int taskCount;
             public AgentShellScreen _source;
             internal void AddTask(string kind, string kindCls, string text, string sub, Action cancel, Action open = null, float? progress = null,
                              string cancelTooltip = "요청을 취소하고 남은 단계와 평가를 중지합니다.", bool animateWithProgress = false)
             {
                 var row = Div("ag-task");
                 // Counts every task row added through this state.
-                n++;
+                taskCount++;
                 var chip = L(kind, "ag-chip " + kindCls); chip.style.marginBottom = 0; row.Add(chip);
                 var mid = Div("ag-col"); mid.style.flexGrow = 1; mid.style.flexShrink = 1; mid.style.minWidth = 0;
                 mid.Add(L(text));

@@ -241,9 +241,9 @@ namespace SF2AI.UI.AgentUI
                 // 에이전트 venv가 없으면 요청을 받을 서버가 없다 — 설치와 설정·로그 탭으로 가는 길
                 var setup = Card("ag-card--warn");
                 setup.Add(L("에이전트 venv가 없습니다. 설치해야 요청을 보낼 수 있습니다.", "ag-warn"));
-                var install = new ChatSetupViewState1
+                var install = new VenvInstallViewState
                 {
-                    py = System.IO.Path.Combine(ProjectPaths.Root, "tools", "venv", "Scripts", "python.exe"),
+                    python = System.IO.Path.Combine(ProjectPaths.Root, "tools", "venv", "Scripts", "python.exe"),
                     script = System.IO.Path.Combine(ProjectPaths.Root, "Agent", "setup_agent_venv.py"), _source = this
                 };
                 var row = Row(Btn("에이전트 venv 설치", "ag-btn--primary", () =>
@@ -251,11 +251,11 @@ namespace SF2AI.UI.AgentUI
                     Notice("에이전트 venv 설치 시작");
                     System.Threading.Tasks.Task.Run(install.RunInstall).ContinueWith(install.OnInstallFinished);
                 }));
-                foreach (int k in new[] { 6, 7 }) row.Add(Btn(Tabs[k], null, new ChatSetupViewState { k = k, _source = this }.ShowTab));
+                foreach (int k in new[] { 6, 7 }) row.Add(Btn(Tabs[k], null, new ChatSetupViewState { tab = k, _source = this }.ShowTab));
                 setup.Add(row);
                 col.Add(setup);
             }
-            var chat = new ChatViewState { sc = _chatScroll, _source = this };
+            var chat = new ChatViewState { scroll = _chatScroll, _source = this };
             _chatScroll.mode = ScrollViewMode.Vertical;
             _chatScroll.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
             _chatScroll.style.flexGrow = 1f;
