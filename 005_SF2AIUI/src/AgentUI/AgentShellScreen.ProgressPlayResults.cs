@@ -75,7 +75,7 @@ namespace SF2AI.UI.AgentUI
                 : _asks.FirstOrDefault(row => (string)row["thread"] == _selectedThread);
             if (row == null) { _page.Add(L("아직 요청이 없습니다.", "ag-muted")); return; }
             string state = (string)row["state"];
-            // 질문·상세한 단계·대기 상태·진행 기록(v2.1.16)
+            // 질문·상세한 단계·대기 상태·진행 기록
             _page.Add(L((string)row["request"], "ag-h3"));
             var act = Card(state == "진행 중" ? "ag-card--active" : "ag-stat");
             // A running request with no step yet shows a placeholder instead of a null label.
@@ -93,7 +93,7 @@ namespace SF2AI.UI.AgentUI
             if ((bool?)row["external"] != true)
                 tl.Add(Btn("상세 기록 보기 →", "ag-btn--link", () => OpenTrace(trace)));
             _page.Add(tl);
-            // 검색 결과는 요약 말풍선이 아니라 표로 바로 보여 줍니다(v2.1.21).
+            // 검색 결과는 요약 말풍선이 아니라 표로 바로 보여 줍니다.
             if ((string)row["state"] == "확인 대기")
                 ApproveRequests((string)row["thread"]);
             var catalogResults = row["catalog_results"] as JArray;
@@ -419,7 +419,7 @@ namespace SF2AI.UI.AgentUI
                 panel.Add(L((string)item["answer"], null));
                 _page.Add(panel);
             }
-            // v2.1.46: 등록 목록을 결과 탭으로(승인과 등록은 결과다)
+            // 등록 목록을 결과 탭으로(승인과 등록은 결과다)
             var reg = Card(null);
             reg.Add(L("등록 목록 (승인된 추천 저장본 · BT 파일)", "ag-h3"));
             _page.Add(reg);
@@ -436,7 +436,7 @@ namespace SF2AI.UI.AgentUI
             });
         }
 
-        // v2.1.17: 승인은 에이전트 요청과 학습 추천만. 등록 목록은 결과 탭으로(승인과 등록은 결과)
+        // 승인은 에이전트 요청과 학습 추천만. 등록 목록은 결과 탭으로(승인과 등록은 결과)
         void PageApprove()
         {
             _page.Add(SubTabs(new[] { "에이전트 요청", "학습 추천" }, _approveSub, k =>
@@ -470,7 +470,7 @@ namespace SF2AI.UI.AgentUI
             // With nothing checked, nothing is sent.
             if (approved.Count == 0) return;
             var resume = new JObject { ["thread"] = tid, ["approved"] = approved, ["approved_msg"] = true };
-            // v2.3.36: 시스템이 승인과 동시에 시작합니다. 결과 기록이 에이전트에게
+            // 시스템이 승인과 동시에 시작합니다. 결과 기록이 에이전트에게
             // 폼을 다시 쓰게 하지 않으므로, 폼 대신 실제 기기 문장을 보냅니다.
             if (startNow)
             {
@@ -481,7 +481,7 @@ namespace SF2AI.UI.AgentUI
             }
             SubmitApproval(tid, "ask/resume", resume, r =>
             {
-                Notice((string)SafeParse(r)["answer"] ?? "승인을 전달했습니다."); // v2.1.54: 경과 없는 응답이어도 승인 화면이 사라진 이유를 표시합니다.
+                Notice((string)SafeParse(r)["answer"] ?? "승인을 전달했습니다."); // 경과 없는 응답이어도 승인 화면이 사라진 이유를 표시합니다.
                 // The start form is refilled only when training does not start immediately, and
                 // only if a checked train_start item carried a start object.
                 if (!startNow && startItem?["start"] is JObject starting) FillStart(starting);

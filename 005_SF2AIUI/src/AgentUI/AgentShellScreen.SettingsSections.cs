@@ -13,7 +13,7 @@ namespace SF2AI.UI.AgentUI
         // ---------------------------------------------------------------- settings
 
         // The API providers come from the server's brains list so this screen sees every
-        // one of them, not just a hand-written shortlist (I3).
+        // one of them, not just a hand-written shortlist.
         private void SettingsBrains(VisualElement body)
         {
             body.Add(L("기본 LLM", "ag-h2"));
@@ -191,12 +191,12 @@ namespace SF2AI.UI.AgentUI
                 }.ToString()), r =>
                 {
                     var j = SafeParse(r);
-                    // The server clamps and says so; show what was actually saved, not what was typed (I3).
+                    // The server clamps and says so; show what was actually saved, not what was typed.
                     saved.text = (bool?)j["ok"] == true
                         ? $"저장됨: 재시도 {j["retries"]}회 · 상한 ${j["cost_cap_usd"]}"
                         : "저장 안 됨: " + (j["detail"] ?? r);
                     saved.EnableInClassList("ag-bad", (bool?)j["ok"] != true);
-                    // Re-read the brains view so the red box and status go away without a screen switch (I3).
+                    // Re-read the brains view so the red box and status go away without a screen switch.
                     FillBrainsLater();
                 });
             }),
@@ -246,7 +246,7 @@ namespace SF2AI.UI.AgentUI
         }
 
         // Re-read the brains view after a write, so the UI reflects what was
-        // stored even before its next automatic poll (I3).
+        // stored even before its next automatic poll.
         private void FillBrainsLater() => Run(_agent.GetAsync("brains"), b =>
         {
             _brains = SafeParse(b);

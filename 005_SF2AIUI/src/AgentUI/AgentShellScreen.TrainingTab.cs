@@ -7,7 +7,7 @@ namespace SF2AI.UI.AgentUI
 {
     public sealed partial class AgentShellScreen
     {
-        // --- 학습 · 비교 · 승인 (PRD 6.9, §F) ---------------------------
+        // --- 학습 · 비교 · 승인 ---------------------------
 
         void ApproveTraining()
         {
@@ -118,7 +118,7 @@ namespace SF2AI.UI.AgentUI
             });
         }
 
-        // 추천은 "제안 대기"로만 간다 — 승인에서 고른 것만 바꾼다 (PRD 6.9)
+        // 추천은 "제안 대기"로만 간다 — 승인에서 고른 것만 바꾼다
         void ShowRec(JObject rec, VisualElement into, string run, string character)
         {
             into.Clear();
@@ -207,7 +207,7 @@ namespace SF2AI.UI.AgentUI
             });
         }
 
-        // --- 기록 (PRD 6.7) ----------------------------------------------
+        // --- 기록 ----------------------------------------------
 
         void PageRecords()
         {
@@ -413,7 +413,7 @@ namespace SF2AI.UI.AgentUI
             }
         }
 
-        // 호출별 상세 (PRD 6.7.1 · 11.7) — 왼쪽은 호출 목록, 오른쪽은 상세 카드
+        // 호출별 상세 — 왼쪽은 호출 목록, 오른쪽은 상세 카드
         void RecTraces()
         {
             var pair = Div("ag-row"); pair.style.alignItems = UnityEngine.UIElements.Align.FlexStart; pair.style.flexWrap = UnityEngine.UIElements.Wrap.NoWrap;
