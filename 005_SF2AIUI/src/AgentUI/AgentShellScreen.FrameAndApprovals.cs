@@ -195,7 +195,7 @@ namespace SF2AI.UI.AgentUI
                 ? _status?["preset_approvals"] as JObject : null;
             bool includeTrainingRewards = _kind == "학습" || _kind == "전체";
             var visibleWork = new JArray(alerts, presets ?? new JObject(),
-                includeTrainingRewards ? (JToken)_manualRewards.DeepClone() : new JObject());
+                includeTrainingRewards ? _manualRewards.DeepClone() : new JObject());
             _approvals.style.display = _states.Contains("대기") ? DisplayStyle.Flex : DisplayStyle.None;
             if (JToken.DeepEquals(visibleWork, _shownApprovals)) return;
             _shownApprovals = visibleWork;

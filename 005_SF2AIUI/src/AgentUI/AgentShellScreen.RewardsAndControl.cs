@@ -76,8 +76,8 @@ namespace SF2AI.UI.AgentUI
                     nameRow.style.alignItems = Align.Center;
                     nameRow.Add(L(help.Name(id), "ag-strong"));
                     JObject hj = help.Item(id);
-                    string hRange = range + block, hCur = cur;
-                    Button hb = Btn("?", "ag-help", () => Router.Push(new TuningHelpDialog(id, hj, hCur, hRange)));
+                    string hRange = range + block;
+                    Button hb = Btn("?", "ag-help", () => Router.Push(new TuningHelpDialog(id, hj, cur, hRange)));
                     nameRow.Add(hb);
                     nameCol.Add(nameRow);
                     nameCol.Add(L(id + (hj?["sign"] != null ? $" · {hj["sign"]}" : ""), "ag-muted"));
@@ -125,8 +125,7 @@ namespace SF2AI.UI.AgentUI
                     fhead.style.flexWrap = Wrap.NoWrap;      // 칸 폭보다 길어도 두 줄로 접지 않는다
                     fhead.Add(L(SkillLabel(f.Name), "ag-th"));
                     JObject sj = help.Skill(f.Name);
-                    string fname = f.Name;
-                    fhead.Add(Btn("?", "ag-help", () => Router.Push(new TuningHelpDialog("SkillRewards.<기술>." + fname, sj, "기술마다 다름 (아래 표)", range))));
+                    fhead.Add(Btn("?", "ag-help", () => Router.Push(new TuningHelpDialog("SkillRewards.<기술>." + f.Name, sj, "기술마다 다름 (아래 표)", range))));
                     fc.Add(fhead);
                     fc.Add(L(range.Replace(" · ", "\n"), "ag-muted"));
                     shead.Add(Cell(fc, ColSkill));

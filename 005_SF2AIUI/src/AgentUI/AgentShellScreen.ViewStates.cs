@@ -57,7 +57,7 @@ namespace SF2AI.UI.AgentUI
 
                 anom.Add(L("이상 징후 (실패 · 재시도 · 비용 급증)", "ag-h3"));
                 var anomalies = m["anomalies"] as JArray ?? new JArray();
-                if (((JContainer)anomalies).Count == 0) anom.Add(L("없음", "ag-muted"));
+                if (anomalies.Count == 0) anom.Add(L("없음", "ag-muted"));
                 // Anomalies are listed in reverse of the received order, so the last one is on
                 // top.
                 foreach (var a in anomalies.Reverse())
@@ -266,7 +266,7 @@ namespace SF2AI.UI.AgentUI
                 _source._source.SendRequest(
                     _source.continuation + "\n사용할 저장본: " + version,
                     false,
-                    _source._callback ??= new Action<bool>(_source.OnSent));
+                    _source._callback ??= _source.OnSent);
             }
         }
         private sealed class WorkViewState

@@ -169,7 +169,7 @@ namespace SF2AI.UI.AgentUI
                 stateLabel.style.width = Length.Percent(18);
                 hl.Add(stateLabel);
                 hl.Add(needsReview
-                    ? (VisualElement)Btn("승인", "ag-btn--warn", OpenApprovals)
+                    ? Btn("승인", "ag-btn--warn", OpenApprovals)
                     : Btn("열기 →", "ag-btn--link", () => OpenWork((string)a["thread"])));
                 doing.Add(hl);
             }
@@ -242,7 +242,6 @@ namespace SF2AI.UI.AgentUI
             if (!single) row.Add(L("캐릭터(여러 명이면 차례로) ", "ag-muted"));
             var tabs = Div(single ? "ag-chartabs" : "ag-row");
             c.Add(tabs);
-            var right = row;
             foreach (var ch in Characters)
             {
                 var on = single ? ch == _char : _chars.Contains(ch);
@@ -250,18 +249,17 @@ namespace SF2AI.UI.AgentUI
                     on ? "ag-chartab ag-chartab--on" : "ag-chartab")
                   : Chip((on ? "✓ " : "") + LadderPanel.Kor(ch),
                     on ? "ag-chip--click ag-chip--done" : "ag-chip--click");
-                var name = ch;
                 b.clicked += () =>
                 {
                     _run = null;
                     if (single)
                     {
-                        _char = name; _chars.Clear(); _chars.Add(name);
+                        _char = ch; _chars.Clear(); _chars.Add(ch);
                     }
                     else
                     {
-                        if (!_chars.Remove(name)) _chars.Add(name);
-                        _char = _chars.FirstOrDefault() ?? name;
+                        if (!_chars.Remove(ch)) _chars.Add(ch);
+                        _char = _chars.FirstOrDefault() ?? ch;
                     }
                     _hasSelectedCharacter = true;
                     _startVersion = null; UpdateFrame(); Show(_tab);
@@ -270,7 +268,7 @@ namespace SF2AI.UI.AgentUI
             }
             if (!single)
             {
-                right.Add(ModeField());
+                row.Add(ModeField());
                 c.Remove(tabs);
                 c.Add(tabs);
             }

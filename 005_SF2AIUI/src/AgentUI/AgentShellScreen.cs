@@ -137,8 +137,7 @@ namespace SF2AI.UI.AgentUI
             _tabBar.AddToClassList("ag-tabs");
             foreach (int t in new[] { 0, 1, 7, 5, 6 })
             {
-                int idx = t;
-                var b = new Button(() => Show(idx)) { text = "" };
+                var b = new Button(() => Show(t)) { text = "" };
                 b.AddToClassList("ag-tab");
                 b.Add(new Icon(TabIcons[t], 21f, 0f));
                 b.Add(L(Tabs[t], "ag-tab-label"));
