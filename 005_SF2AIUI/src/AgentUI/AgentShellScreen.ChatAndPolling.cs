@@ -336,7 +336,7 @@ namespace SF2AI.UI.AgentUI
                 _brains = SafeParse(b);
                 if (first || _brainSel.choices.Count == 0) FillBrains();
                 UpdateBrainInfo();
-                if (wasEmpty && _tab == 6) Show(6);
+                if (wasEmpty && _tab == Page.Settings) Show(Page.Settings);
             });
             Run(_agent.EventsAsync(_eventSeq), e =>
             {

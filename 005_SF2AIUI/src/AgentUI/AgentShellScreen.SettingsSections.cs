@@ -31,9 +31,9 @@ namespace SF2AI.UI.AgentUI
                 _brain = e.newValue;
                 FillBrains();
                 UpdateBrainInfo();
-                // Show(6) rebuilds the whole page, so the model dropdown below is bound again to
+                // Show(Page.Settings) rebuilds the whole page, so the model dropdown below is bound again to
                 // the newly chosen brain.
-                Show(6);
+                Show(Page.Settings);
             });
             pick.Add(dd);
             var model = new DropdownField("모델", new List<string>(), 0) { style = { width = 360 } };
@@ -84,7 +84,7 @@ namespace SF2AI.UI.AgentUI
                 // A blank key sends nothing and leaves the field as typed.
                 if (string.IsNullOrWhiteSpace(key.value)) return;
                 Run(_agent.PostAsync("key", new JObject { ["provider"] = prov.value, ["key"] = key.value }.ToString()),
-                    _ => { Notice("키 저장(.env): " + prov.value); _nextPoll = 0f; Show(6); });
+                    _ => { Notice("키 저장(.env): " + prov.value); _nextPoll = 0f; Show(Page.Settings); });
                 // The request body was already built into a string by the call above, so clearing
                 // the field here leaves the sent key intact and only removes it from the UI.
                 key.value = ""; // never keep a key in a UI field
@@ -164,7 +164,7 @@ namespace SF2AI.UI.AgentUI
                     Notice("가격 새로고침: " + string.Join(" · ", arr.Select(i => $"{i["name"]} {i["status"]}")));
                     // Prices are read again and the page is rebuilt, so the fields below show the
                     // refreshed numbers.
-                    Run(_agent.GetAsync("brains"), b => { _brains = SafeParse(b); Show(6); });
+                    Run(_agent.GetAsync("brains"), b => { _brains = SafeParse(b); Show(Page.Settings); });
                 });
             }));
             // The rows are fixed when the page is built. Saving sends every row, changed or not,
@@ -206,7 +206,7 @@ namespace SF2AI.UI.AgentUI
             {
                 var box = Card("ag-card--danger");
                 box.Add(Row(L($"{pr.Name} · {pr.Value["status"]} · {pr.Value["status_at"]}", "ag-bad"), Grow(),
-                    Btn("LLM 바꾸기", "ag-btn--primary", () => { _settingsSub = 0; Show(6); })));
+                    Btn("LLM 바꾸기", "ag-btn--primary", () => { _settingsSub = 0; Show(Page.Settings); })));
                 limits.Add(box);
             }
             limits.Add(L("응답 없음 / 한도 소진 / 오류가 나면 어떤 LLM이 언제 왜 멈췄는지 알립니다. LLM은 자동으로 바꾸지 않고 사람이 고릅니다.", "ag-muted"));
@@ -250,7 +250,7 @@ namespace SF2AI.UI.AgentUI
         private void FillBrainsLater() => Run(_agent.GetAsync("brains"), b =>
         {
             _brains = SafeParse(b);
-            // Unlike Show(6), this refreshes only the brain views and info, so fields the user is
+            // Unlike Show(Page.Settings), this refreshes only the brain views and info, so fields the user is
             // editing on this page stay as typed.
             FillBrains();
             UpdateBrainInfo();
