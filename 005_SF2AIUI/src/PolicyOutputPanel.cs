@@ -55,15 +55,15 @@ namespace SF2AI.UI {
                 if (side.Policy.Mode == ActionMode.Tasks) {
                     // Shows the top four by probability. OrderByDescending is stable, so ties keep
                     // their index order.
-                    foreach (var item in d[0].Select((v, fIdx) => (v, idx: fIdx)).OrderByDescending(t => t.v).Take(4))
+                    foreach (var item in d[0].Select((v, idx) => (v, idx)).OrderByDescending(t => t.v).Take(4))
                         _groupA[i].Add(Bar(FightTasks.Label((FightTask)item.idx), item.v));
                     if (d.Length > 1)
-                        foreach (var item in d[1].Select((v, bIdx) => (v, idx: bIdx)).OrderByDescending(t => t.v).Take(4))
+                        foreach (var item in d[1].Select((v, idx) => (v, idx)).OrderByDescending(t => t.v).Take(4))
                             _groupB[i].Add(Bar("버튼 " + FightTasks.ButtonLabel((TaskButton)item.idx), item.v));
                 } else {
-                    foreach (var item in d[0].Select((v, mIdx) => (v, idx: mIdx)).OrderByDescending(t => t.v).Take(4))
+                    foreach (var item in d[0].Select((v, idx) => (v, idx)).OrderByDescending(t => t.v).Take(4))
                         _groupA[i].Add(Bar("이동 " + MoveNames[item.idx], item.v));
-                    foreach (var item in d[1].Select((v, atIdx) => (v, idx: atIdx)).OrderByDescending(t => t.v).Take(4))
+                    foreach (var item in d[1].Select((v, idx) => (v, idx)).OrderByDescending(t => t.v).Take(4))
                         _groupB[i].Add(Bar("공격 " + AttackNames[item.idx], item.v));
                 }
             }
