@@ -68,7 +68,7 @@ namespace SF2AI.UI
                 // The behavior tree drives P1 only in the Round phase with P1.Y above 0. Otherwise
                 // LP is pressed on every fifth 4-frame step, that is once per 20 frames.
                 PadButtons p1 = state.Phase == GamePhase.Fight && state.P1.Y > 0
-                    ? (PadButtons)runner.Step(ref state, emu.FrameNumber, emu.FrameNumber / 60d).Item1
+                    ? runner.Step(ref state, emu.FrameNumber, emu.FrameNumber / 60d).Buttons
                     : frame / 4 % 5 == 0 ? PadButtons.LP : PadButtons.None;
                 state = emu.Step(p1, PadButtons.None, 4);
                 // A non-null entry means the pool accepted a new state at this point.
