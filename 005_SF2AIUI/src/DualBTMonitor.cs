@@ -132,7 +132,7 @@ namespace SF2AI.UI
                 State = t.Condition.ToString(),
                 // Encode the chosen task+button as the "action" the CSV carries, so the two
                 // fighters' behavior can be compared offline.
-                ActionId = (int)t.Task * 6 + (int)t.Button,
+                ActionId = (int)t.Task * FightTasks.ButtonCount + (int)t.Button,
                 ActionName = FightTasks.Label(t.Task, t.Button),
                 BtPath = t.Path,
                 NodeStatus = t.Cancelled ? "Aborted" : "Running",
