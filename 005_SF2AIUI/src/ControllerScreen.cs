@@ -41,13 +41,12 @@ namespace SF2AI.UI
             Menu = new MenuList();
             foreach (var dev in _svc.Devices)
             {
-                var d = dev;
                 var slot = _svc.SlotOf(dev);
                 // -1 means unassigned and is shown as a dash. Slot 0 displays as P1.
                 var status = slot >= 0
                     ? $"P{slot + 1}{(_svc.IsProvisional(slot) ? "(임시)" : "")}" : "—";
                 _list.Add(Menu.Add(MenuButton($"{status}   {dev.displayName}   [{_svc.MappingFor(dev).Preset}]"),
-                    () => Router.Push(new DeviceMappingScreen(d))));
+                    () => Router.Push(new DeviceMappingScreen(dev))));
             }
             _list.Add(Menu.Add(MenuButton("◀ 뒤로"), () => Router.Back()));
             // The device count can change between rebuilds, so the old cursor is clamped.

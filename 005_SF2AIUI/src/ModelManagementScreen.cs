@@ -60,12 +60,11 @@ namespace SF2AI.UI
 
             foreach (var entry in _shown)
             {
-                var e = entry;
                 // A null label function falls back to Describe.
                 var button = new Button { text = (label ?? Describe)(entry) };
                 button.AddToClassList("menu-item");
                 button.AddToClassList("mapping-row");
-                _container.Add(menu.Add(button, () => picked(e)));
+                _container.Add(menu.Add(button, () => picked(entry)));
             }
         }
     }
@@ -337,14 +336,12 @@ namespace SF2AI.UI
             {
                 foreach (var (step, path) in reg.Checkpoints(run))
                 {
-                    var p = path;
-                    var r = run;
                     // Registered ids take the form "<run>_<step>"; already registered entries are
                     // still listed and can be picked again.
                     bool already = reg.Find(character, $"{run}_{step}") != null;
                     var btn = MenuButton($"{run}  {TrainingStatus.FormatSteps(step),7}  {(already ? "(등록됨)" : "")}", "menu-item");
                     btn.AddToClassList("mapping-row");
-                    list.Add(Menu.Add(btn, () => { reg.Register(r, character, p, convert: true); Router.Back(); }));
+                    list.Add(Menu.Add(btn, () => { reg.Register(run, character, path, convert: true); Router.Back(); }));
                     shown++;
                 }
             }
@@ -373,9 +370,8 @@ namespace SF2AI.UI
             var list = new ScrollView { style = { flexGrow = 1 } };
             Root.Add(list);
             Menu = new MenuList(wrap: false);
-            foreach (var c in PlaySetupScreen.Characters)
+            foreach (var ch in PlaySetupScreen.Characters)
             {
-                var ch = c;
                 foreach (var e in AiSide.Versions(ch))
                 {
                     // Keys are "<character>/<id>", e.g. "ryu/abc" for id "abc".

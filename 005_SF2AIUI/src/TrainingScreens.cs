@@ -32,10 +32,9 @@ namespace SF2AI.UI
             Menu = new MenuList(false);
             foreach (var ch in PlaySetupScreen.Characters)
             {
-                var c = ch;
                 var b = MenuButton("", "menu-item");
                 b.AddToClassList("mapping-row");
-                body.Add(Menu.Add(b, () => Toggle(c)));
+                body.Add(Menu.Add(b, () => Toggle(ch)));
                 _rows.Add(b);
             }
 
