@@ -33,7 +33,7 @@ namespace SF2AI.UI
         public static global::System.Func<string, IEnumerable<string>> ModelCandidates;
         private Process _collect;
 
-        // ---- 선택지 목록 (§9.7) ----
+        // ---- 선택지 목록 ----
 
         private static readonly long[] StepChoices = { 20_000, 50_000, 100_000, 500_000, 1_000_000,
             2_000_000, 5_000_000, 10_000_000, 20_000_000, 50_000_000 };

@@ -6,7 +6,7 @@ using UnityEngine.UIElements;
 namespace SF2AI.UI
 {
     /// <summary>
-    /// 학습 2단계(§A): 캐릭터 여럿 선택 + 캐릭터별 진도. 확인=대기열에 넣기/빼기, ▶ 다음=학습 옵션.
+    /// 학습 2단계: 캐릭터 여럿 선택 + 캐릭터별 진도. 확인=대기열에 넣기/빼기, ▶ 다음=학습 옵션.
     /// </summary>
     public sealed class TrainingCharacterScreen : Screen
     {
@@ -91,7 +91,7 @@ namespace SF2AI.UI
     }
 
     /// <summary>
-    /// 캐릭터별 진도(§A.8). Provider가 없으면 결과 폴더의 run 개수만 표시한다.
+    /// 캐릭터별 진도. Provider가 없으면 결과 폴더의 run 개수만 표시한다.
     /// </summary>
     public readonly struct CharacterProgress
     {
@@ -104,7 +104,7 @@ namespace SF2AI.UI
             BestVersion = best; EndingRate = ending; AvgStage = stage;
         }
 
-        /// <summary>외부에서 채우는 진도 훅(§A.8). 없으면 학습 결과 폴더만 본다.</summary>
+        /// <summary>외부에서 채우는 진도 훅. 없으면 학습 결과 폴더만 본다.</summary>
         public static Func<string, CharacterProgress?> Provider;
 
         public static CharacterProgress Of(string character)
