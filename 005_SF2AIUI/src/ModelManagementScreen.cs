@@ -217,7 +217,7 @@ namespace SF2AI.UI
     /// <summary>모델 버전 상세 — 이름/메모 편집, 다시 변환, 비교 로그, 삭제.</summary>
     public sealed class ModelDetailScreen : Screen
     {
-        private readonly ModelEntry _e;
+        private readonly ModelEntry _entry;
         private readonly TextField _name;
         private readonly TextField _memo;
         private readonly Label _info;
@@ -225,15 +225,15 @@ namespace SF2AI.UI
 
         public ModelDetailScreen(ModelEntry e) : base("ModelDetail")
         {
-            _e = e;
+            _entry = e;
             Root.AddToClassList("page");
             Root.Add(Title($"{PlaySetupScreen.CharLabel(e.Character)} — {e.Id}"));
             _name = new TextField("이름") { value = e.Name };
-            _name.RegisterCallback<FocusOutEvent>(_ => ModelRegistry.Instance.Rename(_e, _name.value));
+            _name.RegisterCallback<FocusOutEvent>(_ => ModelRegistry.Instance.Rename(_entry, _name.value));
             Root.Add(_name);
             _memo = new TextField("메모") { value = e.Memo, multiline = true };
             _memo.style.minHeight = 48;
-            _memo.RegisterCallback<FocusOutEvent>(_ => ModelRegistry.Instance.SetMemo(_e, _memo.value));
+            _memo.RegisterCallback<FocusOutEvent>(_ => ModelRegistry.Instance.SetMemo(_entry, _memo.value));
             Root.Add(_memo);
             _info = new Label();
             _info.AddToClassList("page-body");
@@ -243,12 +243,12 @@ namespace SF2AI.UI
             Root.Add(Menu.Add(MenuButton("이름 편집 (키보드)", "menu-item"), () => _name.Focus()));
             Root.Add(Menu.Add(MenuButton("메모 편집 (키보드)", "menu-item"), () => _memo.Focus()));
             Root.Add(Menu.Add(MenuButton("런타임 형식으로 다시 변환", "menu-item"),
-                () => { ModelRegistry.Instance.ConvertAsync(_e); Refresh(); }));
+                () => { ModelRegistry.Instance.ConvertAsync(_entry); Refresh(); }));
             Root.Add(Menu.Add(MenuButton("비교 로그 만들기 (3분, 매 프레임)", "menu-item"), () =>
             {
                 // With no checkpoint, an empty path is passed rather than null.
-                var ck = _e.Checkpoint != null ? Path.Combine(ModelRegistry.Instance.Dir(_e), _e.Checkpoint) : "";
-                var note = TrainingService.Instance.StartCompareLog(ck, _e.Id, 3, "ryu_ladder_01");
+                var ck = _entry.Checkpoint != null ? Path.Combine(ModelRegistry.Instance.Dir(_entry), _entry.Checkpoint) : "";
+                var note = TrainingService.Instance.StartCompareLog(ck, _entry.Id, 3, "ryu_ladder_01");
                 // A non-null return from StartCompareLog is shown as is; null means the log
                 // started and the progress text is shown.
                 _compare = note ?? "비교 로그를 만드는 중입니다 (약 5분). 결과: Recordings/compare_logs, 요약 Docs/reports/ryu_eval_log.csv";
@@ -261,23 +261,23 @@ namespace SF2AI.UI
 
         private void Refresh()
         {
-            var ev = _e.Eval;
+            var ev = _entry.Eval;
             var evalText = ev == null
                 ? "평가: 아직 없음 (AI 플레이 > 평가 모드)"
                 : $"평가 {ev.Runs}회 ({ev.EvaluatedAt}): 엔딩 도달률 {ev.EndingRate:P0}, 평균 도달 스테이지 {ev.AvgStage:0.0}, 평균 잔여 체력 {ev.AvgHealthLeft:0}\n" +
                   "상대별 승률: " + string.Join(", ", ev.OpponentWinRate.Select(kv => $"{kv.Key} {kv.Value:P0}"));
-            _info.text = $"run {_e.RunId}, 스텝 {_e.Step:N0}, 학습 일시 {_e.TrainedAt}, 마지막 평균 보상 {(_e.LastMeanReward.HasValue ? _e.LastMeanReward.Value.ToString("0.000") : "—")}\n" +
-                         $"난이도 DIP {(_e.Difficulty < 0 ? "기본값" : _e.Difficulty.ToString())}, " +
-                         $"런타임 형식 {(_e.RuntimeReady ? "준비됨 (.sentis)" : _e.ConvertError ?? "변환 중")}, " +
-                         $"이어서 학습용 체크포인트 {(_e.Checkpoint != null ? "있음" : "없음")}\n" + evalText +
+            _info.text = $"run {_entry.RunId}, 스텝 {_entry.Step:N0}, 학습 일시 {_entry.TrainedAt}, 마지막 평균 보상 {(_entry.LastMeanReward.HasValue ? _entry.LastMeanReward.Value.ToString("0.000") : "—")}\n" +
+                         $"난이도 DIP {(_entry.Difficulty < 0 ? "기본값" : _entry.Difficulty.ToString())}, " +
+                         $"런타임 형식 {(_entry.RuntimeReady ? "준비됨 (.sentis)" : _entry.ConvertError ?? "변환 중")}, " +
+                         $"이어서 학습용 체크포인트 {(_entry.Checkpoint != null ? "있음" : "없음")}\n" + evalText +
                          (_compare != null ? "\n" + _compare : "");
         }
 
         private void ConfirmDelete()
         {
-            Router.Push(new ConfirmDialog($"'{_e.Name}' 버전을 삭제할까요? (파일도 지워집니다)", new[]
+            Router.Push(new ConfirmDialog($"'{_entry.Name}' 버전을 삭제할까요? (파일도 지워집니다)", new[]
             {
-                ("삭제", (Action)(() => { ModelRegistry.Instance.Delete(_e); Router.Back(); Router.Back(); })),
+                ("삭제", (Action)(() => { ModelRegistry.Instance.Delete(_entry); Router.Back(); Router.Back(); })),
                 ("취소", (Action)(() => Router.Back())),
             }));
         }
@@ -288,8 +288,8 @@ namespace SF2AI.UI
         /// </summary>
         private void Back()
         {
-            ModelRegistry.Instance.Rename(_e, _name.value);
-            ModelRegistry.Instance.SetMemo(_e, _memo.value);
+            ModelRegistry.Instance.Rename(_entry, _name.value);
+            ModelRegistry.Instance.SetMemo(_entry, _memo.value);
             Router.Back();
         }
 
