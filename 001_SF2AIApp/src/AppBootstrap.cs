@@ -327,7 +327,7 @@ namespace SF2AI.App
         private float _fps;
         private float _start;
         private float _next;
-        private int _w, _h, _frames;
+        private int _width, _height, _frames;
         private Texture2D _tex;
 
         public static string FindFfmpeg()
@@ -355,19 +355,19 @@ namespace SF2AI.App
             // Without ffmpeg only the recording is skipped, and the app keeps running.
             if (ff == null) { Debug.LogError("[SF2AI] record: ffmpeg not found (pip install imageio-ffmpeg into tools/venv)"); yield break; }
             // even dimensions for libx264
-            _w = UnityEngine.Screen.width & ~1;
-            _h = UnityEngine.Screen.height & ~1;
+            _width = UnityEngine.Screen.width & ~1;
+            _height = UnityEngine.Screen.height & ~1;
             Directory.CreateDirectory(Path.GetDirectoryName(_out));
             var psi = new ProcessStartInfo(ff,
-                $"-y -loglevel error -f rawvideo -pix_fmt rgb24 -s {_w}x{_h} -r {_fps:0} -i - -vf vflip " +
+                $"-y -loglevel error -f rawvideo -pix_fmt rgb24 -s {_width}x{_height} -r {_fps:0} -i - -vf vflip " +
                 "-c:v libx264 -pix_fmt yuv420p -preset veryfast -crf 23 \"" + _out.Replace("\"", "\\\"") + "\"")
             { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true };
             _ffmpeg = Process.Start(psi);
             _pipe = _ffmpeg.StandardInput.BaseStream;
-            _tex = new Texture2D(_w, _h, TextureFormat.RGB24, false);
+            _tex = new Texture2D(_width, _height, TextureFormat.RGB24, false);
             _start = Time.realtimeSinceStartup;
             _next = _start;
-            Debug.Log($"[SF2AI] record start {_out} {_w}x{_h} @{_fps:0}fps for {_seconds:0}s");
+            Debug.Log($"[SF2AI] record start {_out} {_width}x{_height} @{_fps:0}fps for {_seconds:0}s");
             while (Time.realtimeSinceStartup - _start < _seconds)
             {
                 yield return new WaitForEndOfFrame();
@@ -375,7 +375,7 @@ namespace SF2AI.App
                 // Frames that arrive before the next slot are skipped, so a render rate above the
                 // target does not lengthen the video.
                 if (now < _next) continue;
-                _tex.ReadPixels(new Rect(0, 0, _w, _h), 0, 0, false);
+                _tex.ReadPixels(new Rect(0, 0, _width, _height), 0, 0, false);
                 var px = _tex.GetRawTextureData();
                 int n = 0;
                 // Each due frame slot gets a copy of the same capture, so a slow frame still fills
