@@ -232,8 +232,8 @@ namespace SF2AI.App
             {
                 // The name of the grandparent directory of the model file, so
                 // models/x/v1/brain.onnx gives "x". It is null when there is no such directory.
-                string cast = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(path))).Parent?.Name;
-                using var policy = new SentisPolicy(path, Unity.InferenceEngine.BackendType.GPUCompute, cast);
+                string character = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(path))).Parent?.Name;
+                using var policy = new SentisPolicy(path, Unity.InferenceEngine.BackendType.GPUCompute, character);
                 var probe = new GameState
                 {
                     RoundTimer = 99, MaxHealth = 144, Phase = GamePhase.Fight, Valid = GameStateFields.BattleStats,
