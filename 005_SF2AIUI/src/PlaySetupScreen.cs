@@ -27,7 +27,7 @@ namespace SF2AI.UI
               "바이슨(복서)", "발로그(클로)", "사가트", "베가(독재자)" };
 
         const string PrefsKey = "SF2AI.playSetup";
-        readonly Button _p1, _p1c, _p2, _p2c, _start;
+        readonly Button _p1Side, _p1Char, _p2Side, _p2Char, _start;
         /// <summary>
         /// One entry per menu item in Menu.Add order, so _adjust[Menu.Index] finds the row under
         /// the cursor; null means Left/Right falls through to the base screen.
@@ -48,10 +48,10 @@ namespace SF2AI.UI
             Root.Add(list);
             Menu = new MenuList(wrap: false);
 
-            _p1 = Row(list, d => { CycleSide(0, d); });
-            _p1c = Row(list, d => { Config.P1Char = CycleChar(Config.P1Char, d); });
-            _p2 = Row(list, d => { CycleSide(1, d); });
-            _p2c = Row(list, d => { Config.P2Char = CycleChar(Config.P2Char, d); });
+            _p1Side = Row(list, d => { CycleSide(0, d); });
+            _p1Char = Row(list, d => { Config.P1Char = CycleChar(Config.P1Char, d); });
+            _p2Side = Row(list, d => { CycleSide(1, d); });
+            _p2Char = Row(list, d => { Config.P2Char = CycleChar(Config.P2Char, d); });
             _start = Row(list, d => { Config.Start = Config.Start == StartMode.QuickMatch
                 ? StartMode.Arcade : StartMode.QuickMatch; });
             var go = MenuButton("▶ 시작", "menu-item");
@@ -140,11 +140,11 @@ namespace SF2AI.UI
 
         void Refresh()
         {
-            _p1.text = "P1 조종: " + SideLabel(0);
-            _p1c.text = "P1 캐릭터: " + CharLabel(Config.P1Char);
-            _p2.text = "P2 조종: " + SideLabel(1);
+            _p1Side.text = "P1 조종: " + SideLabel(0);
+            _p1Char.text = "P1 캐릭터: " + CharLabel(Config.P1Char);
+            _p2Side.text = "P2 조종: " + SideLabel(1);
             // P2Char is kept but not shown while P2 is the CPU.
-            _p2c.text = Config.P2 == Controller.Cpu
+            _p2Char.text = Config.P2 == Controller.Cpu
                 ? "P2 캐릭터: (아케이드 순서)"
                 : "P2 캐릭터: " + CharLabel(Config.P2Char);
             _start.text = Config.Start == StartMode.QuickMatch
