@@ -67,8 +67,8 @@ namespace SF2AI.UI {
             row.RegisterCallback<ClickEvent>(_=>{_selected=profile; RefreshGraph();});
             var stateColor=lesson.Passed?new Color(.45f,.95f,.55f):envCount>0?new Color(1,.82f,.35f):new Color(.6f,.65f,.72f);
             row.Add(Cell(lesson.Passed?"✓ 통과":envCount>0?$"학습 {envCount}":"대기",74,stateColor,true));
-            bool coLesson=BasicPracticeProgress.IsComboLesson(profile);
-            row.Add(Cell(coLesson?"콤보":attack?"공격":"가드",46,coLesson?new Color(.85f,.6f,1):attack?new Color(1,.6f,.45f):new Color(.5f,.75f,1),true));
+            bool comboLesson=BasicPracticeProgress.IsComboLesson(profile);
+            row.Add(Cell(comboLesson?"콤보":attack?"공격":"가드",46,comboLesson?new Color(.85f,.6f,1):attack?new Color(1,.6f,.45f):new Color(.5f,.75f,1),true));
             var name=Cell(BasicPracticeProgress.Label(profile)+(BasicLessonActions.Default.IsOptional(profile)?"  (선택)":""),0,new Color(.92f,.94f,.98f)); name.style.flexGrow=1; name.style.flexShrink=1; name.style.width=StyleKeyword.Auto; row.Add(name);
             // Only environments whose streak belongs to this same profile add to the throw streak.
             // With none, the streak is 0.
@@ -84,7 +84,7 @@ namespace SF2AI.UI {
             } else if (profile=="attack_falling") row.Add(Cell($"시도 {System.Math.Min(lesson.Successes+lesson.Failures,p.ForwardAttempts)}/{p.ForwardAttempts} · 연속 {System.Math.Min(lesson.BestStreak,p.ForwardStreak)}/{p.ForwardStreak} · 적중 {System.Math.Min(lesson.Successes,p.ForwardHits)}/{p.ForwardHits}",230,new Color(.75f,.8f,.9f)));
             else if (throwLesson) row.Add(Cell($"연속 {System.Math.Min(throwStreak,p.ThrowStreak)}/{p.ThrowStreak}",170,new Color(.75f,.8f,.9f)));
             else if (fallingLesson) row.Add(Cell($"{System.Math.Min(lesson.Successes,p.FallingEach)}/{p.FallingEach}회 · 합계 {System.Math.Min(fallingTotal,p.FallingTotal)}/{p.FallingTotal}",170,new Color(.75f,.8f,.9f)));
-            else row.Add(coLesson?Cell($"{System.Math.Min(lesson.Successes,p.ComboTotal)}/{p.ComboTotal}회 · {p.ComboStreak}연속 {System.Math.Min(lesson.StreakRuns,p.ComboStreakRuns)}/{p.ComboStreakRuns}",170,new Color(.75f,.8f,.9f)):Cell($"{top:0.0}/{p.Target:0.0}",72,new Color(.75f,.8f,.9f)));
+            else row.Add(comboLesson?Cell($"{System.Math.Min(lesson.Successes,p.ComboTotal)}/{p.ComboTotal}회 · {p.ComboStreak}연속 {System.Math.Min(lesson.StreakRuns,p.ComboStreakRuns)}/{p.ComboStreakRuns}",170,new Color(.75f,.8f,.9f)):Cell($"{top:0.0}/{p.Target:0.0}",72,new Color(.75f,.8f,.9f)));
             float pct=lesson.Percent; var pctColor=pct>=60?new Color(.45f,.95f,.55f):pct>=30?new Color(1,.82f,.35f):new Color(1,.5f,.45f);
             row.Add(Cell($"{pct:0.0}%",64,pctColor,true));
             _queue.Add(row);
