@@ -120,14 +120,14 @@ namespace SF2AI.UI
         private void BuildRows(VisualElement list)
         {
             // With an empty character queue, "ryu" is used for run naming.
-            string ch0 = _p.Characters.FirstOrDefault() ?? "ryu";
-            string Pick0() => "대기열: " + string.Join(" → ", _p.Characters.Select(PlaySetupScreen.CharLabel));
+            string firstCharacter = _p.Characters.FirstOrDefault() ?? "ryu";
+            string QueueLabel() => "대기열: " + string.Join(" → ", _p.Characters.Select(PlaySetupScreen.CharLabel));
 
             // Confirm returns to character selection, which is where the queue is edited.
-            Row(list, Pick0, adjust: null, submit: () => Router.Back());   // 캐릭터는 캐릭터 선택에서
+            Row(list, QueueLabel, adjust: null, submit: () => Router.Back());   // 캐릭터는 캐릭터 선택에서
             // IndexOf gives -1 for a RunId not on disk, and Math.Max shows the first run instead.
             // With no runs at all, ElementAtOrDefault gives null and nothing follows the prefix.
-            Row(list, () => _resume ? "실행: 이어서 " + ExistingRuns().ElementAtOrDefault(Math.Max(0, ExistingRuns().IndexOf(_p.RunId))) : "실행: 새로 시작 " + _svc.NextRunId(ch0),
+            Row(list, () => _resume ? "실행: 이어서 " + ExistingRuns().ElementAtOrDefault(Math.Max(0, ExistingRuns().IndexOf(_p.RunId))) : "실행: 새로 시작 " + _svc.NextRunId(firstCharacter),
                 d => CycleRun(d), () => CycleRun(1));
             Row(list, () => "총 스텝: " + TrainingStatus.FormatSteps(_p.MaxSteps), d => _p.MaxSteps = Pick(StepChoices, _p.MaxSteps, d));
             Row(list, () => "체크포인트 간격: " + TrainingStatus.FormatSteps(_p.EffectiveCheckpointInterval), d => _p.CheckpointInterval = Pick(CheckpointChoices, _p.CheckpointInterval, d));
@@ -267,10 +267,10 @@ namespace SF2AI.UI
                 }
                 else
                 {
-                    var d0 = new RewardConfig();
-                    r.DamageDealt = d0.DamageDealt; r.DamageTaken = d0.DamageTaken; r.RoundWin = d0.RoundWin;
-                    r.RoundLoss = d0.RoundLoss; r.MatchWin = d0.MatchWin; r.NewStage = d0.NewStage;
-                    r.Ending = d0.Ending; r.GameOver = d0.GameOver; r.TimePenalty = d0.TimePenalty;
+                    var defaults = new RewardConfig();
+                    r.DamageDealt = defaults.DamageDealt; r.DamageTaken = defaults.DamageTaken; r.RoundWin = defaults.RoundWin;
+                    r.RoundLoss = defaults.RoundLoss; r.MatchWin = defaults.MatchWin; r.NewStage = defaults.NewStage;
+                    r.Ending = defaults.Ending; r.GameOver = defaults.GameOver; r.TimePenalty = defaults.TimePenalty;
                     Say("아케이드 기본 보상 적용");
                 }
             });
