@@ -30,7 +30,7 @@ namespace SF2AI.UI
         /// Keyed by the tree's action text: frames spent in that action, damage dealt and damage
         /// taken.
         /// </summary>
-        readonly Dictionary<string, (int n, int dealt, int taken)> _stats = new Dictionary<string, (int, int, int)>();
+        readonly Dictionary<string, (int frames, int dealt, int taken)> _stats = new Dictionary<string, (int, int, int)>();
         FileStream _ram;
         StreamWriter _idx;
         string _lastAction = "-";
@@ -89,7 +89,7 @@ namespace SF2AI.UI
                     lastHit = n;
                     _lastAction = why;
                     _stats.TryGetValue(why, out var cur);
-                    _stats[why] = (cur.n + 1, cur.dealt, cur.taken);
+                    _stats[why] = (cur.frames + 1, cur.dealt, cur.taken);
                 }
                 else
                 {   // 라운드 사이 화면 — 인트로·승리 포즈·라운드 시작·패배 — 은 행동트리의 판단 윈도가 아니다.
@@ -120,7 +120,7 @@ namespace SF2AI.UI
                         // taken holds P2's loss and dealt holds P1's, so they are added crosswise
                         // to record damage from P1's side. Damage goes to the last tree action
                         // even if it lands after the action changed.
-                        _stats[_lastAction] = (st.n, st.dealt + taken, st.taken + dealt);
+                        _stats[_lastAction] = (st.frames, st.dealt + taken, st.taken + dealt);
                     }
                 }
 
@@ -167,9 +167,9 @@ namespace SF2AI.UI
             }
             Event(_emu.FrameNumber, $"end: stages cleared {StagesCleared}, rounds {RoundsWon}-{RoundsLost}", s);
             foreach (var kv in _stats)
-                _log.AppendLine($"action {kv.Key}: frames {kv.Value.n} dealt {kv.Value.dealt} taken {kv.Value.taken}");
+                _log.AppendLine($"action {kv.Key}: frames {kv.Value.frames} dealt {kv.Value.dealt} taken {kv.Value.taken}");
             foreach (var kv in _stats)
-                Debug.Log($"[SF2AI] bt-arcade stat {kv.Key}: frames {kv.Value.n} dealt {kv.Value.dealt} taken {kv.Value.taken}");
+                Debug.Log($"[SF2AI] bt-arcade stat {kv.Key}: frames {kv.Value.frames} dealt {kv.Value.dealt} taken {kv.Value.taken}");
         }
 
         void Event(long frame, string what, GameState s)
