@@ -363,10 +363,10 @@ namespace SF2AI.UI
                     return snapshot;
                 }
                 snapshot.RunId = runId;
-                var prePath = System.IO.Path.Combine(runs, runId, "preset.json");
-                if (System.IO.File.Exists(prePath))
+                var presetPath = System.IO.Path.Combine(runs, runId, "preset.json");
+                if (System.IO.File.Exists(presetPath))
                 {
-                    snapshot.Character = TrainingPreset.FromJson(System.IO.File.ReadAllText(prePath)).Characters?.FirstOrDefault() ?? "-";
+                    snapshot.Character = TrainingPreset.FromJson(System.IO.File.ReadAllText(presetPath)).Characters?.FirstOrDefault() ?? "-";
                 }
 
                 double completedScore = 0;
