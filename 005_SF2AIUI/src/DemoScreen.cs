@@ -872,8 +872,7 @@ public sealed partial class DemoScreen : Screen {
 
     (PadButtons pad, string label) BtStep(BTRunner r) {
         var state = Emulator.State;
-        var (pad, label) = r.Step(ref state, Emulator.Emulator.FrameNumber, Time.realtimeSinceStartupAsDouble);
-        return (pad, label);
+        return r.Step(ref state, Emulator.Emulator.FrameNumber, Time.realtimeSinceStartupAsDouble);
     }
 
     void StartDummy() {
