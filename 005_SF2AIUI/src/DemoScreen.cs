@@ -941,7 +941,7 @@ public sealed partial class DemoScreen : Screen {
         // against the built-in CPU the stage-1 start is used.
         bool versusStart = Config.P2 != Controller.Cpu;
         string path = versusStart
-            ? VersusStartMaker.StatePath(Config.P1Char, Config.P2Char, "libretro")
+            ? VersusStartMaker.StatePath(Config.P1Char, Config.P2Char, StateTool.LibretroSuffix)
             : StateTool.Stage01Path(Config.P1Char);
         if (!File.Exists(path)) {
             Debug.Log("[SF2AI] quick match: generating " + path);
