@@ -1,7 +1,7 @@
 """Stand-in helper for the outside state tools (make_states.py, make_ladder_states.py): starts
 <root>/tools/mame/mame with the game and SF2AI's bridge.lua, and drives it through the bridge's
 line protocol (one command line, one '@' reply line; see
-008_SF2AIEmulationMameBridge/src/bridge.lua). Addresses come from Config/ram_map.json.
+SF2AI.Emulation.MameBridge/src/bridge.lua). Addresses come from Config/ram_map.json.
 Standard library only."""
 import json
 import os
@@ -43,7 +43,7 @@ class Mame:
 
     def __init__(self):
         exe = os.path.join(ROOT, "tools", "mame", "mame.exe" if os.name == "nt" else "mame")
-        lua = os.path.join(ROOT, "008_SF2AIEmulationMameBridge", "src", "bridge.lua")
+        lua = os.path.join(ROOT, "SF2AI.Emulation.MameBridge", "src", "bridge.lua")
         self.fields, self.char_ids, self.max_health = ram_map()
         self.p = subprocess.Popen(
             [exe, "sf2ce", "-rompath", os.path.join(ROOT, "roms"), "-autoboot_script", lua,

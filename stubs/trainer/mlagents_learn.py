@@ -1,6 +1,6 @@
 #!/usr/bin/python3
 # Stand-in for the ML-Agents trainer wrapper `Training/scripts/mlagents_learn.py` (mlagents-learn, PPO),
-# as TrainingService (007_SF2AICore/src/Training/TrainingService.cs) starts it:
+# as TrainingService (SF2AI.Core/src/Training/TrainingService.cs) starts it:
 #   python mlagents_learn.py <config.yaml> --env <exe> --run-id <id> --results-dir <dir> --no-graphics
 #     --stop-file <path> --log-file <path> --torch-device cpu|cuda [--resume] [--frame-discount-unit N]
 #     [--initialize-from <id>] --env-args <environment options...>
@@ -31,7 +31,7 @@ import onnx
 from onnx import TensorProto, helper
 
 BUTTONS = 6
-# FightTask (007_SF2AICore/src/Fighting/FightTask.cs): the indices are a fixed contract.
+# FightTask (SF2AI.Core/src/Fighting/FightTask.cs): the indices are a fixed contract.
 FIGHT_TASKS = ["Idle", "Forward", "Back", "Crouch", "CrouchBack", "JumpUp", "JumpForward", "JumpBack",
                "Attack", "CrouchAttack", "ForwardAttack", "BackAttack", "Qcf", "Dp", "Qcb",
                "HalfCircleForward", "FullCircle", "ChargeForward", "ChargeUp", "ThreeButtons", "Mash",

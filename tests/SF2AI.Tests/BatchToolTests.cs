@@ -20,7 +20,7 @@ namespace SF2AI.Tests
 
         public TempRoot()
         {
-            foreach (var d in new[] { "Config", "cores", "roms", "tools", "scripts", "008_SF2AIEmulationMameBridge" })
+            foreach (var d in new[] { "Config", "cores", "roms", "tools", "scripts", "SF2AI.Emulation.MameBridge" })
                 Directory.CreateSymbolicLink(Path.Combine(Dir, d), Path.Combine(SF2AIProgram.Repo, d));
         }
 

@@ -33,7 +33,7 @@ namespace SF2AI.Tests
 
         public TrainingTests()
         {
-            foreach (var d in new[] { "Config", "tools", "cores", "roms", "008_SF2AIEmulationMameBridge", Path.Combine("Training", "scripts") })
+            foreach (var d in new[] { "Config", "tools", "cores", "roms", "SF2AI.Emulation.MameBridge", Path.Combine("Training", "scripts") })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_root, d)));
                 Directory.CreateSymbolicLink(Path.Combine(_root, d), Path.Combine(SF2AIProgram.Repo, d));

@@ -36,7 +36,7 @@ namespace SF2AI.Emulation.MameBridge
             _ram = new Snapshot(spans);
 
             var exe = Path.Combine(ProjectPaths.Tools, "mame", OperatingSystem.IsWindows() ? "mame.exe" : "mame");
-            var lua = Path.Combine(ProjectPaths.Root, "008_SF2AIEmulationMameBridge", "src", "bridge.lua");
+            var lua = Path.Combine(ProjectPaths.Root, "SF2AI.Emulation.MameBridge", "src", "bridge.lua");
             var psi = new ProcessStartInfo(exe)
             {
                 UseShellExecute = false, CreateNoWindow = true,
