@@ -113,7 +113,7 @@ namespace SF2AI.BehaviorTree
             var selector = new BTPolicySelector(SelectorName);
             // Child order must match FightTask numbering, because BTPolicySelector picks a child
             // by (int)Task.
-            for (int index = 0; index < 23; index++)
+            for (int index = 0; index < FightTasks.ExtendedCount; index++)
             {
                 var task = (FightTask)index;
                 // Every action shares Steps, which reads c.Started, so the inputs follow the
@@ -218,7 +218,7 @@ namespace SF2AI.BehaviorTree
             if (timing.TargetWalking && Walking(c.Started.Task))
                 return new[] { new InputStep(states[0], int.MaxValue) };
             // 직전 프레임에 같은 공격 버튼이 눌려 있었으면 한 프레임 떼어 새로 누르게 한다.
-            if (states.Count > 0 && (states[0] & c.LastOwnPad & (PadButtons)0x3F0) != 0) states.Insert(0, states[0] & ~(PadButtons)0x3F0);
+            if (states.Count > 0 && (states[0] & c.LastOwnPad & PadButtons.AttackMask) != 0) states.Insert(0, states[0] & ~PadButtons.AttackMask);
             var list = new System.Collections.Generic.List<InputStep>();
             // Identical consecutive pads merge into one step, each repeat adding one frame to it.
             foreach (var pad in states)

@@ -222,11 +222,11 @@ namespace SF2AI.BehaviorTree
                 // punch is added for 3 frames and FollowUpPresses rises once.
                 if (_followLeft == 0 && _followPrevY is var py &&
                     FollowUpPunch.Ready(in me, py, s.Distance))
-                { _followLeft = 3; FollowUpPresses++; }
+                { _followLeft = FollowUpPunch.PressFrames; FollowUpPresses++; }
                 if (_followLeft > 0)
                 { result = (result.Buttons | _followPunch, "공중 펀치"); if (--_followLeft == 0) _followArmed = false; }
                 // 너무 오래 기다렸거나 필살기가 끝났으면 추격을 포기한다.
-                else if (++_followAge > 150 || _followSeenSpecial && me.State != SpecialMoveState)
+                else if (++_followAge > FollowUpPunch.GiveUpFrames || _followSeenSpecial && me.State != SpecialMoveState)
                     _followArmed = false;
                 _followPrevY = me.Y;
             }

@@ -72,15 +72,15 @@ namespace SF2AI.BehaviorTree
                 int d = t.Center.Length;
                 // The observation buffer holds 102 values, so a leaf may expect up to 256 inputs,
                 // and those past 102 are read as zero. Axes must be whole rows of length d.
-                if (d < 102 || d > 256 || t.Axes.Length % d != 0)
+                if (d < TaskObservation.Size || d > 256 || t.Axes.Length % d != 0)
                     throw new InvalidDataException("트리 관측 차원이 맞지 않습니다.");
                 int k = t.Axes.Length / d;                       // 주 개수
                 // Example: with d = 102 and k = 4, q = 102 + 10 + 4 = 116.
                 int q = d + k * (k + 1) / 2 + k;                  // 관측 + 이차·삼차항
                 // Bias has 6 entries per action, one per button, so entry j is action j / 6 with
                 // button j % 6.
-                t.Actions = ActionSet.FromModel(t.Bias.Length / 6, Character);
-                if (k < 1 || k > 64 || t.Actions == null || t.Bias.Length != t.Actions.Count * 6 ||
+                t.Actions = ActionSet.FromModel(t.Bias.Length / FightTasks.ButtonCount, Character);
+                if (k < 1 || k > 64 || t.Actions == null || t.Bias.Length != t.Actions.Count * FightTasks.ButtonCount ||
                     t.Weights.Length != q * t.Bias.Length) throw new InvalidDataException("트리 행동 점수표의 크기가 맞지 않습니다.");
                 // These buffers are reused on every scoring call through this leaf, so one
                 // instance handles one call at a time.
@@ -93,7 +93,7 @@ namespace SF2AI.BehaviorTree
                 int f = (int)node["obs"];
                 // A split may only test the first 102 observation values, which are the ones the
                 // buffer holds.
-                if (f < 0 || f >= 102) throw new InvalidDataException("트리 관측 번호가 범위를 벗어났습니다.");
+                if (f < 0 || f >= TaskObservation.Size) throw new InvalidDataException("트리 관측 번호가 범위를 벗어났습니다.");
                 ReadScoreNodes((JObject)node["le"]);
                 ReadScoreNodes((JObject)node["gt"]);
             }
@@ -111,7 +111,7 @@ namespace SF2AI.BehaviorTree
             return v;
         }
 
-        private readonly float[] _observation = new float[102];
+        private readonly float[] _observation = new float[TaskObservation.Size];
 
         private TaskChoice ScoreChoice(FighterBrain brain, in GameState s, long frame)
         {
@@ -143,13 +143,13 @@ namespace SF2AI.BehaviorTree
             {
                 // Disallowed pairs are skipped. Because the comparison below is strict, a tie
                 // keeps the earliest j.
-                if (!brain.IsChoiceAllowed(s, t.Actions.Task(j / 6), (TaskButton)(j % 6))) continue;
+                if (!brain.IsChoiceAllowed(s, t.Actions.Task(j / FightTasks.ButtonCount), (TaskButton)(j % FightTasks.ButtonCount))) continue;
                 double score = t.Bias[j];
                 for (int i = 0; i < w.Length; i++) score += t.Weights[j * w.Length + i] * w[i];
                 if (score > best) { best = score; bestIndex = j; }
             }
             if (bestIndex < 0) throw new InvalidDataException("현재 상황에서 선택할 수 있는 트리 행동이 없습니다.");
-            return new TaskChoice(t.Actions.Task(bestIndex / 6), (TaskButton)(bestIndex % 6), "rules", frame);
+            return new TaskChoice(t.Actions.Task(bestIndex / FightTasks.ButtonCount), (TaskButton)(bestIndex % FightTasks.ButtonCount), "rules", frame);
         }
 
         public static Dictionary<string, double> Features(in GameState s, int player)

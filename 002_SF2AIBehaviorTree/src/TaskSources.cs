@@ -66,6 +66,6 @@ namespace SF2AI.BehaviorTree
         public string Name => "random (placeholder)";
 
         public TaskChoice Decide(FighterBrain brain, in GameState s, long frame) =>
-            new TaskChoice((FightTask)_rng.Next(20), (TaskButton)_rng.Next(6), "random", frame);
+            new TaskChoice((FightTask)_rng.Next(FightTasks.Count), (TaskButton)_rng.Next(FightTasks.ButtonCount), "random", frame);
     }
 }
