@@ -19,12 +19,11 @@ namespace SF2AI.BehaviorTree
             // The source is asked only when no choice was injected (for example through
             // SetChoice), so an injected choice takes precedence.
             if (!ctx.Choice.Valid && ctx.Source != null)
-                ctx.Choice = ctx.Source.Decide(((FighterBrain)ctx.Brain), in ctx.State, ctx.Frame);
+                ctx.Choice = ctx.Source.Decide(ctx.Brain, in ctx.State, ctx.Frame);
             // Running with Chosen cleared makes the brain send an empty pad until a decision
             // arrives.
             if (!ctx.Choice.Valid) { ctx.AwaitingDecision = true; ctx.Chosen = null; return BTStatus.Running; }
-            var choice = ctx.Choice;
-            choice = ((FighterBrain)ctx.Brain).SanitizeChoice(in ctx.State, choice);
+            var choice = ctx.Brain.SanitizeChoice(in ctx.State, ctx.Choice);
             choice.Frame = ctx.Frame;
             // Clearing consumes the choice, so the next entry into this selector asks the source
             // again.
@@ -147,13 +146,13 @@ namespace SF2AI.BehaviorTree
             // no decision window is open and no choice was injected.
             root.Add(new BTSequence("다음 행동 가능 시점 대기").With(
                 new BTCheck("공격·경직 중 결정 보류?",
-                    c => ((FighterBrain)c.Brain).WaitForActionable &&
+                    c => c.Brain.WaitForActionable &&
                          !CanRequestDecision(c.View.Condition) &&
-                         !((FighterBrain)c.Brain).DecisionWindowOpen &&
+                         !c.Brain.DecisionWindowOpen &&
                          !c.Choice.Valid),
                 new BTFrameInput("방향 유지·공격 해제", c =>
                 {
-                    ((FighterBrain)c.Brain).WaitingForActionable = true;
+                    c.Brain.WaitingForActionable = true;
                     // Keeping only the direction bits of the last own pad holds the direction
                     // while releasing every other button.
                     return c.LastOwnPad & (PadButtons.Left | PadButtons.Right | PadButtons.Up | PadButtons.Down);
@@ -186,7 +185,7 @@ namespace SF2AI.BehaviorTree
             var timing = c.Timing;
             // For non-walk tasks, or when target walking is off, only the remaining frames decide.
             if (timing == null || !timing.TargetWalking || !Walking(c.Started.Task)) return true;
-            if (c.Started.Task == FightTask.Back && ((FighterBrain)c.Brain).BackWalkBlocked)
+            if (c.Started.Task == FightTask.Back && c.Brain.BackWalkBlocked)
                 return false; // 벽에 막혀 제자리면 후진을 끝낸다
             // With WalkDecisionFrames 30 and a start at frame 100, the walk continues through
             // frame 129 unless reached earlier.
@@ -206,7 +205,7 @@ namespace SF2AI.BehaviorTree
             if (timing.TargetWalking && Walking(c.Started.Task))
             {
                 states = new System.Collections.Generic.List<PadButtons>();
-                states.Add(c.Started.Task == FightTask.Back && ((FighterBrain)c.Brain).BackWalkBlocked
+                states.Add(c.Started.Task == FightTask.Back && c.Brain.BackWalkBlocked
                     ? PadButtons.None
                     : WalkReached(in c.State, c.Player, c.Started.Task, timing.WalkTargetDistance)
                         ? PadButtons.None // 사양: 서브태스크가 끝나면 방향을 뗀다
@@ -233,7 +232,7 @@ namespace SF2AI.BehaviorTree
         /// <summary>Idle 길이: 결정 창에서는 공중 1f·지상 2f, 그 밖에는 공중일 때 AirIdleFrames(없으면 0).</summary>
         static int ShortIdle(BTContext c)
         {
-            var b = (FighterBrain)c.Brain;
+            var b = c.Brain;
             bool air = c.State.Player(c.Player).State == AirState;
             // A result of 0 outside a window leaves Idle to the FightTasks.Frames sequence.
             if (b.DecisionWindowOpen) return air ? 1 : 2;

@@ -25,7 +25,7 @@ namespace SF2AI.BehaviorTree
         public PadButtons LastOwnPad;
         public InputTiming Timing;
         public bool CancelledNow;
-        public object Brain;
+        public FighterBrain Brain;
         public TaskChoice Started;
         public bool StartedNow;
 
