@@ -578,30 +578,30 @@ namespace SF2AI.BehaviorTree
                              InputStep.Numpad(6, 2, PadButtons.MP | PadButtons.MK))));
 
             root.Add(new BTSequence("행동 불가").With(
-                new BTCondition("맞는 중?", (s, p) => Me(s, p).State == 14),
+                new BTCondition("맞는 중?", (s, p) => Me(s, p).State == PlayerStates.Hit),
                 new BTAction("대기", InputStep.Numpad(5, 2))));
 
             // This sits above throw and guard so a jump-in is answered before either of them.
             root.Add(new BTSequence("대공").With(
-                new BTCondition("상대 점프?", (s, p) => Op(s, p).Y > 55 && Op(s, p).State != 14),
+                new BTCondition("상대 점프?", (s, p) => Op(s, p).Y > 55 && Op(s, p).State != PlayerStates.Hit),
                 new BTCondition("거리 < 130", (s, p) => s.Distance < 130),
                 new BTCooldown("대공 쿨다운 30f", 30, moves.AntiAir())));
 
             root.Add(new BTSequence("잡기").With(
                 new BTCondition("밀착 < 50", (s, p) => s.Distance < 50),
-                new BTCondition("상대 지상?", (s, p) => Op(s, p).Y <= Ground && Op(s, p).State != 14),
+                new BTCondition("상대 지상?", (s, p) => Op(s, p).Y <= Ground && Op(s, p).State != PlayerStates.Hit),
                 new BTCooldown("잡기 쿨다운 20f", 20,
                     new BTAction("앞+강펀치(잡기)", InputStep.Numpad(6, 4, PadButtons.HP), InputStep.Numpad(5, 14)))));
 
             // This must stay above the ground guard, which tests the same state without the height
             // check.
             root.Add(new BTSequence("공중 가드").With(
-                new BTCondition("상대 공중 공격?", (s, p) => Op(s, p).State == 10 && Op(s, p).Y > Ground),
+                new BTCondition("상대 공중 공격?", (s, p) => Op(s, p).State == PlayerStates.Attack && Op(s, p).Y > Ground),
                 new BTCondition("거리 45~160", (s, p) => s.Distance >= 45 && s.Distance < 160),
                 new BTAction("서서 막기", InputStep.Numpad(4, 14))));
 
             root.Add(new BTSequence("가드").With(
-                new BTCondition("상대 공격 중?", (s, p) => Op(s, p).State == 10),
+                new BTCondition("상대 공격 중?", (s, p) => Op(s, p).State == PlayerStates.Attack),
                 new BTCondition("거리 45~160", (s, p) => s.Distance >= 45 && s.Distance < 160),
                 new BTAction("앉아 막기", InputStep.Numpad(1, 14))));
 

@@ -32,7 +32,7 @@ namespace SF2AI.BehaviorTree
                     Moves.Shoryuken("승룡권", PadButtons.HP)),
 
                 new BTSequence("가드").With(
-                    new BTCondition("상대 공격 중?", (s, p) => s.Player(1 - p).State == 10),
+                    new BTCondition("상대 공격 중?", (s, p) => s.Player(1 - p).State == PlayerStates.Attack),
                     new BTCondition("거리 < 120", (s, p) => Dist(s) < 120),
                     Moves.Walk("앉아 막기", 1, 12)),
 
