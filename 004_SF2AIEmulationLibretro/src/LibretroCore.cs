@@ -295,11 +295,11 @@ namespace SF2AI.Emulation.Libretro
                         var semi = desc.IndexOf(';');
                         // For example, "Speed; off|on" gives "off". Without ';' the whole string
                         // is split, so "a|b" gives "a".
-                        var vals = (semi >= 0 ? desc.Substring(semi + 1) : desc).Trim().Split('|')[0];
+                        var defaultValue = (semi >= 0 ? desc.Substring(semi + 1) : desc).Trim().Split('|')[0];
                         // keep user/host overrides made before load; only
                         // supply the core's default otherwise.
                         if (!self._options.ContainsKey(key))
-                            self.SetOption(key, vals);
+                            self.SetOption(key, defaultValue);
                     }
                     return true;
                 }
