@@ -88,12 +88,12 @@ namespace SF2AI.Core
                     {
                         // Tap right once every 20 frames; once the cursor moves, the select
                         // screen is taking input.
-                        int s4 = m % 20;
+                        int step = m % 20;
                         // At m = 40 the id is sampled, Right is held on 40 and 41, and frame 52
                         // checks whether the cursor left the sampled id.
-                        if (s4 == 0) _lastId = cur;
-                        if (s4 < 2) pad = PadButtons.Right;
-                        if (s4 == 12 && _lastId >= 0 && cur != _lastId) Go(Phase.Row);
+                        if (step == 0) _lastId = cur;
+                        if (step < 2) pad = PadButtons.Right;
+                        if (step == 12 && _lastId >= 0 && cur != _lastId) Go(Phase.Row);
                     }
                     break;
 

@@ -14,8 +14,7 @@ namespace SF2AI.Core
         readonly int _p1, _p2;
         int _frame, _t0;
         bool _p1Picked, _p2Picked;
-        PadButtons _soloPad;
-        int _last2 = -1;
+        int _lastP2Id = -1;
         bool _wasStart = true;
 
         public VersusStartMaker(int p1CharId, int p2CharId, int maxFrames = 9000)
@@ -57,8 +56,7 @@ namespace SF2AI.Core
                     if (_solo.Current == StageStartMaker.Phase.Wait) Go(Phase.Challenge);
                     else
                     {
-                        _soloPad = _solo.Step(s);
-                        p1 = _soloPad;
+                        p1 = _solo.Step(s);
                         if (_solo.Current == StageStartMaker.Phase.Failed) Fail("1P part: " + _solo.Error);
                         // Both counters step together, so this is frames 640 to 645, forty frames
                         // after the solo coin at 600 to 605.
@@ -75,9 +73,9 @@ namespace SF2AI.Core
                     else if (m >= 30)
                     {
                         int step = m % 15;
-                        if (step == 0) _last2 = s.P2.CharId;
+                        if (step == 0) _lastP2Id = s.P2.CharId;
                         if (step < 2) p2 = PadButtons.Right;
-                        if (step == 9 && _last2 >= 0 && s.P2.CharId != _last2) Go(Phase.Pick);
+                        if (step == 9 && _lastP2Id >= 0 && s.P2.CharId != _lastP2Id) Go(Phase.Pick);
                     }
                     break;
 

@@ -57,9 +57,9 @@ namespace SF2AI.Core.Training
             var tracked = castValue != "0";
             var guard = eventName == "guard";
             // Guard events are kept under button "-1", apart from the technique's button rows.
-            var key2 = env + ":" + p[7] + ":" + technique + ":" + (guard ? "-1" : p[10]);
-            if (!_totals.TryGetValue(key2, out var total))
-                _totals[key2] = total = new Totals
+            var totalKey = env + ":" + p[7] + ":" + technique + ":" + (guard ? "-1" : p[10]);
+            if (!_totals.TryGetValue(totalKey, out var total))
+                _totals[totalKey] = total = new Totals
                 {
                     Env = env,
                     Character = p[7],
