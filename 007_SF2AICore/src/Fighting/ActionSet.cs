@@ -13,10 +13,10 @@ namespace SF2AI.Core.Fighting {
     /// </summary>
     public sealed class ActionSet {
         /// <summary>공통의 기본 공간(태스크 20개).</summary>
-        public static readonly ActionSet Base = new ActionSet(Enumerable.Range(0, 20).Select(i => (FightTask)i));
+        public static readonly ActionSet Base = new ActionSet(Enumerable.Range(0, FightTasks.Count).Select(i => (FightTask)i));
 
         /// <summary>확장 태스크까지 모두 포함한 공간(태스크 23개).</summary>
-        public static readonly ActionSet Full = new ActionSet(Enumerable.Range(0, 23).Select(i => (FightTask)i));
+        public static readonly ActionSet Full = new ActionSet(Enumerable.Range(0, FightTasks.ExtendedCount).Select(i => (FightTask)i));
 
         public readonly FightTask[] Tasks;
         readonly Dictionary<FightTask, int> _index = new Dictionary<FightTask, int>();
@@ -36,10 +36,10 @@ namespace SF2AI.Core.Fighting {
         /// <summary>
         /// This compares only the count, not which tasks are present.
         /// </summary>
-        public bool IsBase => Count == 20;
+        public bool IsBase => Count == FightTasks.Count;
         public override string ToString() => IsBase
             ? "기본 20"
-            : "기본 20 + " + string.Join(", ", Tasks.Skip(20));
+            : "기본 20 + " + string.Join(", ", Tasks.Skip(FightTasks.Count));
 
         // ---- 캐릭터별 공간 ----
 
@@ -63,7 +63,7 @@ namespace SF2AI.Core.Fighting {
                     if (root != null)
                         foreach (var p in root.Properties())
                             t[p.Name] = p.Value.Select(v => (FightTask)Enum.Parse(typeof(FightTask), (string)v))
-                                         .Where(x => (int)x >= 20 && (int)x < 23)
+                                         .Where(x => (int)x >= FightTasks.Count && (int)x < FightTasks.ExtendedCount)
                                          .Distinct().OrderBy(x => x).ToArray();
                 }
                 return _table = t;
@@ -91,10 +91,10 @@ namespace SF2AI.Core.Fighting {
             // A count of 20 is always Base, whatever the character. Example: a character with two
             // extensions is matched at 22. A count of 23 falls back to Full when the character's
             // own set is smaller.
-            if (taskCount == 20) return Base;
+            if (taskCount == FightTasks.Count) return Base;
             var s = ForCharacter(character);
             if (s.Count == taskCount) return s;
-            if (taskCount == 23) return Full;   // 캐릭터 정의가 없는 전체 공간 체크포인트
+            if (taskCount == FightTasks.ExtendedCount) return Full;   // 캐릭터 정의가 없는 전체 공간 체크포인트
             return null;                        // 맞는 공간 없음
         }
     }

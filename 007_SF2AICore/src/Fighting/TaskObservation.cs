@@ -22,8 +22,8 @@ namespace SF2AI.Core.Fighting
         public const int MyCondition = 15, OppCondition = MyCondition + Conditions;
         public const int OppChar = OppCondition + Conditions + 15;
         public const int LastTask = OppChar + Characters;
-        public const int LastButton = LastTask + 20;
-        public const int HeldBack = LastButton + 6, HeldDown = HeldBack + 1;
+        public const int LastButton = LastTask + FightTasks.Count;
+        public const int HeldBack = LastButton + FightTasks.ButtonCount, HeldDown = HeldBack + 1;
         public const int Cancelled = HeldDown + 1, Bias = Cancelled + 1;
         public const float HoldScale = 100f;
 
@@ -90,8 +90,8 @@ namespace SF2AI.Core.Fighting
             bool opChar = s.Has(me.Player == 0 ? GameStateFields.P2CharId : GameStateFields.P1CharId);
             for (int c = 0; c < Characters; c++) o[i++] = opChar && opR.CharId == c ? 1f : 0f;
             // The 20-slot block encodes FightTasks.Observed(lastTask), not the raw task value.
-            i = OneHot((int)FightTasks.Observed(lastTask), 20, o, i);
-            i = OneHot((int)lastButton, 6, o, i);
+            i = OneHot((int)FightTasks.Observed(lastTask), FightTasks.Count, o, i);
+            i = OneHot((int)lastButton, FightTasks.ButtonCount, o, i);
             // A hold of 50 gives 0.5, and 100 or more saturates at 1.
             o[i++] = Clamp01(heldBack / HoldScale);
             o[i++] = Clamp01(heldDown / HoldScale);
