@@ -31,7 +31,7 @@ namespace SF2AI.Core
         public int AtkStance;           // raw
         public int SpecialId;           // raw
         public bool AttackFlag;         // attack_flag == 1
-        public bool JumpAttack => State == 4 && AttackFlag;
+        public bool JumpAttack => State == PlayerStates.Jump && AttackFlag;
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ namespace SF2AI.Core
             foreach (var f in CombatFields) if (!_map.IsKnown(prefix + f)) return false;
             p.FacingRight = Raw(mem, prefix + "facing_right") != 0;
             p.Reaction = Raw(mem, prefix + "reaction");
-            p.HitNotBlocked = p.State == 14 && p.Reaction != 6 && p.Reaction != 8;
+            p.HitNotBlocked = p.State == PlayerStates.Hit && p.Reaction != 6 && p.Reaction != 8;
             p.AtkKind = Raw(mem, prefix + "atk_kind");
             p.AtkStrength = Raw(mem, prefix + "atk_strength");
             p.AtkStance = Raw(mem, prefix + "atk_stance");

@@ -241,13 +241,13 @@ namespace SF2AI.Core
             var opp = cur.Player(1 - player);
 
             // Taken means entering state 14 this frame, not staying in it.
-            bool taken = me.State == 14 && me0.State != 14;
+            bool taken = me.State == PlayerStates.Hit && me0.State != PlayerStates.Hit;
             int n = 0;
 
             int dist = System.Math.Abs(me.X - opp.X);
 
             // opponent special move starting
-            if (opp.State == 12 && opp0.State != 12)
+            if (opp.State == PlayerStates.Special && opp0.State != PlayerStates.Special)
             {
                 _oppSpecial = true;
                 // Nearness is judged once, on the special's first frame. A range of 0 or less
@@ -258,7 +258,7 @@ namespace SF2AI.Core
             if (_oppSpecial)
             {
                 if (taken) _touchedDuringSpecial = true;
-                if (opp.State != 12)
+                if (opp.State != PlayerStates.Special)
                 {
                     // Counted when the special ends, if this side was not taken at any point
                     // during it.

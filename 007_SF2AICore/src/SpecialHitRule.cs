@@ -15,11 +15,11 @@ namespace SF2AI.Core
             var opp0 = prev.Player(1 - player);
             var opp = cur.Player(1 - player);
             // Only the first frame of state 14 counts, so a long hitstun credits once.
-            if (opp.State != 14 || opp0.State == 14 || !opp.HitNotBlocked) return false;
+            if (opp.State != PlayerStates.Hit || opp0.State == PlayerStates.Hit || !opp.HitNotBlocked) return false;
             var me0 = prev.Player(player);
             // Both frames are checked because the special state or projectile may already be gone
             // on the hit frame.
-            return cur.Player(player).State == 12 || me0.State == 12
+            return cur.Player(player).State == PlayerStates.Special || me0.State == PlayerStates.Special
                 || OwnProjectile(in prev, player) || OwnProjectile(in cur, player);
         }
 

@@ -47,7 +47,7 @@ public sealed class BasicPracticeReward
         // back-to-back specials are scored separately.
         var newAttack =
             attacking && (!_attacking || learnerNow.State != actor.State ||
-                          (learnerNow.State == 12 &&
+                          (learnerNow.State == PlayerStates.Special &&
                            learnerNow.SpecialId != actor.SpecialId));
         // The previous attempt is closed both when attacking stops and when a new attack replaces
         // it, so End is the frame it was superseded.
@@ -58,7 +58,7 @@ public sealed class BasicPracticeReward
 
         if (newAttack)
         {
-            bool special = learnerNow.State == 12;
+            bool special = learnerNow.State == PlayerStates.Special;
             // Legality is read from P1, the learner in guard mode; attack mode ignores it and
             // always qualifies the attempt.
             bool legal = prev.P1.State is 0 or 2 or 8 or 4;
@@ -66,11 +66,11 @@ public sealed class BasicPracticeReward
             {
                 Id = ++_next, Special = special,
                 Valid = _mode == "attack" || (legal && prev.Distance <=
-                    (special && learnerNow.SpecialId == 0 ? 280 : learnerNow.State == 4 ? 100 : 50))
+                    (special && learnerNow.SpecialId == 0 ? 280 : learnerNow.State == PlayerStates.Jump ? 100 : 50))
             };
             _attempts.Add(_current);
             _idleFrames = 0;
-            _current.Key = learnerNow.State == 12 && BasicLessonActions.Default.SpecialByLesson
+            _current.Key = learnerNow.State == PlayerStates.Special && BasicLessonActions.Default.SpecialByLesson
                 ? $"special_{BasicLessonActions.Default.SpecialType(learnerNow.SpecialId, _attackProfile)}:{(int)button % 3}"
                 : AttackKey(learnerNow, task, button);
             _current.Expected = Expected(_current.Key);
@@ -147,8 +147,8 @@ public sealed class BasicPracticeReward
         // A non-special attack that puts the opponent into the thrown state
         // counts as attack_throw.
         if (_mode == "attack" && active is not null && !active.Ambiguous && !active.Special &&
-            cur.Player(1 - _actor).State == 20 &&
-            prev.Player(1 - _actor).State != 20)
+            cur.Player(1 - _actor).State == PlayerStates.Throw &&
+            prev.Player(1 - _actor).State != PlayerStates.Throw)
         {
             // The type is rewritten after damage was scored this frame, so only settlement sees it
             // as a throw.
@@ -160,15 +160,15 @@ public sealed class BasicPracticeReward
         if (_mode == "attack" && active is not null)
         {
             var defenderNow = cur.Player(1 - _actor);
-            if (defenderNow.State == 14 && !defenderNow.HitNotBlocked)
+            if (defenderNow.State == PlayerStates.Hit && !defenderNow.HitNotBlocked)
                 active.Blocked = true;
         }
 
         if (_mode == "guard")
         {
             // The learner holds back (away from the attacker) while blocking.
-            var guardBlocked = cur.P1.State == 14 && !cur.P1.HitNotBlocked;
-            var guardHitIndicator = cur.P1.State == 14 && cur.P1.HitNotBlocked;
+            var guardBlocked = cur.P1.State == PlayerStates.Hit && !cur.P1.HitNotBlocked;
+            var guardHitIndicator = cur.P1.State == PlayerStates.Hit && cur.P1.HitNotBlocked;
             // Holding back means pressing away from P2, judged from the previous frame's
             // positions; equal X counts as P2 on the right.
             var blockHeld = (learnerPad & (prev.P2.X >= prev.P1.X
@@ -180,7 +180,7 @@ public sealed class BasicPracticeReward
                     // A transition into hit-stun without a held push (e.g. a
                     // collision bump) is no block; blocking already in hit-stun
                     // is: every later hit of a combo re-enters that state.
-                    if (prev.P1.State != 14 || damage > 0 ||
+                    if (prev.P1.State != PlayerStates.Hit || damage > 0 ||
                         active.PendingDamage >= 0)
                     {
                         active.Blocked = true; active.Valid = true; active.PendingDamage = -1;
@@ -191,7 +191,7 @@ public sealed class BasicPracticeReward
                 {
                     // A hit is recorded on entering hit-stun, on switching from a blocked to an
                     // unblocked state 14, or on damage.
-                    if (prev.P1.State != 14 || !prev.P1.HitNotBlocked ||
+                    if (prev.P1.State != PlayerStates.Hit || !prev.P1.HitNotBlocked ||
                         damage > 0)
                     { active.Hit = true; active.Valid = true; }
                 }
@@ -207,7 +207,7 @@ public sealed class BasicPracticeReward
                             // Special damage taken while holding back is held as pending from this
                             // frame; a block within the grace period clears it, otherwise it turns
                             // into a hit.
-                            if (prev.P1.State != 14 ||
+                            if (prev.P1.State != PlayerStates.Hit ||
                                 prev.P1.HitNotBlocked)
                                 active.PendingDamage = cur.Frame;
                         }
@@ -244,7 +244,7 @@ public sealed class BasicPracticeReward
         // attributed to an earlier attempt.
         if (_mode == "attack" && (!TypedAttack || _config.IdlePenaltyTyped) &&
             cur.Phase == GamePhase.Fight && _attempts.Count == 0 &&
-            cur.P1.State is 0 or 2 or 4)
+            cur.P1.State is PlayerStates.Stance or PlayerStates.Crouch or PlayerStates.Jump)
         {
             // Idle frames accumulate only while no attempt is open, so a delayed hit on an earlier
             // attempt cannot be preceded by an opportunity failure.
@@ -270,7 +270,7 @@ public sealed class BasicPracticeReward
         string jumpDirection, string lesson)
     {
         var actor = cur.P1;
-        if (actor.State == 12)
+        if (actor.State == PlayerStates.Special)
             return BasicLessonActions.Default.SpecialType(actor.SpecialId, lesson);
         // For every direction a Y greater than the previous frame counts as rising and an equal Y
         // as falling.
@@ -282,8 +282,8 @@ public sealed class BasicPracticeReward
                 "back" => actor.Y <= prev.P1.Y ? "attack_back_falling" : "attack_back_rising",
                 _ => "other"
             };
-        return actor.State == 10 && actor.AtkStance == 2 ||
-               prev.P1.State == 2 ||
+        return actor.State == PlayerStates.Attack && actor.AtkStance == 2 ||
+               prev.P1.State == PlayerStates.Crouch ||
                task == FightTask.CrouchAttack || task == FightTask.CrouchBackAttack
             ? "attack_crouching" : "attack_standing";
     }
@@ -296,7 +296,7 @@ public sealed class BasicPracticeReward
     /// </summary>
     public static string AttackKey(PlayerState actor, FightTask task, TaskButton button)
     {
-        if (actor.State == 12)
+        if (actor.State == PlayerStates.Special)
             return "special_" + actor.SpecialId + ":" + ((int)button % 3);
         var family = actor.JumpAttack ? "air"
             : task is FightTask.CrouchAttack or FightTask.CrouchBackAttack ? "crouch" : "stand";
@@ -304,7 +304,7 @@ public sealed class BasicPracticeReward
     }
 
     private static bool Attacking(PlayerState player) =>
-        player.State is 10 or 12 || player.JumpAttack;
+        player.State is PlayerStates.Attack or PlayerStates.Special || player.JumpAttack;
 
     /// <summary>
     /// Keys never damaged return the fallback expectation.
@@ -426,7 +426,7 @@ public sealed class BasicPracticeReward
         float reward = 0f;
         // State 6 counts as hit-stun only after real hit-stun was seen in this chain, so it can
         // extend a chain but never start one.
-        var inHitStun = cur.P2.State == 14 && cur.P2.HitNotBlocked ||
+        var inHitStun = cur.P2.State == PlayerStates.Hit && cur.P2.HitNotBlocked ||
                         cur.P2.State == 6 &&
                         _comboSawHitStun;
         if (_comboFirstTrial != 0)
@@ -471,7 +471,7 @@ public sealed class BasicPracticeReward
         if (hp <= 0 || source is null || source.Ambiguous || cur.Phase != GamePhase.Fight)
             return reward;
         // Damage landing on a guarding dummy is a block, not combo damage.
-        if (cur.P2.State == 14 && !cur.P2.HitNotBlocked)
+        if (cur.P2.State == PlayerStates.Hit && !cur.P2.HitNotBlocked)
             return reward;
 
         if (_comboFirstTrial == 0)

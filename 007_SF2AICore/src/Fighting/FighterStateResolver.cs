@@ -151,7 +151,7 @@ public sealed class FighterStateResolver
                 Y = mine.Y,
                 Health = mine.Health,
                 MaxHealth = s.MaxHealth,
-                Grounded = mine.State != 4 && mine.Y <= 40,
+                Grounded = mine.State != PlayerStates.Jump && mine.Y <= 40,
                 FacingRight = s.Has(p == 0 ? GameStateFields.P1CharId : GameStateFields.P2CharId)
                     ? mine.FacingRight : mine.X <= theirs.X,
                 Distance = Math.Abs(mine.X - theirs.X),
@@ -162,10 +162,10 @@ public sealed class FighterStateResolver
                 OppCondition = Classify(s, 1 - p, LearnBonus),
             };
             // A raised opponent in reaction (14) or thrown (20) state does not count as airborne.
-            view.OppAirborne = theirs.State == 4
-                || (theirs.Y > 40 && theirs.State != 14
-                    && theirs.State != 20);
-            view.OppAttacking = theirs.State is 10 or 12;
+            view.OppAirborne = theirs.State == PlayerStates.Jump
+                || (theirs.Y > 40 && theirs.State != PlayerStates.Hit
+                    && theirs.State != PlayerStates.Throw);
+            view.OppAttacking = theirs.State is PlayerStates.Attack or PlayerStates.Special;
             if (_lastFrame >= 0)
             {
                 // Integer division truncates: 7 pixels over 2 frames gives 3.

@@ -36,7 +36,7 @@ public static class OwnFireball
         // The caster is always P1. The special state may show in either read, so a fireball
         // appearing as the move ends still counts.
         if (ahead < 0 || !cur.Has(GameStateFields.Projectiles)
-            || (cur.P1.State != 12 && prev.P1.State != 12))
+            || (cur.P1.State != PlayerStates.Special && prev.P1.State != PlayerStates.Special))
             return false;
         for (int slot = 0; slot < 2; slot++)
         {

@@ -43,10 +43,10 @@ public struct ProjectileDodgeTracker
             return 0;
         }
         // Our character is always P1. Reaction state 14 splits into hit or guard by HitNotBlocked.
-        bool hurt = cur.P1.State == 14 && cur.P1.HitNotBlocked;
-        bool block = cur.P1.State == 14 && !cur.P1.HitNotBlocked;
-        bool tatsu = !IgnorePassSpecial && cur.P1.State == 12 && cur.P1.SpecialId == 2;
-        bool jump = cur.P1.State == 4;
+        bool hurt = cur.P1.State == PlayerStates.Hit && cur.P1.HitNotBlocked;
+        bool block = cur.P1.State == PlayerStates.Hit && !cur.P1.HitNotBlocked;
+        bool tatsu = !IgnorePassSpecial && cur.P1.State == PlayerStates.Special && cur.P1.SpecialId == 2;
+        bool jump = cur.P1.State == PlayerStates.Jump;
         bool own = cur.Projectile(0).Alive && cur.Projectile(0).Owner == 0
             || cur.Projectile(1).Alive && cur.Projectile(1).Owner == 0;
         int span = Math.Abs(cur.P2.X - cur.P1.X);

@@ -106,9 +106,9 @@ namespace SF2AI.Core.Fighting {
             if (_hasPrev && cur.Phase == GamePhase.Fight && prev.Phase == GamePhase.Fight) {
                 // Attack cast: a state change.
                 var pState = cur.P1.State;   // 10 normal · 12 special · 4 air (strike only)
-                bool attacking = pState == 10 || pState == 12 || (pState == 4 && cur.P1.AttackFlag);
+                bool attacking = pState == PlayerStates.Attack || pState == PlayerStates.Special || (pState == PlayerStates.Jump && cur.P1.AttackFlag);
                 bool newCast = attacking && (!_atk || cur.P1.State != prev.P1.State ||
-                    (cur.P1.State == 12 && cur.P1.SpecialId != prev.P1.SpecialId));
+                    (cur.P1.State == PlayerStates.Special && cur.P1.SpecialId != prev.P1.SpecialId));
                 // EndAttack reads the old cast's _atkState, _atkStrength and _atkProjectile, so it
                 // must run before a new cast overwrites them.
                 if (_atk && (!attacking || newCast)) EndAttack(in cur, ref reward);
@@ -119,15 +119,15 @@ namespace SF2AI.Core.Fighting {
                     _atkSpecial = cur.P1.SpecialId;
                     // Example keys: special id 3 gives "sp3", and normal kind 2, strength 4,
                     // stance 2 gives "n242".
-                    _atkKey = _atkState == 12 ? "sp" + _atkSpecial
-                        : _atkState == 4 ? "air" + _atkKind + _atkStrength
+                    _atkKey = _atkState == PlayerStates.Special ? "sp" + _atkSpecial
+                        : _atkState == PlayerStates.Jump ? "air" + _atkKind + _atkStrength
                         : "n" + _atkKind + _atkStrength + _atkStance;
                     // Counts consecutive casts with the same key. The parameter is the threshold:
                     // with 3, the third identical cast in a row fires, and so does every one after
                     // it, up to the cap.
                     _repeat = _atkKey == _lastKey ? _repeat + 1 : 1; _lastKey = _atkKey;
                     if (_repeat >= P("same_move_repeat")) reward += Fire("same_move_repeat");
-                    if (_atkState == 10) reward += Fire(_atkKind == 2 ? "kick_use" : "punch_use");
+                    if (_atkState == PlayerStates.Attack) reward += Fire(_atkKind == 2 ? "kick_use" : "punch_use");
                 }
                 // Damage, or the opponent entering hit, block, throw or knockdown stun, marks the
                 // cast as connected, so EndAttack will not treat it as a whiff.
@@ -146,10 +146,10 @@ namespace SF2AI.Core.Fighting {
                 // The cast stays live for 6 frames after it ends, so damage that registers just
                 // after the attack state drops still credits that cast.
                 bool castLive = _atk || cur.Frame - _atkEnd <= 6;
-                bool landingHit = castLive && (_atkState == 10 || _atkState == 4 || (_atkState == 12 && !_atkProjectile));
+                bool landingHit = castLive && (_atkState == PlayerStates.Attack || _atkState == PlayerStates.Jump || (_atkState == PlayerStates.Special && !_atkProjectile));
                 // Uses the previous view and state, meaning where the opponent was when the hit
                 // came out.
-                bool oppAir = Air(_po) || prev.P2.State == 4;
+                bool oppAir = Air(_po) || prev.P2.State == PlayerStates.Jump;
                 if (dealt > 0) {
                     // The threshold is a percentage of max health. 36 dealt of 144 is 25%.
                     if (dealt * 100f / maxHp >= P("big_hit")) reward += Fire("big_hit");
@@ -163,22 +163,22 @@ namespace SF2AI.Core.Fighting {
                         if (_po.Condition == FighterCondition.Attacking || _po.Condition == FighterCondition.SpecialMove)
                             reward += Fire("counter_hit");
                         float hitDist = cur.Distance;
-                        if (landingHit && _atkState == 10 && !Air(pm) && hitDist >= P("poke_hit") && hitDist <= P2("poke_hit"))
+                        if (landingHit && _atkState == PlayerStates.Attack && !Air(pm) && hitDist >= P("poke_hit") && hitDist <= P2("poke_hit"))
                             reward += Fire("poke_hit");
-                        if (landingHit && _atkState == 10 && _atkStance == 2) reward += Fire("low_hit");
-                        if (castLive && _atkState == 12) reward += Fire("special_hit");
+                        if (landingHit && _atkState == PlayerStates.Attack && _atkStance == 2) reward += Fire("low_hit");
+                        if (castLive && _atkState == PlayerStates.Special) reward += Fire("special_hit");
                         if (_po.FramesSinceWakeup <= P("meaty_hit")) reward += Fire("meaty_hit");
                         if (_pm.FramesSinceBlock <= P("block_punish")) reward += Fire("block_punish");
-                        if (oppAir && landingHit && _atkState == 12 && !_atkProjectile) reward += Fire("special_anti_air");
-                        if (oppAir && landingHit && _atkState == 10) reward += Fire("normal_anti_air");
+                        if (oppAir && landingHit && _atkState == PlayerStates.Special && !_atkProjectile) reward += Fire("special_anti_air");
+                        if (oppAir && landingHit && _atkState == PlayerStates.Attack) reward += Fire("normal_anti_air");
                         if (oppAir && (_myBall || _myBallPrev)) reward += Fire("fireball_then_aa");
                         if (!landingHit && (_myBall || _myBallPrev) && hitDist >= P("far_fireball_hit")) reward += Fire("far_fireball_hit");
                         if (_pm.OppWallBehind <= P("hit_cornered_opp")) reward += Fire("hit_cornered_opp");
-                        if (castLive && _atkState == 12 && _pm.FramesSinceWakeup <= P("wakeup_reversal"))
+                        if (castLive && _atkState == PlayerStates.Special && _pm.FramesSinceWakeup <= P("wakeup_reversal"))
                             reward += Fire("wakeup_reversal");
                         if (castLive) {
-                            if (_atkState == 4) _jumpHitFrame = cur.Frame;
-                            else if (_atkState == 10 || _atkState == 12) {
+                            if (_atkState == PlayerStates.Jump) _jumpHitFrame = cur.Frame;
+                            else if (_atkState == PlayerStates.Attack || _atkState == PlayerStates.Special) {
                                 // A jump hit records its frame. A ground normal or special within
                                 // the window pays once and clears the mark, so it cannot pay
                                 // twice.
@@ -192,7 +192,7 @@ namespace SF2AI.Core.Fighting {
                             bool inCombo = _comboMe > 0 && Stun(_po.Condition) && cur.Frame - _lastDealtFrame <= P("combo2");
                             _comboMe = inCombo ? _comboMe + 1 : 1;
                             if (_comboMe == 2) reward += Fire("combo2");
-                            if (_comboMe >= 3 && _atkState == 12 && cur.Frame - _lastDealtFrame <= P("combo_special_finish"))
+                            if (_comboMe >= 3 && _atkState == PlayerStates.Special && cur.Frame - _lastDealtFrame <= P("combo_special_finish"))
                                 reward += Fire("combo_special_finish");
                             _lastHitCast = _cast;
                         }
@@ -210,8 +210,8 @@ namespace SF2AI.Core.Fighting {
                         reward += Fire("chip_taken", taken / maxHp);
                     else {
                         if (_pm.WallBehind <= P("hit_in_corner")) reward += Fire("hit_in_corner");
-                        if (Air(_pm) || prev.P1.State == 4) reward += Fire("air_hit_taken");
-                        else if (prev.P2.JumpAttack || prev.P2.State == 4) reward += Fire("anti_air_fail");
+                        if (Air(_pm) || prev.P1.State == PlayerStates.Jump) reward += Fire("air_hit_taken");
+                        else if (prev.P2.JumpAttack || prev.P2.State == PlayerStates.Jump) reward += Fire("anti_air_fail");
                         // A positive product means P1 was moving toward the opponent when hit.
                         if (System.Math.Sign(cur.P2.X - cur.P1.X) * _pm.Vx > 0) reward += Fire("approach_hit_taken");
                         if (_pm.FramesSinceBlock <= P("block_then_hit")) reward += Fire("block_then_hit");
@@ -306,8 +306,8 @@ namespace SF2AI.Core.Fighting {
         void EndAttack(in GameState cur, ref float r) {
             _atk = false; _atkEnd = cur.Frame;
             if (_atkHit) return;
-            if (_atkState == 10 && _atkStrength == 4) r += Fire("whiff_heavy");
-            if (_atkState == 12 && !_atkProjectile) _spWhiffFrame = cur.Frame;
+            if (_atkState == PlayerStates.Attack && _atkStrength == 4) r += Fire("whiff_heavy");
+            if (_atkState == PlayerStates.Special && !_atkProjectile) _spWhiffFrame = cur.Frame;
         }
 
         /// Multiplier for the current situation given the opponent AI and round state.

@@ -53,19 +53,19 @@ namespace SF2AI.Core.Fighting
         {
             // Started and Ended describe only this call.
             Started = false; Ended = null;
-            bool attacking = cur.P1.State == 10 || cur.P1.State == 12 || cur.P1.JumpAttack;
+            bool attacking = cur.P1.State == PlayerStates.Attack || cur.P1.State == PlayerStates.Special || cur.P1.JumpAttack;
             // A new state, a new special id in state 12, or a new kind, strength or stance in
             // state 10 starts a new cast without leaving the attack.
             bool changed = cur.P1.State != _state
-                || cur.P1.State == 12 && cur.P1.SpecialId != _special
-                || cur.P1.State == 10 && (cur.P1.AtkKind != _kind
+                || cur.P1.State == PlayerStates.Special && cur.P1.SpecialId != _special
+                || cur.P1.State == PlayerStates.Attack && (cur.P1.AtkKind != _kind
                     || cur.P1.AtkStrength != _strength || cur.P1.AtkStance != _stance);
             // This is set before the new cast replaces _body, so a chained move reports the
             // previous cast as ended.
             if (_attacking && (!attacking || changed)) Ended = _body;
             if (attacking && (!_attacking || changed))
             {
-                string name = cur.P1.State == 12 ? "special_" + cur.P1.SpecialId.ToString()
+                string name = cur.P1.State == PlayerStates.Special ? "special_" + cur.P1.SpecialId.ToString()
                     : cur.P1.JumpAttack ? "air_normal"
                     : "normal_" + cur.P1.AtkKind + "_" + cur.P1.AtkStrength + "_" + cur.P1.AtkStance;
                 _body = new Cast { Id = ++_nextId, Name = name, Frame = cur.Frame };
