@@ -165,7 +165,7 @@ namespace SF2AI.Core
             var fight = s.RoundTimer >= 0 && s.RoundTimer <= 99;        // the sentinel 255 excluded
             // Needs round state 10 (or unmapped), a timer of 0–99 and both healths within
             // 0..MaxHealth. With MaxHealth 144, a health of 200 gives Other.
-            if ((s.RoundState < 0 || s.RoundState == 10) && fight && s.P1.Health >= 0 && s.P1.Health <= s.MaxHealth
+            if ((s.RoundState < 0 || s.RoundState == RamMap.RoundStateFighting) && fight && s.P1.Health >= 0 && s.P1.Health <= s.MaxHealth
                 && s.P2.Health >= 0 && s.P2.Health <= s.MaxHealth) return GamePhase.Fight;
             return GamePhase.Other;
         }
