@@ -77,10 +77,10 @@ namespace SF2AI.Core.Fighting {
             _count.TryGetValue(id, out float n);
             if (cap > 0 && n >= cap) return 0f;
             var pay = SituationCatalog.Get(id).Pay;
-            float n2 = pay == SituationPay.PerSecond ? units / 60f : pay == SituationPay.Event ? 1f : units;
-            if (cap > 0 && pay == SituationPay.PerSecond) n2 = System.Math.Min(n2, cap - n);
-            _count[id] = n + n2;
-            float r = pay == SituationPay.PerSecond ? v * n2 : pay == SituationPay.Event ? v : v * units;
+            float counted = pay == SituationPay.PerSecond ? units / 60f : pay == SituationPay.Event ? 1f : units;
+            if (cap > 0 && pay == SituationPay.PerSecond) counted = System.Math.Min(counted, cap - n);
+            _count[id] = n + counted;
+            float r = pay == SituationPay.PerSecond ? v * counted : pay == SituationPay.Event ? v : v * units;
             Fired.Add((id, r)); return r;
         }
         static bool Stun(FighterCondition c) => c == FighterCondition.HitStun || c == FighterCondition.Knockdown;
