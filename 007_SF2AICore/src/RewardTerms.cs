@@ -94,9 +94,9 @@ namespace SF2AI.Core
             if (was && !_whiffActive && _whiff.LastKey != _lastGuardKey) _lastGuardKey = -1;
             if (was && !_whiffActive && _whiff.LastHitDamage > 0)
             {
-                _hitDmg.TryGetValue(_whiff.LastKey, out var cur0);
+                _hitDmg.TryGetValue(_whiff.LastKey, out var existing);
                 // Per-key sum and count: hits of 10 and 20 give LastWhiffAvgDamage 15.
-                _hitDmg[_whiff.LastKey] = (cur0.sum + _whiff.LastHitDamage, cur0.n + 1);
+                _hitDmg[_whiff.LastKey] = (existing.sum + _whiff.LastHitDamage, existing.n + 1);
             }
             return w;
         }

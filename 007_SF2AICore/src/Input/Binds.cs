@@ -73,8 +73,8 @@ namespace SF2AI.Core.Input {
             float[] diagonals = { 45f, 135f, 225f, 315f };
             foreach (var d in diagonals) {
                 if (Mathf.Abs(Mathf.DeltaAngle(angle, d)) <= half) {
-                    var v8 = d < 180 ? PadButtons.Up : PadButtons.Down;
-                    return v8 | ((d < 90 || d > 270) ? PadButtons.Right : PadButtons.Left);
+                    var vertical = d < 180 ? PadButtons.Up : PadButtons.Down;
+                    return vertical | ((d < 90 || d > 270) ? PadButtons.Right : PadButtons.Left);
                 }
             }
             if (angle >= 315 || angle < 45) return PadButtons.Right;

@@ -1237,14 +1237,14 @@ namespace SF2AI.Core.Training
                 {
                     _oppWins.TryGetValue(f[7], out var ow);
                     _oppWins[f[7]] = (ow.Matches + 1, ow.Wins + (how == "win" ? 1 : 0));
-                    if (int.TryParse(f[9], out int own) && int.TryParse(f[10], out int opp2))
+                    if (int.TryParse(f[9], out int own) && int.TryParse(f[10], out int oppRounds))
                     {
                         _oppRoundsFromMatches.TryGetValue(f[7], out var old);
                         // Rounds are own plus opponent rounds. Wins subtract the padded count from
                         // field 46 (timeout_wins), floored at 0. For example, a 2:1 score with 1 padded adds 3
                         // rounds and 1 win.
                         int padded = f.Length > 46 && int.TryParse(f[46], out int pad) ? pad : 0;
-                        _oppRoundsFromMatches[f[7]] = (old.Rounds + own + opp2, old.Wins + Math.Max(0, own - padded));
+                        _oppRoundsFromMatches[f[7]] = (old.Rounds + own + oppRounds, old.Wins + Math.Max(0, own - padded));
                     }
                     // A stage counts as cleared only in continuous arcade mode, on a win, for
                     // stage numbers 1 to 12.
@@ -1336,7 +1336,7 @@ namespace SF2AI.Core.Training
 
             _active = a; ResetProgress();
             _startedUtc = DateTime.TryParse(a.StartedUtc, null,
-                DateTimeStyles.RoundtripKind, out var d2) ? d2 : DateTime.UtcNow;
+                DateTimeStyles.RoundtripKind, out var started) ? started : DateTime.UtcNow;
             // If a stop file exists, a stop was already requested before the rebuild, so the run
             // is picked up in the Stopping state.
             State = File.Exists(StopFile(a.RunId)) ? TrainingState.Stopping : TrainingState.Running;
