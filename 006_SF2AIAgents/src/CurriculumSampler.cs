@@ -7,9 +7,9 @@ using SF2AI.Core;
 namespace SF2AI.Agents;
 
 /// <summary>
-/// The only genuinely shared piece of the two training backends (DESIGN §23.7):
+/// The only genuinely shared piece of the two training backends:
 /// the StageStatePool, its per-entry statistics, and weighted sampling so play
-/// concentrates on where the agent fails (assert DESIGN §23.3: adaptation comes
+/// concentrates on where the agent fails (adaptation comes
 /// from the distribution the agent meets — not from a schedule that decides what
 /// difficulty is "next").
 /// </summary>

@@ -6,8 +6,8 @@ using SF2AI.Core.Fighting;
 namespace SF2AI.Agents;
 
 /// <summary>
-/// An older agent version (DESIGN.md §33.3) playing P2 greedily under the same
-/// decision clock the player does. Constraint (DESIGN §7.2, §33.2): the
+/// An older agent version playing P2 greedily under the same
+/// decision clock the player does. Constraint: the
 /// opponent is an ENVIRONMENT actor — its Sentis model is loaded directly,
 /// never registered as a game actuator, and it may read game state.
 /// </summary>
@@ -43,7 +43,7 @@ public sealed class PoolOpponent : IDisposable
         _held = PadButtons.None; _framesLeft = 0;
     }
 
-    /// <summary>Clocked decision before a fight frame (DESIGN §33.3.3).</summary>
+    /// <summary>Clocked decision before a fight frame.</summary>
     public void Prepare(in GameState s)
     {
         // Decisions are only made during the fight. Round transitions get no new choice.

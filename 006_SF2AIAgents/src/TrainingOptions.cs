@@ -19,7 +19,7 @@ public sealed class TrainingOptions
     public bool Arcade;
 
     // Basic lessons: each is a small self-contained fighting game (one move at
-    // a target — DESIGN §29.1).
+    // a target).
     public string PracticeMode = "";
     public bool Practice => PracticeMode == "attack" || PracticeMode == "guard";
     public string PracticeConfigFile;
@@ -29,7 +29,7 @@ public sealed class TrainingOptions
     public int DemoSteps;       // advisor steps logged per snapshot
     public string[] DemoLessons; // -demo-lessons= lesson files to demo, comma-separated
 
-    // Ladder mode (DESIGN §29.1): after the primer lessons, an untouched ryu
+    // Ladder mode: after the primer lessons, an untouched ryu
     // adapts online against one kickboxer per round — HP, clock and round
     // count exactly as in story play, but a win afterwards is NOT a player
     // defeat and grants nothing. A lost round ends the match (player rules).
@@ -66,10 +66,10 @@ public sealed class TrainingOptions
     public bool RoundRewardDecay, TimeoutNoWin;
     /// <summary>Write per-episode technique diagnostics; never changes reward.</summary>
     public bool TechniqueRewardLog;
-    /// <summary>Arcade command-usage shaping (§73.1): penalty per accepted over-budget
+    /// <summary>Arcade command-usage shaping: penalty per accepted over-budget
     /// (special ∪ super) command, charged as a damage debit. 0 = off (default).</summary>
     public float NonFormalCommandPenalty;
-    /// <summary>Arcade elapsed-control-time shaping (§73.1): reward debit per second of
+    /// <summary>Arcade elapsed-control-time shaping: reward debit per second of
     /// real control time used — the clock only runs while the agent decides outside a
     /// committed move, so navigation/delay costs, moves never. 0 = off (default).</summary>
     public float ElapsedTimerPenalty;
@@ -418,7 +418,7 @@ public sealed class TrainingOptions
     public int StopRounds;
     public ActionMode ActionMode;
 
-    // ---- v0.4 population modes (DESIGN.md §33) ----
+    // ---- population modes ----
     /// <summary>"cpu" (default) or "selfplay": one learner drives both P1 and P2.</summary>
     public bool SelfPlay;
     /// <summary>Fraction of episodes played against an older versions/&lt;id&gt;/actor.onnx.</summary>
@@ -426,7 +426,7 @@ public sealed class TrainingOptions
     /// <summary>Content ids for the Unity opponent pool (filled from -pool-models=).</summary>
     public List<string> PoolModels = [];
 
-    // ---- ladder mode: modulation of the chip rules (DESIGN §29.2) ----
+    // ---- ladder mode: modulation of the chip rules ----
     public float LadderHadokenMultiplier = 1.5f;
     public float LadderTakenMultiplier = 1f;
     public int LadderComboGapFrames = 40;
@@ -438,6 +438,6 @@ public sealed class TrainingOptions
     public int LadderRepeatSpecialId = 2; // 0 off, 1 fireball, 2 tatsumaki
                                           // (-1 is the default for characters other than ryu and ken.)
     public SkillRewardConfig Skills = new();
-    /// <summary>Situation-transition rewards over the arcade reward (DESIGN §38.4).</summary>
+    /// <summary>Situation-transition rewards over the arcade reward.</summary>
     public SituationRewardConfig Situations = new();
 }

@@ -8,8 +8,8 @@ namespace SF2AI.Agents;
 /// One two-player match: the unmodified game rules (chips, distance rule,
 /// difficulties, round endings) with two agents on the two pads. This is NOT
 /// the ladder's match overrides (round 1 attackable on match envs, etc.) —
-/// CPU opponents (DESIGN §5, §32) and future self-play share the normal
-/// cycle, so they are measured under normal rules (§33.4).
+/// CPU opponents and future self-play share the normal
+/// cycle, so they are measured under normal rules.
 /// </summary>
 public sealed class VersusMatch
 {
