@@ -102,10 +102,10 @@ namespace SF2AI.Core.Training
         public int? LadderLessonEnvs;
         public int DecisionFrames = 4;
         // 단계별 대전(ladder) 학습의 커리큘럼/보상 튜닝 (EpisodeMode=ladder에만 사용 = 개별 학습 실행의 반복 실험 노브)
-        public float LadderHadokenMultiplier = 1.5f;     // 파동권 피해점수 배율 (v2 보상문제)
-        public float LadderTakenMultiplier = 1.0f;       // 받은 피해 감점 배율 (v2 위력탐사)
-        public float LadderTatsumakiPenalty = 0.05f;     // 용권(625) 0 막고 피해 감점분(기본 0.25→0.30 = 총 0.35) (v2 보상문제)
-        public float LadderDodgeReward = 0.05f;          // 버텨서 넘기기(21프레임 무피해 생존) 보상 (v2 협력행동)
+        public float LadderHadokenMultiplier = 1.5f;     // 파동권 피해점수 배율
+        public float LadderTakenMultiplier = 1.0f;       // 받은 피해 감점 배율
+        public float LadderTatsumakiPenalty = 0.05f;     // 용권(625) 0 막고 피해 감점분(기본 0.25→0.30 = 총 0.35)
+        public float LadderDodgeReward = 0.05f;          // 버텨서 넘기기(21프레임 무피해 생존) 보상
         public float LadderFallingMultiplier = 1.5f;    // 가일: 버텨서-파서-이기기 행동 유도 파괴 보상 배율
         public float LadderBonusScale = 0.0001f;         // 가중치를 체력 비례로 (몸 상태별 난이도 차등, 고정 3배분 대체)
         public int LadderComboGapFrames = 40;            // 콤보 인정 간격 = 40프레임(0.67초, 이전 60=1초에서 단축)
