@@ -57,51 +57,51 @@ namespace SF2AI.Agents
             if (cur.Phase == GamePhase.Fight)
                 FightFrames++;
             // Index 1 - player is the opponent, so player must be 0 or 1.
-            PlayerState a0 = prev.Player(player);
-            PlayerState a1 = cur.Player(player);
-            PlayerState b0 = prev.Player(1 - player);
-            PlayerState b1 = cur.Player(1 - player);
+            PlayerState my0 = prev.Player(player);
+            PlayerState my = cur.Player(player);
+            PlayerState op0 = prev.Player(1 - player);
+            PlayerState op = cur.Player(1 - player);
 
             // Attack pass: one count per pass — any engine hit flag counts once.
-            if (b1.State == 0x0e && b0.State != 0x0e)
+            if (op.State == 0x0e && op0.State != 0x0e)
             {
-                if (b1.HitNotBlocked)
+                if (op.HitNotBlocked)
                     HitsLanded++;
                 else
                     MyAttacksBlocked++;
             }
-            if (a1.State == 0x0e && a0.State != 0x0e)
+            if (my.State == 0x0e && my0.State != 0x0e)
             {
-                if (a1.HitNotBlocked)
+                if (my.HitNotBlocked)
                     HitsTaken++;
                 else
                     Blocks++;
             }
 
             // Knockdowns (reaction 0x0E): once at each downed-state entry.
-            if (a1.State == 0x0e && a1.Reaction == 0x0e)
+            if (my.State == 0x0e && my.Reaction == 0x0e)
             {
                 // A knockdown is counted when state and reaction both become 0x0e, whichever of
                 // the two changed last.
-                if (a0.State != 0x0e || a0.Reaction != 0x0e)
+                if (my0.State != 0x0e || my0.Reaction != 0x0e)
                     KnockdownsTaken++;
             }
-            if (b1.State == 0x0e && b1.Reaction == 0x0e)
+            if (op.State == 0x0e && op.Reaction == 0x0e)
             {
-                if (b0.State != 0x0e || b0.Reaction != 0x0e)
+                if (op0.State != 0x0e || op0.Reaction != 0x0e)
                     KnockdownsDealt++;
             }
 
-            if (b1.State == 0x14 && b0.State != 0x14)
+            if (op.State == 0x14 && op0.State != 0x14)
                 ThrowsLanded++;
-            if (a1.State == 0x14 && a0.State != 0x14)
+            if (my.State == 0x14 && my0.State != 0x14)
                 ThrownTimes++;
-            if (a1.State == 0x0c && a0.State != 0x0c)
+            if (my.State == 0x0c && my0.State != 0x0c)
                 Specials++;
-            if (a1.State == 0x04 && a0.State != 0x04)
+            if (my.State == 0x04 && my0.State != 0x04)
                 Jumps++;
             // Perfect round: won with health untouched.
-            if (a1.RoundWins > a0.RoundWins && cur.MaxHealth > 0 && a1.Health >= cur.MaxHealth)
+            if (my.RoundWins > my0.RoundWins && cur.MaxHealth > 0 && my.Health >= cur.MaxHealth)
                 PerfectRounds++;
             if (SpecialHitRule.Landed(in prev, in cur, player))
                 SpecialHits++;
