@@ -63,14 +63,14 @@ namespace SF2AI.Agents
             PlayerState op = cur.Player(1 - player);
 
             // Attack pass: one count per pass — any engine hit flag counts once.
-            if (op.State == 0x0e && op0.State != 0x0e)
+            if (op.State == PlayerStates.Hit && op0.State != PlayerStates.Hit)
             {
                 if (op.HitNotBlocked)
                     HitsLanded++;
                 else
                     MyAttacksBlocked++;
             }
-            if (my.State == 0x0e && my0.State != 0x0e)
+            if (my.State == PlayerStates.Hit && my0.State != PlayerStates.Hit)
             {
                 if (my.HitNotBlocked)
                     HitsTaken++;
@@ -79,26 +79,26 @@ namespace SF2AI.Agents
             }
 
             // Knockdowns (reaction 0x0E): once at each downed-state entry.
-            if (my.State == 0x0e && my.Reaction == 0x0e)
+            if (my.State == PlayerStates.Hit && my.Reaction == 0x0e)
             {
                 // A knockdown is counted when state and reaction both become 0x0e, whichever of
                 // the two changed last.
-                if (my0.State != 0x0e || my0.Reaction != 0x0e)
+                if (my0.State != PlayerStates.Hit || my0.Reaction != 0x0e)
                     KnockdownsTaken++;
             }
-            if (op.State == 0x0e && op.Reaction == 0x0e)
+            if (op.State == PlayerStates.Hit && op.Reaction == 0x0e)
             {
-                if (op0.State != 0x0e || op0.Reaction != 0x0e)
+                if (op0.State != PlayerStates.Hit || op0.Reaction != 0x0e)
                     KnockdownsDealt++;
             }
 
-            if (op.State == 0x14 && op0.State != 0x14)
+            if (op.State == PlayerStates.Throw && op0.State != PlayerStates.Throw)
                 ThrowsLanded++;
-            if (my.State == 0x14 && my0.State != 0x14)
+            if (my.State == PlayerStates.Throw && my0.State != PlayerStates.Throw)
                 ThrownTimes++;
-            if (my.State == 0x0c && my0.State != 0x0c)
+            if (my.State == PlayerStates.Special && my0.State != PlayerStates.Special)
                 Specials++;
-            if (my.State == 0x04 && my0.State != 0x04)
+            if (my.State == PlayerStates.Jump && my0.State != PlayerStates.Jump)
                 Jumps++;
             // Perfect round: won with health untouched.
             if (my.RoundWins > my0.RoundWins && cur.MaxHealth > 0 && my.Health >= cur.MaxHealth)
@@ -194,18 +194,18 @@ namespace SF2AI.Agents
             // Attack-start stamp: each new ground attack, special or air attack bumps
             // the cast counter.
             bool attacking =
-                cur.P1.State == 0x0a
-                || cur.P1.State == 0x0c
-                || (cur.P1.State == 0x04 && cur.P1.AttackFlag);
+                cur.P1.State == PlayerStates.Attack
+                || cur.P1.State == PlayerStates.Special
+                || (cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag);
             bool was =
-                prev.P1.State == 0x0a
-                || prev.P1.State == 0x0c
-                || (prev.P1.State == 0x04 && prev.P1.AttackFlag);
+                prev.P1.State == PlayerStates.Attack
+                || prev.P1.State == PlayerStates.Special
+                || (prev.P1.State == PlayerStates.Jump && prev.P1.AttackFlag);
             // The cast counter bumps on entering an attacking state, on switching between
             // attacking states, or on a new SpecialId while still in 0x0c. A held attack over many
             // frames bumps it once.
             if (attacking && (!was || cur.P1.State != prev.P1.State ||
-                                       (cur.P1.State == 0x0c && cur.P1.SpecialId != prev.P1.SpecialId)))
+                                       (cur.P1.State == PlayerStates.Special && cur.P1.SpecialId != prev.P1.SpecialId)))
                 _cast++;
 
             // A hit that lands while the victim is already stunned (same resolution = combo
@@ -227,7 +227,7 @@ namespace SF2AI.Agents
                 _hpCast = _cast;
             }
             bool stunned =
-                (cur.P2.State == 0x0e && cur.P2.HitNotBlocked) || (cur.P2.State == 6 && _inStun);
+                (cur.P2.State == PlayerStates.Hit && cur.P2.HitNotBlocked) || (cur.P2.State == 6 && _inStun);
             if (stunned && !_inStun)
             {
                 _inStun = true;
@@ -252,10 +252,10 @@ namespace SF2AI.Agents
             // Only neutral-to-neutral frames count. Jumps of more than 16 units are dropped, and
             // movement must match the held direction. For example, dx=3 with Right held adds 3,
             // while dx=-3 with Right held adds nothing.
-            if (prev.P1.State == 0 && cur.P1.State == 0 && Math.Abs(dx) <= 16 && dx * dir > 0)
+            if (prev.P1.State == PlayerStates.Stance && cur.P1.State == PlayerStates.Stance && Math.Abs(dx) <= 16 && dx * dir > 0)
                 WalkDistance += Math.Abs(dx);
-            if ((prev.P1.State == 0 || prev.P1.State == 2)
-                && cur.P1.State == 4
+            if ((prev.P1.State == PlayerStates.Stance || prev.P1.State == PlayerStates.Crouch)
+                && cur.P1.State == PlayerStates.Jump
                 && (pad & PadButtons.Up) != 0
                 && dir != 0)
             {
@@ -266,7 +266,7 @@ namespace SF2AI.Agents
                 else
                     BackJumpTakeoffs++;
             }
-            if (cur.P1.State == 4 && cur.P1.AttackFlag && (prev.P1.State != 4 || !prev.P1.AttackFlag))
+            if (cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag && (prev.P1.State != PlayerStates.Jump || !prev.P1.AttackFlag))
             {
                 AirAttackStarts++;
                 // A smaller Y than last frame counts as falling. An unchanged Y counts as rising.
@@ -275,14 +275,14 @@ namespace SF2AI.Agents
                 else
                     RisingAirAttacks++;
             }
-            if (cur.P1.State == 0x0c && cur.P1.SpecialId == 2
-                && (prev.P1.State != 0x0c || prev.P1.SpecialId != 2))
+            if (cur.P1.State == PlayerStates.Special && cur.P1.SpecialId == 2
+                && (prev.P1.State != PlayerStates.Special || prev.P1.SpecialId != 2))
                 TatsumakiStarts++;
-            if (cur.P1.State == 0x0c && cur.P1.SpecialId == 0
-                && (prev.P1.State != 0x0c || prev.P1.SpecialId != 0))
+            if (cur.P1.State == PlayerStates.Special && cur.P1.SpecialId == 0
+                && (prev.P1.State != PlayerStates.Special || prev.P1.SpecialId != 0))
                 HadokenStarts++;
-            if (cur.P1.State == 0x0c && cur.P1.SpecialId == 4
-                && (prev.P1.State != 0x0c || prev.P1.SpecialId != 4))
+            if (cur.P1.State == PlayerStates.Special && cur.P1.SpecialId == 4
+                && (prev.P1.State != PlayerStates.Special || prev.P1.SpecialId != 4))
                 ShoryukenStarts++;
             Projectiles.Step(in prev, in cur);
         }

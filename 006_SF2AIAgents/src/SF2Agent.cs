@@ -324,7 +324,7 @@ public sealed class SF2Agent : Agent
         if (_brain == null) return;
         var lesson = _opt != null && _opt.Practice && _practiceArena != null ? _practiceArena.Profile : null;
         var lessons = BasicLessonActions.Default;
-        var air = _s.Player(0).State == 4;
+        var air = _s.Player(0).State == PlayerStates.Jump;
         var dist = System.Math.Abs(_s.P2.X - _s.P1.X);
         // A forced task is applied only on the ground.
         var forced = air ? -1 : lessons.ForcedTask(lesson, _groundWithoutForce, dist);
@@ -353,7 +353,7 @@ public sealed class SF2Agent : Agent
             var n = TaskCount * 6;
             var mask = new bool[n];
             var allowed = 0;
-            var xGuard = _s.P2.State == 14;
+            var xGuard = _s.P2.State == PlayerStates.Hit;
             for (var i = 0; i < n; i++)
             {
                 // ComboAllows answers null when it has no opinion, and the plain lesson rule
@@ -406,7 +406,7 @@ public sealed class SF2Agent : Agent
         // Both ends of the cancel window are inclusive.
         if (window != null) return age >= window.Value.Item1 && age <= window.Value.Item2;
         return lessons.IsJumpInCombo(profile)
-            && age <= 90 && (_s.P2.State == 14 || _s.P2.State == 6);
+            && age <= 90 && (_s.P2.State == PlayerStates.Hit || _s.P2.State == 6);
     }
 
     /// <summary>Frames since takeoff from our own position; -1 when grounded or past a jump.</summary>
@@ -425,15 +425,15 @@ public sealed class SF2Agent : Agent
         var a = actions.DiscreteActions;
         if (_brain != null)
         {
-            if (_s.Player(0).State == 4 && _opt.Practice && _practiceArena != null)
+            if (_s.Player(0).State == PlayerStates.Jump && _opt.Practice && _practiceArena != null)
                 JumpMaskLog.Chosen(_practiceArena.Profile, Mathf.Clamp(a[0], 0, TaskCount * 6 - 1) / 6);
             var chosen = _opt.FormalCommandMask ? Mathf.Clamp(a[0], 0, TaskCount * 6 - 1) / 6 : a[0];
-            if (_s.Player(0).State == 4 && chosen == 8 && _pressAirFrame < 0)
+            if (_s.Player(0).State == PlayerStates.Jump && chosen == 8 && _pressAirFrame < 0)
                 _pressAirFrame = AirFrame(true);
             // The counter restarts on the ground or when task 8 is chosen, and grows only on
             // airborne decisions where the air attack was offered. It drives the force in
             // WriteDiscreteActionMask.
-            if (_s.Player(0).State != 4 || chosen == 8) _airOpenWithout = 0;
+            if (_s.Player(0).State != PlayerStates.Jump || chosen == 8) _airOpenWithout = 0;
             else if (_airAttackOpen) _airOpenWithout++;
             // Both indexes are clamped, so an out-of-range action can never index past the action
             // set.
@@ -453,7 +453,7 @@ public sealed class SF2Agent : Agent
                     _comboSecondChosen = true;
                 else if (_comboWindowAtMask) _comboOpenWithout++;
             }
-            if (_opt.Practice && _practiceArena != null && _s.Player(0).State != 4)
+            if (_opt.Practice && _practiceArena != null && _s.Player(0).State != PlayerStates.Jump)
             {
                 var still = BasicLessonActions.Default.ForceTaskOf(_practiceArena.Profile);
                 // This counts grounded decisions since the lesson's force task was last chosen.
@@ -835,7 +835,7 @@ public sealed class SF2Agent : Agent
                 TraceTechnique(cur, "start", _technique.Current.Name, 0, 0, 1, 0, 0, -1);
                 // A command succeeds when the matching special starts before the next decision or
                 // the 45-frame timeout.
-                if (_cmdFrame >= 0 && cur.P1.State == 12 && cur.P1.SpecialId == _cmdSpecial)
+                if (_cmdFrame >= 0 && cur.P1.State == PlayerStates.Special && cur.P1.SpecialId == _cmdSpecial)
                 {
                     TraceTechnique(cur, "command_ok", "special_" + _cmdSpecial, 0, 0, 1, 0, cur.Frame - _cmdFrame, -1, _cmdChoice);
                     _cmdFrame = -1;
@@ -866,17 +866,17 @@ public sealed class SF2Agent : Agent
                 TraceTechnique(cur, "command_fail", "special_" + _cmdSpecial, 0, 0, 1, 0, cur.Frame - _cmdFrame, -1, _cmdChoice, "timeout");
                 _cmdFrame = -1;
             }
-            if (cur.Has(GameStateFields.P1Attacked) && cur.P2.State == 14 && (prev.P2.State != 14 || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked))
+            if (cur.Has(GameStateFields.P1Attacked) && cur.P2.State == PlayerStates.Hit && (prev.P2.State != PlayerStates.Hit || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked))
             {
                 var source = _technique.DamageSource(cur);
                 TraceTechnique(cur, cur.P2.HitNotBlocked ? "contact_hit" : "contact_guard", source.Name, 0, 0, 1, 0, 0, source.Id);
             }
             if (cur.Has(GameStateFields.P2Attacked) &&
-                ((cur.P1.State == 14 && prev.P1.State != 14) || (cur.P1.State == 20 && prev.P1.State != 20)))
+                ((cur.P1.State == PlayerStates.Hit && prev.P1.State != PlayerStates.Hit) || (cur.P1.State == PlayerStates.Throw && prev.P1.State != PlayerStates.Throw)))
             {
                 var by = OpponentMove(prev, cur);
                 round.LastTakenBy = by;
-                TraceTechnique(cur, cur.P1.State == 20 ? "taken_throw" : cur.P1.HitNotBlocked ? "taken_hit" : "taken_guard",
+                TraceTechnique(cur, cur.P1.State == PlayerStates.Throw ? "taken_throw" : cur.P1.HitNotBlocked ? "taken_hit" : "taken_guard",
                     by, 0, 0, 1, 0, 0, -1, null, "my_state_" + prev.P1.State);
             }
             if (prev.P1.Health >= 0 && cur.P1.Health < prev.P1.Health)
@@ -898,9 +898,9 @@ public sealed class SF2Agent : Agent
         // Max health is at least 1, so the division below is always defined.
         float maxHp = System.Math.Max(1, cur.MaxHealth);
         var r = 0f;
-        var attacking = cur.P1.State == 10 || cur.P1.State == 12 || (cur.P1.State == 4 && cur.P1.AttackFlag);
-        var wasAttacking = prev.P1.State == 10 || prev.P1.State == 12 || (prev.P1.State == 4 && prev.P1.AttackFlag);
-        if (cur.P1.State == 4 && prev.P1.State != 4)
+        var attacking = cur.P1.State == PlayerStates.Attack || cur.P1.State == PlayerStates.Special || (cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag);
+        var wasAttacking = prev.P1.State == PlayerStates.Attack || prev.P1.State == PlayerStates.Special || (prev.P1.State == PlayerStates.Jump && prev.P1.AttackFlag);
+        if (cur.P1.State == PlayerStates.Jump && prev.P1.State != PlayerStates.Jump)
         {
             round.JumpX = cur.P1.X;
             round.JumpRight = cur.P1.FacingRight;
@@ -909,12 +909,12 @@ public sealed class SF2Agent : Agent
         // A new cast starts when an attack begins, the attack state changes, or a different
         // special starts.
         if (attacking && (!wasAttacking || cur.P1.State != prev.P1.State ||
-            (cur.P1.State == 12 && cur.P1.SpecialId != prev.P1.SpecialId)))
+            (cur.P1.State == PlayerStates.Special && cur.P1.SpecialId != prev.P1.SpecialId)))
         {
             round.Cast++;
             round.CastProjectile = false;
             round.SkillMove = null;
-            if (cur.P1.State == 12)
+            if (cur.P1.State == PlayerStates.Special)
             {
                 var ch = _brain?.LastChoice ?? default;
                 var move = SkillCatalog.Identify(_opt.Character, cur.P1.SpecialId, ch.Valid, ch.Task, ch.Button);
@@ -939,7 +939,7 @@ public sealed class SF2Agent : Agent
             }
             // A cast becomes a falling jump-in when it is an air attack made while Y drops and the
             // fighter has drifted more than 16 pixels toward the side it faced at takeoff.
-            if (cur.P1.State == 4 && cur.P1.AttackFlag && cur.P1.Y < prev.P1.Y &&
+            if (cur.P1.State == PlayerStates.Jump && cur.P1.AttackFlag && cur.P1.Y < prev.P1.Y &&
                 (cur.P1.X - round.JumpX) * (round.JumpRight ? 1 : -1) > 16)
                 round.FallCast = round.Cast;
         }
@@ -949,7 +949,7 @@ public sealed class SF2Agent : Agent
         // On a frame where both fighters reach zero health, neither the dealt nor the taken damage
         // is scored.
         if (cur.P1.Health == 0 && cur.P2.Health == 0 && dealt > 0 && taken > 0) { dealt = 0; taken = 0; }
-        var stun = (cur.P2.State == 14 && cur.P2.HitNotBlocked) || (cur.P2.State == 6 && round.InStun);
+        var stun = (cur.P2.State == PlayerStates.Hit && cur.P2.HitNotBlocked) || (cur.P2.State == 6 && round.InStun);
         // A hit more than LadderComboGapFrames after the last damage breaks the chain, so it
         // starts a fresh stun count instead of growing the combo.
         if (dealt > 0 && round.InStun && cur.Frame - round.HpFrame > _opt.LadderComboGapFrames)
@@ -1003,10 +1003,10 @@ public sealed class SF2Agent : Agent
                     skill.FullDamageCasts > 0 && sr.Count > skill.FullDamageCasts ? skill.AfterDamageMultiplier : 1f;
                 // A guarded hit pays nothing for a skill set to ignore chip damage; otherwise the
                 // after-use multiplier and the skill's own multiplier both apply.
-                skillMultiplier = skill.IgnoreChip && cur.P2.State == 14 && !cur.P2.HitNotBlocked ? 0f : after * skill.DamageMultiplier;
+                skillMultiplier = skill.IgnoreChip && cur.P2.State == PlayerStates.Hit && !cur.P2.HitNotBlocked ? 0f : after * skill.DamageMultiplier;
             }
             var falling = round.FallCast > 0 && round.HpCast == round.FallCast ? _opt.LadderFallingMultiplier : 1f;
-            var melee = attacking && (cur.P1.State != 12 || !round.CastProjectile);
+            var melee = attacking && (cur.P1.State != PlayerStates.Special || !round.CastProjectile);
             // Damage counts as a fireball hit only within 2 frames of the last frame our own
             // projectile was alive, and only when no melee attack could have caused it.
             var fireball = round.ProjFrame > 0 && cur.Frame - round.ProjFrame <= 2 && !melee ? _opt.LadderHadokenMultiplier : 1f;
@@ -1124,7 +1124,7 @@ public sealed class SF2Agent : Agent
         else if (cur.P2.RoundWins > prev.P2.RoundWins) evt = "round lost";
         // Jump direction is fixed at takeoff: Right held while facing right, or Left while facing
         // left, is forward.
-        if ((prev.P1.State == 0 || prev.P1.State == 2) && cur.P1.State == 4 && (pad & PadButtons.Up) != 0)
+        if ((prev.P1.State == PlayerStates.Stance || prev.P1.State == PlayerStates.Crouch) && cur.P1.State == PlayerStates.Jump && (pad & PadButtons.Up) != 0)
             _practiceJump = (pad & (PadButtons.Left | PadButtons.Right)) == 0 ? "neutral"
                 : ((pad & PadButtons.Right) != 0) == prev.P1.FacingRight ? "forward" : "back";
         var reward = _practiceReward.Step(prev, cur, pad, _brain.LastChoice.Task, _brain.LastChoice.Button, _practiceJump);
@@ -1186,7 +1186,7 @@ public sealed class SF2Agent : Agent
                 var ch = _brain?.LastChoice ?? default; _technique.Current.Task = (int)ch.Task; _technique.Current.Button = (int)ch.Button;
                 TraceTechnique(cur, "start", _technique.Current.Name, 0, 0, 1, 0, 0, -1);
             }
-            if (cur.Has(GameStateFields.P1Attacked) && cur.P2.State == 14 && (prev.P2.State != 14 || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked)) { var s = _technique.DamageSource(cur); TraceTechnique(cur, cur.P2.HitNotBlocked ? "contact_hit" : "contact_guard", s.Name, 0, 0, 1, 0, 0, s.Id); }
+            if (cur.Has(GameStateFields.P1Attacked) && cur.P2.State == PlayerStates.Hit && (prev.P2.State != PlayerStates.Hit || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked)) { var s = _technique.DamageSource(cur); TraceTechnique(cur, cur.P2.HitNotBlocked ? "contact_hit" : "contact_guard", s.Name, 0, 0, 1, 0, 0, s.Id); }
         }
         if (_sizedRewards.JumpContact > 0) { Pay(27, _sizedRewards.JumpContact); _stats.Add(("SF2/JumpContactReward", _sizedRewards.JumpContact)); TraceTechnique(cur, "jump_bonus", _sizedContact.ContactTechnique, 0, 0, 1, 0, _sizedRewards.JumpContact, _technique.FindFrame(_sizedContact.ContactStartedFrame)?.Id ?? 0); }
         if (_sizedRewards.MoveContact > 0) { Pay(28, _sizedRewards.MoveContact); _stats.Add(("SF2/MoveContactReward", _sizedRewards.MoveContact)); TraceTechnique(cur, "move_bonus", _sizedContact.ContactTechnique, 0, 0, 1, 0, _sizedRewards.MoveContact, _technique.FindFrame(_sizedContact.ContactStartedFrame)?.Id ?? 0); }
@@ -1370,12 +1370,12 @@ public sealed class SF2Agent : Agent
     /// <summary>The opponent action that most likely caused what our fighter just took.</summary>
     static string OpponentMove(in GameState prev, in GameState cur)
     {
-        if (cur.P1.State == 20) return "throw";
+        if (cur.P1.State == PlayerStates.Throw) return "throw";
         // The opponent's current attack state is used if it has one, otherwise its previous state.
-        var p2 = cur.P2.State == 10 || cur.P2.State == 12 || cur.P2.JumpAttack ? cur.P2 : prev.P2;
-        if (p2.State == 12) return "special_" + p2.SpecialId;
+        var p2 = cur.P2.State == PlayerStates.Attack || cur.P2.State == PlayerStates.Special || cur.P2.JumpAttack ? cur.P2 : prev.P2;
+        if (p2.State == PlayerStates.Special) return "special_" + p2.SpecialId;
         if (p2.JumpAttack) return "air_normal";
-        if (p2.State == 10) return "normal_" + p2.AtkKind + "_" + p2.AtkStrength + "_" + p2.AtkStance;
+        if (p2.State == PlayerStates.Attack) return "normal_" + p2.AtkKind + "_" + p2.AtkStrength + "_" + p2.AtkStance;
         // Only projectile slots 0 and 1 owned by player 1 are checked.
         if (cur.Has(GameStateFields.Projectiles))
             for (var i = 0; i < 2; i++)
@@ -1393,7 +1393,7 @@ public sealed class SF2Agent : Agent
         // A negative cast id means the technique currently in progress.
         int c = castId >= 0 ? castId : (_technique.Current?.Id ?? 0);
         var cast = selectedChoice.HasValue ? null : _technique.Find(c);
-        var outcome = evt == "guard" ? "guard_success" : s.P2.State == 14 ? (s.P2.HitNotBlocked ? "hit" : "guard") : "unknown";
+        var outcome = evt == "guard" ? "guard_success" : s.P2.State == PlayerStates.Hit ? (s.P2.HitNotBlocked ? "hit" : "guard") : "unknown";
         _techniqueRows.Add(string.Join(",",
             System.DateTimeOffset.Now.ToString("O"), Id, _episode, _traceRound, s.Frame, evt, c,
             s.P1.CharId, technique ?? "unknown", cast != null ? cast.Task : (int)ch.Task, cast != null ? cast.Button : (int)ch.Button,
@@ -1422,7 +1422,7 @@ public sealed class SF2Agent : Agent
         {
             var first = lessons.FirstOf(les);
             var second = lessons.SecondOf(les);
-            var airborne = _s.Player(0).State == 4;
+            var airborne = _s.Player(0).State == PlayerStates.Jump;
             if (ComboWindowOpen())
             {
                 if (airborne) return Idle();
@@ -1446,7 +1446,7 @@ public sealed class SF2Agent : Agent
                 return Idle();
             }
         }
-        if (_s.Player(0).State == 4)
+        if (_s.Player(0).State == PlayerStates.Jump)
         {
             // In the air, task 8 button 5 comes first.
             if (Ok(8, 5)) return 8 * B + 5;
