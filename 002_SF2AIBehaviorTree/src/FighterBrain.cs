@@ -157,7 +157,7 @@ namespace SF2AI.BehaviorTree
             if (_walkObservedFrame != frame)
             {
                 // 후진 중 방향을 누르는데 X가 그대로면 벽에 막힌 것으로 센다.
-                if (LastChoice.Valid && LastChoice.Task == FightTask.Back && s.Player(Player).State == 0 &&
+                if (LastChoice.Valid && LastChoice.Task == FightTask.Back && s.Player(Player).State == PlayerStates.Walk &&
                     _walkObservedFrame != long.MinValue && s.Player(Player).X == _walkX)
                 {
                     if ((_lastResult.Buttons & (PadButtons.Left | PadButtons.Right)) != 0) _backWalkStill++;
