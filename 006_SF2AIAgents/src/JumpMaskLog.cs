@@ -13,7 +13,7 @@ namespace SF2AI.Agents
         /// Per-lesson counters: air ticks, ticks with attack open, vy sign, ticks whose view vy is
         /// 0, and attack choices.
         /// </summary>
-        sealed class C
+        sealed class Counters
         {
             public int air, open, up, down, flat, vyZero, chosenAttack;
         }
@@ -21,21 +21,21 @@ namespace SF2AI.Agents
         /// <summary>
         /// Also the lock object guarding all three dictionaries.
         /// </summary>
-        static readonly Dictionary<string, C> _c = new();
+        static readonly Dictionary<string, Counters> _counters = new();
         static readonly Dictionary<string, System.Collections.Generic.SortedDictionary<int, (int ok, int no)>> _press = new();
         static readonly Dictionary<string, System.Collections.Generic.SortedDictionary<int, (int ok, int no)>> _dist = new();
-        static int _n;
-        static int _r;
+        static int _calls;
+        static int _results;
 
-        static C Of(string l)
+        static Counters Of(string lesson)
         {
-            if (!_c.TryGetValue(l, out var c)) _c[l] = c = new C();
+            if (!_counters.TryGetValue(lesson, out var c)) _counters[lesson] = c = new Counters();
             return c;
         }
 
         public static void Count(string lesson, int vy, bool attackOpen, int viewVy)
         {
-            lock (_c)
+            lock (_counters)
             {
                 var c = Of(lesson);
                 c.air++;
@@ -44,8 +44,8 @@ namespace SF2AI.Agents
                 if (viewVy == 0) c.vyZero++;
                 // Every 3000 calls across all lessons, logs cumulative totals, which are never
                 // reset.
-                if (++_n % 3000 == 0)
-                    Debug.Log("[SF2AI] jump mask: " + string.Join(" | ", _c.Select(k =>
+                if (++_calls % 3000 == 0)
+                    Debug.Log("[SF2AI] jump mask: " + string.Join(" | ", _counters.Select(k =>
                         $"{k.Key} air {k.Value.air} open {k.Value.open} up {k.Value.up} down {k.Value.down} flat {k.Value.flat} viewVy0 {k.Value.vyZero} chose-attack {k.Value.chosenAttack}")));
             }
         }
@@ -54,14 +54,14 @@ namespace SF2AI.Agents
         {
             // Only task 8 is counted, and a null lesson is ignored.
             if (lesson == null || task != 8) return;
-            lock (_c) Of(lesson).chosenAttack++;
+            lock (_counters) Of(lesson).chosenAttack++;
         }
 
         public static void Result(string lesson, int pressAirFrame, bool success, int distance)
         {
             // 누른 공중 프레임과 거리(20 단위)별로 성공·실패를 쌓습니다.
             if (lesson == null || (!lesson.Contains("falling") && !lesson.Contains("rising"))) return;
-            lock (_c)
+            lock (_counters)
             {
                 void Add(Dictionary<string, System.Collections.Generic.SortedDictionary<int, (int ok, int no)>> d,
                     int key)
@@ -77,7 +77,7 @@ namespace SF2AI.Agents
 
                 // Every 1000 results. _dist always has the same lesson keys as _press, because
                 // both are filled together.
-                if (++_r % 1000 == 0)
+                if (++_results % 1000 == 0)
                 {
                     string Fmt(System.Collections.Generic.SortedDictionary<int, (int ok, int no)> m) => string.Join(" ",
                         m.Select(k => $"{k.Key}:{k.Value.ok}/{k.Value.ok + k.Value.no}"));
