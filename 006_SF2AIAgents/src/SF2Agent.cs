@@ -146,8 +146,8 @@ public sealed class SF2Agent : Agent
     /// </summary>
     public static (int obs, ActionSpec spec) SpecFor(ActionMode m) => m switch
     {
-        ActionMode.Tasks => (102, ActionSpec.MakeDiscrete(20, 6)),
-        _ => (38, ActionSpec.MakeDiscrete(9, 7)),
+        ActionMode.Tasks => (TaskObservation.Size, ActionSpec.MakeDiscrete(FightTasks.Count, FightTasks.ButtonCount)),
+        _ => (ObservationEncoder.Size, ActionSpec.MakeDiscrete(ActionDecoder.MoveCount, ActionDecoder.AttackCount)),
     };
     int TaskCount => _actions.Count;
     int T(int index) => (int)_actions.Task(index);
@@ -174,7 +174,7 @@ public sealed class SF2Agent : Agent
         bp.BrainParameters.VectorObservationSize = obs;
         // 104 = the 102 task observations plus the frame count and reward that CollectObservations
         // appends.
-        if (opt.FrameDiscount) bp.BrainParameters.VectorObservationSize = 104;
+        if (opt.FrameDiscount) bp.BrainParameters.VectorObservationSize = FrameRewardAccumulator.ObservationSize;
         bp.BrainParameters.ActionSpec = spec;
         bp.BehaviorType = BehaviorType.Default;
         var agent = go.AddComponent<SF2Agent>();
@@ -1162,8 +1162,8 @@ public sealed class SF2Agent : Agent
     }
 
     // ---------------- Arcade ----------------
-    readonly float[] _obs = new float[38];
-    readonly float[] _tobs = new float[102];
+    readonly float[] _obs = new float[ObservationEncoder.Size];
+    readonly float[] _tobs = new float[TaskObservation.Size];
     readonly FrameRewardAccumulator _frameReward = new FrameRewardAccumulator();
     long _maskFrame = -1; long _comboFirstFrame = -1;
     int _lastMaskAirFrame = -1;

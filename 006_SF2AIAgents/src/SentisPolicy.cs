@@ -26,7 +26,7 @@ namespace SF2AI.Agents
             Model = ModelLoader.Load(sentisPath);
             _worker = new Worker(Model, backend);
             // 38 stays the width when obs_0 has no fixed positive second dimension.
-            int obsSize = 38;
+            int obsSize = ObservationEncoder.Size;
             foreach (var input in Model.inputs)
                 if (input.name == "obs_0" && input.shape.rank == 2 && input.shape.Get(1) > 0)
                     obsSize = input.shape.Get(1);
@@ -34,11 +34,11 @@ namespace SF2AI.Agents
             if (obsSize == 119)
                 throw new InvalidOperationException(
                     "이전 46전술 형식 모델입니다(관측 119). 새 BT 태스크 형식으로 다시 학습해야 합니다");
-            Mode = obsSize == 102 || obsSize == 104
+            Mode = obsSize == TaskObservation.Size || obsSize == FrameRewardAccumulator.ObservationSize
                 ? ActionMode.Tasks : ActionMode.Buttons;
-            if (Mode == ActionMode.Buttons && obsSize != 38)
+            if (Mode == ActionMode.Buttons && obsSize != ObservationEncoder.Size)
                 throw new InvalidOperationException(
-                    $"model observation size {obsSize} matches neither mode (38 buttons / {102} BT tasks)");
+                    $"model observation size {obsSize} matches neither mode (38 buttons / {TaskObservation.Size} BT tasks)");
             int maskSize = Mode == ActionMode.Tasks ? 26 : 16;
             TaskCount = 20;
             foreach (var input in Model.inputs)

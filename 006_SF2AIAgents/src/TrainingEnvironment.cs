@@ -622,7 +622,7 @@ public sealed class TrainingEnvironment : UnityEngine.MonoBehaviour
                 $"simulate {_simTime.Elapsed.TotalSeconds:0.0}s academy {_academyTime.Elapsed.TotalSeconds:0.0}s wall {_wall.Elapsed.TotalSeconds:0.0}s");
             // 35 reward terms are summed, so every agent's Terms and RewardTerms.Names must have
             // at least that many entries.
-            float[] sum = new float[35];
+            float[] sum = new float[RewardTerms.Count];
             foreach (SF2Agent a in _agents) for (int t = 0; t < sum.Length; t++) sum[t] += a.RewardMemory.Terms[t];
             foreach (VersusAgent v in _vsAgents) for (int t = 0; t < sum.Length; t++) sum[t] += v.RewardMemory.Terms[t];
             var parts = new List<string>();

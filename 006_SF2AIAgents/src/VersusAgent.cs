@@ -23,8 +23,8 @@ namespace SF2AI.Agents
         public int Player { get; private set; }
         TrainingOptions _opt;
         ActionSet _actions = ActionSet.Base;
-        readonly float[] _obs = new float[38];
-        readonly float[] _tobs = new float[102];  // max task layout
+        readonly float[] _obs = new float[ObservationEncoder.Size];
+        readonly float[] _tobs = new float[TaskObservation.Size];  // max task layout
         FighterBrain _brain;
         PadButtons _held;
         int _framesLeft;
