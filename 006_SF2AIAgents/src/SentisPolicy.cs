@@ -85,7 +85,7 @@ namespace SF2AI.Agents
         /// <summary>The task catalogue this model reads in its task mode; the buttons model never reads it.</summary>
         public ActionSet Actions { get; }
 
-        /// <summary>Die jüngste kodierte Observation (UI: was das Netz wirklich sah).</summary>
+        /// <summary>The most recently encoded observation (UI: what the network actually saw).</summary>
         public float[] LastObservation => _obsData;
         public float[] LastActionMask => _maskData;
 

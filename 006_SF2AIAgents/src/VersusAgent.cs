@@ -63,11 +63,11 @@ namespace SF2AI.Agents
             var (obsSize, spec) = SF2Agent.SpecFor(opt.ActionMode);
             // Head selects WHAT to do only; timing stays deterministic. Both players must agree on
             // the action count — they are the same network.
-            var ty = SF2AI.Core.Fighting.ActionSet.For(opt.Character, opt.ExtendedTasks);
+            var actionSet = SF2AI.Core.Fighting.ActionSet.For(opt.Character, opt.ExtendedTasks);
             // Branch 0 is sized to this character's task set and branch 1 to the 6 buttons. The
             // base set keeps the spec from SpecFor.
-            if (opt.ActionMode == ActionMode.Tasks && !ty.IsBase)
-                spec = ActionSpec.MakeDiscrete(ty.Count, 6);
+            if (opt.ActionMode == ActionMode.Tasks && !actionSet.IsBase)
+                spec = ActionSpec.MakeDiscrete(actionSet.Count, 6);
             bp.BrainParameters.VectorObservationSize = obsSize;
             bp.BrainParameters.ActionSpec = spec;
             // Both players share the behaviour name "SF2". TeamId is what tells the two sides
@@ -78,7 +78,7 @@ namespace SF2AI.Agents
             agent._match = match;
             agent.Player = player;
             agent._opt = opt;
-            agent._actions = ty;
+            agent._actions = actionSet;
             // A MaxStep of 0 means ML-Agents never ends the episode by step count. Only
             // ApplyResults ends it.
             agent.MaxStep = 0;
