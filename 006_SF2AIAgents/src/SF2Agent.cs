@@ -483,7 +483,7 @@ public sealed class SF2Agent : Agent
         if (!_formalCommands.IsNonFormal(_opt.Character, choice.Task, choice.Button)) return;
         var penalty = _opt.NonFormalCommandPenalty;
         _reward -= penalty; _matchReward -= penalty;
-        _trade.Terms[30] -= penalty;
+        _trade.Terms[RewardTerms.NonFormalCommand] -= penalty;
         if (_opt.FrameDiscount) _frameReward.AddAtCurrentTime(-penalty);
         _stats.Add(("SF2/NonFormalCommandPenalty", -penalty));
         _stats.Add(("SF2/NonFormalCommand/" + ((int)choice.Task).ToString(), 1f));
