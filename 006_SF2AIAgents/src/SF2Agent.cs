@@ -1131,9 +1131,9 @@ public sealed class SF2Agent : Agent
         var inv = CultureInfo.InvariantCulture;
         foreach (var e in _practiceReward.Events)
         {
-            // Practice events are summed into term 0 for damage, 29 for guards, 34 for combo
-            // bonuses and 33 for the rest.
-            var term = e.Kind == "damage" ? 0 : e.Kind == "guard_success" ? 29 : e.Kind == "combo_bonus" ? 34 : 33;
+            // Practice events are summed into the Dealt term for damage, GuardSuccess for guards,
+            // PracticeCombo for combo bonuses and PracticeFailure for the rest.
+            var term = e.Kind == "damage" ? RewardTerms.Dealt : e.Kind == "guard_success" ? RewardTerms.GuardSuccess : e.Kind == "combo_bonus" ? RewardTerms.PracticeCombo : RewardTerms.PracticeFailure;
             _trade.Terms[term] += e.Reward;
             _stats.Add(($"SF2/Practice/{_practiceArena.Profile}/{e.Kind}", 1f));
             if (e.Kind == "attack_success" || e.Kind == "attack_failure")
