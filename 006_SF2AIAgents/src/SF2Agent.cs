@@ -1188,9 +1188,9 @@ public sealed class SF2Agent : Agent
             }
             if (cur.Has(GameStateFields.P1Attacked) && cur.P2.State == PlayerStates.Hit && (prev.P2.State != PlayerStates.Hit || cur.P2.HitNotBlocked != prev.P2.HitNotBlocked)) { var s = _technique.DamageSource(cur); TraceTechnique(cur, cur.P2.HitNotBlocked ? "contact_hit" : "contact_guard", s.Name, 0, 0, 1, 0, 0, s.Id); }
         }
-        if (_sizedRewards.JumpContact > 0) { Pay(27, _sizedRewards.JumpContact); _stats.Add(("SF2/JumpContactReward", _sizedRewards.JumpContact)); TraceTechnique(cur, "jump_bonus", _sizedContact.ContactTechnique, 0, 0, 1, 0, _sizedRewards.JumpContact, _technique.FindFrame(_sizedContact.ContactStartedFrame)?.Id ?? 0); }
-        if (_sizedRewards.MoveContact > 0) { Pay(28, _sizedRewards.MoveContact); _stats.Add(("SF2/MoveContactReward", _sizedRewards.MoveContact)); TraceTechnique(cur, "move_bonus", _sizedContact.ContactTechnique, 0, 0, 1, 0, _sizedRewards.MoveContact, _technique.FindFrame(_sizedContact.ContactStartedFrame)?.Id ?? 0); }
-        if (_sizedRewards.OwnGuard > 0) { Pay(29, _sizedRewards.OwnGuard); _stats.Add(("SF2/OwnGuardReward", _sizedRewards.OwnGuard)); }
+        if (_sizedRewards.JumpContact > 0) { Pay(RewardTerms.JumpContact, _sizedRewards.JumpContact); _stats.Add(("SF2/JumpContactReward", _sizedRewards.JumpContact)); TraceTechnique(cur, "jump_bonus", _sizedContact.ContactTechnique, 0, 0, 1, 0, _sizedRewards.JumpContact, _technique.FindFrame(_sizedContact.ContactStartedFrame)?.Id ?? 0); }
+        if (_sizedRewards.MoveContact > 0) { Pay(RewardTerms.MoveContact, _sizedRewards.MoveContact); _stats.Add(("SF2/MoveContactReward", _sizedRewards.MoveContact)); TraceTechnique(cur, "move_bonus", _sizedContact.ContactTechnique, 0, 0, 1, 0, _sizedRewards.MoveContact, _technique.FindFrame(_sizedContact.ContactStartedFrame)?.Id ?? 0); }
+        if (_sizedRewards.OwnGuard > 0) { Pay(RewardTerms.GuardSuccess, _sizedRewards.OwnGuard); _stats.Add(("SF2/OwnGuardReward", _sizedRewards.OwnGuard)); }
         if (_opt.TechniqueRewardLog && _sizedContact.NewGuard) TraceTechnique(cur, "guard", _sizedContact.LastGuardSpecial ? "opponent_special_or_chip" : "opponent_normal", 0, 0, 1, 0, _sizedRewards.OwnGuard, -1);
         const GameStateFields timerFields = GameStateFields.P1Health | GameStateFields.P2Health | GameStateFields.RoundTimer;
         // A timeout is a drop of the timer from above zero to exactly zero while play ends outside
@@ -1211,7 +1211,7 @@ public sealed class SF2Agent : Agent
             if (elapsed == 1 || cur.Frame - prev.Frame > 1)
             {
                 var timeCost = elapsed * _opt.ElapsedTimerPenalty;
-                _roundTimerCost += timeCost; Pay(31, -timeCost); _stats.Add(("SF2/ElapsedTimerPenalty", -timeCost));
+                _roundTimerCost += timeCost; Pay(RewardTerms.ElapsedTimer, -timeCost); _stats.Add(("SF2/ElapsedTimerPenalty", -timeCost));
                 TraceTechnique(cur, "timer_penalty", "timer", 0, 0, 1, 0, -timeCost, -1);
             }
         }
@@ -1220,7 +1220,7 @@ public sealed class SF2Agent : Agent
         var roundWinRewarded = _opt.TimeoutNoWin && _roundTimedOut;
         roundEnd = _hasRoundEndState ? _roundEndState : cur;
 
-        if (_approachContactReward > 0) { Pay(16, _approachContactReward); _stats.Add(("SF2/ApproachContactReward", _approachContactReward)); }
+        if (_approachContactReward > 0) { Pay(RewardTerms.MoveHit, _approachContactReward); _stats.Add(("SF2/ApproachContactReward", _approachContactReward)); }
 
         var jumpDamageControl = _opt.RoundRewardDecay || _opt.TatsumakiDamageMultiplier != 1f || _opt.IgnoreTatsumakiChip;
         if (jumpDamageControl) _tatsumakiDamage.Observe(prev, cur, _opt.SpecialDamageGraceFrames);
@@ -1230,7 +1230,7 @@ public sealed class SF2Agent : Agent
             var whiffs = _specialWhiff.Observe(prev, cur, _opt.SpecialDamageGraceFrames);
             if (whiffs > 0)
             {
-                Pay(24, -_opt.NonProjectileWhiffPenalty * whiffs);
+                Pay(RewardTerms.NonProjectileWhiff, -_opt.NonProjectileWhiffPenalty * whiffs);
                 _stats.Add(("SF2/NonProjectileSpecialWhiffs", whiffs));
             }
         }
@@ -1254,7 +1254,7 @@ public sealed class SF2Agent : Agent
                     _stats.Add(("SF2/TatsumakiDamageReward", reward));
                     _stats.Add((ignoreChip ? "SF2/TatsumakiChipDamageIgnored" : "SF2/TatsumakiDamageReduced", 1f));
                 }
-                Pay(0, reward);
+                Pay(RewardTerms.Dealt, reward);
                 if (_opt.TechniqueRewardLog) {
                     var source = _technique.DamageSource(cur);
                     TraceTechnique(cur, "damage", source.Name, hp, raw, damageMultiplier, reward, 0, source.Id);
@@ -1264,14 +1264,14 @@ public sealed class SF2Agent : Agent
                 // This extra pays reward × (multiplier − 1), so the total equals reward ×
                 // multiplier. Example: at 1.5, 0.2 of damage reward adds 0.1.
                 if (_actionCredit.MovementDamageEligible)
-                    Pay(16, reward * (_opt.ArcadeMoveDamageMultiplier - 1f));
+                    Pay(RewardTerms.MoveHit, reward * (_opt.ArcadeMoveDamageMultiplier - 1f));
             }
             if (prev.P1.Health >= 0 && cur.P1.Health < prev.P1.Health)
             {
                 var below = rw.DamageTaken * (prev.P1.Health - Mathf.Max(0, cur.P1.Health)) / capacity;
-                Pay(1, -below);
+                Pay(RewardTerms.Taken, -below);
                 if (_actionCredit.SpecialDamageTaken)
-                    Pay(21, -below * (_opt.ArcadeSpecialTakenMultiplier - 1f));
+                    Pay(RewardTerms.OwnSpecialRisk, -below * (_opt.ArcadeSpecialTakenMultiplier - 1f));
             }
         }
         if (prev.Phase != GamePhase.Bonus && cur.Phase != GamePhase.Bonus)
@@ -1280,12 +1280,12 @@ public sealed class SF2Agent : Agent
             {
                 if (!roundWinRewarded)
                 {
-                    Pay(2, rw.RoundWin * (cur.P1.RoundWins - prev.P1.RoundWins));
+                    Pay(RewardTerms.Round, rw.RoundWin * (cur.P1.RoundWins - prev.P1.RoundWins));
                     // The time already charged this round is refunded only for a clean win: no
                     // timeout and no round lost on the same step.
                     if (_opt.RefundTimerOnWin && !_roundTimedOut && cur.P2.RoundWins == prev.P2.RoundWins && _roundTimerCost > 0)
                     {
-                        Pay(32, _roundTimerCost);
+                        Pay(RewardTerms.TimerRefund, _roundTimerCost);
                         _stats.Add(("SF2/TimerPenaltyRefund", _roundTimerCost));
                         TraceTechnique(cur, "timer_refund", "timer", 0, 0, 1, 0, _roundTimerCost, -1);
                     }
@@ -1295,7 +1295,7 @@ public sealed class SF2Agent : Agent
             }
             if (prev.Has(GameStateFields.P2RoundWins) && cur.Has(GameStateFields.P2RoundWins) && cur.P2.RoundWins > prev.P2.RoundWins)
             {
-                Pay(2, -rw.RoundLoss * (cur.P2.RoundWins - prev.P2.RoundWins));
+                Pay(RewardTerms.Round, -rw.RoundLoss * (cur.P2.RoundWins - prev.P2.RoundWins));
                 PayVitals(false); evt = "round lost";
             }
         }
@@ -1306,25 +1306,25 @@ public sealed class SF2Agent : Agent
             prev.P1.RoundWins < 2 && cur.P1.RoundWins == 2)
         {
             // Nothing for a match whose win came from a timed-out round.
-            Pay(3, _opt.TimeoutNoWin && (_matchHadTimeoutWin || roundWinRewarded) ? 0f
+            Pay(RewardTerms.Match, _opt.TimeoutNoWin && (_matchHadTimeoutWin || roundWinRewarded) ? 0f
                 : (cur.P2.RoundWins == 0 ? rw.MatchWin : _opt.ArcadeMatchWinAfterLoss));
             // Without round-end vitals, health and time are paid once, at the match win, from the
             // current state.
             if (!_opt.RoundEndVitals) {
                 if (!_opt.TimeoutNoWin || !(_matchHadTimeoutWin || roundWinRewarded)) {
-                    if (cur.Has(GameStateFields.P1Health) && cur.MaxHealth > 0) { float v = _opt.ArcadeWinHealthMax * Mathf.Max(0, Mathf.Min(1, (float)cur.P1.Health / cur.MaxHealth)); Pay(22, v); _stats.Add(("SF2/WinHealthReward", v)); }
+                    if (cur.Has(GameStateFields.P1Health) && cur.MaxHealth > 0) { float v = _opt.ArcadeWinHealthMax * Mathf.Max(0, Mathf.Min(1, (float)cur.P1.Health / cur.MaxHealth)); Pay(RewardTerms.WinHealth, v); _stats.Add(("SF2/WinHealthReward", v)); }
                 }
                 if (!_opt.TimeoutNoWin || !(_matchHadTimeoutWin || roundWinRewarded)) {
                     // Time pay is scaled by the timer out of 99. Example: 33 seconds left pay a
                     // third of ArcadeWinTimeMax.
-                    if (cur.Has(GameStateFields.RoundTimer) && cur.RoundTimer >= 0) { float v = _opt.ArcadeWinTimeMax * Mathf.Min(1, cur.RoundTimer / 99f); Pay(23, v); _stats.Add(("SF2/WinTimeReward", v)); }
+                    if (cur.Has(GameStateFields.RoundTimer) && cur.RoundTimer >= 0) { float v = _opt.ArcadeWinTimeMax * Mathf.Min(1, cur.RoundTimer / 99f); Pay(RewardTerms.WinTime, v); _stats.Add(("SF2/WinTimeReward", v)); }
                 }
             }
             evt = roundWinRewarded ? "round timed out" : (_opt.TimeoutNoWin && _matchHadTimeoutWin) ? "round won" : "match won";
         }
-        if (timerExpired) { Pay(18, -rw.TimeOver); _stats.Add(("SF2/TimeOverPenalty", rw.TimeOver)); }
-        if (cur.Phase == GamePhase.Continue && prev.Phase != GamePhase.Continue) { Pay(6, -rw.GameOver); evt = "game over"; }
-        if (cur.Phase == GamePhase.Ending && prev.Phase != GamePhase.Ending) { Pay(5, rw.Ending); evt = "ending"; }
+        if (timerExpired) { Pay(RewardTerms.TimeOver, -rw.TimeOver); _stats.Add(("SF2/TimeOverPenalty", rw.TimeOver)); }
+        if (cur.Phase == GamePhase.Continue && prev.Phase != GamePhase.Continue) { Pay(RewardTerms.GameOver, -rw.GameOver); evt = "game over"; }
+        if (cur.Phase == GamePhase.Ending && prev.Phase != GamePhase.Ending) { Pay(RewardTerms.Ending, rw.Ending); evt = "ending"; }
         if (prev.Phase == GamePhase.Bonus && cur.Phase == GamePhase.Bonus &&
             prev.Has(GameStateFields.BonusProgress) && cur.Has(GameStateFields.BonusProgress))
         { float v = _opt.BonusProgressReward * Mathf.Max(0, cur.BonusProgress - prev.BonusProgress); r += v; _bonusReward += v; }
@@ -1358,11 +1358,11 @@ public sealed class SF2Agent : Agent
             GameStateFields field = won ? GameStateFields.P1Health : GameStateFields.P2Health;
             if (roundEnd.Has(field) && roundEnd.MaxHealth > 0) {
                 float remain = sign * _opt.ArcadeWinHealthMax * Mathf.Max(0f, Mathf.Min(1f, (float)player.Health / roundEnd.MaxHealth));
-                Pay(won ? 22 : 25, remain); _stats.Add((won ? "SF2/WinHealthReward" : "SF2/LossHealthPenalty", remain));
+                Pay(won ? RewardTerms.WinHealth : RewardTerms.LossHealth, remain); _stats.Add((won ? "SF2/WinHealthReward" : "SF2/LossHealthPenalty", remain));
             }
             if (roundEnd.Has(GameStateFields.RoundTimer) && roundEnd.RoundTimer >= 0) {
                 float secs = sign * _opt.ArcadeWinTimeMax * Mathf.Min(1f, roundEnd.RoundTimer / 99f);
-                Pay(won ? 23 : 26, secs); _stats.Add((won ? "SF2/WinTimeReward" : "SF2/LossTimePenalty", secs));
+                Pay(won ? RewardTerms.WinTime : RewardTerms.LossTime, secs); _stats.Add((won ? "SF2/WinTimeReward" : "SF2/LossTimePenalty", secs));
             }
         }
     }
