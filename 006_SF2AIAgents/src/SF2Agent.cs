@@ -150,7 +150,7 @@ public sealed class SF2Agent : Agent
         _ => (ObservationEncoder.Size, ActionSpec.MakeDiscrete(ActionDecoder.MoveCount, ActionDecoder.AttackCount)),
     };
     int TaskCount => _actions.Count;
-    int T(int index) => (int)_actions.Task(index);
+    int TaskAt(int index) => (int)_actions.Task(index);
 
     /// <summary>
     /// Builds the agent's GameObject, behavior parameters and reward trackers.  The
@@ -359,9 +359,9 @@ public sealed class SF2Agent : Agent
                 // ComboAllows answers null when it has no opinion, and the plain lesson rule
                 // decides instead.
                 mask[i] = (forced < 0
-                        ? lessons.ComboAllows(lesson, T(i / 6), i % 6, xGuard, air, vy, dist,
-                                _practiceReward != null && _practiceReward.ComboSecondLanded, afterCombo, false, airFrame) ?? Lesson(T(i / 6))
-                        : T(i / 6) == forced)
+                        ? lessons.ComboAllows(lesson, TaskAt(i / 6), i % 6, xGuard, air, vy, dist,
+                                _practiceReward != null && _practiceReward.ComboSecondLanded, afterCombo, false, airFrame) ?? Lesson(TaskAt(i / 6))
+                        : TaskAt(i / 6) == forced)
                     && _brain.IsChoiceAllowed(ref _s, _actions.Task(i / 6), (SF2AI.Core.Fighting.TaskButton)(i % 6));
                 if (mask[i]) allowed++;
             }
@@ -386,7 +386,7 @@ public sealed class SF2Agent : Agent
         }
 
         for (var i = 0; i < TaskCount; i++)
-            actionMask.SetActionEnabled(0, i, (Lesson(T(i)) || i == 0) && _brain.IsTaskAllowed(ref _s, _actions.Task(i)));
+            actionMask.SetActionEnabled(0, i, (Lesson(TaskAt(i)) || i == 0) && _brain.IsTaskAllowed(ref _s, _actions.Task(i)));
     }
 
     /// <summary>
