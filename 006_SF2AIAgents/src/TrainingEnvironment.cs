@@ -247,7 +247,7 @@ public sealed class TrainingEnvironment : UnityEngine.MonoBehaviour
             if (opt.TechniqueRewardLog)
             {
                 _techniqueCsv = OpenCsv(Path.Combine(dir, "techniques.csv"),
-                    "time,env,episode,round,frame,event,cast_id,character,technique,task,button,damage_hp,base_reward,multiplier,damage_reward,extra_reward,guard_ordinal,tatsumaki_ordinal,outcome,start_opponent,stage,distance,p1_state,p2_state,p2_jump_attack,p1_hp,p2_hp,timer,detail");
+                    SF2Agent.TechniqueHeader);
                 _techniqueTotalsPath = Path.Combine(dir, "technique_totals.csv");
             }
 
@@ -255,7 +255,7 @@ public sealed class TrainingEnvironment : UnityEngine.MonoBehaviour
             if (opt.ActionMode == ActionMode.Tasks)
                 _taskCsv = OpenCsv(Path.Combine(dir, "tasks.csv"), "time,env_decisions,situation,task,task_name,button,button_name,count");
             if (_popt != null) _practiceCsv = OpenCsv(Path.Combine(dir, "practice.csv"),
-                "time,env,episode,frame,mode,profile,seed,event,trial,task,button,distance,p1_x,p1_y,p2_x,p2_y,p1_state,p2_state,p1_pad,p2_pad,damage_hp,reward,jump_direction,air_vy,walk_total_px,p1_health,p2_health,attack_start_frame,attack_task,attack_button,attack_distance,attack_jump,attack_vy,attack_walk_px,expected_hp,actual_attack_type");
+                SF2Agent.PracticeHeader);
         }
         string[] roster = { "ryu", "honda", "blanka", "guile", "ken", "chunli", "zangief", "dhalsim", "balrog", "vega", "sagat", "bison" };
         List<StageStatePool.Entry> fixedOpp = new List<StageStatePool.Entry>();
