@@ -35,7 +35,7 @@ public sealed class BasicPracticeArena : ITaskSource
     /// Attack mode splits environments into three groups (environment % 12 / 4, so 7 gives 1).
     /// Other modes map known profiles and otherwise use four groups (7 % 12 / 3 gives 2).
     /// </summary>
-    private int _group => Mode == "attack"
+    private int Group => Mode == "attack"
         ? _environment % 12 / 4
         : _assignedProfile switch
         {
@@ -55,7 +55,7 @@ public sealed class BasicPracticeArena : ITaskSource
         : _assignedProfile;
     public string Profile => string.IsNullOrEmpty(_assignedProfile)
         ? (string.IsNullOrEmpty(AttackProfile)
-            ? (Mode == "attack" ? (new[] { "stationary", "walker", "walker_jumper" })[_group] : (new[] { "standing", "low", "jump_attack", "projectile" })[_group])
+            ? (Mode == "attack" ? (new[] { "stationary", "walker", "walker_jumper" })[Group] : (new[] { "standing", "low", "jump_attack", "projectile" })[Group])
             : AttackProfile)
         : _assignedProfile;
 
@@ -196,7 +196,7 @@ public sealed class BasicPracticeArena : ITaskSource
         {
             // Attacks only after 8 frames airborne. When _falling was rolled, it also waits for Y
             // to drop.
-            if (Mode == "guard" && _group == 2 && !s.P2.AttackFlag && brain.View.FramesInCondition >= 8 && (!_falling || landing))
+            if (Mode == "guard" && Group == 2 && !s.P2.AttackFlag && brain.View.FramesInCondition >= 8 && (!_falling || landing))
                 task = FightTask.Attack;
         }
         else if (Mode == "attack" && BasicLessonActions.Default.DrillOf(Profile) is { } drill)
@@ -217,7 +217,7 @@ public sealed class BasicPracticeArena : ITaskSource
             else if (frame >= _until)
             {
                 // Only group 2 can roll 4, the jump case. Values 2 and 3 idle.
-                var r = _random.Next(_group == 2 ? 5 : 4);
+                var r = _random.Next(Group == 2 ? 5 : 4);
                 _move = r switch { 0 => FightTask.Forward, 1 => FightTask.Back, 4 => _random.Next(2) == 0 ? FightTask.JumpUp : FightTask.JumpForward, _ => FightTask.Idle };
                 _until = frame + _random.Next(_config.MoveMin, _config.MoveMax + 1);
             }
@@ -225,7 +225,7 @@ public sealed class BasicPracticeArena : ITaskSource
         }
         else if (frame >= _attackAt)
         {
-            if (_group == 3)
+            if (Group == 3)
             {
                 var active = false;
                 for (int i = 0; i < 2; i++) active |= s.Projectile(i).Alive && s.Projectile(i).Owner == 1;
@@ -235,10 +235,10 @@ public sealed class BasicPracticeArena : ITaskSource
             }
             else
             {
-                if (_group == 2 && s.Distance > (Crossup ? _config.CrossupMax : _config.JumpInMax)) task = FightTask.Forward;
-                else if (_group == 2 && s.Distance < (Crossup ? _config.CrossupMin : _config.JumpInMin)) task = FightTask.Back;
-                else if (_group != 2 && s.Distance > 42) task = FightTask.Forward;
-                else task = _group == 0 ? FightTask.Attack : _group == 1 ? FightTask.CrouchAttack : FightTask.JumpUp;
+                if (Group == 2 && s.Distance > (Crossup ? _config.CrossupMax : _config.JumpInMax)) task = FightTask.Forward;
+                else if (Group == 2 && s.Distance < (Crossup ? _config.CrossupMin : _config.JumpInMin)) task = FightTask.Back;
+                else if (Group != 2 && s.Distance > 42) task = FightTask.Forward;
+                else task = Group == 0 ? FightTask.Attack : Group == 1 ? FightTask.CrouchAttack : FightTask.JumpUp;
             }
             // Only attacks and jumps reschedule the next action. Walking leaves _attackAt due, so
             // it re-decides next frame.
@@ -248,7 +248,7 @@ public sealed class BasicPracticeArena : ITaskSource
                 _falling = _random.Next(2) == 0;
             }
             // The low group always uses the upper three buttons, even while walking.
-            if (_group == 1) button = (TaskButton)_random.Next(3, 6);
+            if (Group == 1) button = (TaskButton)_random.Next(3, 6);
         }
         return new(task, button, Name, frame);
     }
