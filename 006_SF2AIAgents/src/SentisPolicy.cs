@@ -40,22 +40,22 @@ namespace SF2AI.Agents
                 throw new InvalidOperationException(
                     $"model observation size {obsSize} matches neither mode (38 buttons / {TaskObservation.Size} BT tasks)");
             int maskSize = Mode == ActionMode.Tasks ? 26 : 16;
-            TaskCount = 20;
+            TaskCount = FightTasks.Count;
             foreach (var input in Model.inputs)
                 if (input.name == "action_masks" && input.shape.rank == 2 && Mode == ActionMode.Tasks)
                 {
                     int maskWidth = input.shape.Get(1);
                     // A width that splits into 6 buttons per task with 20 to 23 tasks is read as
                     // one joint head; 21 tasks give a width of 126.
-                    if (maskWidth % 6 == 0 && maskWidth / 6 >= 20 && maskWidth / 6 <= 23)
+                    if (maskWidth % FightTasks.ButtonCount == 0 && maskWidth / FightTasks.ButtonCount >= FightTasks.Count && maskWidth / FightTasks.ButtonCount <= FightTasks.ExtendedCount)
                     {
                         JointTaskActions = true;
-                        TaskCount = maskWidth / 6;
+                        TaskCount = maskWidth / FightTasks.ButtonCount;
                         maskSize = maskWidth;
                     }
-                    else if (maskWidth - 6 > 20 && maskWidth - 6 <= 23)
+                    else if (maskWidth - FightTasks.ButtonCount > FightTasks.Count && maskWidth - FightTasks.ButtonCount <= FightTasks.ExtendedCount)
                     {
-                        TaskCount = maskWidth - 6;
+                        TaskCount = maskWidth - FightTasks.ButtonCount;
                         maskSize = maskWidth;
                     }
                 }
@@ -124,7 +124,7 @@ namespace SF2AI.Agents
             brain.EncodeObservation(in s, _obsData);
             for (int i = 0; i < _maskData.Length; i++)
                 _maskData[i] = (JointTaskActions
-                    ? brain.IsChoiceAllowed(in s, Actions.Task(i / 6), (TaskButton)(i % 6))
+                    ? brain.IsChoiceAllowed(in s, Actions.Task(i / FightTasks.ButtonCount), (TaskButton)(i % FightTasks.ButtonCount))
                     : i >= TaskCount || brain.IsTaskAllowed(in s, Actions.Task(i))) ? 1 : 0;
             var decoded = DecodeTasks(Run(deterministic));
             // If the output has fewer heads than expected, the missing ones read as 0.
@@ -132,7 +132,7 @@ namespace SF2AI.Agents
             int button = decoded.Length > 1 ? decoded[1] : 0;
             // The unsigned cast also sends negative indices to the fallback.
             task = (uint)task < TaskCount ? task : 0;             // an out-of-range index falls back to task 0
-            button = (uint)button < 6 ? button : 0;               // an out-of-range button falls back to button 0
+            button = (uint)button < FightTasks.ButtonCount ? button : 0;               // an out-of-range button falls back to button 0
             return new TaskChoice(Actions.Task(task), (TaskButton)button, "policy", frame);
         }
 
@@ -144,8 +144,8 @@ namespace SF2AI.Agents
         {
             // In task mode the first row covers one entry per task and the second one per button.
             var dist = Mode == ActionMode.Tasks
-                ? new[] { new float[TaskCount], new float[6] }
-                : new[] { new float[9], new float[7] };
+                ? new[] { new float[TaskCount], new float[FightTasks.ButtonCount] }
+                : new[] { new float[ActionDecoder.MoveCount], new float[ActionDecoder.AttackCount] };
             for (int i = 0; i < samples; i++)
             {
                 // Each sample reruns the network on the observation and mask from the last Decide
@@ -162,7 +162,7 @@ namespace SF2AI.Agents
         /// 20 with button 5.
         /// </summary>
         int[] DecodeTasks(int[] action)
-            => JointTaskActions ? new[] { action[0] / 6, action[0] % 6 } : action;
+            => JointTaskActions ? new[] { action[0] / FightTasks.ButtonCount, action[0] % FightTasks.ButtonCount } : action;
 
         int[] Run(bool deterministic)
         {
