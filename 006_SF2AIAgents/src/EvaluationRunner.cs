@@ -113,7 +113,7 @@ namespace SF2AI.Agents
             // "R" keeps the floats round-trippable in the log.
             var observation = string.Join(" ", _policy.LastObservation.Select(value => value.ToString("R", CultureInfo.InvariantCulture)));
             var allowed = string.Concat(_policy.LastActionMask.Select(value => value > 0f ? "1" : "0"));
-            return observation + "," + allowed + "," + (_policy.Actions.IndexOf(choice.Task) * 6 + (int)choice.Button).ToString(CultureInfo.InvariantCulture);
+            return observation + "," + allowed + "," + (_policy.Actions.IndexOf(choice.Task) * FightTasks.ButtonCount + (int)choice.Button).ToString(CultureInfo.InvariantCulture);
         }
 
         public EvaluationRunner(string character, ModelEntry entry, int runs, TextWriter expertLog = null)

@@ -67,7 +67,7 @@ namespace SF2AI.Agents
             // Branch 0 is sized to this character's task set and branch 1 to the 6 buttons. The
             // base set keeps the spec from SpecFor.
             if (opt.ActionMode == ActionMode.Tasks && !actionSet.IsBase)
-                spec = ActionSpec.MakeDiscrete(actionSet.Count, 6);
+                spec = ActionSpec.MakeDiscrete(actionSet.Count, FightTasks.ButtonCount);
             bp.BrainParameters.VectorObservationSize = obsSize;
             bp.BrainParameters.ActionSpec = spec;
             // Both players share the behaviour name "SF2". TeamId is what tells the two sides
