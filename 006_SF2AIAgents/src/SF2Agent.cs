@@ -168,9 +168,9 @@ public sealed class SF2Agent : Agent
         var (obs, spec) = SpecFor(opt.ActionMode);
         var actions = ActionSet.For(opt.Character, opt.ExtendedTasks);
         if (opt.ActionMode == ActionMode.Tasks && !actions.IsBase)
-            spec = ActionSpec.MakeDiscrete(actions.Count, 6);   // per-character spec
+            spec = ActionSpec.MakeDiscrete(actions.Count, FightTasks.ButtonCount);   // per-character spec
         if (opt.FormalCommandMask)
-            spec = ActionSpec.MakeDiscrete(actions.Count * 6);
+            spec = ActionSpec.MakeDiscrete(actions.Count * FightTasks.ButtonCount);
         bp.BrainParameters.VectorObservationSize = obs;
         // 104 = the 102 task observations plus the frame count and reward that CollectObservations
         // appends.
