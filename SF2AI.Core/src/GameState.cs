@@ -31,7 +31,7 @@ namespace SF2AI.Core
         public int AtkStance;           // raw
         public int SpecialId;           // raw
         public bool AttackFlag;         // attack_flag == 1
-        public bool JumpAttack => State == 4 && AttackFlag;
+        public bool JumpAttack => State == PlayerStates.Jump && AttackFlag;
     }
 
     /// <summary>
@@ -165,7 +165,7 @@ namespace SF2AI.Core
             var fight = s.RoundTimer >= 0 && s.RoundTimer <= 99;        // the sentinel 255 excluded
             // Needs round state 10 (or unmapped), a timer of 0–99 and both healths within
             // 0..MaxHealth. With MaxHealth 144, a health of 200 gives Other.
-            if ((s.RoundState < 0 || s.RoundState == 10) && fight && s.P1.Health >= 0 && s.P1.Health <= s.MaxHealth
+            if ((s.RoundState < 0 || s.RoundState == RamMap.RoundStateFighting) && fight && s.P1.Health >= 0 && s.P1.Health <= s.MaxHealth
                 && s.P2.Health >= 0 && s.P2.Health <= s.MaxHealth) return GamePhase.Fight;
             return GamePhase.Other;
         }
@@ -181,7 +181,7 @@ namespace SF2AI.Core
             foreach (var f in CombatFields) if (!_map.IsKnown(prefix + f)) return false;
             p.FacingRight = Raw(mem, prefix + "facing_right") != 0;
             p.Reaction = Raw(mem, prefix + "reaction");
-            p.HitNotBlocked = p.State == 14 && p.Reaction != 6 && p.Reaction != 8;
+            p.HitNotBlocked = p.State == PlayerStates.Hit && p.Reaction != 6 && p.Reaction != 8;
             p.AtkKind = Raw(mem, prefix + "atk_kind");
             p.AtkStrength = Raw(mem, prefix + "atk_strength");
             p.AtkStance = Raw(mem, prefix + "atk_stance");

@@ -94,9 +94,9 @@ namespace SF2AI.Core
             if (was && !_whiffActive && _whiff.LastKey != _lastGuardKey) _lastGuardKey = -1;
             if (was && !_whiffActive && _whiff.LastHitDamage > 0)
             {
-                _hitDmg.TryGetValue(_whiff.LastKey, out var cur0);
+                _hitDmg.TryGetValue(_whiff.LastKey, out var existing);
                 // Per-key sum and count: hits of 10 and 20 give LastWhiffAvgDamage 15.
-                _hitDmg[_whiff.LastKey] = (cur0.sum + _whiff.LastHitDamage, cur0.n + 1);
+                _hitDmg[_whiff.LastKey] = (existing.sum + _whiff.LastHitDamage, existing.n + 1);
             }
             return w;
         }
@@ -241,13 +241,13 @@ namespace SF2AI.Core
             var opp = cur.Player(1 - player);
 
             // Taken means entering state 14 this frame, not staying in it.
-            bool taken = me.State == 14 && me0.State != 14;
+            bool taken = me.State == PlayerStates.Hit && me0.State != PlayerStates.Hit;
             int n = 0;
 
             int dist = System.Math.Abs(me.X - opp.X);
 
             // opponent special move starting
-            if (opp.State == 12 && opp0.State != 12)
+            if (opp.State == PlayerStates.Special && opp0.State != PlayerStates.Special)
             {
                 _oppSpecial = true;
                 // Nearness is judged once, on the special's first frame. A range of 0 or less
@@ -258,7 +258,7 @@ namespace SF2AI.Core
             if (_oppSpecial)
             {
                 if (taken) _touchedDuringSpecial = true;
-                if (opp.State != 12)
+                if (opp.State != PlayerStates.Special)
                 {
                     // Counted when the special ends, if this side was not taken at any point
                     // during it.
