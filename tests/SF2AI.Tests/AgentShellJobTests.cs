@@ -95,10 +95,29 @@ namespace SF2AI.Tests
                 Directory.CreateDirectory(Path.Combine(root, "Config", "agent"));
                 foreach (var f in Directory.GetFiles(Path.Combine(SF2AIProgram.Repo, "Config", "agent")))
                     File.Copy(f, Path.Combine(root, "Config", "agent", Path.GetFileName(f)));
+                Seed(root, new JArray(
+                    new JObject { ["thread"] = "a1", ["request"] = "류 트리 등록", ["state"] = "확인 대기",
+                        ["approval_items"] = new JArray(new JObject { ["kind"] = "export_bt", ["label"] = "ryu_bt" }) },
+                    new JObject { ["thread"] = "a2", ["request"] = "켄 학습", ["state"] = "확인 대기",
+                        ["approval_items"] = new JArray(new JObject { ["kind"] = "export_bt", ["label"] = "ken_bt" },
+                            new JObject { ["kind"] = "train_start", ["label"] = "ken" }) }), null);
                 WithShell(root, (shell, pump) =>
                 {
                     var r = shell.Root;
-                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨"));
+                    pump(() => Texts(shell.Root).Contains("에이전트 연결됨") && Texts(shell.Root).Contains("켄 학습"));
+                    VisualElement Card(string request)
+                    {
+                        VisualElement card = r.Query<Label>(className: "ag-h3").ToList().First(l => l.text == request);
+                        while (card.Q<Toggle>() == null) card = card.parent;
+                        return card;
+                    }
+                    // 이대로 시작 only for a card whose training item is checked; nothing checked on a training card reads 취소.
+                    Assert.False(ButtonNamed(Card("류 트리 등록"), "이대로 시작").enabledSelf);
+                    var ken = Card("켄 학습");
+                    Assert.True(ButtonNamed(ken, "이대로 시작").enabledSelf);
+                    foreach (var pick in ken.Query<Toggle>().ToList()) pick.value = false;
+                    Assert.False(ButtonNamed(ken, "이대로 시작").enabledSelf);
+                    Assert.Equal("취소", ken.Query<Button>().First().text);
                     UIToolkitLoop.Click(shell.Root.Query<Button>(className: "ag-tab").ToList().First(b => Texts(b).Contains("학습")));
                     UIToolkitLoop.Click(ButtonNamed(r, "보상 조절"));
                     pump(() => Texts(shell.Root).Contains("Rewards.DamageDealt · +"));

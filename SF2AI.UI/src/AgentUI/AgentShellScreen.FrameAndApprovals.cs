@@ -253,8 +253,8 @@ namespace SF2AI.UI.AgentUI
                     var edit = Btn("학습 탭에서 수정", null, () => FillStart((JObject)_status?["loop"]));
                     void SyncPicks()
                     {
-                        bool hasTrain = picks.Count > 0 && picks[^1].value;
-                        approve.text = picks.Any(x => x.value) ? "선택 승인" : (hasTrain ? "취소" : "거절");
+                        bool hasTrain = picks.Where((x, i) => (string)pending[i]["kind"] == "train_start").Any(x => x.value);
+                        approve.text = picks.Any(x => x.value) ? "선택 승인" : (hasTrainStart ? "취소" : "거절");
                         startNow.SetEnabled(hasTrain);
                     }
                     foreach (var pick in picks) pick.RegisterValueChangedCallback(_ => SyncPicks());
