@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using SF2AI.Core;
+using SF2AI.Core.Fighting;
 using SF2AI.Core.Training;
 using Xunit;
 
@@ -91,6 +93,23 @@ namespace SF2AI.Tests
             Assert.Equal(36f / 144f, mem.Terms[RewardTerms.Dealt], 4);
             Assert.Equal(21f / 144f, mem.Terms[RewardTerms.BigHit], 4);
             Assert.Equal(-36f / 144f, cfg.Step(prev, cur, 1, out _), 4);
+        }
+
+        [Fact]
+        public void ANormalThatHitAndIsCancelledIntoASpecialIsNoWhiffButTheSpecialCanWhiff()
+        {
+            var bus = new BTTraceBus();
+            var detector = new CombatEventDetector(bus);
+            var s = new GameState { Phase = GamePhase.Fight, Valid = GameStateFields.P1Health | GameStateFields.P2Health };
+            s.P1.Health = s.P2.Health = 144;
+            foreach (var (state, health) in new[] { (PlayerStates.Stance, 144), (PlayerStates.Attack, 144),
+                         (PlayerStates.Attack, 130), (PlayerStates.Special, 130), (PlayerStates.Stance, 130) })
+            {
+                s.Frame++; s.P1.State = state; s.P2.Health = health;
+                detector.Update(s);
+            }
+            Assert.Equal(new[] { "hit A", "whiff A special" },
+                bus.Snapshot().Select(e => $"{e.Kind} {e.Fighter}" + (e.Kind == "whiff" ? " " + e.Detail : "")));
         }
 
         [Fact]

@@ -55,15 +55,15 @@ namespace SF2AI.Core.Fighting
                 {
                     var from = _last[i];
                     _last[i] = v.Condition;
-                    if (v.Condition == FighterCondition.Attacking
-                        || v.Condition == FighterCondition.SpecialMove)
-                        _attackConnected[i] = false;      // new swing begins
                     // Leaving an attack with no recorded block, throw or damage emits a whiff.
                     if (from == FighterCondition.Attacking || from == FighterCondition.SpecialMove)
                     {
                         if (!_attackConnected[i])
                             Emit(s, i, "whiff", v, from == FighterCondition.SpecialMove ? "special" : "normal");
                     }
+                    if (v.Condition == FighterCondition.Attacking
+                        || v.Condition == FighterCondition.SpecialMove)
+                        _attackConnected[i] = false;      // new swing begins
                     if (v.Condition == FighterCondition.Knockdown)
                         Emit(s, i, "knockdown", v, null);
                     if (v.Condition == FighterCondition.Thrown)
