@@ -381,13 +381,13 @@ namespace SF2AI.UI.AgentUI
             }
         }
 
-        // 뇌 표시줄은 "name · CLI · model(ready)" 로 만들어지므로, ask에 넘길 순수 이름
+        // 뇌 표시줄은 "name · model(ready)" 로 만들어지므로, 마지막 model을 떼어 ask에 넘길 순수 이름
         // ("name" 또는 "name · CLI")만 되찾는다.
         static string BrainName(string shown)
         {
             if (string.IsNullOrEmpty(shown)) return null;
             var parts = shown.Split(new[] { " · " }, StringSplitOptions.None);
-            return parts.Length >= 2 ? parts[0] + " · " + parts[1] : shown;
+            return parts.Length >= 2 ? string.Join(" · ", parts, 0, parts.Length - 1) : shown;
         }
 
         private void UpdateBrainInfo()
